@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace TelraRo.Setup
+{
+    public partial class App : Application { }
+}

@@ -1,0 +1,400 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Velopack;
+using Velopack.Locators;
+using Velopack.Sources;
+
+#nullable disable
+
+namespace Input
+{
+    // Self-update via Velopack over the release feed at FeedUrl. A background loop
+    // checks shortly after start and then every PollInterval; a found build is
+    // downloaded while the app keeps running and applied on exit or on request.
+    internal static class UpdateCoordinator
+    {
+        public static string FeedUrl
+        {
+            get
+            {
+                return App.Strings.StringTable.StringAt81();
+            }
+        }
+
+        private static readonly TimeSpan PollInterval = TimeSpan.FromMinutes(15);
+
+        private static UpdateManager manager;
+        private static Y client;
+        private static UpdateInfo downloadedUpdate;     // downloaded, ready to install
+        private static UpdateInfo availableUpdate; // seen, not yet downloaded
+        private static CancellationTokenSource pollingCancellation;
+        private static volatile bool launchDownloadBusy;   // a launch download is in flight
+        private static Func<string> storedPassProvider;
+        private static UpdateInfo gateUpdate;   // found by the minimum-gate check
+
+        public static Func<string> GetPassProvider()
+        {
+            return storedPassProvider;
+        }
+
+        public static void SetPassProvider(Func<string> p)
+        {
+            storedPassProvider = p;
+        }
+
+        public static bool HasDownloadedUpdate()
+        {
+            return downloadedUpdate is not null;
+        }
+
+        // An update was seen but is not downloaded yet.
+        public static bool HasAvailableUpdate()
+        {
+            return downloadedUpdate is null && availableUpdate is not null;
+        }
+
+        // Version of whichever package is waiting (downloaded, else just seen),
+        // or null when nothing is waiting at all.
+        public static string GetUpdateVersion()
+        {
+            UpdateInfo u = downloadedUpdate ?? availableUpdate;
+            return u is null ? null : u.TargetFullRelease.Version.ToString();
+        }
+
+        // One background loop. A check starts after a short delay, then every
+        // PollInterval; once a build is downloaded the loop ends.
+        public static void StartUpdatePolling(Func<bool> p, Func<string> passProvider)
+        {
+            // Only one polling loop may run; a second call while one exists, or with no usable
+            // manager, does nothing.
+            if (!EnsureManager(passProvider) || pollingCancellation is not null)
+            {
+                return;
+            }
+            pollingCancellation = new CancellationTokenSource();
+            // Not awaited on purpose: the loop runs in the background and ends by cancellation, a
+            // finished download, or an exception.
+            PollAsync(p, pollingCancellation.Token);
+        }
+
+        // Velopack manager over the release feed.
+        private static bool EnsureManager(Func<string> passProvider)
+        {
+            if (manager is not null) return true;
+            // Without a configured feed there is nothing to check.
+            if (FeedUrl.Length == 0) return false;
+            try
+            {
+                if (client is null)
+                {
+                    // The client is built once and kept even when the manager below fails, so a
+                    // later call reuses it.
+                    client = new Y(SupabaseConfig.CreateSource(), passProvider, null, () => GetPassProvider()?.Invoke());
+                }
+                var p = new UpdateManager(new SimpleWebSource(FeedUrl.TrimEnd('/') + App.Strings.StringTable.StringAt402(),
+                    downloader: new FileDownloader(client)));
+                // Outside an installed build, Velopack cannot update, so the manager is not kept
+                // and a later call tries again.
+                if (!p.IsInstalled)
+                {
+                    return false;
+                }
+                manager = p;
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static async Task PollAsync(Func<bool> isReady, CancellationToken cancellationToken)
+        {
+            try
+            {
+                // A cancellation during any delay throws and lands in the catch below, which logs
+                // it and ends the loop.
+                await Task.Delay(TimeSpan.FromSeconds(20), cancellationToken);
+                while (!cancellationToken.IsCancellationRequested && downloadedUpdate is null)
+                {
+                    // A launch download in flight shares downloadedUpdate; checking at the same
+                    // time could start a second download of the same build.
+                    bool r = !client.A() || launchDownloadBusy;  // client not ready, or a launch download runs
+                    if (!r)
+                    {
+                        // isReady decides per pass whether the found build is downloaded now or
+                        // only recorded as available.
+                        await CheckAndDownloadAsync(isReady());
+                    }
+                    // Retry soon while blocked; otherwise wait the normal interval.
+                    await Task.Delay(r ? TimeSpan.FromMinutes(2) : PollInterval, cancellationToken);
+                }
+            }
+            catch (Exception e)
+            {
+                TelraRo.App.Overlay.Logger.A(App.Strings.StringTable.StringAt525() + e.Message);
+            }
+        }
+
+        // Looks for a newer build and, if asked to, downloads it. Offline or a
+        // broken feed is reported as a step, never as an error.
+        private static async Task<StepKind> CheckAndDownloadAsync(bool applyAfterCheck)
+        {
+            if (manager is null)
+            {
+                return StepKind.Initial;
+            }
+            try
+            {
+                // A package already downloaded waits to be applied; checking again would only
+                // repeat the download.
+                if (downloadedUpdate is not null)
+                {
+                    return StepKind.Paused;
+                }
+                UpdateInfo found = await manager.CheckForUpdatesAsync();
+                if (found is null)
+                {
+                    // Clearing this keeps HasAvailableUpdate from reporting a build the feed no
+                    // longer offers.
+                    availableUpdate = null;   // feed cleared / no newer build
+                    return StepKind.Ready;
+                }
+                if (!applyAfterCheck)
+                {
+                    availableUpdate = found;
+                    return StepKind.Active;
+                }
+                await manager.DownloadUpdatesAsync(found);
+                // Set only after the download finishes, so a failed download leaves the build
+                // counted as available, not downloaded.
+                downloadedUpdate = found;
+                availableUpdate = null;
+                return StepKind.Paused;
+            }
+            catch
+            {
+                return StepKind.Done;
+            }
+        }
+
+        public static Task<StepKind> ResolveUpdate(bool p)
+        {
+            return CheckAndDownloadAsync(p);
+        }
+
+        // Download (if not done yet) and apply now. false = offline, denied, or a
+        // package that did not install: the caller reports and waits.
+        public static async Task<bool> DownloadAndApplyAsync(Action<int> progress = null)
+        {
+            try
+            {
+                UpdateInfo u = downloadedUpdate ?? availableUpdate;
+                if (manager is null || u is null)
+                {
+                    return false;
+                }
+                // A build downloaded earlier is applied as is; only a build that was just seen is
+                // fetched first.
+                if (downloadedUpdate is null)
+                {
+                    await manager.DownloadUpdatesAsync(u, progress);
+                    downloadedUpdate = u;
+                    availableUpdate = null;
+                }
+                // On success this does not return; the true below is reached only if the process
+                // keeps running.
+                manager.ApplyUpdatesAndRestart(u.TargetFullRelease, new[] { App.Strings.StringTable.StringAt502() });
+                return true;  // process ends with the apply
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        // Hands a downloaded package to Velopack, which applies it once the app has exited.
+        public static void ApplyUpdatesOnExit()
+        {
+            try
+            {
+                if (downloadedUpdate is not null)
+                {
+                    // Both flags are passed as the call shows; a missing manager makes this a
+                    // no-op.
+                    manager?.WaitExitThenApplyUpdates(downloadedUpdate.TargetFullRelease, true, false, null);
+                }
+            }
+            catch (Exception e)
+            {
+                TelraRo.App.Overlay.Logger.A(App.Strings.StringTable.StringAt403() + e.Message);
+            }
+        }
+
+        public static TelraRo.Core.Setup.ILaunchUpdateSource CreateLaunchUpdateSource(Func<string> passProvider)
+        {
+            if (!EnsureManager(passProvider) || !client.A())
+            {
+                return null;
+            }
+            return new LaunchUpdateSource();
+        }
+
+        private sealed class LaunchUpdateSource : TelraRo.Core.Setup.ILaunchUpdateSource
+        {
+            private UpdateInfo foundUpdate;   // found version
+
+            // Looks for a newer version and keeps it for DownloadAsync.
+            public async Task<bool> FindAsync()
+            {
+                // An earlier download is reused, so DownloadAsync skips the network for it.
+                if (downloadedUpdate is not null) { foundUpdate = downloadedUpdate; return true; }
+                foundUpdate = await manager.CheckForUpdatesAsync();
+                return foundUpdate is not null;
+            }
+
+            // Downloads the found version unless it is already downloaded; the
+            // background loop stays idle meanwhile.
+            public async Task DownloadAsync(Action<int> p, CancellationToken q)
+            {
+                if (foundUpdate is null)
+                {
+                    // DownloadAsync depends on a successful FindAsync before it.
+                    throw new InvalidOperationException(App.Strings.StringTable.StringAt530());
+                }
+                UpdateInfo r = foundUpdate;
+                // While set, the polling loop skips its check and retries every two minutes
+                // instead.
+                launchDownloadBusy = true;
+                try
+                {
+                    if (downloadedUpdate is null)
+                    {
+                        await manager.DownloadUpdatesAsync(r, p, q);
+                    }
+                }
+                finally
+                {
+                    // Cleared in finally so a failed or cancelled download never leaves polling
+                    // blocked for good.
+                    launchDownloadBusy = false;
+                }
+                // Reached only when the download did not throw, so a cancelled launch download is
+                // not recorded.
+                downloadedUpdate = r;
+                availableUpdate = null;
+                // The caller receives 100 even when nothing was downloaded because the build was
+                // already on disk.
+                p(100);
+            }
+
+            // The Velopack updater process started at or after the given time, if any.
+            private static Process FindUpdaterProcess(DateTime p)
+            {
+                try
+                {
+                    string q = VelopackLocator.Current.UpdateExePath;
+                    Process r = null;  // first matching process
+                    foreach (Process u in Process.GetProcessesByName(App.Strings.StringTable.StringAt408()))
+                    {
+                        bool v;  // same file as the updater + started after the given time
+                        try
+                        {
+                            // Only the first match is kept; r is null fails for every later
+                            // process, so each of them is disposed.
+                            v = r is null && u.StartTime >= p
+                                && string.Equals(u.MainModule?.FileName, q,
+                                    StringComparison.OrdinalIgnoreCase);
+                        }
+                        catch
+                        {
+                            // StartTime or MainModule can throw for processes the current user
+                            // cannot inspect; those are treated as no match.
+                            v = false;
+                        }
+                        if (v)
+                        {
+                            r = u;
+                        }
+                        else
+                        {
+                            u.Dispose();
+                        }
+                    }
+                    return r;
+                }
+                catch
+                {
+                    return null;
+                }
+            }
+        }
+
+        // Evaluates the minimum-version gate against the floor published on the feed.
+        // Unreachable or failing ⇒ Normal. A locked result stands only when a build
+        // at or above the floor is available; that build is kept for ApplyStagedUpdateAsync.
+        public static async Task<TelraRo.Core.Licensing.MinimumGate> EvaluateMinimumGateAsync(Func<string> passProvider, Version p)
+        {
+            TelraRo.Core.Licensing.MinimumGate gate = TelraRo.Core.Licensing.MinimumGate.Normal;
+            try
+            {
+                if (!EnsureManager(passProvider) || !client.A()) return gate;
+                // The floor lookup gets eight seconds; a timeout throws and the gate falls back to
+                // Normal.
+                using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+                var (f, floor) = await client.A(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
+                // Without a fetched floor, rt stays null and the lock check below is skipped.
+                var rt = f ? w.A(floor) : null;
+                var rule = w.B(null);
+                var td = DateTimeOffset.UtcNow;
+                TelraRo.Core.Licensing.MinimumGate mg = w.A(p, rt, f, rule, td, out TelraRo.Core.Licensing.MinimumMemory ns);
+                // A lock that no installable build can lift would leave the user stuck, so it must
+                // be backed by a real update.
+                if (mg == TelraRo.Core.Licensing.MinimumGate.Locked && f)
+                {
+                    var u = await manager.CheckForUpdatesAsync();
+                    var v = u is null ? null : w.a(u.TargetFullRelease.Version.ToString());
+                    // The offered build must reach the floor; a missing, unparseable or lower
+                    // version downgrades to Normal.
+                    if (u is null || v is null || v < rt) return TelraRo.Core.Licensing.MinimumGate.Normal;
+                    gateUpdate = u;
+                }
+                // Stored only when the result differs from what was loaded, which avoids a
+                // needless write.
+                if (!Equals(ns, rule)) w.A(ns, null);
+                gate = mg;
+            }
+            catch { gate = TelraRo.Core.Licensing.MinimumGate.Normal; }
+            return gate;
+        }
+
+        // Downloads and applies the build found by the gate check, looking it up
+        // first if the gate check has not found one.
+        public static async Task<bool> ApplyStagedUpdateAsync(Action<int> p)
+        {
+            try
+            {
+                // Falls back to a fresh check when the gate check did not keep a build, for
+                // example after a restart.
+                if (gateUpdate is null && manager is not null)
+                {
+                    gateUpdate = await manager.CheckForUpdatesAsync();
+                }
+                if (manager is null || gateUpdate is null)
+                {
+                    return false;
+                }
+                // Downloaded every time, because gateUpdate is not tracked as downloadedUpdate.
+                await manager.DownloadUpdatesAsync(gateUpdate, p);
+                manager.ApplyUpdatesAndRestart(gateUpdate.TargetFullRelease, new[] { App.Strings.StringTable.StringAt502() });
+                return true;  // process ends with the apply
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,52 @@
+namespace TelraRo.App
+{
+    public enum AccessScreen
+    {
+        App,
+        LockScreen,
+        SignIn
+    }
+
+    public enum AccountKind
+    {
+        /// <summary>
+        /// Values follow declaration order, so inserting members renumbers any stored integers.
+        /// </summary>
+        None,
+        Trial,
+        TrialLastDay,
+        TrialCancelled,
+        Paid,
+        PaidCancelled,
+        Lifetime,
+        TrialEnded,
+        CardFailed,
+        PlanEnded
+    }
+
+    public enum BillingAction
+    {
+        Portal,
+        Checkout
+    }
+
+    public enum TouchpadPhase
+    {
+        Begin,
+        Scroll,
+        FlingBegin,
+        Fling,
+        End
+    }
+
+    public enum TrialEndedReason
+    {
+        /// <summary>
+        /// With no None member, a default TrialEndedReason reads as TrialEnded.
+        /// </summary>
+        TrialEnded,
+        CardFailed,
+        PlanEnded,
+        TrialRefused
+    }
+}
