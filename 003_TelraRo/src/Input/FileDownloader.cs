@@ -4,7 +4,7 @@ using System.Text;
 using Velopack.Sources;
 using System.Security.Cryptography;
 using App.Strings;
-using TelraRo.App.Overlay;
+using Licensing;
 
 namespace Input;
 
@@ -19,22 +19,22 @@ namespace Input;
 /// </remarks>
 sealed class FileDownloader : IFileDownloader
 {
-    private readonly UpdateOrigin origin;
-    private ManifestHashes hashes;
+    private readonly UpdateClient origin;
+    private UpdateManifest hashes;
     private DateTimeOffset hashesFetched;
     /// <summary>
     /// An infinite client timeout leaves each request bounded only by its own cancellation token.
     /// </summary>
     private readonly HttpClient http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
-    public FileDownloader( UpdateOrigin origin ) { this.origin = origin; }
+    public FileDownloader( UpdateClient origin ) { this.origin = origin; }
 
     /// <summary>
     /// The fetched manifest hashes, cached for a minute so every file in one
     /// update check shares a single fetch. Null when no signing keys are
     /// available or the fetch or parse fails; packages are then refused.
     /// </summary>
-    private async Task<ManifestHashes> hashesAsync( CancellationToken origT )
+    private async Task<UpdateManifest> hashesAsync( CancellationToken origT )
     {
         // A successful fetch is reused for one minute. A null result is not cached, so the next
         // call fetches again.
@@ -44,9 +44,9 @@ sealed class FileDownloader : IFileDownloader
         // Without signing keys nothing can be verified, so every package is refused.
         if( keys.Count == 0 ) return null;
 
-        ( bool Item1, string text ) = await origin.FetchTextAsync( StringTable.StringAt434(), origT, 65536 ).ConfigureAwait( false );
+        ( bool Item1, string text ) = await origin.FetchContentAsync( StringTable.StringAt434(), origT, 65536 ).ConfigureAwait( false );
         // A failed fetch or a failed parse stores null, which refuses packages.
-        hashes = ( Item1 && text != null ) ? ManifestHashes.Parse( text, keys ) : null;
+        hashes = ( Item1 && text != null ) ? UpdateManifest.ParseSignedManifest( text, keys ) : null;
         hashesFetched = DateTimeOffset.UtcNow;
         return hashes;
     }
@@ -57,13 +57,13 @@ sealed class FileDownloader : IFileDownloader
     /// </summary>
     private async Task verifyAsync( string url, string actualHash, string filePath, CancellationToken cancelToken )
     {
-        string fileName = UpdateOrigin.GetFileName( url );
+        string fileName = UpdateClient.GetFileNameFromUrl( url );
         // Only files whose name ends with this suffix are checked. Every other download passes
         // unverified.
         if( fileName == null || !fileName.EndsWith( StringTable.StringAt431(), StringComparison.OrdinalIgnoreCase ) ) return;
 
-        ManifestHashes known = await hashesAsync( cancelToken ).ConfigureAwait( false );
-        if( known != null && known.Matches( fileName, actualHash ) ) return;
+        UpdateManifest known = await hashesAsync( cancelToken ).ConfigureAwait( false );
+        if( known != null && known.MatchesEntry( fileName, actualHash ) ) return;
 
         // Deletion is best effort. A failure is logged, so the IOException below is still thrown.
         try
@@ -82,7 +82,7 @@ sealed class FileDownloader : IFileDownloader
     private async Task<string> resolveAsync( string url, CancellationToken InT )
     {
         // A URL the origin cannot resolve becomes an IOException instead of a null request.
-        return await origin.ResolveAsync( url, InT ).ConfigureAwait( false ) ?? throw new IOException( StringTable.StringAt435() );
+        return await origin.GetDownloadTokenAsync( url, InT ).ConfigureAwait( false ) ?? throw new IOException( StringTable.StringAt435() );
     }
 
     public async Task<byte[]> DownloadBytes( string url, IDictionary<string,string> headers = null, double timeoutMinutes = 30 )

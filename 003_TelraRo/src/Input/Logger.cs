@@ -21,6 +21,12 @@ internal static class Logger
         if (!isLogEnabled || _failed) return; try { (_writer ??= OpenLog()).WriteLine($"{Clock.Elapsed.TotalMilliseconds.ToString(StringTable.StringAt123()),10}{StringTable.StringAt223()}{p}"); } catch { _failed = true; CloseLog(); }
     }
 
+    // The names the callers use for the same write.
+    public static void A(string p) => WriteLog(p);
+    public static void Log(string p) => WriteLog(p);
+    public static void Warn(string p) => WriteLog(p);
+    public static void Write(string p) => WriteLog(p);
+
     public static void CloseLog()
     {
         // Errors on dispose are swallowed so that closing never throws back into the failing

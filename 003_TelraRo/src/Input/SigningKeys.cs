@@ -14,9 +14,9 @@ namespace Input
         /// <summary>
         /// Each call builds a new list from the string table entry and caches nothing.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<T> LoadKeys()
+        public static System.Collections.Generic.IReadOnlyList<Licensing.LicenseKey> LoadKeys()
         {
-            return T.a(App.Strings.StringTable.StringAt404());
+            return Licensing.LicenseKey.ParseList(App.Strings.StringTable.StringAt404());
         }
     }
 }

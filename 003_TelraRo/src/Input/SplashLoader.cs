@@ -59,6 +59,30 @@ namespace Input
 			}
 		}
 
+		/// <summary>
+		/// Frame <paramref name="i"/> for playback, or the nearest decoded one before it while it is still being
+		/// decoded; null before any. Asking for a frame lets the decoder run up to ahead frames past it.
+		/// </summary>
+		public ImageSource avy(int i)
+		{
+			if (i > _latest)
+			{
+				_latest = i;
+				_slm.Release();
+			}
+
+			BitmapSource[] atlas = _atlas;
+			for (int k = Math.Min(i, atlas.Length - 1); k >= 0; k--)
+			{
+				if (Volatile.Read(ref atlas[k]) is { } frame)
+				{
+					return frame;
+				}
+			}
+
+			return null;
+		}
+
 		private void Load()
 		{
 			try

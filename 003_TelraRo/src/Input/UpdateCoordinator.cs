@@ -26,7 +26,7 @@ namespace Input
         private static readonly TimeSpan PollInterval = TimeSpan.FromMinutes(15);
 
         private static UpdateManager manager;
-        private static Y client;
+        private static Licensing.UpdateClient client;
         private static UpdateInfo downloadedUpdate;     // downloaded, ready to install
         private static UpdateInfo availableUpdate; // seen, not yet downloaded
         private static CancellationTokenSource pollingCancellation;
@@ -91,7 +91,7 @@ namespace Input
                 {
                     // The client is built once and kept even when the manager below fails, so a
                     // later call reuses it.
-                    client = new Y(SupabaseConfig.CreateSource(), passProvider, null, () => GetPassProvider()?.Invoke());
+                    client = new Licensing.UpdateClient(SupabaseConfig.CreateSource(), passProvider, null, () => GetPassProvider()?.Invoke());
                 }
                 var p = new UpdateManager(new SimpleWebSource(FeedUrl.TrimEnd('/') + App.Strings.StringTable.StringAt402(),
                     downloader: new FileDownloader(client)));
@@ -121,7 +121,7 @@ namespace Input
                 {
                     // A launch download in flight shares downloadedUpdate; checking at the same
                     // time could start a second download of the same build.
-                    bool r = !client.A() || launchDownloadBusy;  // client not ready, or a launch download runs
+                    bool r = !client.HasCredentials || launchDownloadBusy;  // client not ready, or a launch download runs
                     if (!r)
                     {
                         // isReady decides per pass whether the found build is downloaded now or
@@ -134,7 +134,7 @@ namespace Input
             }
             catch (Exception e)
             {
-                TelraRo.App.Overlay.Logger.A(App.Strings.StringTable.StringAt525() + e.Message);
+                Logger.A(App.Strings.StringTable.StringAt525() + e.Message);
             }
         }
 
@@ -229,13 +229,13 @@ namespace Input
             }
             catch (Exception e)
             {
-                TelraRo.App.Overlay.Logger.A(App.Strings.StringTable.StringAt403() + e.Message);
+                Logger.A(App.Strings.StringTable.StringAt403() + e.Message);
             }
         }
 
         public static TelraRo.Core.Setup.ILaunchUpdateSource CreateLaunchUpdateSource(Func<string> passProvider)
         {
-            if (!EnsureManager(passProvider) || !client.A())
+            if (!EnsureManager(passProvider) || !client.HasCredentials)
             {
                 return null;
             }
@@ -290,6 +290,19 @@ namespace Input
                 p(100);
             }
 
+            // Hands the found build to the Velopack updater, which applies it once this process has
+            // ended and starts the new build with args. The app exits only once the updater is seen
+            // running; otherwise this throws and the app keeps going.
+            public void ApplyAndRestart(string[] args)
+            {
+                DateTime started = DateTime.Now;
+                manager.WaitExitThenApplyUpdates(foundUpdate.TargetFullRelease, false, true, args);
+                using (Process updater = FindUpdaterProcess(started) ?? throw new InvalidOperationException())
+                {
+                    Environment.Exit(0);
+                }
+            }
+
             // The Velopack updater process started at or after the given time, if any.
             private static Process FindUpdaterProcess(DateTime p)
             {
@@ -340,11 +353,11 @@ namespace Input
             TelraRo.Core.Licensing.MinimumGate gate = TelraRo.Core.Licensing.MinimumGate.Normal;
             try
             {
-                if (!EnsureManager(passProvider) || !client.A()) return gate;
+                if (!EnsureManager(passProvider) || !client.HasCredentials) return gate;
                 // The floor lookup gets eight seconds; a timeout throws and the gate falls back to
                 // Normal.
                 using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-                var (f, floor) = await client.A(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
+                var (f, floor) = await client.FetchContentAsync(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
                 // Without a fetched floor, rt stays null and the lock check below is skipped.
                 var rt = f ? w.A(floor) : null;
                 var rule = w.B(null);

@@ -26,8 +26,8 @@ public partial class App
         {
             // The splash may hold at the logo while the launch update is still running, or when it
             // finished with an update marked as required.
-            splash.MayHold = () => !update.Outcome().IsCompleted
-                || update.Outcome().Result == LaunchUpdateResult.Required;
+            splash.MayHold = () => !update.CheckTask.IsCompleted
+                || update.CheckTask.Result == LaunchUpdateResult.Required;
             splash.AtLogo = panel => WindowEffects.RunLaunchUpdateAtLogo(update, panel, StopCatchingOnUi);
         }
         splash.AfterEntered(() => Dispatcher.BeginInvoke(ShowMainWindow, DispatcherPriority.ApplicationIdle));
@@ -65,6 +65,23 @@ public partial class App
             BringToFront(main);
             ShutdownMode = ShutdownMode.OnMainWindowClose;
         }
+    }
+
+    Licensing.LaunchUpdater? _launchUpdate;
+
+    /// <summary>
+    /// Starts the launch update check once; later calls keep the first. Outside an installed build,
+    /// or with no update credentials, there is no launch update.
+    /// </summary>
+    void BeginLaunchUpdate()
+    {
+        if (_launchUpdateAsked)
+            return;
+        _launchUpdateAsked = true;
+        if (UpdateCoordinator.CreateLaunchUpdateSource(StatusForName) is not { } source)
+            return;
+        _launchUpdate = new Licensing.LaunchUpdater(source);
+        _launchUpdate.EnsureCheckStarted();
     }
 
     void ShowLogoSplash()

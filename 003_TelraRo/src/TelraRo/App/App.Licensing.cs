@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Threading;
 using App.Strings;
+using Input;
 using TelraRo.App.Overlay;
 
 namespace TelraRo.App;

@@ -70,7 +70,7 @@ public partial class App
                 return;
             }
 
-            var state = AccountStateMapper.StateFromLicense(_license, DateTimeOffset.Now, _license.PlanCode());
+            var state = AccountStateMapper.StateFromLicense(_license, DateTimeOffset.Now, _license.LastSignInEmail() ?? "");
             if (main is not null
                 && AccountStateMapper.ScreenFor(_license.Status(), _license.HasSignedInBefore(), state) == AccessScreen.LockScreen)
             {
@@ -79,7 +79,7 @@ public partial class App
             }
 
             ExitLockOut();
-            var signIn = new SignInWindow(_license, _license.LastSignInEmail()) { HandOffToSplash = true };
+            var signIn = new SignInWindow(_license) { HandOffToSplash = true };
             if (main is not null)
             {
                 main.CloseSettings();

@@ -1,6 +1,8 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -61,7 +63,7 @@ public partial class App : Application
         StartUserId = _license.Record()?.UserId();
         var askSignIn = await NeedsConsentUiAsync(_license);
         var screens = new LaunchScreenHost(this, _license, askSignIn);
-        if (await new LaunchFlow(screens).RunAsync())
+        if (await new Licensing.LaunchGate(screens).StartAsync())
             _license.StartPolling(PollRecovered);
     }
 
@@ -82,29 +84,56 @@ public partial class App : Application
         }
     }
 
-    bool _contentLoaded;
-
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "8.0.33.0")]
-    public void InitializeComponent()
+    protected override void OnStartup(StartupEventArgs e)
     {
-        if (_contentLoaded)
+        base.OnStartup(e);
+        // Sign-in and the splash run before the main window exists; ShowMain switches to
+        // main-window-close once it does.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        AppDomain.CurrentDomain.UnhandledException += OnUnhandled;
+        DispatcherUnhandledException += OnDispatcherUnhandled;
+        TaskScheduler.UnobservedTaskException += OnTaskException;
+        AddKeyedResources();
+
+        _single = new Mutex(true, InstanceLockName, out var first);
+        if (!first)
         {
+            // A second start asks the running one to raise its window, then quits.
+            InstanceGuard.TrySignalExisting();
+            _single.Dispose();
+            _single = null;
+            Shutdown();
             return;
         }
-        _contentLoaded = true;
-        var resourceLocater = new Uri(StringTable.StringAt47(), UriKind.Relative);
-        Application.LoadComponent(this, resourceLocater);
+
+        InstanceGuard.ListenForActivation(QueueRaiseMainWindow);
+        // An update restarts the app with StringAt502; the launch update at the logo adds the
+        // splash bounds, so the new process opens on the logo where the old one left it.
+        _fromLogo = e.Args.FirstOrDefault() == StringTable.StringAt502();
+        if (_fromLogo && e.Args.Skip(1).Select(ParseBound).ToArray() is [{ } l, { } t, { } w, { } h])
+            _logoAt = (l, t, w, h);
+        _ = Entry();
     }
 
-    [STAThread]
-    [DebuggerNonUserCode]
-    [GeneratedCode("PresentationBuildTasks", "8.0.33.0")]
-    public static void Main()
+    static double? ParseBound(string text) =>
+        double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
+
+    /// <summary>
+    /// The controls look some resources up under string table keys, which App.xaml cannot name;
+    /// each points at its named resource there.
+    /// </summary>
+    void AddKeyedResources()
     {
-        var app = new App();
-        app.InitializeComponent();
-        app.Run();
+        foreach (var (key, name) in new[]
+                 {
+                     (StringTable.StringAt109(), "OptionRadio"), (StringTable.StringAt314(), "NumberFont"),
+                     (StringTable.StringAt149(), "Accent"), (StringTable.StringAt135(), "Positive"),
+                     (StringTable.StringAt15(), "Ending"), (StringTable.StringAt134(), "Negative"),
+                     (StringTable.StringAt136(), "Muted"), (StringTable.StringAt236(), "AppForeground"),
+                     (StringTable.StringAt316(), "Surface2"), (StringTable.StringAt24(), "Border"),
+                     (StringTable.StringAt317(), "Accent"),
+                 })
+            Resources[key] = Resources[name];
     }
 
     void QueueRaiseMainWindow()

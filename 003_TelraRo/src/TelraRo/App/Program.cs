@@ -10,7 +10,8 @@ public static class Program
     public static void Main(string[] _)
     {
         // Velopack hooks run and exit before any UI starts. Install and update both do the same
-        // cleanup, so an update also clears shortcuts and old install files.
+        // cleanup, so an update also clears shortcuts and old install files. A normal start goes on
+        // to the app.
         VelopackApp.Build()
             .OnAfterInstallFastCallback(v =>
             {
@@ -23,5 +24,9 @@ public static class Program
                 UninstallCleaner.CleanUpInstall();
             })
             .Run();
+
+        var app = new App();
+        app.InitializeComponent();
+        app.Run();
     }
 }

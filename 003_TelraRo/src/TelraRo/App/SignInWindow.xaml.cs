@@ -89,7 +89,7 @@ public partial class SignInWindow : Window
             : System.TimeSpan.Zero;
         var regetting = remaining > System.TimeSpan.Zero;
         var regetText = regetting
-            ? StringTable.StringAt262() + SizeFormat.Countdown(remaining)
+            ? StringTable.StringAt262() + Licensing.EmailAttemptLimiter.FormatDuration(remaining)
             : "";
 
         // On the forgot-password step the primary button carries the countdown; other code steps
@@ -713,6 +713,26 @@ public partial class SignInWindow : Window
                 Show(SignInStep.SignUp, StringTable.StringAt479());
             else ShowStatus(StringTable.StringAt480());
         }
+    }
+
+    /// <summary>
+    /// Opens the plan page (checkout, or the billing portal for an account that has one) in the
+    /// browser, with the link the licence server gives; its message is shown when there is none.
+    /// </summary>
+    private async System.Threading.Tasks.Task OpenPlanAsync()
+    {
+        var (link, message) = await _license.SignInAsync(false, null);
+        if (_closed) return;
+        if (link is null) ShowStatus(message);
+        else if (Browser.TryOpen(link)) _planOpened = true;
+        else ShowStatus(StringTable.StringAt309());
+    }
+
+    /// <summary>The agreement's links open their pages in the browser.</summary>
+    private void WebLink_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is System.Windows.Documents.Hyperlink { NavigateUri: { } uri } && !Browser.TryOpen(uri.AbsoluteUri))
+            ShowStatus(StringTable.StringAt309());
     }
 
     private async System.Threading.Tasks.Task ContinueToCheckout(bool freshSignIn)

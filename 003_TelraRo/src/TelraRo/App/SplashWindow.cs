@@ -70,6 +70,8 @@ public partial class SplashWindow : Window
 
 	private readonly Stopwatch _onScreen = new Stopwatch();
 
+	private FramePacer _pacer;
+
 	public bool FadeIn { get; set; } = true;
 
 
@@ -268,6 +270,41 @@ public partial class SplashWindow : Window
 		base.Dispatcher.BeginInvoke(new Action(Play), DispatcherPriority.ApplicationIdle);
 	}
 
+	/// <summary>
+	/// Starts playback once: the clip when its first frames are ready within MaxFrameWait, else the
+	/// logo alone. A splash that jumped to the logo stays on screen for at least StillLogoMin before it
+	/// goes on.
+	/// </summary>
+	private async void Play()
+	{
+		if (_started || _closing)
+		{
+			return;
+		}
+		_started = true;
+		if (_jumped)
+		{
+			TimeSpan rest = StillLogoMin - _onScreen.Elapsed;
+			if (rest > TimeSpan.Zero)
+			{
+				await Task.Delay(rest);
+			}
+			AtLogoAsync();
+			return;
+		}
+		await Task.WhenAny(_frames.LoadCompletion, Task.Delay(MaxFrameWait));
+		if (_closing)
+		{
+			return;
+		}
+		bool ready = _frames.LoadCompletion.IsCompleted && _frames.LoadCompletion.Result;
+		_length = ready ? (double)_frames.FrameCount / _frames.FrameRate : -1.0;
+		_pacer = new FramePacer(_frames.FrameRate, _frames.FrameCount);
+		_t0 = null;
+		_playing = true;
+		CompositionTarget.Rendering += OnRendering;
+	}
+
 	private void OnRendering(object sender, EventArgs e)
 	{
 		if (!_playing)
@@ -311,9 +348,9 @@ public partial class SplashWindow : Window
 	private void ShowAt(double t, int i)
 	{
 		HookFrame.Source = _frames.avy(i);
-		if (_glow == null && _frames.SampleData().Length != 0)
+		if (_glow == null && _frames.SampleData.Length != 0)
 		{
-			_glow = new GlowRenderer(_frames.SampleData(), _frames.FrameCount(), _frames.GridWidth(), _frames.GridHeight(), new Size(Stage.Width, Stage.Height), VisualTreeHelper.GetDpi(this));
+			_glow = new GlowRenderer(_frames.SampleData, _frames.FrameCount, _frames.GridWidth, _frames.GridHeight, new Size(Stage.Width, Stage.Height), VisualTreeHelper.GetDpi(this));
 			GlowLayer.Source = _glow.Bitmap();
 		}
 		_glow?.SeekFrame(i);
@@ -442,6 +479,27 @@ public partial class SplashWindow : Window
 	private void OnFadeOutCompleted(object sender, EventArgs e)
 	{
 		Finish();
+	}
+
+	/// <summary>
+	/// Maps playback time to a frame of the clip, never past its last frame.
+	/// </summary>
+	private sealed class FramePacer
+	{
+		private readonly int _rate;
+
+		private readonly int _count;
+
+		public FramePacer(int rate, int count)
+		{
+			_rate = rate;
+			_count = count;
+		}
+
+		public int A(double seconds)
+		{
+			return Math.Clamp((int)(seconds * _rate), 0, Math.Max(_count - 1, 0));
+		}
 	}
 
 	private void InitializeComponent()

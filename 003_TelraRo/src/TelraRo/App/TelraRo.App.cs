@@ -21,7 +21,17 @@ namespace TelraRo.App
         Lifetime,
         TrialEnded,
         CardFailed,
-        PlanEnded
+        PlanEnded,
+        Disabled,
+        Free,
+        Expired,
+        Revoked,
+        // The names AccountStateMapper gives the same kinds.
+        TrialActive = Trial,
+        TrialEndingSoon = TrialLastDay,
+        TrialEndingCancelled = TrialCancelled,
+        PlanActive = Paid,
+        PlanCancelled = PaidCancelled
     }
 
     public enum BillingAction
@@ -47,6 +57,7 @@ namespace TelraRo.App
         TrialEnded,
         CardFailed,
         PlanEnded,
-        TrialRefused
+        TrialRefused,
+        Trial = TrialEnded
     }
 }

@@ -32,8 +32,11 @@ public partial class UpdateDialog : Window
     /// </summary>
     private void DownloadButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!OpenDownloadPage()) BodyText.Text = StringTable.StringAt309();
+        if (!TryStart()) BodyText.Text = StringTable.StringAt309();
     }
+
+    /// <summary>Opens the download page for a manual install; false when no browser could open it.</summary>
+    internal static bool TryStart() => Browser.TryOpen(SupabaseConfig.UpdateHost);
 
     private void DragBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {

@@ -11,7 +11,8 @@ public enum LaunchUpdateResult
     DownloadTimedOut,
     ApplyFailed,
     Restarting,
-    Required,
+    // A found update is the one the splash holds at the logo for.
+    Required = Found,
 }
 
 // Where the launch updater finds, downloads and applies an update; the main program hands in its own.
