@@ -110,8 +110,8 @@ public partial class App : Application
         // An update restarts the app with StringAt502; the launch update at the logo adds the
         // splash bounds, so the new process opens on the logo where the old one left it.
         _fromLogo = e.Args.FirstOrDefault() == StringTable.StringAt502();
-        if (_fromLogo && e.Args.Skip(1).Select(ParseBound).ToArray() is [{ } l, { } t, { } w, { } h])
-            _logoAt = (l, t, w, h);
+        if (_fromLogo && e.Args.Skip(1).Select(ParseBound).ToArray() is [{ } left, { } top, { } width, { } height])
+            _logoAt = (left, top, width, height);
         _ = Entry();
     }
 
