@@ -8,7 +8,7 @@ using Localization;
 
 namespace Licensing
 {
-    internal sealed partial class LicenseClient : IDisposable
+    public partial class LicenseClient : IDisposable
     {
         private sealed partial class DelegateCache
         {
@@ -17,14 +17,14 @@ namespace Licensing
             /// group, b() sorts descending and null values go last, because the arguments are
             /// swapped.
             /// </summary>
-            internal int Compare(u left, u right)
+            internal int Compare(TelraRo.Core.Licensing.ComputerEntry left, TelraRo.Core.Licensing.ComputerEntry right)
             {
-                if (left.C() == right.C())
+                if (left.IsCurrent == right.IsCurrent)
                 {
-                    return Nullable.Compare(right.b(), left.b());
+                    return Nullable.Compare(right.LastSeen, left.LastSeen);
                 }
 
-                if (!left.C())
+                if (!left.IsCurrent)
                 {
                     return 1;
                 }
@@ -66,7 +66,7 @@ namespace Licensing
             }
         }
 
-        public async Task<bool> VerifyLicenseAsync()
+        public async Task<bool> AcceptConsentAsync()
         {
             var response = await ResolveMessageAsync(new FieldPairBody<string, string>(StringTable.GetString860(), StringTable.GetString861())).ConfigureAwait(false);
             // A null response from an unconfigured client, a rejection or an exception all read as
@@ -103,7 +103,7 @@ namespace Licensing
                 // The new token is persisted before the refresh, so it survives even if the
                 // refresh below fails.
                 licenseData.RefreshToken = token;
-                licenseStore.A(licenseData);
+                licenseStore.Save(licenseData);
             }
             finally
             {
@@ -117,14 +117,14 @@ namespace Licensing
                 refreshTimer = new Timer(OnWakeTick, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
             }
 
-            return GetStatus() == TelraRo.Core.Licensing.LicenseStatus.Valid;
+            return Status == TelraRo.Core.Licensing.LicenseStatus.Valid;
         }
 
         public async Task<string> UpdatePasswordAsync(string currentPassword, string newPassword, string confirmPassword)
         {
             // The local checks run before any network call, so invalid input never uses a token
             // refresh.
-            if (!config.C())
+            if (!config.IsConfigured())
             {
                 return StringTable.GetString324();
             }
@@ -195,7 +195,7 @@ namespace Licensing
                 // These codes count as a wrong current password, except for trial plans, which get
                 // the general failure description.
                 var rejected = statusCode == 400 || statusCode == 401 || statusCode == 403 || statusCode == 422;
-                return rejected && !IsTrialPlan(body) ? StringTable.GetString869() : DescribeFailure(statusCode, body, FailureStage.SignIn);
+                return rejected && !IsTrialPlan(body) ? StringTable.GetString869() : DescribeFailure(statusCode, body, FailureContext.SignIn);
             }
 
             if (!TryParseTokenPair(body, out var accessToken, out _))
@@ -212,12 +212,12 @@ namespace Licensing
                 return StringTable.GetString26();
             }
 
-            return DescribeFailure(updateStatus, updateBody, FailureStage.PasswordChange);
+            return DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange);
         }
 
         private async Task<string> ResolveMessageAsync(object context)
         {
-            if (!config.C())
+            if (!config.IsConfigured())
             {
                 return null;
             }
@@ -260,7 +260,7 @@ namespace Licensing
         public async Task<bool?> CheckSubscriptionAsync()
         {
             var response = await ResolveMessageAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
-            // Unlike VerifyLicenseAsync, this keeps null so callers can tell "unknown" from "no".
+            // Unlike AcceptConsentAsync, this keeps null so callers can tell "unknown" from "no".
             return ReadBooleanField(response, StringTable.GetString875());
         }
 
@@ -283,7 +283,8 @@ namespace Licensing
                 // The server rotates the refresh token. Saving the new one before returning keeps
                 // later refreshes valid. On failure the stored token is left unchanged.
                 licenseData.RefreshToken = refreshToken;
-                licenseStore.A(licenseData);
+                licenseStore.Save(licenseData);
+                this.accessToken = accessToken;
                 return accessToken;
             }
             finally
@@ -317,7 +318,8 @@ namespace Licensing
             }
 
             licenseData.RefreshToken = refreshToken;
-            licenseStore.A(licenseData);
+            licenseStore.Save(licenseData);
+            this.accessToken = accessToken;
             var account = ParseToken(accessToken);
             if (account != null)
             {
@@ -325,7 +327,7 @@ namespace Licensing
                 if (email != null && email.Length > 0)
                 {
                     // This runs only when the token holds a non-empty email.
-                    SetLastError(account.Email);
+                    signInEmail = account.Email;
                 }
             }
 

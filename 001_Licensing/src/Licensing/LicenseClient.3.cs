@@ -10,7 +10,7 @@ using Localization;
 
 namespace Licensing;
 
-internal sealed partial class LicenseClient : IDisposable
+public partial class LicenseClient : IDisposable
 {
     /// <summary>
     /// Collapses the three-state result of CheckLicenseAsync to a plain bool: an unconfigured
@@ -65,7 +65,7 @@ internal sealed partial class LicenseClient : IDisposable
             // TrimEnd keeps a base URL that ends in '/' from producing a doubled slash when the
             // prefix is appended.
             using var request = new HttpRequestMessage(HttpMethod.Post, config.GetBaseUrl().TrimEnd('/') + StringTable.GetString484() + path);
-            request.Content = new StringContent(JsonSerializer.Serialize<object>(payload), Encoding.UTF8, StringTable.GetString474());
+            request.Content = RequestContent.Create(JsonSerializer.Serialize<object>(payload), StringTable.GetString474());
             request.Headers.Add(StringTable.GetString475(), config.GetApiKey());
 
             using var response = await http.SendAsync(request).ConfigureAwait(false);
@@ -89,7 +89,7 @@ internal sealed partial class LicenseClient : IDisposable
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, config.GetBaseUrl().TrimEnd('/') + StringTable.GetString485() + path);
-            request.Content = new StringContent(JsonSerializer.Serialize<object>(payload), Encoding.UTF8, StringTable.GetString474());
+            request.Content = RequestContent.Create(JsonSerializer.Serialize<object>(payload), StringTable.GetString474());
             request.Headers.Authorization = new AuthenticationHeaderValue(StringTable.GetString482(), token);
             request.Headers.Add(StringTable.GetString475(), config.GetApiKey());
 
@@ -113,7 +113,7 @@ internal sealed partial class LicenseClient : IDisposable
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Post, config.GetBaseUrl().TrimEnd('/') + StringTable.GetString486() + path);
-            request.Content = new StringContent(StringTable.GetString473(), Encoding.UTF8, StringTable.GetString474());
+            request.Content = RequestContent.Create(StringTable.GetString473(), StringTable.GetString474());
             request.Headers.Authorization = new AuthenticationHeaderValue(StringTable.GetString482(), token);
             request.Headers.Add(StringTable.GetString475(), config.GetApiKey());
 

@@ -10,7 +10,7 @@ using TelraRo.Core.Licensing;
 
 namespace Licensing
 {
-    internal sealed partial class LicenseClient : IDisposable
+    public partial class LicenseClient : IDisposable
     {
         private async Task<int?> GetRemainingDeviceChangesAsync(string token)
         {
@@ -37,9 +37,9 @@ namespace Licensing
             }
         }
 
-        private async Task<string> RemoveDeviceAsync(string id)
+        public async Task<string> RemoveDeviceAsync(string id)
         {
-            if (!config.C())
+            if (!config.IsConfigured())
             {
                 return Localization.StringTable.GetString324();
             }
@@ -85,7 +85,7 @@ namespace Licensing
             return Localization.StringTable.GetString314();
         }
 
-        private async Task RemoveDeviceAndRefreshAsync(string id)
+        public async Task RemoveDeviceAndRefreshAsync(string id)
         {
             // The gate is held only while the token is read. It is released before the network
             // call so other work under the gate is not blocked for the whole request.
@@ -121,7 +121,7 @@ namespace Licensing
             await RefreshInBackgroundAsync().ConfigureAwait(continueOnCapturedContext: false);
         }
 
-        private async Task<bool> ResendVerificationAsync(string email)
+        public async Task<bool> ResendVerificationAsync(string email)
         {
             if (!EnsureAuthorized())
             {
@@ -146,7 +146,7 @@ namespace Licensing
             {
                 // A successful send records the address in the throttle, so a repeat request for
                 // the same kind and address is held back by IsThrottled.
-                Throttle().B(TelraRo.Core.Licensing.EmailKind.Confirm, email);
+                Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Confirm, email);
                 SetStatusMessage(Localization.StringTable.ip());
                 return true;
             }
@@ -154,9 +154,9 @@ namespace Licensing
             {
                 // A 429 also records the address, so the server's rate limit is not hit again
                 // right away. Other failures leave it unrecorded, so the user can retry.
-                Throttle().B(TelraRo.Core.Licensing.EmailKind.Confirm, email);
+                Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Confirm, email);
             }
-            SetStatusMessage(DescribeFailure(item, item2, lz.B));
+            SetStatusMessage(DescribeFailure(item, item2, FailureContext.Email));
             return false;
         }
 
@@ -186,7 +186,7 @@ namespace Licensing
             }
         }
 
-        private async Task<bool> SendPasswordResetAsync(string email)
+        public async Task<bool> SendPasswordResetAsync(string email)
         {
             if (!EnsureAuthorized())
             {
@@ -207,15 +207,15 @@ namespace Licensing
             string item2 = tuple.Item2;
             if (item >= 200 && item < 300)
             {
-                Throttle().B(TelraRo.Core.Licensing.EmailKind.Reset, email);
+                Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Reset, email);
                 SetStatusMessage(Localization.StringTable.ir());
                 return true;
             }
             if (item == 429)
             {
-                Throttle().B(TelraRo.Core.Licensing.EmailKind.Reset, email);
+                Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Reset, email);
             }
-            SetStatusMessage(DescribeFailure(item, item2, lz.B));
+            SetStatusMessage(DescribeFailure(item, item2, FailureContext.Email));
             return false;
         }
 
@@ -223,15 +223,15 @@ namespace Licensing
         {
             try
             {
-                HttpRequestMessage request = new HttpRequestMessage(method, config.a().TrimEnd('/') + Localization.StringTable.iQ() + path)
+                HttpRequestMessage request = new HttpRequestMessage(method, config.GetBaseUrl().TrimEnd('/') + Localization.StringTable.iQ() + path)
                 {
-                    Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, Localization.StringTable.iD())
+                    Content = RequestContent.Create(JsonSerializer.Serialize(body), Localization.StringTable.iD())
                 };
                 try
                 {
                     // The app key header is added to every request, and the bearer header only
                     // when a token is given.
-                    request.Headers.Add(Localization.StringTable.id(), config.B());
+                    request.Headers.Add(Localization.StringTable.id(), config.GetApiKey());
                     if (bearer != null)
                     {
                         request.Headers.Authorization = new AuthenticationHeaderValue(Localization.StringTable.iH(), bearer);

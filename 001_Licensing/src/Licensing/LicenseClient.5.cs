@@ -8,7 +8,7 @@ using Localization;
 
 namespace Licensing;
 
-internal sealed partial class LicenseClient : IDisposable
+public partial class LicenseClient : IDisposable
 {
     /// <summary>
     /// Changes the account password: code and accessToken must match and pass the strength check,
@@ -40,21 +40,21 @@ internal sealed partial class LicenseClient : IDisposable
 
         // The state value goes into the authorize URI and is sent back with the code exchange,
         // tying the returned code to this attempt.
-        var state = LoopbackServer.CreateState();
+        var state = LoopbackFlow.GenerateVerifier();
         HttpListener listener;
         int port;
         try
         {
-            (listener, port) = LoopbackServer.StartListener();
+            (listener, port) = LoopbackFlow.StartListener();
         }
         catch
         {
             return StringTable.LoopbackUnavailable();
         }
-        var uri = LoopbackServer.BuildUri(config.GetApiBaseUrl(), StringTable.AuthorizePath(), LoopbackServer.FormatPort(port), LoopbackServer.Encode(state));
+        var uri = LoopbackFlow.BuildAuthorizeUrl(config.GetApiBaseUrl() + StringTable.AuthorizePath(), LoopbackFlow.BuildLoopbackUrl(port), LoopbackFlow.ComputeChallenge(state), LoopbackFlow.GenerateVerifier());
         // The wait starts before the browser opens so a fast redirect is not missed; with no
         // timeout given it lasts two minutes.
-        var callback = LoopbackServer.WaitForCallbackAsync(listener, timeout ?? TimeSpan.FromMinutes(2), cancellationToken);
+        var callback = LoopbackFlow.WaitForCallbackAsync(listener, timeout ?? TimeSpan.FromMinutes(2), cancellationToken);
         var launchFailed = false;
         try
         {
@@ -87,12 +87,12 @@ internal sealed partial class LicenseClient : IDisposable
         // apart from timeout.
         if (result is null)
             return cancellationToken.IsCancellationRequested ? StringTable.PasswordChangeCancelled() : StringTable.PasswordChangeTimedOut();
-        if (string.IsNullOrEmpty(result.GetCode()))
+        if (string.IsNullOrEmpty(result.Code))
             return StringTable.MissingAuthorizationCode();
 
         // Status 0 is treated as no response at all, 429 as rate limiting and 500 and above as a
         // server fault; each gets its own message before the generic failure.
-        var (ok, status, body) = await CheckLicenseAsync(StringTable.TokenExchangePath(), new CodeExchangeRequest<string, string>(result.GetCode(), state)).ConfigureAwait(false);
+        var (ok, status, body) = await CheckLicenseAsync(StringTable.TokenExchangePath(), new CodeExchangeRequest<string, string>(result.Code, state)).ConfigureAwait(false);
         if (status == 0)
             return StringTable.GetString315();
         if (status == 429)
@@ -120,7 +120,7 @@ internal sealed partial class LicenseClient : IDisposable
                 }
                 else
                 {
-                    var failure = DescribeFailure(updateStatus, updateBody, NetworkVenue.PasswordChange);
+                    var failure = DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange);
                     // Server rejections carrying the policy marker are replaced by the local
                     // policy message; other failures are shown as described.
                     message = failure.Contains(StringTable.PasswordPolicyMarker()) ? StringTable.PasswordPolicyMessage() : failure;
@@ -147,7 +147,7 @@ internal sealed partial class LicenseClient : IDisposable
             SetStatus(LicenseStatus.Denied, StringTable.GetString324());
             return false;
         }
-        IsBusy(false);
+        IsBusy = false;
         // The gate serialises the sign-in request and the write of licenseData against other
         // licence work; it is released before refreshing so the refresh can take it.
         await gate.WaitAsync().ConfigureAwait(false);
@@ -175,10 +175,10 @@ internal sealed partial class LicenseClient : IDisposable
             {
                 // Only a failed response can set the busy flag, and only when the body reports a
                 // trial plan.
-                IsBusy(!ok && IsTrialPlan(body));
+                IsBusy = !ok && IsTrialPlan(body);
                 SetStatus(LicenseStatus.SignedOut, ok
                     ? StringTable.GetString314()
-                    : DescribeFailure(status, body, NetworkVenue.SignIn));
+                    : DescribeFailure(status, body, FailureContext.SignIn));
                 return false;
             }
             // The refresh token is saved before the background refresh, which reads it.
@@ -194,7 +194,7 @@ internal sealed partial class LicenseClient : IDisposable
         // creation and then every 30 seconds.
         if (refreshTimer == null)
             refreshTimer = new Timer(OnRetryTick, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
-        return GetStatus() == LicenseStatus.Valid;
+        return Status == LicenseStatus.Valid;
     }
 
     /// <summary>
@@ -212,20 +212,20 @@ internal sealed partial class LicenseClient : IDisposable
             return false;
         }
 
-        var state = LoopbackServer.CreateState();
+        var state = LoopbackFlow.GenerateVerifier();
         HttpListener listener;
         int port;
         try
         {
-            (listener, port) = LoopbackServer.StartListener();
+            (listener, port) = LoopbackFlow.StartListener();
         }
         catch
         {
             SetStatus(LicenseStatus.SignedOut, StringTable.SignInLoopbackUnavailable());
             return false;
         }
-        var uri = LoopbackServer.BuildUri(config.GetApiBaseUrl(), StringTable.AuthorizePath(), LoopbackServer.FormatPort(port), LoopbackServer.Encode(state));
-        var callback = LoopbackServer.WaitForCallbackAsync(listener, timeout ?? TimeSpan.FromMinutes(2), cancellationToken);
+        var uri = LoopbackFlow.BuildAuthorizeUrl(config.GetApiBaseUrl() + StringTable.AuthorizePath(), LoopbackFlow.BuildLoopbackUrl(port), LoopbackFlow.ComputeChallenge(state), LoopbackFlow.GenerateVerifier());
+        var callback = LoopbackFlow.WaitForCallbackAsync(listener, timeout ?? TimeSpan.FromMinutes(2), cancellationToken);
         var launchFailed = false;
         try
         {
@@ -258,7 +258,7 @@ internal sealed partial class LicenseClient : IDisposable
             SetStatus(LicenseStatus.SignedOut, cancellationToken.IsCancellationRequested ? StringTable.SignInCancelled() : StringTable.SignInTimedOut());
             return false;
         }
-        if (string.IsNullOrEmpty(result.GetCode()))
+        if (string.IsNullOrEmpty(result.Code))
         {
             SetStatus(LicenseStatus.SignedOut, StringTable.SignInMissingCode());
             return false;
@@ -269,7 +269,7 @@ internal sealed partial class LicenseClient : IDisposable
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var (ok, status, body) = await CheckLicenseAsync(StringTable.TokenExchangePath(), new CodeExchangeRequest<string, string>(result.GetCode(), state)).ConfigureAwait(false);
+            var (ok, status, body) = await CheckLicenseAsync(StringTable.TokenExchangePath(), new CodeExchangeRequest<string, string>(result.Code, state)).ConfigureAwait(false);
             if (!ok && status == 0)
             {
                 SetStatus(LicenseStatus.Offline, StringTable.GetString315());
@@ -302,6 +302,6 @@ internal sealed partial class LicenseClient : IDisposable
         await RefreshInBackgroundAsync().ConfigureAwait(false);
         if (refreshTimer == null)
             refreshTimer = new Timer(OnIdleTick, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
-        return GetStatus() == LicenseStatus.Valid;
+        return Status == LicenseStatus.Valid;
     }
 }

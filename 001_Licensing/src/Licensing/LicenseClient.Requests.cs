@@ -9,17 +9,18 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using App.Tracking;
+using TelraRo.Core.Licensing;
 using Localization;
 
 namespace Licensing;
 
-internal sealed partial class LicenseClient
+public partial class LicenseClient
 {
     /// <summary>
     /// Returns either a link or a message, never both; when useCache is set, the link is built
     /// locally instead of being exchanged with the server.
     /// </summary>
-    internal async Task<CredentialPair> SignInAsync(bool useCache, string key)
+    public async Task<CredentialPair> SignInAsync(bool useCache, string key)
     {
         try
         {
@@ -30,11 +31,11 @@ internal sealed partial class LicenseClient
                     return new CredentialPair(null, StringTable.Iw());
                 }
 
-                string url = UrlBuilder.BuildUrl(key, z.d);
+                string url = UrlBuilder.BuildUrl(key, UpdateChannel.Stable);
                 return new CredentialPair(url, url == null ? StringTable.IX() : null);
             }
 
-            string exchanged = await ExchangeTokenAsync().ConfigureAwait(false);
+            string exchanged = await FetchLinkAsync().ConfigureAwait(false);
             if (exchanged != null)
             {
                 return new CredentialPair(exchanged, null);
@@ -51,7 +52,7 @@ internal sealed partial class LicenseClient
         }
     }
 
-    private async Task<string> ExchangeTokenAsync()
+    private async Task<string> FetchLinkAsync()
     {
         // The gate covers only reading the refresh token, not the network call, so a slow server
         // never holds up other users of the gate.
@@ -118,12 +119,12 @@ internal sealed partial class LicenseClient
         return null;
     }
 
-    internal async Task<V> LoadDevicesAsync()
+    public async Task<ComputerListing> LoadDevicesAsync()
     {
-        u[] empty = Array.Empty<u>();
-        if (!config.C())
+        ComputerEntry[] empty = Array.Empty<ComputerEntry>();
+        if (!config.IsConfigured())
         {
-            return new V(empty, null, StringTable.GetString324());
+            return new ComputerListing(empty, null, StringTable.GetString324());
         }
 
         string token = await ReadStoredTokenAsync().ConfigureAwait(false);
@@ -131,7 +132,7 @@ internal sealed partial class LicenseClient
         {
             // Reading the token records its own failure detail; the connection message is used
             // only when that detail is empty.
-            return new V(empty, null, GetStatusDetail().Length > 0 ? GetStatusDetail() : StringTable.GetString315());
+            return new ComputerListing(empty, null, GetStatusDetail().Length > 0 ? GetStatusDetail() : StringTable.GetString315());
         }
 
         (int status, string body) = await SendDeviceRequestAsync(StringTable.iA(), token).ConfigureAwait(false);
@@ -143,10 +144,10 @@ internal sealed partial class LicenseClient
                 0 => StringTable.GetString315(),
                 _ => StringTable.ia()
             };
-            return new V(empty, null, message);
+            return new ComputerListing(empty, null, message);
         }
 
-        var devices = new List<u>();
+        var devices = new List<ComputerEntry>();
         try
         {
             using JsonDocument document = JsonDocument.Parse(body);
@@ -166,18 +167,18 @@ internal sealed partial class LicenseClient
                     ? parsed
                     : null;
                 // The entry is marked as current when its id matches this device's id.
-                devices.Add(new u(id, name.Length > 0 ? name : StringTable.ib(), lastSeen, id == deviceId));
+                devices.Add(new ComputerEntry(id, name.Length > 0 ? name : StringTable.ib(), lastSeen, id == deviceId));
             }
         }
         catch
         {
-            return new V(empty, null, StringTable.ia());
+            return new ComputerListing(empty, null, StringTable.ia());
         }
 
         devices.Sort(DelegateCache.Instance.Compare);
         // The retry-after value is fetched only after a successful listing.
-        int? retryAfter = await GetRetryAfterAsync(token).ConfigureAwait(false);
-        return new V(devices, retryAfter, StringTable.GetString26());
+        int? retryAfter = await GetRemainingDeviceChangesAsync(token).ConfigureAwait(false);
+        return new ComputerListing(devices, retryAfter, StringTable.GetString26());
     }
 
     private async Task<IReadOnlyDictionary<string, string>> FetchLicenseKeysAsync()
@@ -185,17 +186,17 @@ internal sealed partial class LicenseClient
         SignedLicense session = ActiveToken;
         // No request is sent with an expired session; the expiry is compared against the injected
         // clock, not the system time.
-        if (session == null || clock() >= session.ExpiresAt())
+        if (session == null || clock() >= session.ExpiresAt)
         {
             return null;
         }
 
         try
         {
-            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, config.a().TrimEnd('/') + StringTable.iC());
-            request.Content = new StringContent(StringTable.ic(), Encoding.UTF8, StringTable.iD());
-            request.Headers.Add(StringTable.dO(), session.Token());
-            request.Headers.Add(StringTable.id(), config.B());
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, config.GetBaseUrl().TrimEnd('/') + StringTable.iC());
+            request.Content = RequestContent.Create(StringTable.ic(), StringTable.iD());
+            request.Headers.Add(StringTable.dO(), session.Token);
+            request.Headers.Add(StringTable.id(), config.GetApiKey());
             using HttpResponseMessage response = await http.SendAsync(request).ConfigureAwait(false);
             string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             // A 401 or 403 means the session token was refused, so a refresh is started without
@@ -235,7 +236,7 @@ internal sealed partial class LicenseClient
                 && Math.Abs((now - DateTimeOffset.FromUnixTimeSeconds(issuedAt)).TotalSeconds) <= RefreshInterval.TotalSeconds
                 && SignedLicense.Verify(
                     secrets,
-                    session.Token(),
+                    session.Token,
                     issuedAt,
                     signatureElement.GetString(),
                     publicKeys,
@@ -261,9 +262,9 @@ internal sealed partial class LicenseClient
     {
         try
         {
-            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, config.a().TrimEnd('/') + StringTable.ig() + path);
+            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, config.GetBaseUrl().TrimEnd('/') + StringTable.ig() + path);
             request.Headers.Authorization = new AuthenticationHeaderValue(StringTable.iH(), token);
-            request.Headers.Add(StringTable.id(), config.B());
+            request.Headers.Add(StringTable.id(), config.GetApiKey());
             using HttpResponseMessage response = await http.SendAsync(request).ConfigureAwait(false);
             int statusCode = (int)response.StatusCode;
             string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);

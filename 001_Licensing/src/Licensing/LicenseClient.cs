@@ -5,7 +5,7 @@ using Localization;
 
 namespace Licensing;
 
-internal sealed partial class LicenseClient : IDisposable
+public partial class LicenseClient : IDisposable
 {
     private void ApplyValidationResponse(int status, string body)
     {
@@ -13,12 +13,13 @@ internal sealed partial class LicenseClient : IDisposable
         // so they are cleared first; any other status keeps the previous values.
         if (status == 200 || status == 403)
         {
-            isRevoked = isDeviceRemovalFlag = isActive = false;
+            isRevoked = isDeviceRemovalFlag = isActive = updateRequired = false;
         }
 
         if (status == 200 || status == 403)
         {
             lastMessage = null;
+            Account = ReadAccount(body);
         }
 
         if (status == 200)
@@ -94,6 +95,12 @@ internal sealed partial class LicenseClient : IDisposable
                     ? codeEl.GetString() ?? StringTable.GetString26()
                     : StringTable.GetString26();
 
+                if (doc.RootElement.TryGetProperty(StringTable.GetString328(), out var messageEl) &&
+                    messageEl.ValueKind == JsonValueKind.String)
+                {
+                    message = messageEl.GetString() ?? message;
+                }
+
                 if (code == StringTable.GetString293() &&
                     doc.RootElement.TryGetProperty(StringTable.GetString294(), out var statusEl) &&
                     statusEl.ValueKind == JsonValueKind.String)
@@ -139,10 +146,10 @@ internal sealed partial class LicenseClient : IDisposable
             isActive = code == StringTable.GetString300() || code == StringTable.GetString301();
             isDeviceRemovalFlag = code == StringTable.GetString301();
             isRevoked = code == StringTable.GetString293();
+            updateRequired = code == StringTable.GetString305();
             lastMessage = statusHint;
 
-            // The message stays at its default here because the 403 branch never reads it, so only
-            // the default is ever appended.
+            // Only the code S302 shows the server's message with its reason.
             string reason =
                 code == StringTable.GetString300() ? StringTable.GetString306() :
                 code == StringTable.GetString302() ? string.Concat(StringTable.GetString307(), message) :
@@ -198,6 +205,7 @@ internal sealed partial class LicenseClient : IDisposable
         ActiveToken = null;
         SetLastError(StringTable.GetString26());
         Entitlement = null;
+        Account = null;
         lastMessage = null;
         licenseStore.Save(licenseData);
         SetStatus(LicenseStatus.SignedOut, reason);
@@ -227,8 +235,8 @@ internal sealed partial class LicenseClient : IDisposable
     {
         // The change is measured before the setters run, and stateChanged fires only when the
         // status or the detail actually differs.
-        bool changed = status != GetStatus() || detail != GetStatusDetail();
-        SetStatus(status);
+        bool changed = status != Status || detail != GetStatusDetail();
+        Status = status;
         SetStatusDetail(detail);
         if (changed)
         {
@@ -310,10 +318,10 @@ internal sealed partial class LicenseClient : IDisposable
     private void SetStatusMessage(string message)
     {
         // This keeps the current status and changes only the detail text.
-        SetStatus(GetStatus(), message);
+        SetStatus(Status, message);
     }
 
-    internal static bool IsValidEmail(string email)
+    public static bool IsValidEmail(string email)
     {
         int at = email.IndexOf('@');
         if (at > 0 && at == email.LastIndexOf('@') && email.IndexOf('.', at) > at + 1 && !email.EndsWith('.'))
@@ -465,7 +473,7 @@ internal sealed partial class LicenseClient : IDisposable
 
     private void OnWakeTick(object? state) => CheckLicenseState();
 
-    internal readonly record struct CredentialPair(string Email, string Password);
+    public readonly record struct CredentialPair(string? Email, string? Password);
 
     private sealed record ActivationRequest(string Email, bool Remember, string Token = "");
 }

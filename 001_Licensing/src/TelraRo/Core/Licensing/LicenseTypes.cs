@@ -49,7 +49,7 @@ public interface ILaunchScreens
 }
 
 // The account as the server reports it.
-public sealed class AccountStatus
+public sealed record AccountStatus
 {
     public ServerAccountState State { get; init; }
     public bool PastDue { get; init; }
