@@ -148,9 +148,8 @@ public static class InstallChecks
                     break;
                 }
             }
-            // When the registry gives no usable folder, the common install roots are probed.
-            // Because the break leaves only the inner loop, a later root can still overwrite an
-            // earlier match.
+            // When the registry gives no usable folder, the common install roots are probed in
+            // order, and the first root holding the tracker wins.
             if (string.IsNullOrEmpty(installPath))
             {
                 foreach (string root in targets.CommonRoots)
@@ -164,6 +163,10 @@ public static class InstallChecks
                             found = true;
                             break;
                         }
+                    }
+                    if (!string.IsNullOrEmpty(installPath))
+                    {
+                        break;
                     }
                 }
             }
