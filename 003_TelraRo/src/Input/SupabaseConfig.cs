@@ -14,8 +14,8 @@ static class SupabaseConfig
     /// <summary>
     /// The source is built from string table entries, not from the constants above.
     /// </summary>
-    public static UpdateSource CreateSource()
+    public static Licensing.LicenseConfig CreateSource()
     {
-        return new UpdateSource( StringTable.StringAt81(), StringTable.StringAt82(), StringTable.StringAt83() );
+        return new Licensing.LicenseConfig( StringTable.StringAt81(), StringTable.StringAt82(), StringTable.StringAt83() );
     }
 }

@@ -50,8 +50,8 @@ public static class AccountStateMapper
     {
         if (license is null)
             return AccountState.None;
-        var plan = license.Plan;
-        return StateFromPlan(license.Status, license.Reason, plan?.Name, plan?.ExpiresAt, now, email, license.Account);
+        var plan = license.Entitlement;
+        return StateFromPlan(license.Status, license.GetStatusDetail(), plan?.Name, plan?.ExpiresAt, now, email, license.Account);
     }
 
     internal static AccountState StateFromPlan(LicenseStatus status, string reason, string? plan,

@@ -27,7 +27,7 @@ public partial class App
         /// A pending consent prompt needs the sign-in window as well, even when the user is already
         /// licensed.
         /// </summary>
-        public bool NeedsSignIn => _askConsent || _license.Status() != LicenseStatus.Licensed;
+        public bool NeedsSignIn => _askConsent || _license.Status != LicenseStatus.Licensed;
 
         public Task<bool> SignInAsync(Func<Task<bool>> mayContinue)
         {
@@ -85,6 +85,6 @@ public partial class App
             _app.Shutdown();
         }
 
-        string? CurrentUserName() => _license.Record()?.UserName();
+        string? CurrentUserName() => _license.Record()?.Pass;
     }
 }

@@ -48,7 +48,7 @@ public partial class App
         try
         {
             // A failed refresh is only logged, and the timer tries again on its next tick.
-            await _license.RefreshPlanAsync();
+            await _license.RefreshInBackgroundAsync();
         }
         catch (Exception ex)
         {

@@ -44,7 +44,7 @@ public partial class App
         if (_license is null || _prompting || !_mainReady)
             return;
 
-        if (_license.Status() == LicenseStatus.Licensed)
+        if (_license.Status == LicenseStatus.Licensed)
         {
             if (_lockedOut)
             {
@@ -63,23 +63,23 @@ public partial class App
             var main = MainWindow as MainWindow;
             // The status is checked again after the await, since the license may have recovered
             // while catching was stopping.
-            if (_license.Status() == LicenseStatus.Licensed)
+            if (_license.Status == LicenseStatus.Licensed)
             {
                 ExitLockOut();
                 main?.StartAutoCatch();
                 return;
             }
 
-            var state = AccountStateMapper.StateFromLicense(_license, DateTimeOffset.Now, _license.PlanCode());
+            var state = AccountStateMapper.StateFromLicense(_license, DateTimeOffset.Now, _license.LastSignInEmail() ?? "");
             if (main is not null
-                && AccountStateMapper.ScreenFor(_license.Status(), _license.HasSignedInBefore(), state) == AccessScreen.LockScreen)
+                && AccountStateMapper.ScreenFor(_license.Status, _license.HasStoredLicense, state) == AccessScreen.LockScreen)
             {
                 EnterLockOut(main);
                 return;
             }
 
             ExitLockOut();
-            var signIn = new SignInWindow(_license, _license.LastSignInEmail()) { HandOffToSplash = true };
+            var signIn = new SignInWindow(_license, _license.GetStatusDetail()) { HandOffToSplash = true };
             if (main is not null)
             {
                 main.CloseSettings();

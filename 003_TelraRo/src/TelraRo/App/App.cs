@@ -57,8 +57,8 @@ public partial class App : Application
         var installed = typeof(App).Assembly.GetName().Version?.ToString() ?? StringTable.StringAt167();
         _license = new License(SupabaseConfig.CreateSource(), appVersion: installed);
         UpdateCoordinator.SetPassProvider(Token);
-        await _license.ProvisionAnonymousDeviceAsync();
-        StartUserId = _license.Record()?.UserId();
+        await _license.RefreshInBackgroundAsync();
+        StartUserId = _license.Record()?.SessionId;
         var askSignIn = await NeedsConsentUiAsync(_license);
         var screens = new LaunchScreenHost(this, _license, askSignIn);
         if (await new LaunchFlow(screens).RunAsync())
@@ -67,12 +67,12 @@ public partial class App : Application
 
     static async Task<bool> NeedsConsentUiAsync(License license)
     {
-        if (!license.HasSignedInBefore())
+        if (!license.HasStoredLicense)
             return false;
 
         try
         {
-            var state = await license.FetchConsentNeededAsync().WaitAsync(TimeSpan.FromSeconds(8));
+            var state = await license.CheckSubscriptionAsync().WaitAsync(TimeSpan.FromSeconds(8));
             return state ?? false;
         }
         catch (Exception ex)
@@ -129,7 +129,7 @@ public partial class App : Application
             ShowWindow(new WindowInteropHelper(window).Handle, 9);
     }
 
-    string? StatusForName() => _license?.Record()?.UserName();
+    string? StatusForName() => _license?.Record()?.Pass;
 
     string? Token() => _license?.AccessToken();
 
@@ -138,5 +138,5 @@ public partial class App : Application
         Dispatcher.BeginInvoke(RecoverAccess);
     }
 
-    string? Status() => _license?.Record()?.UserName();
+    string? Status() => _license?.Record()?.Pass;
 }

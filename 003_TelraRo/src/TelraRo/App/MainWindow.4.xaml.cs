@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 			return;
 		}
 		ShowComputersMessage(StringTable.StringAt461());
-		string message = await license.RemoveComputerAsync(row.Id);
+		string message = await license.RemoveDeviceAsync(row.Id);
 		// An empty message means success; the reloaded list then reports the removed name.
 		await LoadComputersAsync((message.Length == 0) ? (row.Name + StringTable.StringAt462()) : message);
 	}
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 	private async Task LoadComputersAsync(string statusMessage)
 	{
 		License license = (Application.Current as App)?.License;
-		if (license == null || license.GetStatus() != LicenseStatus.Active)
+		if (license == null || license.Status != LicenseStatus.Active)
 		{
 			ComputersSection.Visibility = Visibility.Collapsed;
 			return;
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
 			{
 				ShowComputersMessage(StringTable.StringAt463());
 			}
-			ComputerListing listing = await license.GetComputersAsync();
+			ComputerListing listing = await license.LoadDevicesAsync();
 			ComputersList.ItemsSource = listing.GetComputers().Select(DelegateCache.Instance.CreateComputerRow).ToList();
 			List<string> messages = new List<string>();
 			if (!string.IsNullOrEmpty(statusMessage))
@@ -194,13 +194,13 @@ public partial class MainWindow : Window
 	private async Task LoadPasswordSectionAsync()
 	{
 		License license = (Application.Current as App)?.License;
-		if (license == null || license.GetStatus() != LicenseStatus.Active)
+		if (license == null || license.Status != LicenseStatus.Active)
 		{
 			_hasPassword = null;
 		}
 		else
 		{
-			_hasPassword = await license.HasPasswordAsync();
+			_hasPassword = await license.CheckLicenseAsync();
 		}
 		// A null value means no active licence, which hides the whole section.
 		PasswordSection.Visibility = ((!_hasPassword.HasValue) ? Visibility.Collapsed : Visibility.Visible);
@@ -304,11 +304,11 @@ public partial class MainWindow : Window
 			string result;
 			if (isInitialSetup)
 			{
-				result = await license.SetInitialPasswordAsync(NewPasswordBox.Password, NewPasswordAgainBox.Password, _setPasswordCts.Token, null, null);
+				result = await license.LoginAsync(NewPasswordBox.Password, NewPasswordAgainBox.Password, null, _setPasswordCts.Token, null);
 			}
 			else
 			{
-				result = await license.ChangePasswordAsync(CurrentPasswordBox.Password, NewPasswordBox.Password, NewPasswordAgainBox.Password);
+				result = await license.UpdatePasswordAsync(CurrentPasswordBox.Password, NewPasswordBox.Password, NewPasswordAgainBox.Password);
 			}
 			// An empty result means success; any other text is the error to show.
 			if (result.Length == 0)

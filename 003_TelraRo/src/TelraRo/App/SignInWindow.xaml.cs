@@ -39,10 +39,10 @@ public partial class SignInWindow : Window
         PasswordBox.PasswordChanged  += (_, _) => Clear(PasswordError);
         ConfirmBox.PasswordChanged   += (_, _) => Clear(ConfirmError);
 
-        var initialNotice = notice ?? license.LastError();
+        var initialNotice = notice ?? license.GetStatusDetail();
         // Starts on sign-in when an account already exists, a notice has to be shown, or there is
         // no connection; otherwise on sign-up.
-        Show(license.HasAccount || !string.IsNullOrEmpty(initialNotice)
+        Show(license.HasStoredLicense || !string.IsNullOrEmpty(initialNotice)
             || !Connection.IsOnline(true) ? SignInStep.SignIn2 : SignInStep.SignUp,
              initialNotice);
         ShowDevices();
@@ -85,7 +85,7 @@ public partial class SignInWindow : Window
         // The cooldown is keyed by email kind and address, so editing the email box shows another
         // address's countdown.
         var remaining = CooldownKind is { } kind
-            ? _license.SendCooldown.Remaining(kind, EmailBox.Text)
+            ? _license.Throttle.GetRemainingCooldown(kind, EmailBox.Text)
             : System.TimeSpan.Zero;
         var regetting = remaining > System.TimeSpan.Zero;
         var regetText = regetting
@@ -134,7 +134,7 @@ public partial class SignInWindow : Window
     {
         var e = EmailBox.Text.Trim();
         if (e.Length == 0) return Fail(EmailError, StringTable.StringAt264());
-        if (!License.LooksLikeEmail(e)) return Fail(EmailError, StringTable.StringAt265());
+        if (!License.IsValidEmail(e)) return Fail(EmailError, StringTable.StringAt265());
         Clear(EmailError);
         return true;
     }
@@ -378,7 +378,7 @@ public partial class SignInWindow : Window
     {
         // Nothing to ask without a product key, or once the question is settled; true lets the
         // caller carry on.
-        if (!_license.HasProductKey || _consentDone) return true;
+        if (!_license.HasRefreshToken() || _consentDone) return true;
 
         // A tick on the sign-up form already answered the question.
         if (_agreed)
@@ -389,7 +389,7 @@ public partial class SignInWindow : Window
             return true;
         }
 
-        var asked = await _license.AskConsentAsync();
+        var asked = await _license.CheckSubscriptionAsync();
         // An answer of false settles consent for the session, while null leaves it open to be
         // asked again; both let the caller carry on.
         if (asked == false) _consentDone = true;
@@ -417,7 +417,7 @@ public partial class SignInWindow : Window
         if (_license.Status == LicenseStatus.Licensed) Finish();
         else
         {
-            Show(SignInStep.SignIn2, _license.LastError());
+            Show(SignInStep.SignIn2, _license.GetStatusDetail());
             ShowDevices();
             await ContinueToCheckout(_consentFresh);
         }
@@ -428,8 +428,8 @@ public partial class SignInWindow : Window
         var email = EmailBox.Text.Trim();
         // A reset code still in cooldown for this address skips the request form and goes straight
         // to entering the code.
-        var alreadySent = License.LooksLikeEmail(email)
-            && _license.SendCooldown.Remaining(EmailKind.ResetCode, EmailBox.Text) > System.TimeSpan.Zero;
+        var alreadySent = License.IsValidEmail(email)
+            && _license.Throttle.GetRemainingCooldown(EmailKind.ResetCode, EmailBox.Text) > System.TimeSpan.Zero;
 
         if (alreadySent) Show(SignInStep.ResetPassword, StringTable.StringAt300());
         else Show(SignInStep.ForgotPassword);
@@ -441,9 +441,9 @@ public partial class SignInWindow : Window
 
         await Busy(StringTable.StringAt494(), async () =>
         {
-            if (_step == SignInStep.ResetPassword) await _license.BeginPasswordResetAsync(EmailBox.Text);
-            else await _license.ResendSignupCodeAsync(EmailBox.Text);
-            ShowStatus(_license.LastError());
+            if (_step == SignInStep.ResetPassword) await _license.SendPasswordResetAsync(EmailBox.Text);
+            else await _license.ResendVerificationAsync(EmailBox.Text);
+            ShowStatus(_license.GetStatusDetail());
         });
     }
 
@@ -501,7 +501,7 @@ public partial class SignInWindow : Window
                 switch (await _license.BeginSignUpAsync(EmailBox.Text, PasswordBox.Password))
                 {
                     case SignUpOutcome.NeedsConfirmation:
-                        Show(SignInStep.VerifyCode, _license.LastError());
+                        Show(SignInStep.VerifyCode, _license.GetStatusDetail());
                         break;
 
                     case var outcome:
@@ -514,7 +514,7 @@ public partial class SignInWindow : Window
             if (_step == SignInStep.VerifyCode)
             {
                 ShowStatus(StringTable.StringAt475());
-                await After(await _license.ConfirmSignUpAsync(
+                await After(await _license.ActivateAsync(
                     EmailBox.Text, CodeBox.Text));
                 return;
             }
@@ -522,13 +522,13 @@ public partial class SignInWindow : Window
             if (_step == SignInStep.ForgotPassword)
             {
                 ShowStatus(StringTable.StringAt476());
-                if (await _license.BeginPasswordResetAsync(EmailBox.Text)) Show(SignInStep.ResetPassword, _license.LastError());
-                else ShowStatus(_license.LastError());
+                if (await _license.SendPasswordResetAsync(EmailBox.Text)) Show(SignInStep.ResetPassword, _license.GetStatusDetail());
+                else ShowStatus(_license.GetStatusDetail());
                 return;
             }
 
             ShowStatus(StringTable.StringAt477());
-            await After(await _license.CompletePasswordResetAsync(
+            await After(await _license.ResetPasswordAsync(
                 EmailBox.Text, CodeBox.Text, PasswordBox.Password));
         });
     }
@@ -540,16 +540,16 @@ public partial class SignInWindow : Window
         bool signedInWithAccess;
         if (PasswordBox.Password.Length == 0)
         {
-            await _license.RefreshAsync();
+            await _license.RefreshInBackgroundAsync();
             signedInWithAccess = _license.Status == LicenseStatus.Licensed;
         }
-        else signedInWithAccess = await _license.SignInAsync(EmailBox.Text.Trim(), PasswordBox.Password);
+        else signedInWithAccess = await _license.ActivateLicenseAsync(EmailBox.Text.Trim(), PasswordBox.Password);
 
         // An account that exists but is unconfirmed goes to the code step instead of the sign-in
         // result.
-        if (!signedInWithAccess && _license.AccountPending)
+        if (!signedInWithAccess && _license.IsBusy)
         {
-            Show(SignInStep.VerifyCode, _license.LastError());
+            Show(SignInStep.VerifyCode, _license.GetStatusDetail());
             return;
         }
 
@@ -568,7 +568,7 @@ public partial class SignInWindow : Window
 
         if (!await PassConsentAsync(freshSignIn)) return;
 
-        var message = _license.LastError();
+        var message = _license.GetStatusDetail();
         // Falls back to the sign-in step only when the request left no session; otherwise the
         // current step stays and the message is shown.
         if (_license.Status == LicenseStatus.Unauthenticated && _step != SignInStep.SignIn2) Show(SignInStep.SignIn2, message);
@@ -643,7 +643,7 @@ public partial class SignInWindow : Window
         ShowStatus(StringTable.StringAt467());
         try
         {
-            if (await _license.GoogleSignInAsync(_googleCts.Token))
+            if (await _license.SignInWithBrowserAsync(null, _googleCts.Token))
             {
                 BringForward();
                 Finish();
@@ -652,7 +652,7 @@ public partial class SignInWindow : Window
 
             if (!await PassConsentAsync(freshSignIn: true)) return;
 
-            ShowStatus(_license.LastError());
+            ShowStatus(_license.GetStatusDetail());
             ShowDevices();
             GoogleText.Text = StringTable.StringAt486();
             await ContinueToCheckout(freshSignIn: true);
@@ -702,7 +702,7 @@ public partial class SignInWindow : Window
     {
         if (_busy || _finishing || _googleCts is not null) return;
 
-        if (_license.HasProductKey)
+        if (_license.HasRefreshToken())
             await Busy(StringTable.StringAt478(), OpenPlanAsync);
         else
         {
@@ -726,7 +726,7 @@ public partial class SignInWindow : Window
 
         // The mapper decides from session, request, freshness, earlier opening and payment state
         // whether the plan page opens now.
-        if (!AccountStateMapper.IsEntitled(_license.IsSignedIn, _wantsPlan, freshSignIn, _planOpened, CardFailed))
+        if (!AccountStateMapper.IsEntitled(_license.HasRefreshToken(), _wantsPlan, freshSignIn, _planOpened, CardFailed))
             return;
 
         _wantsPlan = false;
@@ -739,10 +739,10 @@ public partial class SignInWindow : Window
 
     private void ShowBuyLine()
     {
-        var signedIn = _license.IsSignedIn;
+        var signedIn = _license.HasRefreshToken();
 
         BuyLine.Visibility = Vis(_step == SignInStep.SignIn2
-            && (signedIn || !_license.HasProductKey));
+            && (signedIn || !_license.HasRefreshToken()));
 
         var failed = signedIn && CardFailed;
         var entitled = _license.Entitled;
@@ -814,11 +814,11 @@ public partial class SignInWindow : Window
         if (DeviceList.SelectedItem is not DeviceInfo device) return;
 
         ShowStatus(StringTable.StringAt461());
-        await _license.UnregisterDeviceAsync(device.Id);
+        await _license.RemoveDeviceAndRefreshAsync(device.Id);
         // Freeing a device slot can grant access, and then the window finishes at once.
         if (_license.Status == LicenseStatus.Licensed) { Finish(); return; }
 
-        ShowStatus(_license.LastError());
+        ShowStatus(_license.GetStatusDetail());
         ShowDevices();
     }
 
