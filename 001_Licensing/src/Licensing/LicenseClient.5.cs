@@ -38,8 +38,8 @@ public partial class LicenseClient : IDisposable
         if (await SyncDeviceAsync(storedToken, request).ConfigureAwait(false))
             return StringTable.PasswordChangeUnavailable();
 
-        // The state value goes into the authorize URI and is sent back with the code exchange,
-        // tying the returned code to this attempt.
+        // The state value is the PKCE verifier: its challenge goes into the authorize URI and the
+        // verifier itself is sent with the code exchange, tying the returned code to this attempt.
         var state = LoopbackFlow.GenerateVerifier();
         HttpListener listener;
         int port;

@@ -149,7 +149,7 @@ public partial class LicenseClient : IDisposable
             updateRequired = code == StringTable.GetString305();
             lastMessage = statusHint;
 
-            // Only the code S302 shows the server's message with its reason.
+            // One code carries the server's own message, which follows its reason.
             string reason =
                 code == StringTable.GetString300() ? StringTable.GetString306() :
                 code == StringTable.GetString302() ? string.Concat(StringTable.GetString307(), message) :
