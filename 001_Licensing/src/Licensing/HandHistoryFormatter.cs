@@ -7,6 +7,15 @@ using App.Tracking;
 using TelraRo.Core.Model;
 using Localization;
 using Models;
+using BlindPost = Models.BlindRecord;
+using CachedEquityEntry = Models.SequenceRecord;
+using Contribution = Models.AmountRecord;
+using Hand = App.Tracking.GameRound;
+using PlayerAction = Models.ActionRecord;
+using Seat = App.Tracking.Payment;
+using SeatSitOut = Models.IdRecord;
+using StreetDeal = Models.StreetRecord;
+using UncalledBet = Models.CountAmountRecord;
 
 namespace Licensing;
 
@@ -32,7 +41,7 @@ public static class HandHistoryFormatter
         var winnings = includeWinnings
             ? hand.Actions().OfType<Contribution>()
                .GroupBy(c => c.SeatNumber())
-               .ToDictionary(g => g.Key, g => g.Last().Amount())
+               .ToDictionary(g => g.Key, g => g.Last().Amount)
             : new Dictionary<int, decimal>();
 
         // The recorded start time is treated as UTC whatever its Kind, then shifted into the
@@ -70,7 +79,7 @@ public static class HandHistoryFormatter
                 case BlindPost b:
                     // A straddle shows the voluntary amount when one is recorded, otherwise the
                     // full posted amount.
-                    output.Append(b.Kind() switch
+                    output.Append(b.Kind switch
                     {
                         BlindKind.Ante => GetSeatName(b.SeatNumber()) + StringTable.GetString144() + FormatCurrency(b.Amount()),
                         BlindKind.SmallBlind => GetSeatName(b.SeatNumber()) + StringTable.GetString145() + FormatCurrency(b.Amount()),
@@ -92,10 +101,10 @@ public static class HandHistoryFormatter
                             output.Append(StringTable.GetString151());
                             break;
                         case ActionType.Call:
-                            output.Append(StringTable.GetString152() + FormatCurrency(act.Amount()));
+                            output.Append(StringTable.GetString152() + FormatCurrency(act.Amount));
                             break;
                         case ActionType.Bet:
-                            output.Append(StringTable.GetString153() + FormatCurrency(act.Amount()));
+                            output.Append(StringTable.GetString153() + FormatCurrency(act.Amount));
                             break;
                         default:
                             // Every action that is not fold, check, call or bet is printed as a
@@ -127,18 +136,18 @@ public static class HandHistoryFormatter
                     break;
 
                 case UncalledBet uncalled:
-                    output.Append($"{StringTable.GetString163()}{FormatCurrency(uncalled.Amount())}{StringTable.GetString164()}{GetSeatName(uncalled.SeatNumber())}{StringTable.GetString136()}");
+                    output.Append($"{StringTable.GetString163()}{FormatCurrency(uncalled.Amount)}{StringTable.GetString164()}{GetSeatName(uncalled.SeatNumber())}{StringTable.GetString136()}");
                     break;
 
                 // With several boards at showdown, these records are skipped here and printed per
                 // board after the loop instead.
-                case CachedEquityEntry or SeatSitOut or OrderLine when hasMultipleRounds && hand.WentToShowdown():
+                case CachedEquityEntry or SeatSitOut or OrderLine when hasMultipleRounds && hand.WentToShowdown:
                     break;
 
                 case CachedEquityEntry sd:
                 {
                     WriteSummaryHeader();
-                    string? handDescription = hand.GetSeat(sd.SeatNumber()).HandDescription();
+                    string? handDescription = hand.GetSeat(sd.SeatNumber()).HandDescription;
                     output.Append($"{GetSeatName(sd.SeatNumber())}{StringTable.GetString165()}{string.Join(' ', sd.Cards())}{StringTable.GetString166()}{(handDescription != null ? StringTable.GetString142() + handDescription + StringTable.GetString110() : StringTable.GetString26())}{StringTable.GetString136()}");
                     break;
                 }
@@ -159,10 +168,10 @@ public static class HandHistoryFormatter
 
         // Ensures the hole-cards section appears even when the hand holds only blind posts.
         WriteBoard();
-        if (!hasMultipleRounds || !hand.WentToShowdown())
+        if (!hasMultipleRounds || !hand.WentToShowdown)
             AppendWinnings();
 
-        if (hasMultipleRounds && hand.WentToShowdown())
+        if (hasMultipleRounds && hand.WentToShowdown)
         {
             for (int index = 0; index < hand.Boards().Count; index++)
             {
@@ -193,7 +202,7 @@ public static class HandHistoryFormatter
         }
 
         output.Append(StringTable.GetString171());
-        output.Append($"{StringTable.GetString172()}{FormatCurrency(hand.TotalPot())}{StringTable.GetString173()}{FormatCurrency(hand.Rake())}{StringTable.GetString136()}");
+        output.Append($"{StringTable.GetString172()}{FormatCurrency(hand.TotalPot)}{StringTable.GetString173()}{FormatCurrency(hand.Rake)}{StringTable.GetString136()}");
 
         if (hasMultipleRounds)
         {
@@ -215,12 +224,12 @@ public static class HandHistoryFormatter
 
         foreach (var seat in hand.Seats) {
             var tags = new List<string>();
-            if (seat.IsButton()) tags.Add(StringTable.GetString179());
-            if (seat.IsSmallBlind()) tags.Add(StringTable.GetString180());
-            if (seat.IsBigBlind()) tags.Add(StringTable.GetString181());
+            if (seat.IsButton) tags.Add(StringTable.GetString179());
+            if (seat.IsSmallBlind) tags.Add(StringTable.GetString180());
+            if (seat.IsBigBlind) tags.Add(StringTable.GetString181());
 
             output.Append($"{StringTable.GetString141()}{seat.SeatNumber}{StringTable.GetString112()}{seat.PlayerName}{(tags.Count > 0 ? StringTable.GetString24() + string.Join(' ', tags) : StringTable.GetString26())}{StringTable.GetString24()}");
-            switch (seat.Outcome())
+            switch (seat.Outcome)
             {
                 case SeatOutcome.Folded:
                     // A preflop fold is marked differently when the seat never put money in the
@@ -230,21 +239,21 @@ public static class HandHistoryFormatter
                         : StringTable.GetString183() + (seat.PutMoneyInPot() ? StringTable.GetString26() : StringTable.GetString184()));
                     break;
                 case SeatOutcome.Collected:
-                    output.Append($"{StringTable.GetString185()}{FormatCurrency(seat.Winnings())}{StringTable.GetString110()}");
+                    output.Append($"{StringTable.GetString185()}{FormatCurrency(seat.Winnings)}{StringTable.GetString110()}");
                     break;
                 case SeatOutcome.ShowedWon:
-                    output.Append($"{StringTable.GetString186()}{string.Join(' ', seat.HoleCards())}{StringTable.GetString187()}{FormatCurrency(seat.Winnings())}{StringTable.GetString110()}{FormatDescription(FormatSeatHand(seat))}");
+                    output.Append($"{StringTable.GetString186()}{string.Join(' ', seat.HoleCards)}{StringTable.GetString187()}{FormatCurrency(seat.Winnings)}{StringTable.GetString110()}{FormatDescription(FormatSeatHand(seat))}");
                     if (winnings.ContainsKey(seat.SeatNumber))
                         output.Append(StringTable.GetString188());
                     break;
                 case SeatOutcome.ShowedLost:
-                    output.Append($"{StringTable.GetString186()}{string.Join(' ', seat.HoleCards())}{StringTable.GetString189()}{FormatDescription(FormatSeatHand(seat))}");
+                    output.Append($"{StringTable.GetString186()}{string.Join(' ', seat.HoleCards)}{StringTable.GetString189()}{FormatDescription(FormatSeatHand(seat))}");
                     if (winnings.ContainsKey(seat.SeatNumber))
                         output.Append(StringTable.GetString190());
                     break;
                 default:
-                    output.Append(seat.HoleCards() != null
-                        ? StringTable.GetString192() + string.Join(' ', seat.HoleCards()) + StringTable.GetString166()
+                    output.Append(seat.HoleCards != null
+                        ? StringTable.GetString192() + string.Join(' ', seat.HoleCards) + StringTable.GetString166()
                         : StringTable.GetString191());
                     break;
             }
@@ -279,7 +288,7 @@ public static class HandHistoryFormatter
             if (heroSeat.HasValue)
             {
                 int seatNumber = heroSeat.GetValueOrDefault();
-                var heroCards = hand.GetSeat(seatNumber).HoleCards();
+                var heroCards = hand.GetSeat(seatNumber).HoleCards;
                 if (heroCards != null)
                     output.Append($"{StringTable.GetString788()}{hand.GetSeat(seatNumber).PlayerName}{StringTable.GetString789()}{string.Join(' ', heroCards)}{StringTable.GetString159()}");
             }
@@ -294,8 +303,8 @@ public static class HandHistoryFormatter
 
         string? FormatSeatHand(Seat seat)
         {
-            if (!hasMultipleRounds || seat.HoleCards() == null)
-                return seat.HandDescription();
+            if (!hasMultipleRounds || seat.HoleCards == null)
+                return seat.HandDescription;
             // Uses the lowest board index among this seat's order lines, or board 0 when it has
             // none.
             int board = hand.Actions().OfType<OrderLine>()
@@ -306,7 +315,7 @@ public static class HandHistoryFormatter
             // With fewer than three cards on that board there is no hand to describe.
             if (hand.Boards()[board].Count < 3)
                 return null;
-            return HandRanker.FormatHandSummary(hand.GameType, hand.UsedRunItTwice(), seat.HoleCards(), hand.Boards()[board]);
+            return HandRanker.FormatHandSummary(hand.GameType, hand.UsedRunItTwice(), seat.HoleCards, hand.Boards()[board]);
         }
     }
 

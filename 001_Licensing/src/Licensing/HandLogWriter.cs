@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using App.Tracking;
 using Localization;
+using Hand = App.Tracking.GameRound;
 
 namespace Licensing;
 
@@ -100,7 +101,7 @@ public sealed class HandLogWriter
             HandHistoryFormatter.FormatDescription(hand.TableName);
         var separator = StringTable.GetString24();
         // '/' is replaced on its own here, even though sanitizing would also turn it into '_'.
-        var gameLabel = GameTypeExtensions.GetGameLabel(hand.GameType, hand.IsHiLo()).Replace('/', '-');
+        var gameLabel = GameTypeExtensions.GetGameLabel(hand.GameType, hand.IsHiLo).Replace('/', '-');
         return SanitizeFileName(
                 $"{StringTable.GetString114()}{dt}{separator}{hand.TournamentId}{separator}{gameLabel}{separator}{safe}") +
             StringTable.GetString115();

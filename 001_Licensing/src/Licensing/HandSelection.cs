@@ -1,6 +1,8 @@
 using App.Tracking;
 using TelraRo.Core.Model;
 using Models;
+using CachedEquityEntry = Models.SequenceRecord;
+using Hand = App.Tracking.GameRound;
 
 namespace Licensing;
 
@@ -8,7 +10,7 @@ public static class HandSelection
 {
     public static bool IsOmaha(Hand hand)
     {
-        return hand.GameType is GameType.Omaha or GameType.Omaha4;
+        return hand.GameType is GameType.Omaha or GameType.Omaha4 or GameType.Omaha5 or GameType.Omaha6;
     }
 
     public static void SelectOmahaHands(Hand hand)
@@ -39,9 +41,9 @@ public static class HandSelection
         }
 
         var omaha4PerBoardByPlayer = BuildOmahaFourPerBoard(omahaFourBestByPlayer, nonEmptyBoards,
-            hand.IsHiLo());
+            hand.IsHiLo);
 
-        foreach (var action in hand.Actions)
+        foreach (var action in hand.Seats)
         {
             var row = action.GetHoleCards();
             // Hands of four cards or fewer, and actions with no hole cards, are left as they are.
@@ -50,7 +52,7 @@ public static class HandSelection
                 continue;
             }
 
-            action.SetHoleCards(ChooseBestHand(row, boards, hand.IsHiLo(),
+            action.SetHoleCards(ChooseBestHand(row, boards, hand.IsHiLo,
                 omaha4PerBoardByPlayer.GetValueOrDefault(action.PlayerIndex)));
         }
 
@@ -58,13 +60,12 @@ public static class HandSelection
         {
             if (hand.GetRecords()[recordIndex] is CachedEquityEntry entry && entry.GetHoleCards() is { Count: > 4 })
             {
-                var copy = entry.Clone();
                 // A player's action that was already narrowed takes priority, so the cached record
-                // ends up with the same four cards. The record is cloned and replaced, not changed
+                // ends up with the same four cards. The record is copied and replaced, not changed
                 // in place.
-                copy.SetHoleCards(hand.GetPlayerAction(entry.GetPlayerIndex()).GetHoleCards() ??
-                    ChooseBestHand(entry.GetHoleCards(), boards, hand.IsHiLo(),
-                        omaha4PerBoardByPlayer.GetValueOrDefault(entry.GetPlayerIndex())));
+                var copy = entry with { Items = hand.GetPlayerAction(entry.GetPlayerIndex()).GetHoleCards() ??
+                    ChooseBestHand(entry.GetHoleCards(), boards, hand.IsHiLo,
+                        omaha4PerBoardByPlayer.GetValueOrDefault(entry.GetPlayerIndex())) };
                 hand.GetRecords()[recordIndex] = copy;
             }
         }

@@ -745,7 +745,7 @@ public sealed class HandParser
         long committedTotal = 0;
         long wonTotal = 0;
         var wins = new List<(int Seat, int Board, long Amount)>();
-        var shares = new List<SeatInfo>();
+        var shares = new List<SeatShare>();
         foreach (int seat in hand.Seats)
         {
             if (!hand.StartStacks.TryGetValue(seat, out long start))
@@ -769,7 +769,7 @@ public sealed class HandParser
             string name = _seats.TryGetValue(seat, out SeatProfile? profile) && profile.Name.Length > 0
                 ? profile.Name
                 : $"{StringTable.GetString634()}{Units.From(seat)}";
-            shares.Add(new SeatInfo(Units.From(seat), name, Units.From(start)));
+            shares.Add(new SeatShare(Units.From(seat), name, Units.From(start)));
         }
 
         // Rake defaults to total committed minus the sum of won amounts, floored at 0. Example:
@@ -928,7 +928,7 @@ public sealed class HandParser
         events.Add(new ErrorEvent(_tableId, message));
     }
 
-    private int TableSize(List<SeatInfo> shares)
+    private int TableSize(List<SeatShare> shares)
     {
         // The size is the larger of the configured seat count and the highest seat number, clamped
         // to 2..10. Example: 6 configured seats and a seat 8 give 8.
@@ -1021,9 +1021,9 @@ public sealed class HandParser
         bool isBlind = (flags & 6) != 0;
         // A post counts as extra only when it is not a blind.
         bool isExtra = !isBlind && (flags & (ActionPostExtra | ActionAllIn | ActionAllInAlt)) != 0;
-        if (!hand.BlindPosts.TryGetValue(seat, out BlindPost? record))
+        if (!hand.BlindPosts.TryGetValue(seat, out BlindPostState? record))
         {
-            record = new BlindPost { Kind = kind };
+            record = new BlindPostState { Kind = kind };
             hand.BlindPosts[seat] = record;
             hand.BlindOrder.Add(seat);
         }

@@ -5,6 +5,15 @@ using ActionType = TelraRo.Core.Model.ActionType;
 using BlindKind = TelraRo.Core.Model.BlindKind;
 using SeatOutcome = TelraRo.Core.Model.SeatOutcome;
 using Street = TelraRo.Core.Model.Street;
+using BlindPost = Models.BlindRecord;
+using CardsMucked = Models.IdRecord;
+using CardsShown = Models.SequenceRecord;
+using HandEvent = Licensing.EntityBase;
+using Payout = Models.CountAmountRecord;
+using PlayerAction = Models.ActionRecord;
+using PlayingCard = Licensing.Player;
+using RoundEnd = Models.StreetRecord;
+using RoundSummary = Models.AmountRecord;
 
 namespace App.Tracking;
 
@@ -16,7 +25,7 @@ public sealed class HandProcessor
     private HandContext? _current;
     private static long _lastGeneratedId;
 
-    public string? HandId => _current?.HandResult.HeroName;
+    public string? HandId => _current?.HandResult.HandId;
 
     public bool HasActiveHand => _current != null;
 
@@ -39,7 +48,7 @@ public sealed class HandProcessor
             return null;
         }
 
-        if (handEvent is HandResult)
+        if (handEvent is HandResult or HandSummary)
         {
             return null;
         }
@@ -139,6 +148,7 @@ public sealed class HandProcessor
             PlayedAt = HandClock.Resolve(start.LocalTime, start.Timestamp),
             TableName = start.TableName,
             GameType = start.GameType,
+            IsHiLo = start.IsVariant,
             SmallBlind = start.SmallBlind,
             Currency = start.Currency,
             BigBlind = start.BigBlind,

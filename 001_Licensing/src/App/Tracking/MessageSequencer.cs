@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using K = App.Tracking.SequencedMessage;
 
 namespace App.Tracking;
 

@@ -93,7 +93,7 @@ namespace App.Tracking {
       public readonly System.Collections.Generic.Dictionary<int, long> ValuesByIndex = new System.Collections.Generic.Dictionary<int, long>();
       public ClientNetList(System.Collections.Generic.IEnumerable<System.Collections.Generic.List<long>> nets) : base(nets) { }
     }
-    internal static bool TrySplitPayout(m hand, long rake, System.Collections.Generic.List<System.Collections.Generic.List<long>> clientNets, TelraRo.Core.Model.GameType gameType, bool hiLo, out System.Collections.Generic.List<(int, int, long)> wins, out long appliedRake, out string why) {
+    internal static bool TrySplitPayout(HandState hand, long rake, System.Collections.Generic.List<System.Collections.Generic.List<long>> clientNets, TelraRo.Core.Model.GameType gameType, bool hiLo, out System.Collections.Generic.List<(int, int, long)> wins, out long appliedRake, out string why) {
       wins = new System.Collections.Generic.List<(int, int, long)>(); why = null; appliedRake = rake;
       System.Collections.Generic.Dictionary<(int, int), long> shares = new System.Collections.Generic.Dictionary<(int, int), long>();
       System.Collections.Generic.List<(int, int, long, long, bool, System.Collections.Generic.List<int>)> awards = new System.Collections.Generic.List<(int, int, long, long, bool, System.Collections.Generic.List<int>)>();
@@ -106,17 +106,17 @@ namespace App.Tracking {
         }
         awards.Add((boardIndex, potIndex, boardShare, amount, isLow, winners));
       }
-      System.Collections.Generic.List<int> contenders = (hand.azy.Where(player => !hand.bae.Contains(player))).ToList();
+      System.Collections.Generic.List<int> contenders = (hand.Seats.Where(player => !hand.Folded.Contains(player))).ToList();
       if (contenders.Count == 0) { why = StringTable.HF(); return false; }
-      long contributed = hand.azy.Sum(player => hand.C.GetValueOrDefault(player));
-      int boardCount = hand.bag.Count;
+      long contributed = hand.Seats.Sum(player => hand.Committed.GetValueOrDefault(player));
+      int boardCount = hand.Boards.Count;
       // A lone uncontested player takes everything contributed without any hand ranking; board
       // cards are not needed in that case.
       if (contenders.Count == 1) {
         shares[(contenders[0], 0)] = contributed;
       } else {
         for (int board = 0; board < boardCount; board++) {
-          if (hand.bag[board].Count < 5) {
+          if (hand.Boards[board].Count < 5) {
             why = boardCount <= 1 ? StringTable.Hf() : $"{StringTable.HG()}{board + 1}{StringTable.Hg()}";
             return false;
           }
@@ -127,7 +127,7 @@ namespace App.Tracking {
         foreach (int player in contenders) {
           // Any other unshown contender makes the payout unresolvable, so the method returns false
           // with a reason.
-          if (!hand.bah.TryGetValue(player, out System.Collections.Generic.List<Player> cards)) {
+          if (!hand.HoleCards.TryGetValue(player, out System.Collections.Generic.List<Player> cards)) {
             // On multi-board hands, a player with no shown cards is skipped when the client
             // reports a zero entry total. This applies only when the ClientNetList form is passed.
             if (boardCount > 1 && clientNets is ClientNetList nets && nets.ValuesByIndex.TryGetValue(player, out long playerNet) && playerNet == 0L) continue;
@@ -136,9 +136,9 @@ namespace App.Tracking {
           }
           shown.Add(player);
           for (int board = 0; board < boardCount; board++) {
-            highScores[(player, board)] = ComputeSharedCost(gameType, cards, hand.bag[board]);
+            highScores[(player, board)] = ComputeSharedCost(gameType, cards, hand.Boards[board]);
             if (hiLo) {
-              long lowScore = HandRanker.ScoreHand(cards, hand.bag[board]);
+              long lowScore = HandRanker.ScoreHand(cards, hand.Boards[board]);
               // A negative score means no qualifying low on this board, so the player is left out
               // of the low split.
               if (lowScore >= 0L) lowScores[(player, board)] = lowScore;
@@ -148,14 +148,14 @@ namespace App.Tracking {
         if (shown.Count == 0) { why = StringTable.HI(); return false; }
         System.Collections.Generic.List<(long, System.Collections.Generic.List<int>)> pots = new System.Collections.Generic.List<(long, System.Collections.Generic.List<int>)>();
         long previousLevel = 0L;
-        foreach (long level in hand.azy.Select(player => hand.C.GetValueOrDefault(player)).Where(static amount => amount > 0L).Distinct().OrderBy(static amount => amount)) {
+        foreach (long level in hand.Seats.Select(player => hand.Committed.GetValueOrDefault(player)).Where(static amount => amount > 0L).Distinct().OrderBy(static amount => amount)) {
           // Each level takes from every player the slice of their contribution between the
           // previous level and this one, so folded players' chips still feed the pots they
           // reached. E.g. contributions 50, 100, 100 give levels 50 and 100, with pots of 150 and
           // 100.
-          long potSize = hand.azy.Sum(player => Math.Min(hand.C.GetValueOrDefault(player), level) - Math.Min(hand.C.GetValueOrDefault(player), previousLevel));
+          long potSize = hand.Seats.Sum(player => Math.Min(hand.Committed.GetValueOrDefault(player), level) - Math.Min(hand.Committed.GetValueOrDefault(player), previousLevel));
           previousLevel = level;
-          System.Collections.Generic.List<int> eligible = (shown.Where(player => hand.C.GetValueOrDefault(player) >= level)).ToList();
+          System.Collections.Generic.List<int> eligible = (shown.Where(player => hand.Committed.GetValueOrDefault(player) >= level)).ToList();
           // When no shown player reached this level, the chips go to all shown players rather than
           // being dropped, so the pots always sum to the total contributed.
           if (eligible.Count == 0) eligible = shown;

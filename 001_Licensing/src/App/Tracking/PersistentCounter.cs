@@ -44,7 +44,7 @@ public sealed class PersistentCounter : IDisposable
 
     /// <summary>The counters' own file, under the roaming data directory.</summary>
     public static string GetStorageDirectory()
-        => Path.Combine(UpdatePaths.RoamingDataDirectory(), StringTable.GetString674());
+        => Path.Combine(UpdatePaths.RoamingDataDirectory, StringTable.GetString674());
 
     public long GetHits()
     {

@@ -1,6 +1,11 @@
 using Licensing;
 using Models;
 using TelraRo.Core.Model;
+using BlindPost = Models.BlindRecord;
+using Payout = Models.CountAmountRecord;
+using PlayerAction = Models.ActionRecord;
+using RoundEnd = Models.StreetRecord;
+using RoundSummary = Models.AmountRecord;
 
 namespace App.Tracking;
 

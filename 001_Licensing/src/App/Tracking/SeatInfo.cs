@@ -13,4 +13,8 @@ public sealed class SeatInfo
     /// No initializer, so this is null until it is set.
     /// </summary>
     public string PlayerName { get; set; }
+
+    public int GetStack() => Stack;
+
+    public string GetPlayerName() => PlayerName;
 }

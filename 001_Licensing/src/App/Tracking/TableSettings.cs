@@ -40,4 +40,8 @@ public sealed class TableSettings
     public volatile bool Active;
 
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+
+    public bool GetEnabled() => Enabled;
+
+    public DateTime GetCreatedAt() => CreatedAt;
 }
