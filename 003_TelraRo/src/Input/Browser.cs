@@ -1,8 +1,8 @@
-using System.Diagnostics;
+using TelraRo.Core.Licensing;
 
 namespace Input;
 
-/// <summary>Opens a web page in the user's browser.</summary>
+/// <summary>Opens a web page in the user's browser, for the windows that report a failure.</summary>
 internal static class Browser
 {
     /// <summary>False when no browser could be started for the address.</summary>
@@ -10,7 +10,7 @@ internal static class Browser
     {
         try
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+            UrlLauncher.LaunchUrl(url);
             return true;
         }
         catch
