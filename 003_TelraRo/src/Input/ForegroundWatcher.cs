@@ -39,6 +39,51 @@ internal sealed partial class ForegroundWatcher : IDisposable
         Scheduler.Enqueue(_tick);
     }
 
+    /// <summary>
+    /// Shows the table's outline while the table is the foreground window or under the cursor. Hover
+    /// starts over the table itself and then also holds over the table's own HUD windows, so moving
+    /// onto a badge keeps the outline. The window is looked up again when lost and once a second.
+    /// </summary>
+    private void Tick()
+    {
+        if (_disposed)
+            return;
+        if (!_isEnabled())
+        {
+            DetachOutline();
+            _outlineShown = _wasForeground = _wasHovered = false;
+            return;
+        }
+
+        if (!WindowActivator.IsWindow(_tableHandle) || ++_tickCount % 20 == 0)
+        {
+            nint found = HandleRegistry.A(_table, _tables()).Handle;
+            // Another window now carries the table: the old outline belongs to the old window.
+            if (found != _tableHandle)
+                DetachOutline();
+            _tableHandle = found;
+        }
+
+        if (_tableHandle == IntPtr.Zero || WindowActivator.IsIconic(_tableHandle) || !WindowActivator.TryGetWindowBounds(_tableHandle, out var bounds))
+        {
+            DetachOutline();
+            _outlineShown = _wasForeground = _wasHovered = false;
+            return;
+        }
+
+        bool foreground = WindowActivator.GetForegroundWindowHandle() == _tableHandle;
+        bool hovered = _wasHovered ? IsCursorOverTableOrHud(bounds) : IsCursorOverTable(bounds);
+        bool show = foreground || hovered;
+        // An outline the manager dropped (style change, HUD closed) is asked for again.
+        if (show && (!_outlineShown || _outlineHandle == IntPtr.Zero))
+            _outlineHandle = _outlines.Attach(_tableHandle, _table.a(), this);
+        else if (!show && _outlineShown)
+            DetachOutline();
+        _outlineShown = show && _outlineHandle != IntPtr.Zero;
+        _wasForeground = foreground;
+        _wasHovered = hovered;
+    }
+
     private bool IsCursorOverTable(WindowActivator.WindowRect bounds)
     {
         // A cheap bounds test runs before the hit test; a failed cursor read counts as not over

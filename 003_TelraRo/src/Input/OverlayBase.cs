@@ -126,6 +126,12 @@ internal abstract class OverlayBase : IDisposable
             OverlayWindow.Show();
         }
 
+        /// <summary>True until the overlay is disposed.</summary>
+        public bool IsOpen => !isDisposed;
+
+        /// <summary>The name of the table the overlay rides on.</summary>
+        public string Label => Target.a();
+
         protected virtual void OnActivated()
         {
         }
@@ -214,7 +220,7 @@ internal abstract class OverlayBase : IDisposable
             // lastBounds to force this.
             bool changed = !isVisible || !placement.Equals(lastBounds);
             lastBounds = placement;
-            WindowActivator.A(overlayHandle, placement, targetHandle, changed, 1);
+            WindowActivator.PositionOverlay(overlayHandle, placement, targetHandle, changed, 1);
             if (!isVisible)
             {
                 // Shows without activating, so the game table keeps focus.

@@ -32,6 +32,16 @@ internal static class WinEventHooks
     /// <summary>Raised with the window handle when a window moves or resizes.</summary>
     internal static event Action<nint>? LocationChanged;
 
+    /// <summary>Follows foreground and stacking changes.</summary>
+    internal static void AddChangeHandler(Action handler) => Changed += handler;
+
+    internal static void RemoveChangeHandler(Action handler) => Changed -= handler;
+
+    /// <summary>Follows window moves and resizes, with the moved window's handle.</summary>
+    internal static void AddChangeHandler(Action<nint> handler) => LocationChanged += handler;
+
+    internal static void RemoveChangeHandler(Action<nint> handler) => LocationChanged -= handler;
+
     internal static void Install()
     {
         // A second call while the foreground hook is set does nothing, so hooks are never doubled.

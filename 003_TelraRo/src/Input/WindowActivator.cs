@@ -28,6 +28,8 @@ internal static partial class WindowActivator
 
 	private const uint SwpShowWindow = 64u;
 
+	private const uint SwpNoActivate = 16u;
+
 	/// <summary> Glow overlays currently shown, keyed by the target HWND. </summary>
 	private static readonly Dictionary<nint, Window> Overlays = [];
 	private static readonly Dictionary<nint, long> OverlayShownTimes = [];
@@ -615,6 +617,26 @@ internal static partial class WindowActivator
 			// The glow fades in over the first 0.04 of progress, holds, then fades out over 0.485.
 			root.Opacity = progress < 0.04 ? progress / 0.04 : progress < 0.985 ? 1.0 : Math.Max(0.0, 1.0 - (progress - 0.985) / 0.485);
 		}
+	}
+
+	/// <summary> Places <paramref name="overlay"/> on <paramref name="rect"/> and stacks it directly above <paramref name="target"/>, on top of the tracked windows already riding on it. A positive <paramref name="layer"/> also makes the target the overlay's owner, so Windows keeps it above the table and hides it with it. </summary>
+	internal static void PositionOverlay(nint overlay, WindowRect rect, nint target, bool changed, int layer)
+	{
+		if (overlay == IntPtr.Zero || target == IntPtr.Zero)
+			return;
+		TrackedWindows[overlay] = layer;
+		if (layer > 0 && (!OwnerWindows.TryGetValue(overlay, out nint owner) || owner != target))
+		{
+			SetWindowLongPtr(overlay, -8, target);
+			OwnerWindows[overlay] = target;
+		}
+
+		// The overlay goes just below the first foreign window above the table's chain; with none
+		// above, it goes to the top of the Z-order.
+		CollectTrackedChain(target, out nint above);
+		// An unchanged rectangle only restacks, without moving or sizing.
+		uint flags = SwpNoActivate | (changed ? 0u : SwpNoMove | SwpNoSize);
+		NativeMethods.SetWindowPos(overlay, above, rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, flags);
 	}
 
 	/// <summary> Grows the rectangle by the overlay margin on every side. </summary>

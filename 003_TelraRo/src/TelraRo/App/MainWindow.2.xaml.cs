@@ -269,57 +269,6 @@ namespace TelraRo.App
             Refresh();
         }
 
-        /// <summary>
-        /// _busy and the disabled button stop a second click from running while the engine is being
-        /// disposed or capturing.
-        /// </summary>
-        private async void Toggle_Click(object sender, RoutedEventArgs e)
-        {
-            if (_busy) return;
-            _busy = true;
-            ToggleButton.IsEnabled = false;
-            try
-            {
-                var engine = _engine ?? CreateEngine();
-                if (engine.IsRunning)
-                {
-                    await engine.DisposeAsync();
-                    _engine = null;
-                }
-                else
-                {
-                    // A manual capture switches off the engine's auto-catch for this run.
-                    engine.AutoCatch = false;
-                    await engine.CaptureNowAsync();
-                }
-                Refresh();
-            }
-            catch (Exception ex)
-            {
-                Logger.Write("Capture click failed: " + ex);
-                Info("Capture is not responding.");
-            }
-            finally { _busy = false; ToggleButton.IsEnabled = true; }
-        }
-
-        private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
-        {
-            // A found update is kept, so later clicks start it without checking again.
-            _pendingUpdate ??= await Update.CheckAsync();
-            if (_pendingUpdate is not null) ((App)System.Windows.Application.Current).StartUpdate(_pendingUpdate);
-            else _ = FadeUpdateMessageAsync(++_updateToken);
-        }
-
-        private async Task FadeUpdateMessageAsync(int token)
-        {
-            await Task.Delay(4000);
-            // A newer message was shown during the delay; that message's own fade will hide it.
-            if (token != _updateToken) return;
-            var fade = new DoubleAnimation(0.7, 0, TimeSpan.FromMilliseconds(600));
-            fade.Completed += (_, _) => { if (token == _updateToken) UpdateText.Visibility = Visibility.Collapsed; };
-            UpdateText.BeginAnimation(OpacityProperty, fade);
-        }
-
         private void Logo_Click(object sender, MouseButtonEventArgs e)
         {
             // Ignore clicks while the shine is running so the sweeps don't restart mid-way.

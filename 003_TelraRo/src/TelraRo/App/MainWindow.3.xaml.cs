@@ -8,21 +8,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using TelraRo.Core.Messages.Outbound;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using TelraRo.Core.Association;
-using TelraRo.Core.Auth;
-using TelraRo.Core.Billing;
-using TelraRo.Core.Devices;
 using TelraRo.Core.Engine;
-using TelraRo.Core.Browsers;
-using TelraRo.Core.Messages.Inbound;
-using TelraRo.Core.Profiles;
-using TelraRo.Core.SessionLog;
-using TelraRo.Core.Settings;
-using TelraRo.Core.Tables;
 using Velopack;
 using WpfColor = System.Windows.Media.Color;
 using Application = System.Windows.Application;
@@ -86,10 +75,9 @@ public partial class MainWindow : Window
 
     private void BeginUiUpdate(int p)
     {
-        var state = new DispatchState { owner = this, count = p };
         // BeginInvoke queues the refresh on the UI thread, so this may be called from a background
-        // thread; the count is captured in its own state object for the queued call.
-        Dispatcher.BeginInvoke(new Action(state.RefreshUpdateText));
+        // thread; the lambda captures the count for the queued call.
+        Dispatcher.BeginInvoke(new Action(() => UpdateBarText.Text = $"Downloading the update… {p}%"));
     }
 
     private void OnWindowStateChanged(object? sender, EventArgs e)

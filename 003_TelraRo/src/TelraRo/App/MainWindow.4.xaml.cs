@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.Windows.Documents;
 using System.Runtime.CompilerServices;
 using App.Strings;
+using App.Tracking;
 using Input;
 using TelraRo.App.Overlay;
 using TelraRo.Core.Engine;
@@ -81,10 +82,10 @@ public partial class MainWindow : Window
 			text = StringTable.StringAt451();
 			break;
 		case StepKind.Active:
-			text = ((_engine?.IsRunning() ?? false) ? StringTable.StringAt453() : StringTable.StringAt452());
+			text = ((_engine?.IsRunning ?? false) ? StringTable.StringAt453() : StringTable.StringAt452());
 			break;
 		case StepKind.Paused:
-			text = ((_engine?.IsRunning() ?? false) ? StringTable.StringAt455() : StringTable.StringAt454());
+			text = ((_engine?.IsRunning ?? false) ? StringTable.StringAt455() : StringTable.StringAt454());
 			break;
 		case StepKind.Initial:
 			text = StringTable.StringAt456();
@@ -132,16 +133,20 @@ public partial class MainWindow : Window
 
 	private async Task FadeUpdateMessageAsync(int token)
 	{
-		FadeContext fade = new FadeContext();
-		fade.token = token;
-		fade.owner = this;
 		// After 4.5 seconds the message fades over 0.4 seconds, unless another check has started
 		// meanwhile.
 		await Task.Delay(4500);
-		if (fade.token == _updateMsgToken)
+		if (token == _updateMsgToken)
 		{
 			DoubleAnimation animation = new DoubleAnimation(0.0, TimeSpan.FromMilliseconds(400.0));
-			animation.Completed += fade.OnUpdateMessageFadeEnd;
+			// A check started during the fade shows its own message, which must stay.
+			animation.Completed += (_, _) =>
+			{
+				if (token == _updateMsgToken)
+				{
+					UpdateStatusText.Text = "";
+				}
+			};
 			UpdateStatusText.BeginAnimation(UIElement.OpacityProperty, animation);
 		}
 	}
@@ -169,7 +174,7 @@ public partial class MainWindow : Window
 				ShowComputersMessage(StringTable.StringAt463());
 			}
 			ComputerListing listing = await license.GetComputersAsync();
-			ComputersList.ItemsSource = listing.GetComputers().Select(DelegateCache.Instance.CreateComputerRow).ToList();
+			ComputersList.ItemsSource = listing.GetComputers().Select(c => new ComputerRow(c.Id, c.Name, c.Detail, c.IsThisPc)).ToList();
 			List<string> messages = new List<string>();
 			if (!string.IsNullOrEmpty(statusMessage))
 			{
@@ -213,7 +218,7 @@ public partial class MainWindow : Window
 
 	private async void OnClosing(object sender, CancelEventArgs e)
 	{
-		if ((_engine?.IsRunning() ?? false) && LiveTables().Count > 0)
+		if ((_engine?.IsRunning ?? false) && LiveTables().Count > 0)
 		{
 			e.Cancel = true;
 			if (!(new ConfirmCloseDialog
@@ -248,43 +253,17 @@ public partial class MainWindow : Window
 		CloseAllRng();
 		_keys?.Dispose();
 		_outline?.Dispose();
-		CleanupHandler cleanup = new CleanupHandler();
-		cleanup.disposable = _usage;
+		PersistentCounter usage = _usage;
 		try
 		{
-			cleanup.disposable?.Flush();
+			usage?.Flush();
 		}
 		catch (Exception exception)
 		{
 			Logger.Log(StringTable.StringAt464() + exception.Message);
 		}
-		(_engine?.StopAsync() ?? Task.CompletedTask).ContinueWith(cleanup.DisposeOnCompletion, TaskScheduler.Default);
-	}
-
-	private async Task RunLaunchTaskAsync(Func<IProgress<string>, Task<string>> runner)
-	{
-		try
-		{
-			Progress<string> progress = new Progress<string>(SetLaunchStatus);
-			// The runner works off the UI thread; Progress reports back on the thread that created
-			// it, here the UI thread.
-			string result = await Task.Run(() => runner(progress));
-			// A null result means nothing to report, so the popup closes; any text is shown and
-			// also logged.
-			if (result != null)
-			{
-				SetLaunchStatus(result);
-				_pendingLog.Enqueue(new LogEntry(DateTime.Now, LogLevel.Important, result));
-			}
-			else
-			{
-				LaunchPopup.IsOpen = false;
-			}
-		}
-		catch
-		{
-			SetLaunchStatus(StringTable.StringAt465());
-		}
+		// The counter is disposed once the engine has stopped, so hands written while stopping still count.
+		(_engine?.StopAsync() ?? Task.CompletedTask).ContinueWith(_ => usage?.Dispose(), TaskScheduler.Default);
 	}
 
 	private async void SavePasswordButton_Click(object sender, RoutedEventArgs e)
@@ -334,7 +313,7 @@ public partial class MainWindow : Window
 	{
 		try
 		{
-			if (_engine?.IsRunning() ?? false)
+			if (_engine?.IsRunning ?? false)
 			{
 				await _engine.StopAsync();
 			}

@@ -24,15 +24,17 @@ namespace TelraRo.App
                 // settings.
                 Settings_Changed(sender, e);
                 // A missing engine counts as not running, so the click goes to the start branch.
-                if (_engine?.A() ?? false)
+                if (_engine?.IsRunning ?? false)
                 {
-                    await _engine.g();
+                    await _engine.StopAsync();
                 }
                 else if (HasAccess)
                 {
                     // The engine is created once and reused by later starts.
                     _engine ??= CreateEngine();
-                    _engine.G();
+                    // A manual capture switches off the engine's auto-catch for this run.
+                    _engine.AutoCatch = false;
+                    await RunLaunchAsync(_engine.CaptureNowAsync);
                 }
             }
             catch (Exception ex)
@@ -54,7 +56,7 @@ namespace TelraRo.App
         private async void RunUpdate()
         {
             // No update runs while the engine is running or another update is in progress.
-            if ((_engine?.A() ?? false) || _updating) return;
+            if ((_engine?.IsRunning ?? false) || _updating) return;
             _updating = true;
             _updateFailed = false;
             UpdateRestartButton.IsEnabled = false;

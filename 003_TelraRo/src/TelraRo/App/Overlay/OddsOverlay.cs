@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using App.Tracking;
 using App.Strings;
 using Input;
 
@@ -71,6 +73,48 @@ internal sealed class OddsOverlay : OverlayBase
     protected override void OnDragCompleted()
     {
         settings.Save();
+    }
+
+    /// <summary>
+    /// Pot odds: the share of the pot after calling that the call costs, in percent. SPR: the
+    /// deepest stack still in play against the hero, over the pot. Blank while there is nothing to
+    /// call, or no pot.
+    /// </summary>
+    internal void Show(HandSnapshot? snapshot)
+    {
+        string text = StringTable.StringAt1();
+        if (snapshot is { Pot: > 0 } s)
+        {
+            if (view == ResultKind.Success && s.ToCall > 0)
+                text = Math.Round(100m * s.ToCall / (s.Pot + s.ToCall)).ToString(CultureInfo.InvariantCulture) + "%";
+            else if (view != ResultKind.Success && s.Caps.Count > 0)
+            {
+                decimal spr = s.Caps.Max() / s.Pot;
+                text = spr.ToString(spr >= 10 ? "0" : "0.0", CultureInfo.InvariantCulture);
+            }
+        }
+        Lay(text);
+    }
+
+    private double scale = 1;
+
+    protected override void ApplyScale(double scale)
+    {
+        this.scale = scale;
+        Lay(buf.Text);
+    }
+
+    // Sized for the text shown, at least two character cells wide like the roller's face; the
+    // same text at the same scale keeps the window as it is.
+    private void Lay(string text)
+    {
+        var left = (int)Math.Round(scale * 100);
+        if (buf == (text, left)) return;
+        buf = (text, left);
+        TitleText.Text = text;
+        TitleText.FontSize = 20 * scale;
+        OverlayWindow.Width = Math.Round((16 + 12 * Math.Max(2, text.Length) + 2 * nudge) * scale);
+        OverlayWindow.Height = Math.Round(40 * scale);
     }
 
     private sealed class AmountFormatter

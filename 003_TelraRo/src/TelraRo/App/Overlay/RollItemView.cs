@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Threading;
 using App.Strings;
+using App.Tracking;
 using TelraRo.Core.Engine;
 
 namespace TelraRo.App.Overlay;
@@ -20,15 +21,11 @@ internal sealed class RollItemView : global::Input.OverlayBase
     /// </summary>
     private RngConfig Rng => _settings.RngFor(Target.a());
 
-    protected override double get_Scale() => this.Rng.Scale;
+    protected override double Scale => this.Rng.Scale;
 
-    protected override double get_HorizontalPosition() => this.Rng.X;
+    protected override double HorizontalPosition { get => this.Rng.X; set => this.Rng.X = value; }
 
-    protected override void set_HorizontalPosition(double x) => this.Rng.X = x;
-
-    protected override double get_VerticalPosition() => this.Rng.Y;
-
-    protected override void set_VerticalPosition(double y) => this.Rng.Y = y;
+    protected override double VerticalPosition { get => this.Rng.Y; set => this.Rng.Y = value; }
 
     /// <summary>
     /// Moves are written into the config while dragging but saved only once the drag ends.
@@ -45,7 +42,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
     {
         var rng = this.Rng;
         // The bounds go in as stored, which can leave min above max.
-        _number  = H.A(rng.Min, rng.Max, null);
+        _number  = RandomRange.NextInRange(rng.Min, rng.Max, null);
         TitleText.Text = _number.ToString();
         TitleText.BeginAnimation(UIElement.OpacityProperty, FadeIn);
         // At least one second is kept between timer rolls even if the config holds zero or a
@@ -72,7 +69,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
 
     private (int, int) _lastSize = (-1, -1);
 
-    protected override void set_Scale(double scale)
+    protected override void ApplyScale(double scale)
     {
         var rng = this.Rng;
         var lo = Math.Min(rng.Min, rng.Max);
