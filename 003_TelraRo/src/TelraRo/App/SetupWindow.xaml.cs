@@ -3,6 +3,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using App.Strings;
+using Licensing;
 using TelraRo.Core.Engine;
 
 namespace TelraRo.App;
@@ -100,6 +101,52 @@ public partial class SetupWindow : Window
                     new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(450))),
                 },
             });
+    }
+
+    /// <summary>
+    /// Runs every check off the UI thread and shows the answers. Each run takes a number; the
+    /// answers of a run that a newer one has overtaken are dropped.
+    /// </summary>
+    private async Task RecheckAsync()
+    {
+        var run = ++_runId;
+        if (!_shown)
+        {
+            _shown = true;
+            PlayEntrance();
+        }
+        foreach (var icon in AllIcons) icon.SetChecking();
+        RecheckButton.IsEnabled = false;
+        var clubGg = _clubGgPath;
+        var python = _settings.PythonPath;
+        var output = OutputBox.Text.Trim();
+        var (club, helper, hook, tracker, folder, found) = await Task.Run(() =>
+        {
+            // One detection feeds the tracker and the folder check, so both tell of the same tracker.
+            var location = InstallChecks.DetectInstallation();
+            return (InstallChecks.CheckClubGgPath(clubGg), InstallChecks.CheckPythonPath(python), InstallChecks.CheckRequiredFiles(),
+                InstallChecks.CheckInstallation(location), InstallChecks.CheckOutputFolder(output, location), location);
+        });
+        if (run != _runId) return;
+        Show(ClubGgIcon, ClubGgText, club);
+        Show(PythonIcon, PythonText, helper);
+        Show(HookIcon, HookText, hook);
+        Show(TrackerIcon, TrackerText, tracker);
+        TrackerTitle.Text = tracker.Title;
+        Show(OutputIcon, OutputText, folder);
+        // The tracker's own import folder is offered as the output, when it has one.
+        _trackerFolder = found?.ModFolders.FirstOrDefault();
+        UseTrackerFolder.Visibility = _trackerFolder is null ? Visibility.Collapsed : Visibility.Visible;
+        UseTrackerFolder.Content = InstallChecks.DescribeInstallation(found);
+        OutputHint.Text = _trackerFolder ?? "";
+        RecheckButton.IsEnabled = true;
+        PlayProgressLine();
+    }
+
+    private static void Show(SetupStatusIcon icon, System.Windows.Controls.TextBlock text, CheckItem item)
+    {
+        icon.SetState(item.State);
+        text.Text = item.Path is null ? item.Message : item.Message + " " + item.Path;
     }
 
     private void BrowseClubGg_Click(object sender, RoutedEventArgs e)
