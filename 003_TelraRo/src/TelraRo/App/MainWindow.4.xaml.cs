@@ -174,7 +174,7 @@ public partial class MainWindow : Window
 				ShowComputersMessage(StringTable.StringAt463());
 			}
 			ComputerListing listing = await license.GetComputersAsync();
-			ComputersList.ItemsSource = listing.GetComputers().Select(c => new ComputerRow(c.Id, c.Name, c.Detail, c.IsThisPc)).ToList();
+			ComputersList.ItemsSource = listing.GetComputers().Select(c => new ComputerRow(c.Id, c.Name, c.LastSeen is DateTimeOffset seen ? DateDisplay.Short(seen) : "", c.IsCurrent)).ToList();
 			List<string> messages = new List<string>();
 			if (!string.IsNullOrEmpty(statusMessage))
 			{

@@ -132,7 +132,7 @@ public partial class SetupWindow : Window
         Show(PythonIcon, PythonText, helper);
         Show(HookIcon, HookText, hook);
         Show(TrackerIcon, TrackerText, tracker);
-        TrackerTitle.Text = tracker.Title;
+        TrackerTitle.Text = tracker.Name;
         Show(OutputIcon, OutputText, folder);
         // The tracker's own import folder is offered as the output, when it has one.
         _trackerFolder = found?.ModFolders.FirstOrDefault();
@@ -145,8 +145,8 @@ public partial class SetupWindow : Window
 
     private static void Show(SetupStatusIcon icon, System.Windows.Controls.TextBlock text, CheckItem item)
     {
-        icon.SetState(item.State);
-        text.Text = item.Path is null ? item.Message : item.Message + " " + item.Path;
+        icon.SetState(item.Status);
+        text.Text = item.Tag is null ? item.Detail : item.Detail + " " + item.Tag;
     }
 
     private void BrowseClubGg_Click(object sender, RoutedEventArgs e)
