@@ -128,8 +128,9 @@ internal sealed class CaptureEngine : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // Off the UI thread (a shutdown that blocks it) only the feed is stopped: the badges were
+        // closed before, and the windows end with the process.
         if (dispatcher.CheckAccess()) await StopAsync();
-        else await dispatcher.InvokeAsync(StopAsync).Task.Unwrap();
         capture.Dispose();
     }
 
