@@ -166,7 +166,11 @@ public sealed class TableCapture : IDisposable
             if (bigOmahaAsPlo4() && HandSelection.IsOmaha(round)) HandSelection.SelectOmahaHands(round);
             string path = writer.WriteLogEntry(round, HandHistoryFormatter.FormatHand(round, winnings()));
             table.Hands++;
-            if (RoundNetCalculator.ComputeNet(round) is decimal net) Profit.AddBase(net);
+            if (RoundNetCalculator.ComputeNet(round) is decimal net)
+            {
+                Profit.RecordEvent();
+                Profit.AddBase(net);
+            }
             HandWritten?.Invoke(table, path);
         }
         catch (Exception err) when (err is IOException or UnauthorizedAccessException or UpdateException)
