@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Threading;
 using App.Strings;
 using App.Tracking;
+using Models;
 using Input;
 using TelraRo.Core.Engine;
 using TelraRo.Feed;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using App.Tracking;
+using Models;
 using App.Strings;
 using Input;
 

@@ -125,7 +125,7 @@ public sealed class TableCapture : IDisposable
                 Snapshot?.Invoke(table, snapshot.Snapshot);
                 return;
             case TurnEvent turn:
-                Turn?.Invoke(table, turn.IsTurn);
+                Turn?.Invoke(table, turn.IsHeroTurn);
                 return;
         }
 
