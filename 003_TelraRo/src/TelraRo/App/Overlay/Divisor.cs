@@ -1,0 +1,12 @@
+namespace TelraRo.App.Overlay;
+
+/// <summary>
+/// Chips per unit of money: the feed counts amounts in chips (hundredths), and the tracking turns
+/// them into money by this divisor before hands and snapshots reach the overlays.
+/// </summary>
+internal static class Divisor
+{
+    private const decimal ChipsPerUnit = 100m;
+
+    public static decimal a() => ChipsPerUnit;
+}
