@@ -103,7 +103,7 @@ public sealed class TableCapture : IDisposable
         switch (ev)
         {
             case Score attached:
-                lock (gate) lobbies[attached.Wins] = attached.Losses.ToString();
+                lock (gate) lobbies[attached.Wins] = $"#{attached.Wins + 1} · {attached.Losses}";
                 return;
             case TrackerRemoved removed:
                 lock (gate)
@@ -152,10 +152,21 @@ public sealed class TableCapture : IDisposable
         lock (gate)
         {
             if (!tables.TryGetValue(ev.Id, out var entry))
-                tables[ev.Id] = entry = (new EngineTable(ev.Id, ev.Id), new HandProcessor());
+                tables[ev.Id] = entry = (new EngineTable(ev.Id, ev.Id) { Lobby = LobbyOf(ev.Id) }, new HandProcessor());
             return entry;
         }
     }
+
+    // A table's id is its channel's label followed by the table's number in the channel, as the
+    // feed makes them; the longest label of an attached client that the id begins with wins.
+    // Caller holds gate.
+    private int LobbyOf(string id) =>
+        lobbies.Keys.Append(0).Distinct()
+            .Select(o => (Ordinal: o, Label: o == 0 ? Localization.StringTable.GetString26() : Localization.StringTable.GetString1025() + o))
+            .Where(l => id.StartsWith(l.Label, StringComparison.Ordinal))
+            .OrderByDescending(l => l.Label.Length)
+            .Select(l => l.Ordinal)
+            .FirstOrDefault();
 
     private void Write(EngineTable table, GameRound round)
     {

@@ -1,0 +1,85 @@
+using System.Collections.Concurrent;
+using App.Tracking;
+using Licensing;
+using Models;
+using TelraRo.App.Overlay;
+using TelraRo.Core.Model;
+using TelraRo.Tests.Tracking;
+using Xunit;
+
+namespace TelraRo.Tests;
+
+public class CaptureTests
+{
+    static string RepoFile(string relative)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "TelraRo.sln"))) dir = dir.Parent!;
+        return Path.Combine(dir.FullName, relative);
+    }
+
+    // Alice wins a showdown (+3), then Bob steals the blinds (-1 for Alice, the hero).
+    static HandScript TwoHands() => new HandScript().Table(100, (0, "Alice", 10000), (1, "Bob", 10000))
+        .Start(123456789012, 0).Blind(0, 2, 50, 9950).Blind(1, 4, 100, 9900).Deal([11, 24], 0, 1)
+        .Act(0, 256, 50, 100, 9900).Act(1, 64, 0, 0, 9900)
+        .Board(3, 18, 34).Act(1, 64, 0, 0, 9900).Act(0, 64, 0, 0, 9900).Board(48).Board(7)
+        .Act(1, 128, 200, 200, 9700).Act(0, 256, 200, 200, 9700)
+        .Show((0, [11, 24]), (1, [26, 40])).End([(0, 10300), (1, 9700)], (0, 600))
+        .Start(123456789013, 1).Blind(1, 2, 50, 9650).Blind(0, 4, 100, 10200).Deal([0, 14], 0, 1)
+        .Act(1, 512, 250, 300, 9400).Act(0, 1024, 0, 0, 10200).End([(0, 10200), (1, 9800)], (1, 200));
+
+    static string NewDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "telraro-capture-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void The_helpers_hands_become_one_file_each_in_the_output_folder_with_the_tables_tally_and_profit()
+    {
+        string dir = NewDir(), output = Path.Combine(dir, "hands"), events = Path.Combine(dir, "events.jsonl");
+        File.WriteAllLines(events, TwoHands().Lines(1));
+        var written = new BlockingCollection<string>();
+        using var capture = new TableCapture(() => RepoFile("stubs/event_helper.py"), () => events, () => output, () => false, () => false);
+        capture.HandWritten += (_, path) => written.Add(path);
+        capture.Start();
+        Assert.True(capture.Running);
+        var files = new List<string>();
+        while (files.Count < 2 && written.TryTake(out var path, 30000)) files.Add(path);
+        capture.Stop();
+        Assert.False(capture.Running);
+
+        Assert.Equal(2, Directory.GetFiles(output).Length);
+        Assert.Contains("123456789012", Path.GetFileName(files[0]));
+        Assert.Contains("123456789013", Path.GetFileName(files[1]));
+        Assert.Contains("Alice", File.ReadAllText(files[0]));
+        var table = Assert.Single(capture.Tables);
+        Assert.Equal("Main table", table.a());
+        Assert.Equal(2, table.Hands);
+        Assert.Equal(0, table.Errors);
+        Assert.Equal(2m, capture.Profit.GetTotal());
+        Assert.Equal(2, capture.Profit.GetEventCount());
+    }
+
+    [Fact]
+    public void A_stray_event_counts_as_an_error_and_the_tables_next_hands_are_still_written()
+    {
+        string output = Path.Combine(NewDir(), "hands");
+        using var capture = new TableCapture(() => null, () => null, () => output, () => false, () => false);
+        var failed = new List<string>();
+        capture.HandFailed += (_, why) => failed.Add(why);
+        var parser = new HandParser("t1", _ => { });
+        var events = TwoHands().Run(parser).Concat(parser.Finish()).ToList();
+
+        capture.Handle(new ActionEvent(events[0].Id, 1, ActionType.Call, 1m)); // no hand is open
+        foreach (var ev in events) capture.Handle(ev);
+
+        Assert.Single(failed);
+        var table = Assert.Single(capture.Tables);
+        Assert.Equal((2, 1), (table.Hands, table.Errors));
+        Assert.Equal(2, Directory.GetFiles(output).Length);
+        capture.Forget(table.Key());
+        Assert.Empty(capture.Tables);
+    }
+}
