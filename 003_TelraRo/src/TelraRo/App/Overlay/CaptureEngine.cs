@@ -25,6 +25,7 @@ internal sealed class CaptureEngine : IAsyncDisposable
     private readonly TableCapture capture;
     private readonly DispatcherTimer scan;
     private readonly Dictionary<string, Hud> huds = [];
+    private readonly Dictionary<string, (DateTime Since, int Hands)> missingSince = [];
     private Stopwatch? matchClock;
 
     public CaptureEngine(Settings settings, Action<LogEntry> log, Func<OutlineManager?> outline, PersistentCounter? usage)
@@ -123,6 +124,7 @@ internal sealed class CaptureEngine : IAsyncDisposable
         // Stopping waits for the helper process to end, so it runs off the UI thread.
         await Task.Run(capture.Stop);
         matchClock = null;
+        missingSince.Clear();
         HandleRegistry.ClearRegistry();
         Say(LogLevel.Information, "Capture stopped.");
     }
@@ -170,6 +172,14 @@ internal sealed class CaptureEngine : IAsyncDisposable
                 (nint handle, string? error) = HandleRegistry.A(table, tables);
                 table.Live = handle != IntPtr.Zero;
                 table.Status = table.Live ? "Live" : error ?? "No window";
+                // A table with no window and no new hand for a minute has closed; the list lets it go.
+                if (table.Live || (missingSince.TryGetValue(table.Key(), out var missing) && missing.Hands != table.Hands))
+                    missingSince.Remove(table.Key());
+                else if (!missingSince.TryAdd(table.Key(), (DateTime.UtcNow, table.Hands)) && DateTime.UtcNow - missing.Since > TimeSpan.FromMinutes(1))
+                {
+                    missingSince.Remove(table.Key());
+                    capture.Forget(table.Key());
+                }
             }
         }
         ShowHuds();
