@@ -6,6 +6,7 @@ using App.Tracking;
 using Models;
 using Input;
 using TelraRo.Core.Engine;
+using TelraRo.Core.Tables;
 using TelraRo.Feed;
 
 namespace TelraRo.App.Overlay;
@@ -52,6 +53,11 @@ internal sealed class CaptureEngine : IAsyncDisposable
             if (huds.TryGetValue(table.Key(), out Hud? hud)) hud.Show(snapshot);
         });
         capture.Turn += (table, turn) => dispatcher.BeginInvoke(() => TurnAlert(table, turn));
+        // A manual capture ends with the game client; an auto-catch run waits for it to come back.
+        capture.FeedChanged += state =>
+        {
+            if (state == FeedState.Detached && !AutoCatch) dispatcher.BeginInvoke(StopAsync);
+        };
         scan = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(1) };
         scan.Tick += (_, _) => Scan();
     }
@@ -60,8 +66,8 @@ internal sealed class CaptureEngine : IAsyncDisposable
     public bool IsRunning => capture.Running;
 
     /// <summary>
-    /// An auto-catch run waits for the game client quietly; a manual capture has checked that it
-    /// runs, and says so when it goes.
+    /// An auto-catch run waits for the game client and outlives it; a manual capture checks that the
+    /// client runs and stops when the client goes.
     /// </summary>
     public bool AutoCatch { get; set; } = true;
 

@@ -3,6 +3,7 @@ using App.Tracking;
 using Licensing;
 using Models;
 using TelraRo.Core.Engine;
+using TelraRo.Core.Tables;
 using TelraRo.Feed;
 
 namespace TelraRo.App.Overlay;
@@ -52,6 +53,9 @@ public sealed class TableCapture : IDisposable
     /// <summary>A hand could not be followed or written; the text says why.</summary>
     public event Action<EngineTable, string>? HandFailed;
 
+    /// <summary>The feed waits for, attached to or lost the game client.</summary>
+    public event Action<FeedState>? FeedChanged;
+
     public bool Running => Volatile.Read(ref feed) != null;
 
     public IReadOnlyList<EngineTable> Tables
@@ -78,7 +82,11 @@ public sealed class TableCapture : IDisposable
         }
         started.Start(Handle,
             (important, text) => Log?.Invoke(important ? LogLevel.Important : LogLevel.Trace, text),
-            change => Log?.Invoke(LogLevel.Information, change.ToString()));
+            change =>
+            {
+                Log?.Invoke(LogLevel.Information, change.ToString());
+                FeedChanged?.Invoke(change.GetState());
+            });
     }
 
     public void Stop()
