@@ -8,6 +8,9 @@ namespace TelraRo.App;
 
 public partial class App
 {
+    /// <summary>True while the main window shows the lock screen.</summary>
+    internal bool LockedOut => _lockedOut;
+
     void EnterLockOut(MainWindow main)
     {
         // Entering lockout is idempotent, so repeat calls never add a second timer or a second
@@ -21,6 +24,7 @@ public partial class App
         _planCheck.Tick += OnPlanCheck;
         _planCheck.Start();
         main.Activated += OnPlanCheck;
+        main.ShowAccount();
         if (!main.IsVisible)
             main.Show();
         BringToFront(main);
@@ -35,7 +39,10 @@ public partial class App
         _planCheck?.Stop();
         _planCheck = null;
         if (MainWindow is MainWindow main)
+        {
             main.Activated -= OnPlanCheck;
+            main.ShowAccount();
+        }
     }
 
     async void OnPlanCheck(object? sender, EventArgs e)

@@ -44,6 +44,9 @@ public partial class App
         if (_license is null || _prompting || !_mainReady)
             return;
 
+        // The account views follow every licence change, also one that keeps access.
+        (MainWindow as MainWindow)?.ShowAccount();
+
         if (_license.Status == LicenseStatus.Licensed)
         {
             if (_lockedOut)

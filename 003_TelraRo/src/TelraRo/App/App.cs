@@ -95,6 +95,13 @@ public partial class App : Application
         TaskScheduler.UnobservedTaskException += OnTaskException;
         AddKeyedResources();
 
+        // Without administrator rights the app starts an elevated copy of itself, or quits when the user gives up.
+        if (!ElevationCheck.TryRelaunchAsAdmin())
+        {
+            Shutdown();
+            return;
+        }
+
         _single = new Mutex(true, InstanceLockName, out var first);
         if (!first)
         {
