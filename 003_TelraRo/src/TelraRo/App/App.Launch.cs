@@ -59,6 +59,8 @@ public partial class App
                 // Access is rechecked only after the splash has closed, because RecoverAccess does
                 // nothing until _mainReady is set.
                 Dispatcher.BeginInvoke(RecoverAccess);
+                // The window is open and any launch update is over: auto-catch starts as the setting says.
+                main.StartAutoCatch();
             };
             splash.PlayOver(main);
             main.Show();
