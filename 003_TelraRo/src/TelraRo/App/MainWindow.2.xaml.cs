@@ -226,6 +226,8 @@ namespace TelraRo.App
 
         public void StartAutoCatch()
         {
+            // The launch and every return of access come here: the window's timer runs again.
+            _timer.Start();
             // Starts only when auto-catch is on, the engine is idle, no manual toggle is in
             // progress and the licence is valid.
             if (!_settings.AutoCatch || _engine?.IsRunning == true || _busy || !HasAccess) return;
