@@ -150,10 +150,10 @@ internal sealed class CaptureEngine : IAsyncDisposable
         huds.Clear();
     }
 
-    /// <summary>Opens and closes the badges after the HUD switches changed.</summary>
+    /// <summary>Opens and closes the badges after the HUD switches changed; a stopped engine shows none.</summary>
     public void ShowHuds()
     {
-        var tables = Tables;
+        var tables = IsRunning ? Tables : [];
         foreach (var key in huds.Keys.Where(k => tables.All(t => t.Key() != k || !t.Live)).ToList())
         {
             huds[key].Dispose();
