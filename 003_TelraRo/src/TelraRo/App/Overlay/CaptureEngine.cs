@@ -129,6 +129,8 @@ internal sealed class CaptureEngine : IAsyncDisposable
         CloseOverlays();
         // Stopping waits for the helper process to end, so it runs off the UI thread.
         await Task.Run(capture.Stop);
+        // A HUD switch while the helper was ending may have reopened some.
+        CloseOverlays();
         matchClock = null;
         missingSince.Clear();
         HandleRegistry.ClearRegistry();
