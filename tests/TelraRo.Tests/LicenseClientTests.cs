@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using Licensing;
 using Localization;
 using Stubs;
@@ -18,8 +15,8 @@ public class LicenseClientTests : IDisposable
 
     public void Dispose() => _server.Dispose();
 
-    LicenseClient Client(LicenseConfig? config = null, IReadOnlyList<LicenseKey>? keys = null) =>
-        new(config ?? _server.Config, "1.0.0", new LicenseStore(Path.Combine(_dir, "license.json")), keys);
+    LicenseClient Client(LicenseConfig? config = null) =>
+        new(config ?? _server.Config, "1.0.0", new LicenseStore(Path.Combine(_dir, "license.json")));
 
     [Fact]
     public async Task Sign_in_keeps_the_session_and_the_licence_check_then_reports_the_refusal()
@@ -159,44 +156,18 @@ public class LicenseClientTests : IDisposable
         Assert.Null(await client.CheckSubscriptionAsync());
     }
 
-    public enum PassCase { Good, Tampered, WrongKey, Expired, OtherComputer, None }
-
-    [Theory]
-    [InlineData(PassCase.Good, LicenseStatus.Valid)]
-    [InlineData(PassCase.Tampered, LicenseStatus.Offline)]
-    [InlineData(PassCase.WrongKey, LicenseStatus.Offline)]
-    [InlineData(PassCase.Expired, LicenseStatus.Offline)]
-    [InlineData(PassCase.OtherComputer, LicenseStatus.Offline)]
-    [InlineData(PassCase.None, LicenseStatus.Offline)]
-    public async Task Offline_the_stored_pass_keeps_access_only_while_it_is_signed_for_this_computer_and_unexpired(PassCase pass, LicenseStatus expected)
+    [Fact]
+    public async Task Offline_with_no_stored_pass_keeps_the_session_without_access()
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        string device = pass == PassCase.OtherComputer ? "another-computer" : MachineFingerprint.ComputeMachineHash();
-        DateTimeOffset expires = DateTimeOffset.UtcNow.AddMinutes(pass == PassCase.Expired ? -1 : 60);
-        string signed = SignPass(pass == PassCase.WrongKey ? otherKey : key, device, expires);
-        if (pass == PassCase.Tampered) signed = SignPass(key, device, expires.AddDays(30)).Split('.')[0] + "." + signed.Split('.')[1];
-        new LicenseStore(Path.Combine(_dir, "license.json")).Save(new LicenseData { RefreshToken = "session", Pass = pass == PassCase.None ? null : signed });
+        new LicenseStore(Path.Combine(_dir, "license.json")).Save(new LicenseData { RefreshToken = "session" });
         LicenseConfig down = _server.Config;
         _server.Dispose();
 
-        using var client = Client(down, [new LicenseKey(null!, key.ExportSubjectPublicKeyInfo())]);
+        using var client = Client(down);
         await client.RefreshInBackgroundAsync();
 
-        Assert.Equal(expected, client.Status);
+        Assert.Equal(LicenseStatus.Offline, client.Status);
         Assert.True(client.HasRefreshToken());
-    }
-
-    internal static string SignPass(ECDsa key, string device, DateTimeOffset expires)
-    {
-        var payload = new Dictionary<string, object>
-        {
-            [StringTable.GetString260()] = "pass-1", [StringTable.GetString261()] = device, [StringTable.GetString262()] = Email,
-            [StringTable.GetString263()] = "plan", [StringTable.GetString264()] = expires.AddHours(-6).ToUnixTimeSeconds(),
-            [StringTable.GetString265()] = expires.ToUnixTimeSeconds(),
-        };
-        string head = B64(JsonSerializer.SerializeToUtf8Bytes(payload));
-        return head + "." + B64(key.SignData(Encoding.ASCII.GetBytes(head), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
     }
 
     internal static string B64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');

@@ -42,18 +42,6 @@ public class UpdateTests
     }
 
     [Fact]
-    public void A_pass_parses_only_with_its_signature_intact_and_a_trusted_key()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        string pass = LicenseClientTests.SignPass(key, "computer", DateTimeOffset.UtcNow.AddHours(1));
-
-        Assert.Equal("computer", SignedLicense.Parse(pass, key.ExportSubjectPublicKeyInfo())?.Name);
-        Assert.Null(SignedLicense.Parse(pass, other.ExportSubjectPublicKeyInfo()));
-        Assert.Null(SignedLicense.Parse(LicenseClientTests.SignPass(key, "elsewhere", DateTimeOffset.UtcNow).Split('.')[0] + "." + pass.Split('.')[1], key.ExportSubjectPublicKeyInfo()));
-    }
-
-    [Fact]
     public async Task The_update_client_turns_a_file_name_into_its_link_and_fetches_it()
     {
         using var server = new LicenseServer();

@@ -47,17 +47,16 @@ public partial class LicenseClient
     private SignedLicense? ActiveToken;
 
     /// <summary>
-    /// A client for this computer. The record comes from the user's data folder and passes are checked against the
-    /// built-in keyring unless a store or keys are handed in.
+    /// A client for this computer. The record comes from the user's data folder unless a store is handed in; passes
+    /// are checked against the built-in keyring.
     /// </summary>
-    public LicenseClient(LicenseConfig config, string appVersion, LicenseStore? store = null,
-        IReadOnlyList<LicenseKey>? publicKeys = null, HttpClient? http = null)
+    public LicenseClient(LicenseConfig config, string appVersion, LicenseStore? store = null, HttpClient? http = null)
     {
         this.config = config;
         AppVersion = appVersion;
         licenseStore = store ?? new LicenseStore();
         licenseData = licenseStore.Load();
-        this.publicKeys = publicKeys ?? LicenseKey.ParseList(null);
+        publicKeys = LicenseKey.ParseList(null);
         this.http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     }
 
