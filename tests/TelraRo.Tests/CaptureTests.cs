@@ -1,6 +1,9 @@
 using System.Collections.Concurrent;
 using App.Tracking;
 using Licensing;
+using Localization;
+using Stubs;
+using TelraRo.Core.Licensing;
 using Models;
 using TelraRo.App.Overlay;
 using TelraRo.Core.Model;
@@ -60,6 +63,26 @@ public class CaptureTests
         Assert.Equal(0, table.Errors);
         Assert.Equal(2m, capture.Profit.GetTotal());
         Assert.Equal(2, capture.Profit.GetEventCount());
+    }
+
+    [Fact]
+    public async Task Behind_a_refused_licence_the_capture_waits_for_the_helpers_secrets()
+    {
+        string dir = NewDir(), events = Path.Combine(dir, "events.jsonl");
+        File.WriteAllLines(events, TwoHands().Lines(1));
+        using var server = new LicenseServer();
+        server.AddAccount("player@example.com", "password1");
+        using var license = new LicenseClient(server.Config, "1.0.0", new LicenseStore(Path.Combine(dir, "license.json")));
+        await license.ActivateLicenseAsync("player@example.com", "password1");
+        var logged = new BlockingCollection<string>();
+        using var capture = new TableCapture(() => RepoFile("stubs/event_helper.py"), () => events, () => Path.Combine(dir, "hands"),
+            () => false, () => false, license.FetchLicenseKeysAsync);
+        capture.Log += (_, text) => logged.Add(text);
+        capture.Start();
+
+        Assert.True(logged.TryTake(out var first, 30000));
+        Assert.Contains(StringTable.GetString1033(), first);
+        Assert.False(Directory.Exists(Path.Combine(dir, "hands")));
     }
 
     [Fact]

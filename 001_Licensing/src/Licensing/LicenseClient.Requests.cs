@@ -181,7 +181,7 @@ public partial class LicenseClient
         return new ComputerListing(devices, retryAfter, StringTable.GetString26());
     }
 
-    private async Task<IReadOnlyDictionary<string, string>> FetchLicenseKeysAsync()
+    public async Task<IReadOnlyDictionary<string, string>?> FetchLicenseKeysAsync()
     {
         SignedLicense session = ActiveToken;
         // No request is sent with an expired session; the expiry is compared against the injected

@@ -36,7 +36,8 @@ internal sealed class CaptureEngine : IAsyncDisposable
         this.outline = outline;
         this.usage = usage;
         capture = new TableCapture(() => settings.PythonPath, ScriptPath, () => settings.OutputDirectory,
-            () => settings.RecordBigOmahaAsPlo4, () => settings.WriteEvCashoutLines);
+            () => settings.RecordBigOmahaAsPlo4, () => settings.WriteEvCashoutLines,
+            ((App)System.Windows.Application.Current).License.FetchLicenseKeysAsync);
         capture.Log += (level, text) => Say(level, text);
         capture.HandWritten += (table, path) =>
         {

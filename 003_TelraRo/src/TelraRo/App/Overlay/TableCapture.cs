@@ -20,19 +20,22 @@ public sealed class TableCapture : IDisposable
     private readonly Func<string> output;
     private readonly Func<bool> bigOmahaAsPlo4;
     private readonly Func<bool> winnings;
+    private readonly Func<Task<IReadOnlyDictionary<string, string>?>>? bundle;
     private readonly HandLogWriter writer;
     private readonly object gate = new();
     private readonly Dictionary<string, (EngineTable Table, HandProcessor Processor)> tables = new();
     private readonly Dictionary<int, string> lobbies = new();
     private PythonEventFeed? feed;
 
-    public TableCapture(Func<string?> helper, Func<string?> script, Func<string> output, Func<bool> bigOmahaAsPlo4, Func<bool> winnings)
+    public TableCapture(Func<string?> helper, Func<string?> script, Func<string> output, Func<bool> bigOmahaAsPlo4, Func<bool> winnings,
+        Func<Task<IReadOnlyDictionary<string, string>?>>? bundle = null)
     {
         this.helper = helper;
         this.script = script;
         this.output = output;
         this.bigOmahaAsPlo4 = bigOmahaAsPlo4;
         this.winnings = winnings;
+        this.bundle = bundle;
         writer = new HandLogWriter(output);
     }
 
@@ -78,7 +81,7 @@ public sealed class TableCapture : IDisposable
             tables.Clear();
             lobbies.Clear();
             Profit.Reset();
-            feed = started = new PythonEventFeed(helper, script);
+            feed = started = new PythonEventFeed(helper, script, bundle);
         }
         started.Start(Handle,
             (important, text) => Log?.Invoke(important ? LogLevel.Important : LogLevel.Trace, text),
