@@ -38,7 +38,6 @@ public partial class LicenseClient
     private bool updateRequired;
     private bool hasLoadedDevices;
     private string? lastMessage;
-    private string? lastError;
     private string? signInEmail;
     private string? accessToken;
     private string statusDetail = StringTable.GetString26();
@@ -92,7 +91,7 @@ public partial class LicenseClient
     /// <summary>The e-mail address of the signed-in account, as its access token names it.</summary>
     public string? LastSignInEmail() => signInEmail;
 
-    private void SetLastError(string message) => lastError = message;
+    private void SetLastError(string message) => statusDetail = message;
 
     private void SetDevices(List<DeviceInfo> devices) => Devices = devices;
 
