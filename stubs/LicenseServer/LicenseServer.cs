@@ -9,8 +9,10 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Licensing;
 using Localization;
+using TelraRo.Core.Licensing;
 
 namespace Stubs;
 
@@ -21,6 +23,7 @@ public sealed class LicenseServer : IDisposable
         public string? Password;
         public bool Confirmed;
         public bool ConsentAccepted;
+        public ServerAccountState State;
         public string? Code;
         public string? CodeType;
         public readonly Dictionary<string, (string Name, DateTimeOffset LastSeen)> Devices = new();
@@ -35,6 +38,7 @@ public sealed class LicenseServer : IDisposable
     private readonly Dictionary<string, string> _accessTokens = new();
     private readonly Dictionary<string, (string Email, string Challenge)> _authCodes = new();
     private readonly ConcurrentDictionary<string, string> _files = new();
+    private static readonly JsonSerializerOptions AccountJson = new() { Converters = { new JsonStringEnumConverter() } };
 
     public LicenseServer(string basePath = "/api")
     {
@@ -59,9 +63,9 @@ public sealed class LicenseServer : IDisposable
     /// <summary>The account the browser is signed in to, for the browser sign-in.</summary>
     public string? BrowserAccount { get; set; }
 
-    public void AddAccount(string email, string? password, bool confirmed = true)
+    public void AddAccount(string email, string? password, bool confirmed = true, ServerAccountState state = ServerAccountState.Active)
     {
-        lock (_sync) _accounts[email] = new Account { Password = password, Confirmed = confirmed };
+        lock (_sync) _accounts[email] = new Account { Password = password, Confirmed = confirmed, State = state };
     }
 
     public void AddDevice(string email, string id, string name)
@@ -243,7 +247,7 @@ public sealed class LicenseServer : IDisposable
         return (404, null, null);
     }
 
-    // The licence check (always refused, listing the account's computers), consent, computer removal and links.
+    // The licence check (always refused, listing the account's computers and its state), consent, computer removal and links.
     private (int, string?, string?) Rpc(string path, string body, string email, Account account)
     {
         if (path == StringTable.GetString490())
@@ -257,7 +261,8 @@ public sealed class LicenseServer : IDisposable
                 [StringTable.GetString297()] = d.Value.Name,
                 [StringTable.GetString298()] = d.Value.LastSeen.ToString("O"),
             });
-            return (403, JsonSerializer.Serialize(new Dictionary<string, object> { [StringTable.GetString292()] = StringTable.GetString303(), [StringTable.GetString295()] = devices }), null);
+            return (403, JsonSerializer.Serialize(new Dictionary<string, object> { [StringTable.GetString292()] = StringTable.GetString303(), [StringTable.GetString295()] = devices,
+                [nameof(Account)] = new AccountStatus { State = account.State } }, AccountJson), null);
         }
 
         if (path == StringTable.GetString872())

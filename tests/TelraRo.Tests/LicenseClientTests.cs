@@ -1,6 +1,7 @@
 using Licensing;
 using Localization;
 using Stubs;
+using TelraRo.App;
 using TelraRo.Core.Licensing;
 using Xunit;
 
@@ -33,6 +34,19 @@ public class LicenseClientTests : IDisposable
         Assert.Equal(MachineFingerprint.ComputeMachineHash(), Assert.Single(client.Devices).Id);
         using var restarted = Client();
         Assert.True(restarted.HasRefreshToken() && restarted.HasStoredLicense);
+    }
+
+    [Fact]
+    public async Task A_refused_licence_for_a_cancelled_plan_shows_the_lock_screen()
+    {
+        _server.AddAccount(Email, Password, state: ServerAccountState.Cancelled);
+        using var client = Client();
+
+        Assert.False(await client.ActivateLicenseAsync(Email, Password));
+
+        AccountState state = AccountStateMapper.StateFromLicense(client, DateTimeOffset.Now, Email);
+        Assert.Equal(AccountKind.PlanEnded, state.Kind);
+        Assert.Equal(AccessScreen.LockScreen, AccountStateMapper.ScreenFor(client.Status, client.HasStoredLicense, state));
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 using App.Strings;
-using Input;
+using Licensing;
 using TelraRo.Core.Licensing;
 
 namespace TelraRo.App;
@@ -46,7 +46,7 @@ public static class AccountStateMapper
             ? BillingAction.Checkout
             : BillingAction.Portal;
 
-    internal static AccountState StateFromLicense(License? license, DateTimeOffset now, string email = "")
+    internal static AccountState StateFromLicense(LicenseClient? license, DateTimeOffset now, string email = "")
     {
         if (license is null)
             return AccountState.None;
