@@ -3,6 +3,7 @@
 // the licence check, the account's computers, consent, account links and update-file links. It listens on 127.0.0.1
 // under a base path and speaks the client's own vocabulary (the same StringTable paths and field names, the same
 // request bodies). Its licence check always refuses; it issues no pass.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -343,8 +344,8 @@ public sealed class LicenseServer : IDisposable
     {
         var claims = new Dictionary<string, object> { [StringTable.GetString262()] = email };
         if (password) claims[StringTable.GetString867()] = true;
-        string access = "e30." + Base64Url(JsonSerializer.SerializeToUtf8Bytes(claims)) + "." + Base64Url(RandomNumberGenerator.GetBytes(16));
-        string refresh = Base64Url(RandomNumberGenerator.GetBytes(24));
+        string access = "e30." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims)) + "." + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+        string refresh = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
         _accessTokens[access] = email;
         _refreshTokens[refresh] = email;
         return JsonSerializer.Serialize(new Dictionary<string, string> { [StringTable.GetString356()] = access, [StringTable.GetString357()] = refresh });
@@ -373,6 +374,4 @@ public sealed class LicenseServer : IDisposable
     private static string Error(string code) => JsonSerializer.Serialize(new Dictionary<string, string> { [StringTable.GetString327()] = code });
 
     private static string Json(bool value) => value ? "true" : "false";
-
-    private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -183,6 +183,4 @@ public class LicenseClientTests : IDisposable
         Assert.Equal(LicenseStatus.Offline, client.Status);
         Assert.True(client.HasRefreshToken());
     }
-
-    internal static string B64(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

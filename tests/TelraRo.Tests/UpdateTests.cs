@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -14,7 +15,7 @@ public class UpdateTests
 {
     static string Manifest(ECDsa key, string body, string? kid = null)
     {
-        string sig = LicenseClientTests.B64(key.SignData(Encoding.UTF8.GetBytes(body), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+        string sig = Base64Url.EncodeToString(key.SignData(Encoding.UTF8.GetBytes(body), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
         var json = new Dictionary<string, string> { [StringTable.GetString395()] = body, [StringTable.GetString396()] = sig };
         if (kid != null) json[StringTable.GetString259()] = kid;
         return JsonSerializer.Serialize(json);
