@@ -281,7 +281,7 @@ public sealed class LicenseServer : IDisposable
         {
             string id = JsonSerializer.Deserialize<WrappedValue<string>>(body)!.device_id;
             // One computer may be removed in 30 days.
-            if (RecentRemovals(account) >= 1) return (403, Error(StringTable.@in()), null);
+            if (RecentRemovals(account).Any()) return (403, Error(StringTable.@in()), null);
             if (account.Devices.Remove(id)) account.Removals.Add(DateTimeOffset.UtcNow);
             return (200, "{}", null);
         }
@@ -307,7 +307,7 @@ public sealed class LicenseServer : IDisposable
         }
 
         return path.StartsWith(StringTable.iM(), StringComparison.Ordinal)
-            ? (200, JsonSerializer.Serialize(account.Removals.Where(r => r > DateTimeOffset.UtcNow.AddDays(-30)).Select(r => r.ToString("O"))), null)
+            ? (200, JsonSerializer.Serialize(RecentRemovals(account).Select(r => r.ToString("O"))), null)
             : (404, null, null);
     }
 
@@ -331,7 +331,7 @@ public sealed class LicenseServer : IDisposable
             : (404, null, null);
     }
 
-    private int RecentRemovals(Account account) => account.Removals.Count(r => r > DateTimeOffset.UtcNow.AddDays(-30));
+    private static IEnumerable<DateTimeOffset> RecentRemovals(Account account) => account.Removals.Where(r => r > DateTimeOffset.UtcNow.AddDays(-30));
 
     private static void SendCode(Account account, string type)
     {
