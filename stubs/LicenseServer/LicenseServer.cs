@@ -3,6 +3,7 @@
 // the licence check, the account's computers, consent, account links and update-file links. It listens on 127.0.0.1
 // under a base path and speaks the client's own vocabulary (the same StringTable paths and field names, the same
 // request bodies). Its licence check always refuses; it issues no pass.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -280,7 +281,7 @@ public sealed class LicenseServer : IDisposable
         {
             string id = JsonSerializer.Deserialize<WrappedValue<string>>(body)!.device_id;
             // One computer may be removed in 30 days.
-            if (RecentRemovals(account) >= 1) return (403, Error(StringTable.@in()), null);
+            if (RecentRemovals(account).Any()) return (403, Error(StringTable.@in()), null);
             if (account.Devices.Remove(id)) account.Removals.Add(DateTimeOffset.UtcNow);
             return (200, "{}", null);
         }
@@ -306,7 +307,7 @@ public sealed class LicenseServer : IDisposable
         }
 
         return path.StartsWith(StringTable.iM(), StringComparison.Ordinal)
-            ? (200, JsonSerializer.Serialize(account.Removals.Where(r => r > DateTimeOffset.UtcNow.AddDays(-30)).Select(r => r.ToString("O"))), null)
+            ? (200, JsonSerializer.Serialize(RecentRemovals(account).Select(r => r.ToString("O"))), null)
             : (404, null, null);
     }
 
@@ -330,7 +331,7 @@ public sealed class LicenseServer : IDisposable
             : (404, null, null);
     }
 
-    private int RecentRemovals(Account account) => account.Removals.Count(r => r > DateTimeOffset.UtcNow.AddDays(-30));
+    private static IEnumerable<DateTimeOffset> RecentRemovals(Account account) => account.Removals.Where(r => r > DateTimeOffset.UtcNow.AddDays(-30));
 
     private static void SendCode(Account account, string type)
     {
@@ -343,8 +344,8 @@ public sealed class LicenseServer : IDisposable
     {
         var claims = new Dictionary<string, object> { [StringTable.GetString262()] = email };
         if (password) claims[StringTable.GetString867()] = true;
-        string access = "e30." + Base64Url(JsonSerializer.SerializeToUtf8Bytes(claims)) + "." + Base64Url(RandomNumberGenerator.GetBytes(16));
-        string refresh = Base64Url(RandomNumberGenerator.GetBytes(24));
+        string access = "e30." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims)) + "." + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+        string refresh = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
         _accessTokens[access] = email;
         _refreshTokens[refresh] = email;
         return JsonSerializer.Serialize(new Dictionary<string, string> { [StringTable.GetString356()] = access, [StringTable.GetString357()] = refresh });
@@ -373,6 +374,4 @@ public sealed class LicenseServer : IDisposable
     private static string Error(string code) => JsonSerializer.Serialize(new Dictionary<string, string> { [StringTable.GetString327()] = code });
 
     private static string Json(bool value) => value ? "true" : "false";
-
-    private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
