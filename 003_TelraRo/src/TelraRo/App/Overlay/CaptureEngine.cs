@@ -21,7 +21,6 @@ internal sealed class CaptureEngine : IAsyncDisposable
     private readonly Settings settings;
     private readonly Action<LogEntry> log;
     private readonly Func<OutlineManager?> outline;
-    private readonly PersistentCounter? usage;
     private readonly Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
     private readonly TableCapture capture;
     private readonly DispatcherTimer scan;
@@ -34,7 +33,6 @@ internal sealed class CaptureEngine : IAsyncDisposable
         this.settings = settings;
         this.log = log;
         this.outline = outline;
-        this.usage = usage;
         capture = new TableCapture(() => settings.PythonPath, ScriptPath, () => settings.OutputDirectory,
             () => settings.RecordBigOmahaAsPlo4, () => settings.WriteEvCashoutLines,
             ((App)System.Windows.Application.Current).License.FetchLicenseKeysAsync);
