@@ -17,7 +17,6 @@ public sealed class TableCapture : IDisposable
 {
     private readonly Func<string?> helper;
     private readonly Func<string?> script;
-    private readonly Func<string> output;
     private readonly Func<bool> bigOmahaAsPlo4;
     private readonly Func<bool> winnings;
     private readonly Func<Task<IReadOnlyDictionary<string, string>?>>? bundle;
@@ -32,7 +31,6 @@ public sealed class TableCapture : IDisposable
     {
         this.helper = helper;
         this.script = script;
-        this.output = output;
         this.bigOmahaAsPlo4 = bigOmahaAsPlo4;
         this.winnings = winnings;
         this.bundle = bundle;
