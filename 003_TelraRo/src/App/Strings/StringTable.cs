@@ -14,7 +14,6 @@ public static class StringTable
     public static string StringAt41() => nameof(StringAt41);
     public static string StringAt42() => nameof(StringAt42);
     public static string StringAt43() => nameof(StringAt43);
-    public static string StringAt47() => nameof(StringAt47);
     public static string StringAt57() => nameof(StringAt57);
     public static string StringAt58() => nameof(StringAt58);
     public static string StringAt59() => nameof(StringAt59);
@@ -246,7 +245,6 @@ public static class StringTable
     public static string StringAt462() => nameof(StringAt462);
     public static string StringAt463() => nameof(StringAt463);
     public static string StringAt464() => nameof(StringAt464);
-    public static string StringAt465() => nameof(StringAt465);
     public static string StringAt466() => nameof(StringAt466);
     public static string StringAt467() => nameof(StringAt467);
     public static string StringAt468() => nameof(StringAt468);
