@@ -1,6 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
