@@ -761,8 +761,7 @@ public partial class SignInWindow : Window
     {
         var signedIn = _license.HasRefreshToken();
 
-        BuyLine.Visibility = Vis(_step == SignInStep.SignIn2
-            && (signedIn || !_license.HasRefreshToken()));
+        BuyLine.Visibility = Vis(_step == SignInStep.SignIn2);
 
         var failed = signedIn && CardFailed;
         var entitled = _license.Entitled;
