@@ -46,13 +46,33 @@ namespace TelraRo.Setup
                 && !ext.Equals(".dll", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static void CopyAll(string from, string to)
+        static void CopyAll(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (var f in Directory.GetFiles(from))
                 File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
             foreach (var d in Directory.GetDirectories(from))
                 CopyAll(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        // Only entries that IsUserData accepts are copied. "backup" is created only
+        // when at least one is found, so later Directory.Exists(backup) also means
+        // "something was saved".
+        internal static void SaveUserData(string installDir, string backup)
+        {
+            foreach (string entry in Directory.GetFileSystemEntries(installDir).Where(IsUserData))
+            {
+                string dest = Path.Combine(backup, Path.GetFileName(entry));
+                if (Directory.Exists(entry))
+                {
+                    CopyAll(entry, dest);
+                }
+                else
+                {
+                    Directory.CreateDirectory(backup);
+                    File.Copy(entry, dest, true);
+                }
+            }
         }
 
         // Put the saved files back. Returns false if anything could not be put
@@ -112,24 +132,7 @@ namespace TelraRo.Setup
 
                 // 1. Set the saved files aside, out of the installer's way.
                 if (hadInstall)
-                {
-                    // Only entries that IsUserData accepts are copied. "backup" is created only
-                    // when at least one is found, so later Directory.Exists(backup) also means
-                    // "something was saved".
-                    foreach (string entry in Directory.GetFileSystemEntries(InstallDir).Where(IsUserData))
-                    {
-                        string dest = Path.Combine(backup, Path.GetFileName(entry));
-                        if (Directory.Exists(entry))
-                        {
-                            CopyAll(entry, dest);
-                        }
-                        else
-                        {
-                            Directory.CreateDirectory(backup);
-                            File.Copy(entry, dest, true);
-                        }
-                    }
-                }
+                    SaveUserData(InstallDir, backup);
 
                 // 2. Take the installer that is built into this very file.
                 using (var bundled = Assembly

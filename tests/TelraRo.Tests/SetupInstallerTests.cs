@@ -29,12 +29,7 @@ public class SetupInstallerTests
             .Select(Path.GetFileName).OrderBy(n => n).ToArray();
         Assert.Equal(new[] { "account", "settings.json" }, saved);
 
-        foreach (string entry in Directory.GetFileSystemEntries(install).Where(Installer.IsUserData))
-        {
-            string dest = Path.Combine(backup, Path.GetFileName(entry));
-            if (Directory.Exists(entry)) Installer.CopyAll(entry, dest);
-            else File.Copy(entry, dest);
-        }
+        Installer.SaveUserData(install, backup);
 
         // The fresh install wipes the folder and places its own settings file.
         Directory.Delete(install, true);
