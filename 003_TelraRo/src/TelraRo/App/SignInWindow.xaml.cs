@@ -761,7 +761,8 @@ public partial class SignInWindow : Window
     {
         var signedIn = _license.HasRefreshToken();
 
-        BuyLine.Visibility = Vis(_step == SignInStep.SignIn2);
+        BuyLine.Visibility = Vis(_step == SignInStep.SignIn2
+            && (signedIn || !_license.HasRefreshToken()));
 
         var failed = signedIn && CardFailed;
         var entitled = _license.Entitled;
