@@ -8,36 +8,14 @@ using Models;
 using TelraRo.App.Overlay;
 using TelraRo.Core.Model;
 using TelraRo.Tests.Tracking;
+using static TelraRo.Tests.Tracking.HandScript;
+using static TelraRo.Tests.TestFiles;
 using Xunit;
 
 namespace TelraRo.Tests;
 
 public class CaptureTests
 {
-    static string RepoFile(string relative)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "TelraRo.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, relative);
-    }
-
-    // Alice wins a showdown (+3), then Bob steals the blinds (-1 for Alice, the hero).
-    static HandScript TwoHands() => new HandScript().Table(100, (0, "Alice", 10000), (1, "Bob", 10000))
-        .Start(123456789012, 0).Blind(0, 2, 50, 9950).Blind(1, 4, 100, 9900).Deal([11, 24], 0, 1)
-        .Act(0, 256, 50, 100, 9900).Act(1, 64, 0, 0, 9900)
-        .Board(3, 18, 34).Act(1, 64, 0, 0, 9900).Act(0, 64, 0, 0, 9900).Board(48).Board(7)
-        .Act(1, 128, 200, 200, 9700).Act(0, 256, 200, 200, 9700)
-        .Show((0, [11, 24]), (1, [26, 40])).End([(0, 10300), (1, 9700)], (0, 600))
-        .Start(123456789013, 1).Blind(1, 2, 50, 9650).Blind(0, 4, 100, 10200).Deal([0, 14], 0, 1)
-        .Act(1, 512, 250, 300, 9400).Act(0, 1024, 0, 0, 10200).End([(0, 10200), (1, 9800)], (1, 200));
-
-    static string NewDir()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "telraro-capture-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void The_helpers_hands_become_one_file_each_in_the_output_folder_with_the_tables_tally_and_profit()
     {

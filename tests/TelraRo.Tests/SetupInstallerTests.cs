@@ -1,17 +1,11 @@
 using TelraRo.Setup;
 using Xunit;
+using static TelraRo.Tests.TestFiles;
 
 namespace TelraRo.Tests;
 
 public class SetupInstallerTests
 {
-    static string NewDir()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "telraro-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void Reinstall_keeps_user_files_and_never_overwrites_what_the_install_placed()
     {

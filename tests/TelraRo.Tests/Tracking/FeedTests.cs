@@ -7,36 +7,17 @@ using TelraRo.Feed;
 using Xunit;
 using static Localization.StringTable;
 using static TelraRo.Tests.Tracking.HandScript;
+using static TelraRo.Tests.TestFiles;
 
 namespace TelraRo.Tests.Tracking;
 
 public class FeedTests
 {
-    static string RepoFile(string relative)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "TelraRo.sln"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, relative);
-    }
-
     [Fact]
     public void Helper_events_become_hand_histories_with_the_right_winner_pot_and_board()
     {
-        int[] aliceCards = [11, 24], bobCards = [26, 40], board = [3, 18, 34, 48, 7];
-        var script = new HandScript().Table(100, (0, "Alice", 10000), (1, "Bob", 10000))
-            // Alice's pair of the top rank holds at the showdown.
-            .Start(123456789012, 0).Blind(0, 2, 50, 9950).Blind(1, 4, 100, 9900).Deal(aliceCards, 0, 1)
-            .Act(0, 256, 50, 100, 9900).Act(1, 64, 0, 0, 9900)
-            .Board(board[..3]).Act(1, 64, 0, 0, 9900).Act(0, 64, 0, 0, 9900).Board(board[3]).Board(board[4])
-            .Act(1, 128, 200, 200, 9700).Act(0, 256, 200, 200, 9700)
-            .Show((0, aliceCards), (1, bobCards)).End([(0, 10300), (1, 9700)], (0, 600))
-            // Bob raises, Alice folds: Bob wins the blinds and gets his raise back.
-            .Start(123456789013, 1).Blind(1, 2, 50, 9650).Blind(0, 4, 100, 10200).Deal([0, 14], 0, 1)
-            .Act(1, 512, 250, 300, 9400).Act(0, 1024, 0, 0, 10200).End([(0, 10200), (1, 9800)], (1, 200));
-        string dir = Path.Combine(Path.GetTempPath(), "telraro-feed-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        string events = Path.Combine(dir, "events.jsonl");
-        File.WriteAllLines(events, script.Lines(1));
+        string dir = NewDir(), events = Path.Combine(dir, "events.jsonl");
+        File.WriteAllLines(events, TwoHands().Lines(1));
 
         var received = new BlockingCollection<EntityBase>();
         var logs = new ConcurrentQueue<string>();
@@ -58,9 +39,9 @@ public class FeedTests
 
         string showdown = HandHistoryFormatter.FormatHand(rounds[0]);
         Assert.Equal(6m, rounds[0].TotalPot);
-        Assert.Contains($"{GetString141()}1{GetString112()}Alice{GetString24()}{GetString179()} {GetString180()}{GetString24()}{GetString186()}{string.Join(' ', Cards(aliceCards))}{GetString187()}", showdown);
-        Assert.Contains($"{GetString141()}2{GetString112()}Bob{GetString24()}{GetString181()}{GetString24()}{GetString186()}{string.Join(' ', Cards(bobCards))}{GetString189()}", showdown);
-        Assert.Contains(GetString178() + string.Join(' ', Cards(board)) + GetString159(), showdown);
+        Assert.Contains($"{GetString141()}1{GetString112()}Alice{GetString24()}{GetString179()} {GetString180()}{GetString24()}{GetString186()}{string.Join(' ', Cards(AliceCards))}{GetString187()}", showdown);
+        Assert.Contains($"{GetString141()}2{GetString112()}Bob{GetString24()}{GetString181()}{GetString24()}{GetString186()}{string.Join(' ', Cards(BobCards))}{GetString189()}", showdown);
+        Assert.Contains(GetString178() + string.Join(' ', Cards(TwoHandsBoard)) + GetString159(), showdown);
         Assert.Equal(3m, RoundNetCalculator.ComputeNet(rounds[0]));
 
         string preflop = HandHistoryFormatter.FormatHand(rounds[1]);

@@ -13,6 +13,18 @@ sealed class HandScript
 {
     readonly List<(string Type, Dictionary<string, object> Payload)> messages = new();
 
+    internal static readonly int[] AliceCards = [11, 24], BobCards = [26, 40], TwoHandsBoard = [3, 18, 34, 48, 7];
+
+    /// <summary>Alice's pair of the top rank holds at the showdown (+3); then Bob raises, Alice folds (-1 for Alice, the hero).</summary>
+    internal static HandScript TwoHands() => new HandScript().Table(100, (0, "Alice", 10000), (1, "Bob", 10000))
+        .Start(123456789012, 0).Blind(0, 2, 50, 9950).Blind(1, 4, 100, 9900).Deal(AliceCards, 0, 1)
+        .Act(0, 256, 50, 100, 9900).Act(1, 64, 0, 0, 9900)
+        .Board(TwoHandsBoard[..3]).Act(1, 64, 0, 0, 9900).Act(0, 64, 0, 0, 9900).Board(TwoHandsBoard[3]).Board(TwoHandsBoard[4])
+        .Act(1, 128, 200, 200, 9700).Act(0, 256, 200, 200, 9700)
+        .Show((0, AliceCards), (1, BobCards)).End([(0, 10300), (1, 9700)], (0, 600))
+        .Start(123456789013, 1).Blind(1, 2, 50, 9650).Blind(0, 4, 100, 10200).Deal([0, 14], 0, 1)
+        .Act(1, 512, 250, 300, 9400).Act(0, 1024, 0, 0, 10200).End([(0, 10200), (1, 9800)], (1, 200));
+
     internal static Dictionary<string, object> D(params object[] pairs)
     {
         var map = new Dictionary<string, object>();
