@@ -75,7 +75,7 @@ internal sealed partial class ForegroundWatcher : IDisposable
         bool hovered = _wasHovered ? IsCursorOverTableOrHud(bounds) : IsCursorOverTable(bounds);
         bool show = foreground || hovered;
         // An outline the manager dropped (style change, HUD closed) is asked for again.
-        if (show && (!_outlineShown || _outlineHandle == IntPtr.Zero))
+        if (show && (!_outlineShown || !WindowActivator.IsWindow(_outlineHandle)))
             _outlineHandle = _outlines.Attach(_tableHandle, _table.a(), this);
         else if (!show && _outlineShown)
             DetachOutline();
