@@ -1,3 +1,4 @@
+using App.Tracking;
 using Licensing;
 using Localization;
 using TelraRo.Core.Engine;
@@ -19,6 +20,7 @@ public class SettingsTests
         settings.SprFor("Table 2").Scale = 1.5;
         settings.SaveOn(StringTable.GetString657(), "Table 2", true);
         settings.Keybinds.Add(new Keybind { Name = "Fold", Vk = 0x46, Mods = Keybind.Ctrl, HasSpot = true, X = 0.25, Y = 0.75 });
+        settings.AccountHeroes["Player@Example.com"] = "Hero";
         settings.SaveTo(path);
 
         Settings loaded = Settings.LoadFrom(path);
@@ -31,10 +33,25 @@ public class SettingsTests
         Assert.Equal(0.5, loaded.PotOddsFor("table 1").Y);
         Keybind fold = loaded.Keybinds.Last();
         Assert.Equal(("Fold", true, 0.75), (fold.Name, fold.IsReady, fold.Y));
+        Assert.Equal("Hero", loaded.AccountHeroes["player@example.com"]);
 
         File.WriteAllText(path, "{ not json");
         Assert.Equal(StringTable.GetString198(), Settings.LoadFrom(path).CurrencySymbol);
         Assert.True(File.Exists(path + StringTable.GetString659()));
+    }
+
+    [Fact]
+    public void Usage_counters_share_one_file_and_a_flush_that_cannot_read_it_keeps_the_others()
+    {
+        string path = Path.Combine(TestFiles.NewDir(), "usage.json");
+        using (var first = PersistentCounter.OpenWithDelay("first", path, TimeSpan.FromHours(1))) first.RecordHit();
+        var second = PersistentCounter.OpenWithDelay("second", path, TimeSpan.FromHours(1));
+        second.RecordMiss();
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) second.Flush();
+        second.Dispose();
+
+        Assert.Equal(1, PersistentCounter.OpenWithDelay("FIRST ", path, TimeSpan.FromHours(1)).GetHits());
+        Assert.Equal(1, PersistentCounter.OpenWithDelay("second", path, TimeSpan.FromHours(1)).GetMisses());
     }
 
     [Fact]

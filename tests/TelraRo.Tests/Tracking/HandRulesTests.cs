@@ -115,6 +115,15 @@ public class HandRulesTests
     }
 
     [Fact]
+    public void Of_two_copies_of_a_table_the_enabled_running_one_stays_shown()
+    {
+        var running = new TableSettings { Title = "Main~2", Enabled = true, Running = true };
+        var stopped = new TableSettings { Title = "Main" };
+
+        Assert.Equal(["Main"], HandGrouper.CollectShownNames([stopped, running], [], _ => 1));
+    }
+
+    [Fact]
     public void A_stray_hand_event_with_no_hand_open_is_refused()
     {
         var processor = new HandProcessor();

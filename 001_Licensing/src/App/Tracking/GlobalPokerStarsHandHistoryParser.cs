@@ -59,7 +59,7 @@ public static class HandGrouper {
 		var names = new HashSet<string>();
 
 		foreach (var group in tables.GroupBy(t => (FindRoot(groups, keyOf(t)), StripSuffix(t.Title))))
-			foreach (var table in group.OrderBy(t => t.GetEnabled()).ThenBy(t => t.Running)
+			foreach (var table in group.OrderByDescending(t => t.GetEnabled()).ThenByDescending(t => t.Running)
 				.ThenByDescending(t => shown?.Contains(t.Title) ?? false)
 				.ThenByDescending(t => t.GetCreatedAt())
 				.ThenBy(t => t.Title, StringComparer.Ordinal)

@@ -20,7 +20,7 @@ namespace App.Tracking {
         else if (entryTotal != 0L) {
           // With requireEntry set, a client winning more than its own entry total voids the whole
           // allocation. Clients with a zero entry total are skipped rather than rejected.
-          if (amount > entryTotal) return null;
+          if (allocation.GetValueOrDefault(key: clientId) + amount > entryTotal) return null;
           allocation[clientId] = allocation.GetValueOrDefault(key: clientId) + amount;
         }
       }

@@ -132,7 +132,7 @@ public sealed class PersistentCounter : IDisposable
                 // Read, modify and write under one static lock, so the other keys' sections in the
                 // shared file are kept. Two counters saving at once cannot lose each other's
                 // entries.
-                Dictionary<string, CounterState> file = ReadAll(_path);
+                Dictionary<string, CounterState> file = ReadAll(_path, forWrite: true);
                 file[_section] = snapshot;
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
                 string tmp = _path + StringTable.GetString87();
@@ -155,8 +155,10 @@ public sealed class PersistentCounter : IDisposable
         Timer timer;
         lock (_lock)
         {
-            // A second Dispose returns here and does not flush again.
+            // A second Dispose returns here and does not flush again. Set before the timer is
+            // taken, so a Record from now on is ignored and makes no new timer.
             if (_stopped) return;
+            _stopped = true;
             timer = _timer;
             _timer = null;
         }
@@ -164,20 +166,18 @@ public sealed class PersistentCounter : IDisposable
         // may still flush alongside; FileLock keeps the file writes apart.
         timer?.Dispose();
         Flush();
-        // Set only after the final flush, so any later Record is ignored.
-        lock (_lock) _stopped = true;
     }
 
-    private static Dictionary<string, CounterState> ReadAll(string path)
+    private static Dictionary<string, CounterState> ReadAll(string path, bool forWrite = false)
     {
         try
         {
             if (File.Exists(path))
                 return JsonSerializer.Deserialize<Dictionary<string, CounterState>>(File.ReadAllText(path)) ?? new();
         }
-        catch { }
-        // Any read or parse error yields an empty map. A later Flush then rewrites the file with
-        // only the sections known at that time.
+        catch (Exception e) when (!forWrite || e is JsonException) { }
+        // A parse error yields an empty map, and so does a read error outside a Flush. A Flush
+        // that cannot read the file throws instead, so it does not overwrite the other sections.
         return new();
     }
 

@@ -32,6 +32,7 @@ public sealed class Settings
     public bool SetupDone { get; set; }
 
     /// <summary>Per-account remembered heroes, keyed case-insensitively.</summary>
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public System.Collections.Generic.Dictionary<string, string> AccountHeroes { get; set; }
         = new(System.StringComparer.OrdinalIgnoreCase);
 
