@@ -9,7 +9,8 @@ public partial class App
     void OnDispatcherUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         // Marking every dispatcher exception as handled keeps the app running instead of letting
-        // WPF end the process.
+        // WPF end the process; the exception is logged first.
+        Input.Logger.Log(e.Exception.ToString());
         e.Handled = true;
     }
 

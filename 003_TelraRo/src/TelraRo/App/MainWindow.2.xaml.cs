@@ -27,7 +27,8 @@ namespace TelraRo.App
                 ? StringTable.StringAt91()
                 : StringTable.StringAt92();
             var open = enabled && !_settings.TurnAlertCollapsed;
-            var visible = TurnAlertGroup.Visibility == Visibility.Visible;
+            // A group still fading out counts as hidden, so opening it again runs the open.
+            var visible = TurnAlertGroup.Visibility == Visibility.Visible && !_turnHiding;
             // Nothing to do when the group already matches the wanted state, so repeated calls
             // don't restart the animation.
             if (open == visible) return;
@@ -35,6 +36,7 @@ namespace TelraRo.App
             // Each call takes a fresh token; a hide animation that finishes after a newer call
             // sees a stale token and leaves the group alone.
             var token = ++_turnAnim;
+            _turnHiding = !open && animate;
             // Clearing the held animations first lets the local values set below take effect; an
             // animated property otherwise keeps its animated value.
             TurnAlertScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);

@@ -126,7 +126,9 @@ public partial class MainWindow : Window
 			return;
 		}
 		ShowComputersMessage(StringTable.StringAt461());
+		_computersBusy = true;
 		string message = await license.RemoveDeviceAsync(row.Id);
+		_computersBusy = false;
 		// An empty message means success; the reloaded list then reports the removed name.
 		await LoadComputersAsync((message.Length == 0) ? (row.Name + StringTable.StringAt462()) : message);
 	}
@@ -244,6 +246,9 @@ public partial class MainWindow : Window
 			catch
 			{
 			}
+			// The engine has stopped, so the hands written while stopping are counted before the
+			// counter's last write.
+			_usage?.Dispose();
 			// Queued on the dispatcher rather than called directly, so Close runs after this
 			// handler has returned.
 			Dispatcher.BeginInvoke(new Action(Close));

@@ -910,9 +910,9 @@ public partial class SignInWindow : Window
             // The deadline is a backstop: a window that never renders a frame
             // must not strand the sign-in.
             await System.Threading.Tasks.Task.WhenAny(ready.Task, System.Threading.Tasks.Task.Delay(500));
-            // Closed while waiting for the splash: it is dismissed here, because OnClosed only
-            // dismisses a splash after a close without success.
-            if (_closed) { Splash.Dismiss(); Splash = null; return; }
+            // Closed while waiting for the splash: a close without success has had OnClosed dismiss
+            // it already, so only a splash still held is dismissed here.
+            if (_closed) { Splash?.Dismiss(); Splash = null; return; }
         }
 
         DialogResult = true;

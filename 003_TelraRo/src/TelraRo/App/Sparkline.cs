@@ -125,6 +125,10 @@ public sealed class Sparkline : FrameworkElement
 		{
 			Info();
 		}
+		else
+		{
+			_pop.IsOpen = false;
+		}
 	}
 
 	/// <summary>
