@@ -127,7 +127,7 @@ public sealed class Sparkline : FrameworkElement
 		}
 		else
 		{
-			_pop.IsOpen = false;
+			Hide();
 		}
 	}
 
