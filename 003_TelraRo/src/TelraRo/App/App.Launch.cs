@@ -80,7 +80,7 @@ public partial class App
         if (_launchUpdateAsked)
             return;
         _launchUpdateAsked = true;
-        if (UpdateCoordinator.CreateLaunchUpdateSource(StatusForName) is not { } source)
+        if (UpdateCoordinator.CreateLaunchUpdateSource(StoredPass) is not { } source)
             return;
         _launchUpdate = new Licensing.LaunchUpdater(source);
         _launchUpdate.EnsureCheckStarted();

@@ -51,7 +51,7 @@ public partial class App
             // If the assembly has no version, 0.0.0 is used, which should make any minimum-version
             // gate apply.
             var installed = typeof(App).Assembly.GetName().Version ?? new Version(0, 0, 0);
-            return UpdateCoordinator.EvaluateMinimumGateAsync(CurrentUserName, installed);
+            return UpdateCoordinator.EvaluateMinimumGateAsync(StoredPass, installed);
         }
 
         public void CloseLeftovers()
@@ -85,6 +85,6 @@ public partial class App
             _app.Shutdown();
         }
 
-        string? CurrentUserName() => _license.Record()?.Pass;
+        string? StoredPass() => _license.Record()?.Pass;
     }
 }

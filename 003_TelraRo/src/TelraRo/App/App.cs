@@ -44,7 +44,7 @@ public partial class App : Application
         if (_fromLogo)
             ShowLogoSplash();
 
-        UpdateCoordinator.StartUpdatePolling(() => Settings.Load().AutoUpdate, StatusForName);
+        UpdateCoordinator.StartUpdatePolling(() => Settings.Load().AutoUpdate, StoredPass);
         await Start();
     }
 
@@ -163,7 +163,7 @@ public partial class App : Application
             ShowWindow(new WindowInteropHelper(window).Handle, 9);
     }
 
-    string? StatusForName() => _license?.Record()?.Pass;
+    string? StoredPass() => _license?.Record()?.Pass;
 
     string? Token() => _license?.AccessToken();
 
@@ -171,6 +171,4 @@ public partial class App : Application
     {
         Dispatcher.BeginInvoke(RecoverAccess);
     }
-
-    string? Status() => _license?.Record()?.Pass;
 }
