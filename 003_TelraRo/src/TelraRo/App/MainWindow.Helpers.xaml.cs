@@ -73,11 +73,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private void BeginUiUpdate(int p)
+    private void ShowDownloadProgress(int percent)
     {
         // BeginInvoke queues the refresh on the UI thread, so this may be called from a background
         // thread; the lambda captures the count for the queued call.
-        Dispatcher.BeginInvoke(new Action(() => UpdateBarText.Text = $"Downloading the update… {p}%"));
+        Dispatcher.BeginInvoke(new Action(() => UpdateBarText.Text = $"Downloading the update… {percent}%"));
     }
 
     private void OnWindowStateChanged(object? sender, EventArgs e)

@@ -65,7 +65,7 @@ namespace TelraRo.App
 
             // On success, _updating stays set, so no further update can start. Only the failure
             // path clears it and refreshes.
-            if (await UpdateCoordinator.DownloadAndApplyAsync(BeginUiUpdate)) return;
+            if (await UpdateCoordinator.DownloadAndApplyAsync(ShowDownloadProgress)) return;
 
             _updating = false;
             _updateFailed = true;
@@ -120,7 +120,7 @@ namespace Input
         /// <summary>Map a WPF mouse button to the code a binding stores.</summary>
         public static int ToVirtualKey(MouseButton b) => b switch
         {
-            MouseButton.Middle => 4,
+            MouseButton.Middle => Keybind.MouseMiddle,
             MouseButton.XButton1 => Keybind.FromXButton(1),
             MouseButton.XButton2 => Keybind.FromXButton(2),
             _ => Keybind.FromXButton(0),
