@@ -22,7 +22,7 @@ public partial class App
             // A visible sign-in, update, close-confirm or setup window is brought forward ahead of
             // the main window. The last one in the list is taken as the newest.
             var target = windows.LastOrDefault(w => w is SignInWindow or UpdateDialog
-                or ConfirmCloseDialog or SetupWindow) ?? (Window?)main;
+                or ConfirmCloseDialog or SetupWindow) ?? main;
             if (target is null)
                 return;
 

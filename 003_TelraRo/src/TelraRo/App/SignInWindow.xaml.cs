@@ -206,7 +206,7 @@ public partial class SignInWindow : Window
         // topmost bad field in form order.
         var firstBad = emailOk && codeOk && passOk && confirmOk
             ? null
-            : !emailOk ? (FrameworkElement)EmailBox
+            : !emailOk ? EmailBox
             : !codeOk ? CodeBox
             : !passOk ? PasswordBox
             : (FrameworkElement)ConfirmBox;
