@@ -359,16 +359,16 @@ namespace Input
                 using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(8));
                 var (f, floor) = await client.FetchContentAsync(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
                 // Without a fetched floor, rt stays null and the lock check below is skipped.
-                var rt = f ? w.A(floor) : null;
-                var rule = w.B(null);
+                var rt = f ? MinimumVersionPolicy.ParseFloor(floor) : null;
+                var rule = MinimumVersionPolicy.LoadMemory(null);
                 var td = DateTimeOffset.UtcNow;
-                TelraRo.Core.Licensing.MinimumGate mg = w.A(p, rt, f, rule, td, out TelraRo.Core.Licensing.MinimumMemory ns);
+                TelraRo.Core.Licensing.MinimumGate mg = MinimumVersionPolicy.Evaluate(p, rt, f, rule, td, out TelraRo.Core.Licensing.MinimumMemory ns);
                 // A lock that no installable build can lift would leave the user stuck, so it must
                 // be backed by a real update.
                 if (mg == TelraRo.Core.Licensing.MinimumGate.Locked && f)
                 {
                     var u = await manager.CheckForUpdatesAsync();
-                    var v = u is null ? null : w.a(u.TargetFullRelease.Version.ToString());
+                    var v = u is null ? null : MinimumVersionPolicy.ParseVersion(u.TargetFullRelease.Version.ToString());
                     // The offered build must reach the floor; a missing, unparseable or lower
                     // version downgrades to Normal.
                     if (u is null || v is null || v < rt) return TelraRo.Core.Licensing.MinimumGate.Normal;
@@ -376,7 +376,7 @@ namespace Input
                 }
                 // Stored only when the result differs from what was loaded, which avoids a
                 // needless write.
-                if (!Equals(ns, rule)) w.A(ns, null);
+                if (!Equals(ns, rule)) MinimumVersionPolicy.SaveMemory(ns, null);
                 gate = mg;
             }
             catch { gate = TelraRo.Core.Licensing.MinimumGate.Normal; }

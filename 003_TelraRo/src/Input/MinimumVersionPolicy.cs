@@ -9,19 +9,19 @@ namespace Input;
 /// The minimum-version policy: the floor published on the feed locks out any build below it. The
 /// last floor is remembered, so going offline does not lift it.
 /// </summary>
-internal static class w
+internal static class MinimumVersionPolicy
 {
     private const string MemoryFileName = "minimum-version.json";
 
     /// <summary>The floor from the feed's floor file: its first non-empty line, as a version.</summary>
-    public static Version? A(string? floorText) =>
-        a(floorText?.Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.Length > 0));
+    public static Version? ParseFloor(string? floorText) =>
+        ParseVersion(floorText?.Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.Length > 0));
 
     /// <summary>
     /// A version such as 1.4, v1.4.2 or 1.4.2-beta.1, with missing parts as 0 so that it compares
     /// equal to the four-part assembly version; null when it cannot be read.
     /// </summary>
-    public static Version? a(string? text)
+    public static Version? ParseVersion(string? text)
     {
         text = text?.Trim().TrimStart('v', 'V');
         if (string.IsNullOrEmpty(text))
@@ -40,7 +40,7 @@ internal static class w
     /// Locked when the installed build is below the floor. A fetched answer replaces the memory (a
     /// feed without a floor clears it); without one the remembered floor applies.
     /// </summary>
-    public static MinimumGate A(Version installed, Version? floor, bool fetched, MinimumMemory rule,
+    public static MinimumGate Evaluate(Version installed, Version? floor, bool fetched, MinimumMemory rule,
         DateTimeOffset now, out MinimumMemory next)
     {
         if (fetched)
@@ -50,10 +50,10 @@ internal static class w
         return next.Floor is { } min && Normalize(installed) < min ? MinimumGate.Locked : MinimumGate.Normal;
     }
 
-    private static Version Normalize(Version v) => a(v.ToString()) ?? v;
+    private static Version Normalize(Version v) => ParseVersion(v.ToString()) ?? v;
 
     /// <summary>The remembered floor, or none when the file is missing or unreadable.</summary>
-    public static MinimumMemory B(string? path)
+    public static MinimumMemory LoadMemory(string? path)
     {
         try
         {
@@ -66,7 +66,7 @@ internal static class w
     }
 
     /// <summary>Saves the memory; a failed write only loses what is remembered for offline starts.</summary>
-    public static void A(MinimumMemory memory, string? path)
+    public static void SaveMemory(MinimumMemory memory, string? path)
     {
         try
         {
