@@ -72,7 +72,7 @@ sealed class FileDownloader : IFileDownloader
         }
         catch( Exception ex )
         {
-            Logger.Log( string.Concat( StringTable.StringAt432(), ex.Message ) );
+            Logger.WriteLog( string.Concat( StringTable.StringAt432(), ex.Message ) );
         }
 
         throw new IOException( StringTable.StringAt433() );

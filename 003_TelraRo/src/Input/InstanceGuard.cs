@@ -48,7 +48,7 @@ namespace Input
 			}
 			catch (Exception ex)
 			{
-				Logger.A(StringTable.StringAt312() + ex.Message);
+				Logger.WriteLog(StringTable.StringAt312() + ex.Message);
 			}
 		}
 

@@ -21,12 +21,6 @@ internal static class Logger
         if (!isLogEnabled || _failed) return; try { (_writer ??= OpenLog()).WriteLine($"{Clock.Elapsed.TotalMilliseconds.ToString(StringTable.StringAt123()),10}{StringTable.StringAt223()}{p}"); } catch { _failed = true; CloseLog(); }
     }
 
-    // The names the callers use for the same write.
-    public static void A(string p) => WriteLog(p);
-    public static void Log(string p) => WriteLog(p);
-    public static void Warn(string p) => WriteLog(p);
-    public static void Write(string p) => WriteLog(p);
-
     public static void CloseLog()
     {
         // Errors on dispose are swallowed so that closing never throws back into the failing
@@ -39,7 +33,7 @@ internal static class Logger
         var dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringTable.StringAt170()); System.IO.Directory.CreateDirectory(dir);
         var path = System.IO.Path.Combine(dir, StringTable.StringAt224()); var size = System.IO.File.Exists(path) ? new System.IO.FileInfo(path).Length : 0;
         // ReadWrite sharing lets the file be read while the app is still writing to it.
-        var writer = new System.IO.StreamWriter(new System.IO.FileStream(path, size > 4_194_304 ? System.IO.FileMode.Create : System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite)) { AutoFlush = true };
+        var writer = new System.IO.StreamWriter(new System.IO.FileStream(path, size > MaxLogSize ? System.IO.FileMode.Create : System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite)) { AutoFlush = true };
         writer.WriteLine($"{StringTable.StringAt225()}{DateTime.Now.ToString(StringTable.StringAt226())}{StringTable.StringAt227()}"); return writer;
     }
 }

@@ -188,7 +188,7 @@ namespace Input
 			{
 				Failed = true;
 				_atlas = [];
-				Logger.A(StringTable.StringAt324() + e.Message);
+				Logger.WriteLog(StringTable.StringAt324() + e.Message);
 				_tsk.TrySetResult(false);
 			}
 		}

@@ -84,7 +84,7 @@ internal static class UninstallCleaner
                     {
                         // A shortcut that fails is only logged, so one locked or broken file does
                         // not stop the rest.
-                        Logger.Warn(StringTable.StringAt246() + exception.Message);
+                        Logger.WriteLog(StringTable.StringAt246() + exception.Message);
                     }
                 }
             }
@@ -93,7 +93,7 @@ internal static class UninstallCleaner
         {
             // Any failure in setup is logged and swallowed, so this method never throws to its
             // caller.
-            Logger.Warn(StringTable.StringAt247() + exception.Message);
+            Logger.WriteLog(StringTable.StringAt247() + exception.Message);
         }
     }
 
@@ -149,7 +149,7 @@ internal static class UninstallCleaner
                     }
                     catch (Exception exception)
                     {
-                        Logger.Warn(StringTable.StringAt252() + exception.Message);
+                        Logger.WriteLog(StringTable.StringAt252() + exception.Message);
                     }
                 }
             }
@@ -162,7 +162,7 @@ internal static class UninstallCleaner
         }
         catch (Exception exception)
         {
-            Logger.Warn(StringTable.StringAt254() + exception.Message);
+            Logger.WriteLog(StringTable.StringAt254() + exception.Message);
         }
     }
 

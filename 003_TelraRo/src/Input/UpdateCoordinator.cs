@@ -134,7 +134,7 @@ namespace Input
             }
             catch (Exception e)
             {
-                Logger.A(App.Strings.StringTable.StringAt525() + e.Message);
+                Logger.WriteLog(App.Strings.StringTable.StringAt525() + e.Message);
             }
         }
 
@@ -229,7 +229,7 @@ namespace Input
             }
             catch (Exception e)
             {
-                Logger.A(App.Strings.StringTable.StringAt403() + e.Message);
+                Logger.WriteLog(App.Strings.StringTable.StringAt403() + e.Message);
             }
         }
 

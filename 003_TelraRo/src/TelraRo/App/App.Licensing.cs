@@ -60,7 +60,7 @@ public partial class App
         }
         catch (Exception ex)
         {
-            Logger.Write(StringTable.StringAt410() + ex.Message);
+            Logger.WriteLog(StringTable.StringAt410() + ex.Message);
         }
     }
 }

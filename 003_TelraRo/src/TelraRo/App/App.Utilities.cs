@@ -10,7 +10,7 @@ public partial class App
     {
         // Marking every dispatcher exception as handled keeps the app running instead of letting
         // WPF end the process; the exception is logged first.
-        Input.Logger.Log(e.Exception.ToString());
+        Input.Logger.WriteLog(e.Exception.ToString());
         e.Handled = true;
     }
 

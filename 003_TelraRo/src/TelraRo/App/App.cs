@@ -77,7 +77,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            Logger.Write(StringTable.StringAt411() + ex.GetType().Name);
+            Logger.WriteLog(StringTable.StringAt411() + ex.GetType().Name);
             return false;
         }
     }

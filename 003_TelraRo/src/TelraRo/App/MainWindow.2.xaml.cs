@@ -236,7 +236,7 @@ namespace TelraRo.App
             try { (_engine ??= CreateEngine()).Start(); }
             catch (Exception ex)
             {
-                Logger.Write(StringTable.StringAt184() + ex);
+                Logger.WriteLog(StringTable.StringAt184() + ex);
                 Info(StringTable.StringAt185());
             }
             Refresh();

@@ -265,7 +265,7 @@ public partial class MainWindow : Window
 		}
 		catch (Exception exception)
 		{
-			Logger.Log(StringTable.StringAt464() + exception.Message);
+			Logger.WriteLog(StringTable.StringAt464() + exception.Message);
 		}
 		// The counter is disposed once the engine has stopped, so hands written while stopping still count.
 		(_engine?.StopAsync() ?? Task.CompletedTask).ContinueWith(_ => usage?.Dispose(), TaskScheduler.Default);
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
 		}
 		catch (Exception exception)
 		{
-			Logger.Log(StringTable.StringAt184() + exception);
+			Logger.WriteLog(StringTable.StringAt184() + exception);
 			Info(StringTable.StringAt185());
 		}
 		Refresh();

@@ -41,7 +41,7 @@ namespace TelraRo.App
             {
                 // The exception is logged and shown to the user, not rethrown. In an async void
                 // method it would otherwise escape to the dispatcher.
-                Logger.A(StringTable.StringAt184() + ex?.ToString());
+                Logger.WriteLog(StringTable.StringAt184() + ex?.ToString());
                 Info(StringTable.StringAt185());
             }
             finally

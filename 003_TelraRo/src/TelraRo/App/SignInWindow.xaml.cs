@@ -862,7 +862,7 @@ public partial class SignInWindow : Window
 
         bool offer = true;
         try { offer = await PassConsentAsync(freshSignIn: true); }
-        catch (System.Exception e) { Logger.Log(StringTable.StringAt481() + e.GetType().Name); }
+        catch (System.Exception e) { Logger.WriteLog(StringTable.StringAt481() + e.GetType().Name); }
         // The window may have closed while consent was being asked; nothing after this point may
         // touch it then.
         if (_closed) return;
@@ -884,7 +884,7 @@ public partial class SignInWindow : Window
             // A false result from the pre-hand-off work cancels the splash but still closes with
             // success; a throw is only logged and keeps the hand-off as it was.
             try { handOff &= await BeforeHandOff(); }
-            catch (System.Exception e) { Logger.Log(StringTable.StringAt483() + e.Message); }
+            catch (System.Exception e) { Logger.WriteLog(StringTable.StringAt483() + e.Message); }
             if (_closed) return;
         }
 

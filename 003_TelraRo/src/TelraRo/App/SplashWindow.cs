@@ -259,7 +259,7 @@ public partial class SplashWindow : Window
 			}
 			catch (Exception ex)
 			{
-				Logger.A(StringTable.StringAt326() + ex.Message);
+				Logger.WriteLog(StringTable.StringAt326() + ex.Message);
 			}
 		}
 	}
