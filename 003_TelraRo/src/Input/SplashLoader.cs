@@ -22,8 +22,8 @@ namespace Input
 		// How many frames past the latest requested one to keep decoded.
 		private const int ahead = 30;
 
-		private readonly TaskCompletionSource<bool> _tsk = new(TaskCreationOptions.RunContinuationsAsynchronously);
-		private readonly SemaphoreSlim _slm = new(0);
+		private readonly TaskCompletionSource<bool> _loaded = new(TaskCreationOptions.RunContinuationsAsynchronously);
+		private readonly SemaphoreSlim _wake = new(0);
 		private volatile bool _dispose;
 		private volatile int _latest;
 		private BitmapSource[] _atlas = [];
@@ -35,7 +35,7 @@ namespace Input
 		public int GridWidth { get; private set; }
 		public int GridHeight { get; private set; }
 		public bool Failed { get; private set; }
-		public Task<bool> LoadCompletion => _tsk.Task;
+		public Task<bool> LoadCompletion => _loaded.Task;
 
 		/// <summary>
 		/// Fire and forget: decodes the bundled stream on a background thread.
@@ -52,7 +52,7 @@ namespace Input
 			SampleData = [];
 			try
 			{
-				_slm.Release(); // wakes a decoder waiting for playback to catch up
+				_wake.Release(); // wakes a decoder waiting for playback to catch up
 			}
 			catch
 			{
@@ -63,12 +63,12 @@ namespace Input
 		/// Frame <paramref name="i"/> for playback, or the nearest decoded one before it while it is still being
 		/// decoded; null before any. Asking for a frame lets the decoder run up to ahead frames past it.
 		/// </summary>
-		public ImageSource avy(int i)
+		public ImageSource GetFrame(int i)
 		{
 			if (i > _latest)
 			{
 				_latest = i;
-				_slm.Release();
+				_wake.Release();
 			}
 
 			BitmapSource[] atlas = _atlas;
@@ -87,30 +87,30 @@ namespace Input
 		{
 			try
 			{
-				byte[] m;
+				byte[] data;
 				using (Stream s = System.Windows.Application.GetResourceStream(new(res)).Stream)
 				using (MemoryStream ms = new())
 				{
 					s.CopyTo(ms);
-					m = ms.ToArray();
+					data = ms.ToArray();
 				}
 
-				using BinaryReader v = new(new MemoryStream(m, false));
+				using BinaryReader reader = new(new MemoryStream(data, false));
 				// Magic and format version 2 are checked before any field is trusted.
-				if (new string(v.ReadChars(4)) != StringTable.StringAt321() || v.ReadInt32() != 2)
+				if (new string(reader.ReadChars(4)) != StringTable.StringAt321() || reader.ReadInt32() != 2)
 				{
 					throw new InvalidDataException(StringTable.StringAt322());
 				}
 
-				int rate = v.ReadInt32();
-				int frames = v.ReadInt32();
-				int viewX = v.ReadInt32();
-				int viewY = v.ReadInt32();
-				int viewW = v.ReadInt32();
-				int viewH = v.ReadInt32();
-				int cw = v.ReadInt32();
-				int ch = v.ReadInt32();
-				int cprLen = v.ReadInt32();
+				int rate = reader.ReadInt32();
+				int frames = reader.ReadInt32();
+				int viewX = reader.ReadInt32();
+				int viewY = reader.ReadInt32();
+				int viewW = reader.ReadInt32();
+				int viewH = reader.ReadInt32();
+				int cw = reader.ReadInt32();
+				int ch = reader.ReadInt32();
+				int cprLen = reader.ReadInt32();
 				// Fewer than two frames or grid cells per side is treated as corrupt.
 				if (frames < 2 || cw < 2 || ch < 2)
 				{
@@ -118,22 +118,22 @@ namespace Input
 				}
 
 				// One grid of ch rows per frame, three values per column.
-				ushort[] cells = Decode(m, (int) v.BaseStream.Position, cprLen, frames * ch, cw * 3);
+				ushort[] cells = Decode(data, (int) reader.BaseStream.Position, cprLen, frames * ch, cw * 3);
 				// Decode used its own stream, so the reader is moved past the compressed block by
 				// hand.
-				v.BaseStream.Position += cprLen;
+				reader.BaseStream.Position += cprLen;
 
 				(int, int, int, int)[] tiers = new (int, int, int, int)[frames];
 				// Only offsets are recorded here; images are decoded later, which lets the index
 				// finish before any bitmap work.
 				for (int k = 0; k < frames; k++)
 				{
-					int mapLen = v.ReadInt32();
-					int mapAt = (int) v.BaseStream.Position;
-					v.BaseStream.Position += mapLen;
-					int depthLen = v.ReadInt32();
-					tiers[k] = (mapAt, mapLen, (int) v.BaseStream.Position, depthLen);
-					v.BaseStream.Position += depthLen;
+					int mapLen = reader.ReadInt32();
+					int mapAt = (int) reader.BaseStream.Position;
+					reader.BaseStream.Position += mapLen;
+					int depthLen = reader.ReadInt32();
+					tiers[k] = (mapAt, mapLen, (int) reader.BaseStream.Position, depthLen);
+					reader.BaseStream.Position += depthLen;
 				}
 
 				// Published only once every field above is known good; any earlier exit leaves them at their
@@ -159,7 +159,7 @@ namespace Input
 					// rechecks _dispose even without a Release.
 					while (!_dispose && k > _latest + ahead)
 					{
-						_slm.Wait(50);
+						_wake.Wait(50);
 					}
 
 					if (_dispose)
@@ -168,7 +168,7 @@ namespace Input
 					}
 
 					// The JPEG is the colour, the PNG the alpha.
-					BitmapSource map = Blend(Bitmap(m, tiers[k].Item1, tiers[k].Item2, true), Bitmap(m, tiers[k].Item3, tiers[k].Item4, false));
+					BitmapSource map = Blend(Bitmap(data, tiers[k].Item1, tiers[k].Item2, true), Bitmap(data, tiers[k].Item3, tiers[k].Item4, false));
 					// Volatile write so a reader on another thread sees a fully built frozen
 					// bitmap or null, never a partial slot.
 					Volatile.Write(ref tierSources[k], map);
@@ -176,20 +176,20 @@ namespace Input
 					// them when there are fewer than ahead), not at the end.
 					if (k == Math.Min(frames, ahead) - 1)
 					{
-						_tsk.TrySetResult(true);
+						_loaded.TrySetResult(true);
 					}
 				}
 
 				// No effect if already completed above; otherwise reports false when disposal
 				// stopped decoding early.
-				_tsk.TrySetResult(!_dispose);
+				_loaded.TrySetResult(!_dispose);
 			}
 			catch (Exception e)
 			{
 				Failed = true;
 				_atlas = [];
 				Logger.WriteLog(StringTable.StringAt324() + e.Message);
-				_tsk.TrySetResult(false);
+				_loaded.TrySetResult(false);
 			}
 		}
 

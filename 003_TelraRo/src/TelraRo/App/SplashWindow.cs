@@ -347,7 +347,7 @@ public partial class SplashWindow : Window
 
 	private void ShowAt(double t, int i)
 	{
-		HookFrame.Source = _frames.avy(i);
+		HookFrame.Source = _frames.GetFrame(i);
 		if (_glow == null && _frames.SampleData.Length != 0)
 		{
 			_glow = new GlowRenderer(_frames.SampleData, _frames.FrameCount, _frames.GridWidth, _frames.GridHeight, new Size(Stage.Width, Stage.Height), VisualTreeHelper.GetDpi(this));
