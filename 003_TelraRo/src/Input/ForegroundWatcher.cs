@@ -57,7 +57,7 @@ internal sealed partial class ForegroundWatcher : IDisposable
 
         if (!WindowActivator.IsWindow(_tableHandle) || ++_tickCount % 20 == 0)
         {
-            nint found = HandleRegistry.A(_table, _tables()).Handle;
+            nint found = HandleRegistry.FindTableWindow(_table, _tables()).Handle;
             // Another window now carries the table: the old outline belongs to the old window.
             if (found != _tableHandle)
                 DetachOutline();

@@ -15,7 +15,7 @@ internal static class HandleRegistry
         /// kept while its window lives. Tables that share a title share its windows: in key order,
         /// each takes the lowest window no other table holds. Item2 is the reason when none is found.
         /// </summary>
-        public static (nint Handle, string? Error) A(EngineTable table, IEnumerable<EngineTable> tables)
+        public static (nint Handle, string? Error) FindTableWindow(EngineTable table, IEnumerable<EngineTable> tables)
         {
             string key = table.Key();
             if (handlesByTable.TryGetValue(key, out nint known) && WindowActivator.IsWindow(known))

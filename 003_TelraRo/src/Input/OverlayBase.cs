@@ -180,7 +180,7 @@ internal abstract class OverlayBase : IDisposable
                     return;
                 }
                 retryCountdown = 30;
-                targetHandle = HandleRegistry.A(Target, tablesProvider()).Item1;
+                targetHandle = HandleRegistry.FindTableWindow(Target, tablesProvider()).Handle;
                 if (targetHandle == nint.Zero)
                 {
                     HideOverlay();

@@ -176,7 +176,7 @@ internal sealed class CaptureEngine : IAsyncDisposable
         {
             foreach (EngineTable table in tables)
             {
-                (nint handle, string? error) = HandleRegistry.A(table, tables);
+                (nint handle, string? error) = HandleRegistry.FindTableWindow(table, tables);
                 table.Live = handle != IntPtr.Zero;
                 table.Status = table.Live ? "Live" : error ?? "No window";
                 // A table with no window and no new hand for a minute has closed; the list lets it go.
@@ -195,7 +195,7 @@ internal sealed class CaptureEngine : IAsyncDisposable
     private void TurnAlert(EngineTable table, bool turn)
     {
         if (!turn || !settings.TurnAlertEnabled) return;
-        (nint handle, _) = HandleRegistry.A(table, Tables);
+        (nint handle, _) = HandleRegistry.FindTableWindow(table, Tables);
         if (handle == IntPtr.Zero) return;
         if (settings.TurnAlertToFront) WindowActivator.ForceForegroundWindow(handle);
         if (WindowActivator.HighlightWindow(table.a(), handle, table.a()) is string failed) Say(LogLevel.Trace, failed);
