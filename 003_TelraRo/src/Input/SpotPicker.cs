@@ -41,7 +41,7 @@ internal sealed class SpotPicker
     private readonly DispatcherTimer timer;
     private bool closed;
     private bool dragging;
-    private int rect;
+    private int left;
     private int top;
     private int width;
     private int height;
@@ -61,7 +61,7 @@ internal sealed class SpotPicker
         this.done = done;
         // The last known table left, top, width and height, compared against on each tick to spot
         // moves and resizes.
-        rect = l;
+        left = l;
         this.top = t;
         this.width = w;
         this.height = h;
@@ -186,9 +186,9 @@ internal sealed class SpotPicker
             return;
         int w = b.Right - b.Left, h = b.Bottom - b.Top;
         // With the table unchanged there is nothing to move.
-        if (b.Left == rect && b.Top == top
+        if (b.Left == left && b.Top == top
             && w == width && h == height) return;
-        int ml = b.Left - rect;
+        int ml = b.Left - left;
         int mt = b.Top - top;
         nint gh = new System.Windows.Interop.WindowInteropHelper(ghost).Handle;
         nint cr = new System.Windows.Interop.WindowInteropHelper(card).Handle;
@@ -198,20 +198,20 @@ internal sealed class SpotPicker
             // same fraction of the table instead.
             if (w == width && h == height)
             {
-                set(gh, p.Left + ml, p.Top + mt);
+                Place(gh, p.Left + ml, p.Top + mt);
             }else if (width >0 && height >0)
             {
-                double nx = ((p.Left + p.Right)/2d- rect)/ width;
+                double nx = ((p.Left + p.Right)/2d- left)/ width;
                 double ny = ((p.Top + p.Bottom) / 2d - top)/ height;
-                set(gh, b.Left + (int)Math.Round(nx * w)- (p.Right - p.Left)/ 2,
+                Place(gh, b.Left + (int)Math.Round(nx * w)- (p.Right - p.Left)/ 2,
                     b.Top + (int)Math.Round(ny * h)- (p.Bottom - p.Top)/ 2);
             }
         }
 
         // The card only follows moves, never scales with a resize.
         if (NativeMethods.GetWindowRect(cr, out WindowActivator.WindowRect cp))
-            set(cr, cp.Left + ml, cp.Top + mt);
-        rect = b.Left;
+            Place(cr, cp.Left + ml, cp.Top + mt);
+        left = b.Left;
         this.top = b.Top;
         width = w;
         height = h;
@@ -219,11 +219,11 @@ internal sealed class SpotPicker
 
     /// <summary>Move a window to (x, y) as topmost, keeping its size
     /// and without activating it.</summary>
-    private static void set(nint g, int x, int y)
+    private static void Place(nint window, int x, int y)
     {
         // HWND_TOPMOST with NOSIZE and NOACTIVATE keeps the window above the table without taking
         // focus.
-        NativeMethods.SetWindowPos(g, new IntPtr(-1),
+        NativeMethods.SetWindowPos(window, new IntPtr(-1),
             x, y, 0, 0, 0x0010 | 0x0001);
     }
 
@@ -310,7 +310,7 @@ internal sealed class SpotPicker
     }
 
     private void MakeDrag(object _,
-        System.Windows.Input.MouseButtonEventArgs __)
+        System.Windows.Input.MouseButtonEventArgs e)
     {
         dragging = true;
         // DragMove blocks until the button is released, so dragging is true throughout the move
@@ -319,7 +319,7 @@ internal sealed class SpotPicker
         dragging = false;
         start.Restart();
         // Marking the press handled keeps it from reaching the window any further.
-        __.Handled = true;
+        e.Handled = true;
     }
 
     private void PreviewKey(object _,
