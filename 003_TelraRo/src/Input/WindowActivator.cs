@@ -85,7 +85,7 @@ internal static partial class WindowActivator
 
 	internal static bool IsRecentlyTracked(nint handle)
 	{
-		return Overlays.ContainsKey(handle) && OverlayShownTimes.TryGetValue(handle, out long shownAt) && Environment.TickCount64 - shownAt < 260L;
+		return Overlays.ContainsKey(handle) && OverlayShownTimes.TryGetValue(handle, out long shownAt) && Environment.TickCount64 - shownAt < RecentTrackWindowMs;
 	}
 
 	/// <summary> Closes the previous glow and attaches a fresh one to <paramref name="handle"/>. </summary>
@@ -205,7 +205,7 @@ internal static partial class WindowActivator
 		{
 			// As a fallback, the window is made topmost with no move or size and then removed from
 			// the band again. This leaves it at the top of the normal Z-order.
-			NativeMethods.SetWindowPos(handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001u | 0x0002u | 0x0040u);
+			NativeMethods.SetWindowPos(handle, new IntPtr(-1), 0, 0, 0, 0, SwpNoSize | SwpNoMove | SwpShowWindow);
 			ClearTopmost(handle);
 		}
 	}
@@ -217,7 +217,7 @@ internal static partial class WindowActivator
 		// at once.
 		for (int attempt = 0; attempt < 5 && IsTopmost(handle); attempt++)
 		{
-			NativeMethods.SetWindowPos(handle, new IntPtr(-2), 0, 0, 0, 0, 0x0001u | 0x0002u | 0x0040u);
+			NativeMethods.SetWindowPos(handle, new IntPtr(-2), 0, 0, 0, 0, SwpNoSize | SwpNoMove | SwpShowWindow);
 			if (IsTopmost(handle))
 				System.Threading.Thread.Sleep(10);
 		}
@@ -492,7 +492,7 @@ internal static partial class WindowActivator
 			double right = 12.0 + width;
 			double bottom = 12.0 + height;
 			double middle = 12.0 + width / 2.0;
-			double radius = 8.0;
+			double radius = CornerRadius;
 			double arcLength = Math.PI * radius / 2.0;
 			double runOffset = 0.0;
 
@@ -642,7 +642,7 @@ internal static partial class WindowActivator
 	/// <summary> Grows the rectangle by the overlay margin on every side. </summary>
 	private static WindowRect ExpandRect(WindowRect rect)
 	{
-		return new WindowRect { Left = rect.Left - 12, Top = rect.Top - 12, Right = rect.Right + 12, Bottom = rect.Bottom + 12 };
+		return new WindowRect { Left = rect.Left - OverlayMargin, Top = rect.Top - OverlayMargin, Right = rect.Right + OverlayMargin, Bottom = rect.Bottom + OverlayMargin };
 	}
 
 	/// <summary> Collects the tracked windows directly above <paramref name="handle"/> in Z-order and returns the first untracked one in <paramref name="above"/>. </summary>
