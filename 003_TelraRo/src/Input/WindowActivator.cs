@@ -88,10 +88,9 @@ internal static partial class WindowActivator
 		return Overlays.ContainsKey(handle) && OverlayShownTimes.TryGetValue(handle, out long shownAt) && Environment.TickCount64 - shownAt < RecentTrackWindowMs;
 	}
 
-	/// <summary> Closes the previous glow and attaches a fresh one to <paramref name="handle"/>. </summary>
-	public static string? HighlightWindow(string tableName, nint handle, string missingResult)
+	/// <summary> Closes the previous glow and attaches a fresh one to <paramref name="target"/>. </summary>
+	public static string? HighlightWindow(string tableName, nint target, string missingResult)
 	{
-		nint target = handle;
 		if (target == IntPtr.Zero)
 			return missingResult;
 		if (Overlays.TryGetValue(target, out Window? existing))
@@ -103,7 +102,7 @@ internal static partial class WindowActivator
 		bool activate = IsIconic(target) || NativeMethods.GetForegroundWindow() != target && IsOccluded(target);
 		// The topmost state is read before ForceForegroundWindow, which may briefly make the
 		// window topmost. This lets the timer restore the state the window had.
-		bool keepOverlay = IsTopmost(target);
+		bool wasTopmost = IsTopmost(target);
 		if (activate)
 			ForceForegroundWindow(target);
 		WindowRect bounds = default;
@@ -150,7 +149,7 @@ internal static partial class WindowActivator
 			// out of the topmost band.
 			if (ticks >= 4)
 			{
-				if (!keepOverlay)
+				if (!wasTopmost)
 					ClearTopmost(target);
 				timer.Stop();
 			}
@@ -297,7 +296,7 @@ internal static partial class WindowActivator
 	internal static IDisposable BeginScope()
 	{
 		ScopeDepth++;
-		return new ForegroundScope();
+		return new WindowSetScope();
 	}
 
 	internal static void ClearTitleCache()
@@ -714,7 +713,7 @@ internal static partial class WindowActivator
 
 	private sealed record ProcessWindowSet(HashSet<uint> ProcessIds, List<(nint Handle, string Title, uint ProcessId)> Entries);
 
-	private sealed class ForegroundScope : IDisposable
+	private sealed class WindowSetScope : IDisposable
 	{
 		private bool disposed;
 
