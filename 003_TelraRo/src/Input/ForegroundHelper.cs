@@ -11,58 +11,58 @@ internal static class ForegroundHelper
     private const uint FlashTray = 2;
     private const uint FlashTimerNoForeground = 12;
 
-    public static void ForceForeground(Window p)
+    public static void ForceForeground(Window window)
     {
         try
         {
             // A minimized window is restored first so that activation can actually show it.
-            if (p.WindowState == WindowState.Minimized)
+            if (window.WindowState == WindowState.Minimized)
             {
-                p.WindowState = WindowState.Normal;
+                window.WindowState = WindowState.Normal;
             }
 
-            nint q = new WindowInteropHelper(p).Handle;
+            nint handle = new WindowInteropHelper(window).Handle;
             // Topmost temporarily lifts the window above others. It is reset below and in the
             // catch so it never stays pinned.
-            p.Topmost = true;
-            p.Activate();
-            nint r = NativeMethods.GetForegroundWindow();
-            if (q != IntPtr.Zero && r != q)
+            window.Topmost = true;
+            window.Activate();
+            nint foreground = NativeMethods.GetForegroundWindow();
+            if (handle != IntPtr.Zero && foreground != handle)
             {
-                uint s = NativeMethods.GetWindowThreadProcessId(r, out _);
-                uint t = NativeMethods.GetCurrentThreadId();
+                uint foregroundThread = NativeMethods.GetWindowThreadProcessId(foreground, out _);
+                uint currentThread = NativeMethods.GetCurrentThreadId();
                 // Input is attached only when the foreground thread is known and differs from
                 // ours. Detaching happens only if the attach succeeded.
-                bool x = s != 0
-                    && s != t
-                    && NativeMethods.AttachThreadInput(t, s, true);
-                NativeMethods.SetForegroundWindow(q);
-                if (x)
+                bool attached = foregroundThread != 0
+                    && foregroundThread != currentThread
+                    && NativeMethods.AttachThreadInput(currentThread, foregroundThread, true);
+                NativeMethods.SetForegroundWindow(handle);
+                if (attached)
                 {
-                    NativeMethods.AttachThreadInput(t, s, false);
+                    NativeMethods.AttachThreadInput(currentThread, foregroundThread, false);
                 }
 
                 // If the foreground switch was refused, the caption and taskbar button flash
                 // instead. Flag 12 keeps flashing until the window comes to the front.
-                if (NativeMethods.GetForegroundWindow() != q)
+                if (NativeMethods.GetForegroundWindow() != handle)
                 {
-                    FlashInfo v = new FlashInfo
+                    FlashInfo info = new FlashInfo
                     {
                         Size = (uint)Marshal.SizeOf<FlashInfo>(),
-                        Window = q,
+                        Window = handle,
                         Flags = FlashCaption | FlashTray | FlashTimerNoForeground,
                         FlashCount = 5
                     };
-                    FlashWindowEx(ref v);
+                    FlashWindowEx(ref info);
                 }
             }
 
-            p.Topmost = false;
-            p.Focus();
+            window.Topmost = false;
+            window.Focus();
         }
         catch
         {
-            p.Topmost = false;
+            window.Topmost = false;
         }
     }
 
