@@ -39,9 +39,9 @@ namespace Input
             return storedPassProvider;
         }
 
-        public static void SetPassProvider(Func<string> p)
+        public static void SetPassProvider(Func<string> provider)
         {
-            storedPassProvider = p;
+            storedPassProvider = provider;
         }
 
         public static bool HasDownloadedUpdate()
@@ -65,7 +65,7 @@ namespace Input
 
         // One background loop. A check starts after a short delay, then every
         // PollInterval; once a build is downloaded the loop ends.
-        public static void StartUpdatePolling(Func<bool> p, Func<string> passProvider)
+        public static void StartUpdatePolling(Func<bool> isReady, Func<string> passProvider)
         {
             // Only one polling loop may run; a second call while one exists, or with no usable
             // manager, does nothing.
@@ -76,7 +76,7 @@ namespace Input
             pollingCancellation = new CancellationTokenSource();
             // Not awaited on purpose: the loop runs in the background and ends by cancellation, a
             // finished download, or an exception.
-            PollAsync(p, pollingCancellation.Token);
+            PollAsync(isReady, pollingCancellation.Token);
         }
 
         // Velopack manager over the release feed.
@@ -93,15 +93,15 @@ namespace Input
                     // later call reuses it.
                     client = new Licensing.UpdateClient(SupabaseConfig.CreateSource(), passProvider, null, () => GetPassProvider()?.Invoke());
                 }
-                var p = new UpdateManager(new SimpleWebSource(FeedUrl.TrimEnd('/') + App.Strings.StringTable.StringAt402(),
+                var created = new UpdateManager(new SimpleWebSource(FeedUrl.TrimEnd('/') + App.Strings.StringTable.StringAt402(),
                     downloader: new FileDownloader(client)));
                 // Outside an installed build, Velopack cannot update, so the manager is not kept
                 // and a later call tries again.
-                if (!p.IsInstalled)
+                if (!created.IsInstalled)
                 {
                     return false;
                 }
-                manager = p;
+                manager = created;
                 return true;
             }
             catch
@@ -121,15 +121,15 @@ namespace Input
                 {
                     // A launch download in flight shares downloadedUpdate; checking at the same
                     // time could start a second download of the same build.
-                    bool r = !client.HasCredentials || launchDownloadBusy;  // client not ready, or a launch download runs
-                    if (!r)
+                    bool blocked = !client.HasCredentials || launchDownloadBusy;  // client not ready, or a launch download runs
+                    if (!blocked)
                     {
                         // isReady decides per pass whether the found build is downloaded now or
                         // only recorded as available.
                         await CheckAndDownloadAsync(isReady());
                     }
                     // Retry soon while blocked; otherwise wait the normal interval.
-                    await Task.Delay(r ? TimeSpan.FromMinutes(2) : PollInterval, cancellationToken);
+                    await Task.Delay(blocked ? TimeSpan.FromMinutes(2) : PollInterval, cancellationToken);
                 }
             }
             catch (Exception e)
@@ -180,9 +180,9 @@ namespace Input
             }
         }
 
-        public static Task<StepKind> ResolveUpdate(bool p)
+        public static Task<StepKind> ResolveUpdate(bool applyAfterCheck)
         {
-            return CheckAndDownloadAsync(p);
+            return CheckAndDownloadAsync(applyAfterCheck);
         }
 
         // Download (if not done yet) and apply now. false = offline, denied, or a
@@ -257,14 +257,14 @@ namespace Input
 
             // Downloads the found version unless it is already downloaded; the
             // background loop stays idle meanwhile.
-            public async Task DownloadAsync(Action<int> p, CancellationToken q)
+            public async Task DownloadAsync(Action<int> onProgress, CancellationToken cancellation)
             {
                 if (foundUpdate is null)
                 {
                     // DownloadAsync depends on a successful FindAsync before it.
                     throw new InvalidOperationException(App.Strings.StringTable.StringAt530());
                 }
-                UpdateInfo r = foundUpdate;
+                UpdateInfo update = foundUpdate;
                 // While set, the polling loop skips its check and retries every two minutes
                 // instead.
                 launchDownloadBusy = true;
@@ -272,7 +272,7 @@ namespace Input
                 {
                     if (downloadedUpdate is null)
                     {
-                        await manager.DownloadUpdatesAsync(r, p, q);
+                        await manager.DownloadUpdatesAsync(update, onProgress, cancellation);
                     }
                 }
                 finally
@@ -283,11 +283,11 @@ namespace Input
                 }
                 // Reached only when the download did not throw, so a cancelled launch download is
                 // not recorded.
-                downloadedUpdate = r;
+                downloadedUpdate = update;
                 availableUpdate = null;
                 // The caller receives 100 even when nothing was downloaded because the build was
                 // already on disk.
-                p(100);
+                onProgress(100);
             }
 
             // Hands the found build to the Velopack updater, which applies it once this process has
@@ -304,39 +304,39 @@ namespace Input
             }
 
             // The Velopack updater process started at or after the given time, if any.
-            private static Process FindUpdaterProcess(DateTime p)
+            private static Process FindUpdaterProcess(DateTime since)
             {
                 try
                 {
-                    string q = VelopackLocator.Current.UpdateExePath;
-                    Process r = null;  // first matching process
-                    foreach (Process u in Process.GetProcessesByName(App.Strings.StringTable.StringAt408()))
+                    string updaterPath = VelopackLocator.Current.UpdateExePath;
+                    Process updater = null;  // first matching process
+                    foreach (Process process in Process.GetProcessesByName(App.Strings.StringTable.StringAt408()))
                     {
-                        bool v;  // same file as the updater + started after the given time
+                        bool matches;  // same file as the updater + started after the given time
                         try
                         {
-                            // Only the first match is kept; r is null fails for every later
+                            // Only the first match is kept; updater is null fails for every later
                             // process, so each of them is disposed.
-                            v = r is null && u.StartTime >= p
-                                && string.Equals(u.MainModule?.FileName, q,
+                            matches = updater is null && process.StartTime >= since
+                                && string.Equals(process.MainModule?.FileName, updaterPath,
                                     StringComparison.OrdinalIgnoreCase);
                         }
                         catch
                         {
                             // StartTime or MainModule can throw for processes the current user
                             // cannot inspect; those are treated as no match.
-                            v = false;
+                            matches = false;
                         }
-                        if (v)
+                        if (matches)
                         {
-                            r = u;
+                            updater = process;
                         }
                         else
                         {
-                            u.Dispose();
+                            process.Dispose();
                         }
                     }
-                    return r;
+                    return updater;
                 }
                 catch
                 {
@@ -348,7 +348,7 @@ namespace Input
         // Evaluates the minimum-version gate against the floor published on the feed.
         // Unreachable or failing ⇒ Normal. A locked result stands only when a build
         // at or above the floor is available; that build is kept for ApplyStagedUpdateAsync.
-        public static async Task<TelraRo.Core.Licensing.MinimumGate> EvaluateMinimumGateAsync(Func<string> passProvider, Version p)
+        public static async Task<TelraRo.Core.Licensing.MinimumGate> EvaluateMinimumGateAsync(Func<string> passProvider, Version installed)
         {
             TelraRo.Core.Licensing.MinimumGate gate = TelraRo.Core.Licensing.MinimumGate.Normal;
             try
@@ -357,27 +357,27 @@ namespace Input
                 // The floor lookup gets eight seconds; a timeout throws and the gate falls back to
                 // Normal.
                 using var ct = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-                var (f, floor) = await client.FetchContentAsync(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
-                // Without a fetched floor, rt stays null and the lock check below is skipped.
-                var rt = f ? MinimumVersionPolicy.ParseFloor(floor) : null;
+                var (fetched, floor) = await client.FetchContentAsync(App.Strings.StringTable.StringAt524(), ct.Token, 4096);
+                // Without a fetched floor, minimum stays null and the lock check below is skipped.
+                var minimum = fetched ? MinimumVersionPolicy.ParseFloor(floor) : null;
                 var rule = MinimumVersionPolicy.LoadMemory(null);
-                var td = DateTimeOffset.UtcNow;
-                TelraRo.Core.Licensing.MinimumGate mg = MinimumVersionPolicy.Evaluate(p, rt, f, rule, td, out TelraRo.Core.Licensing.MinimumMemory ns);
+                var now = DateTimeOffset.UtcNow;
+                TelraRo.Core.Licensing.MinimumGate result = MinimumVersionPolicy.Evaluate(installed, minimum, fetched, rule, now, out TelraRo.Core.Licensing.MinimumMemory next);
                 // A lock that no installable build can lift would leave the user stuck, so it must
                 // be backed by a real update.
-                if (mg == TelraRo.Core.Licensing.MinimumGate.Locked && f)
+                if (result == TelraRo.Core.Licensing.MinimumGate.Locked && fetched)
                 {
-                    var u = await manager.CheckForUpdatesAsync();
-                    var v = u is null ? null : MinimumVersionPolicy.ParseVersion(u.TargetFullRelease.Version.ToString());
+                    var update = await manager.CheckForUpdatesAsync();
+                    var offered = update is null ? null : MinimumVersionPolicy.ParseVersion(update.TargetFullRelease.Version.ToString());
                     // The offered build must reach the floor; a missing, unparseable or lower
                     // version downgrades to Normal.
-                    if (u is null || v is null || v < rt) return TelraRo.Core.Licensing.MinimumGate.Normal;
-                    gateUpdate = u;
+                    if (update is null || offered is null || offered < minimum) return TelraRo.Core.Licensing.MinimumGate.Normal;
+                    gateUpdate = update;
                 }
                 // Stored only when the result differs from what was loaded, which avoids a
                 // needless write.
-                if (!Equals(ns, rule)) MinimumVersionPolicy.SaveMemory(ns, null);
-                gate = mg;
+                if (!Equals(next, rule)) MinimumVersionPolicy.SaveMemory(next, null);
+                gate = result;
             }
             catch { gate = TelraRo.Core.Licensing.MinimumGate.Normal; }
             return gate;
@@ -385,7 +385,7 @@ namespace Input
 
         // Downloads and applies the build found by the gate check, looking it up
         // first if the gate check has not found one.
-        public static async Task<bool> ApplyStagedUpdateAsync(Action<int> p)
+        public static async Task<bool> ApplyStagedUpdateAsync(Action<int> progress)
         {
             try
             {
@@ -400,7 +400,7 @@ namespace Input
                     return false;
                 }
                 // Downloaded every time, because gateUpdate is not tracked as downloadedUpdate.
-                await manager.DownloadUpdatesAsync(gateUpdate, p);
+                await manager.DownloadUpdatesAsync(gateUpdate, progress);
                 manager.ApplyUpdatesAndRestart(gateUpdate.TargetFullRelease, new[] { App.Strings.StringTable.StringAt502() });
                 return true;  // process ends with the apply
             }
