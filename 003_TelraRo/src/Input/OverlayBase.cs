@@ -98,11 +98,10 @@ internal abstract class OverlayBase : IDisposable
             };
             TextOptions.SetTextRenderingMode(TitleText, TextRenderingMode.Grayscale);
             TextOptions.SetTextHintingMode(TitleText, TextHintingMode.Fixed);
-            Border border = new Border
+            Frame = new Border
             {
                 Background = normalBrush, BorderBrush = borderBrush, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Cursor = IsInteractive ? Cursors.Hand : null, Child = TitleText, ToolTip = toolTip, SnapsToDevicePixels = true, UseLayoutRounding = true
             };
-            Frame = border;
             if (IsInteractive) Frame.MouseLeftButtonUp += OnLeftButtonUp;
             if (IsInteractive) Frame.MouseEnter += OnMouseEnter;
             if (IsInteractive)
