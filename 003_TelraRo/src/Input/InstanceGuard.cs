@@ -15,9 +15,9 @@ namespace Input
 	internal static class InstanceGuard
 	{
 		/// <summary>
-		/// Creates the named event and runs <paramref name="p"/> on a pool thread each time another process sets it.
+		/// Creates the named event and runs <paramref name="onActivation"/> on a pool thread each time another process sets it.
 		/// </summary>
-		public static void ListenForActivation(Action p)
+		public static void ListenForActivation(Action onActivation)
 		{
 			try
 			{
@@ -38,7 +38,7 @@ namespace Input
 						{
 							// Runs on a pool thread, so the callback must marshal to the UI thread
 							// itself; exceptions are swallowed to keep the wait alive.
-							p();
+							onActivation();
 						}
 						catch
 						{
