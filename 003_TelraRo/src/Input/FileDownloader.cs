@@ -34,7 +34,7 @@ sealed class FileDownloader : IFileDownloader
     /// update check shares a single fetch. Null when no signing keys are
     /// available or the fetch or parse fails; packages are then refused.
     /// </summary>
-    private async Task<UpdateManifest> hashesAsync( CancellationToken origT )
+    private async Task<UpdateManifest> hashesAsync( CancellationToken cancelToken )
     {
         // A successful fetch is reused for one minute. A null result is not cached, so the next
         // call fetches again.
@@ -44,9 +44,9 @@ sealed class FileDownloader : IFileDownloader
         // Without signing keys nothing can be verified, so every package is refused.
         if( keys.Count == 0 ) return null;
 
-        ( bool Item1, string text ) = await origin.FetchContentAsync( StringTable.StringAt434(), origT, 65536 ).ConfigureAwait( false );
+        ( bool fetched, string text ) = await origin.FetchContentAsync( StringTable.StringAt434(), cancelToken, 65536 ).ConfigureAwait( false );
         // A failed fetch or a failed parse stores null, which refuses packages.
-        hashes = ( Item1 && text != null ) ? UpdateManifest.ParseSignedManifest( text, keys ) : null;
+        hashes = ( fetched && text != null ) ? UpdateManifest.ParseSignedManifest( text, keys ) : null;
         hashesFetched = DateTimeOffset.UtcNow;
         return hashes;
     }
@@ -79,10 +79,10 @@ sealed class FileDownloader : IFileDownloader
     }
 
     /// <summary>The URL the origin serves for <paramref name="url"/>.</summary>
-    private async Task<string> resolveAsync( string url, CancellationToken InT )
+    private async Task<string> resolveAsync( string url, CancellationToken cancelToken )
     {
         // A URL the origin cannot resolve becomes an IOException instead of a null request.
-        return await origin.GetDownloadTokenAsync( url, InT ).ConfigureAwait( false ) ?? throw new IOException( StringTable.StringAt435() );
+        return await origin.GetDownloadTokenAsync( url, cancelToken ).ConfigureAwait( false ) ?? throw new IOException( StringTable.StringAt435() );
     }
 
     public async Task<byte[]> DownloadBytes( string url, IDictionary<string,string> headers = null, double timeoutMinutes = 30 )
@@ -94,9 +94,8 @@ sealed class FileDownloader : IFileDownloader
 
     public async Task<string> DownloadString( string url, IDictionary<string,string> headers = null, double timeoutMinutes = 30 )
     {
-        Encoding encoding = Encoding.UTF8;
         byte[] bytes = await DownloadBytes( url, headers, timeoutMinutes ).ConfigureAwait( false );
-        return encoding.GetString( bytes );
+        return Encoding.UTF8.GetString( bytes );
     }
 
     public async Task DownloadFile( string url, string targetFile, Action<int> progress, IDictionary<string,string> headers = null, double timeoutMinutes = 30, CancellationToken cancelToken = default )
@@ -112,31 +111,31 @@ sealed class FileDownloader : IFileDownloader
         string actual;
         await using( FileStream file = File.Create( targetFile ) )
         {
-            using IncrementalHash cx = IncrementalHash.CreateHash( HashAlgorithmName.SHA256 );
+            using IncrementalHash hasher = IncrementalHash.CreateHash( HashAlgorithmName.SHA256 );
             byte[] buffer = new byte[81920];
             long read = 0;
             // Starting at -1 makes the first percentage, even 0, get reported.
-            int park = -1;
+            int lastPercent = -1;
             int n;
             while( ( n = await net.ReadAsync( buffer.AsMemory(), timeout.Token ).ConfigureAwait( false ) ) > 0 )
             {
                 await file.WriteAsync( buffer.AsMemory( 0, n ), timeout.Token ).ConfigureAwait( false );
-                cx.AppendData( buffer, 0, n );
+                hasher.AppendData( buffer, 0, n );
                 read += n;
                 if( total > 0 )
                 {
                     // Long arithmetic avoids overflow. For example, 40960 of 81920 bytes gives 50.
                     int percent = ( int )( ( read * 100 ) / total );
-                    if( percent != park )
+                    if( percent != lastPercent )
                     {
-                        park = percent;
+                        lastPercent = percent;
                         progress( percent );
                     }
                 }
             }
 
             // The hash is upper-case hex and covers exactly the bytes written.
-            actual = Convert.ToHexString( cx.GetHashAndReset() );
+            actual = Convert.ToHexString( hasher.GetHashAndReset() );
         }
 
         // Runs after the file stream is closed, so a rejected file can be deleted.
