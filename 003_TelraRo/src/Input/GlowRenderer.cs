@@ -77,9 +77,9 @@ internal sealed class GlowRenderer
 				// Sets a fixed per-pixel fraction from 0 to 255, which later becomes the dither
 				// added below one output step. Because it never changes between frames, the dither
 				// does not flicker.
-				double num = 0.06711056 * (double)k + 0.00583715 * (double)j;
-				num = 52.9829189 * (num - Math.Floor(num));
-				this.blendFractions[j * this.outputWidth + k] = (byte)((num - Math.Floor(num)) * 256.0);
+				double noise = 0.06711056 * k + 0.00583715 * j;
+				noise = 52.9829189 * (noise - Math.Floor(noise));
+				this.blendFractions[j * this.outputWidth + k] = (byte)((noise - Math.Floor(noise)) * 256.0);
 			}
 		}
 		this.frontBuffer = new int[this.outputWidth * this.outputHeight];
@@ -98,22 +98,22 @@ internal sealed class GlowRenderer
 			return;
 		}
 		this.currentFrame = frame;
-		int num = -1;
+		int prefetched = -1;
 		if (this.prefetch != null)
 		{
 			try
 			{
 				// This blocks until the prefetch finishes, so no background task is still writing
-				// a buffer when the buffers are swapped or reused. A failed prefetch leaves num at
+				// a buffer when the buffers are swapped or reused. A failed prefetch leaves prefetched at
 				// -1, and the frame is then rendered here.
-				num = this.prefetch.Result;
+				prefetched = this.prefetch.Result;
 			}
 			catch
 			{
 			}
 			this.prefetch = null;
 		}
-		if (num == frame)
+		if (prefetched == frame)
 		{
 			// The prefetch has already rendered this frame into the back buffer, so swapping is
 			// enough.
@@ -150,33 +150,33 @@ internal sealed class GlowRenderer
 		int workerCount = Math.Min(outputRows, Environment.ProcessorCount * 4);
 		Parallel.For(0, workerCount, delegate(int band)
 		{
-			Span<int> span = stackalloc int[sourceStride + 3];
-			int num3 = band * outputRows / workerCount;
-			int num4 = (band + 1) * outputRows / workerCount;
-			for (int i = num3; i < num4; i++)
+			Span<int> rowBuffer = stackalloc int[sourceStride + 3];
+			int firstRow = band * outputRows / workerCount;
+			int endRow = (band + 1) * outputRows / workerCount;
+			for (int i = firstRow; i < endRow; i++)
 			{
-				int num5 = sourceBase + this.rowIndexes[i] * sourceStride;
-				int num6 = num5 + sourceStride;
-				int num7 = this.rowWeightValues[i];
+				int upperRow = sourceBase + this.rowIndexes[i] * sourceStride;
+				int lowerRow = upperRow + sourceStride;
+				int rowWeight = this.rowWeightValues[i];
 				for (int j = 0; j < sourceStride; j++)
 				{
 					// First pass interpolates between two source rows into a row buffer scaled by
 					// 256. The weight ranges from 0 to 256.
-					span[j] = this.sourcePixels[num5 + j] * (256 - num7) + this.sourcePixels[num6 + j] * num7;
+					rowBuffer[j] = this.sourcePixels[upperRow + j] * (256 - rowWeight) + this.sourcePixels[lowerRow + j] * rowWeight;
 				}
-				Span<int> span2 = destination.AsSpan(i * outputColumns, outputColumns);
-				Span<byte> span3 = this.blendFractions.AsSpan(i * outputColumns, outputColumns);
-				for (int k = 0; k < span2.Length; k++)
+				Span<int> outputRow = destination.AsSpan(i * outputColumns, outputColumns);
+				Span<byte> fractions = this.blendFractions.AsSpan(i * outputColumns, outputColumns);
+				for (int k = 0; k < outputRow.Length; k++)
 				{
-					int num8 = this.columnIndexes[k];
-					int num9 = this.columnWeightValues[k];
+					int column = this.columnIndexes[k];
+					int columnWeight = this.columnWeightValues[k];
 					// The dither is shifted left by 4, so it ranges up to 4080 and stays below one
 					// step of the final shift by 12.
-					int num10 = span3[k] << 4;
-					int num11 = BlendChannel(span[num8], span[num8 + 3], num9, num10);
-					int num12 = BlendChannel(span[num8 + 1], span[num8 + 4], num9, num10);
-					int num13 = BlendChannel(span[num8 + 2], span[num8 + 5], num9, num10);
-					span2[k] = (num11 << 16) | (num12 << 8) | num13;
+					int dither = fractions[k] << 4;
+					int red = BlendChannel(rowBuffer[column], rowBuffer[column + 3], columnWeight, dither);
+					int green = BlendChannel(rowBuffer[column + 1], rowBuffer[column + 4], columnWeight, dither);
+					int blue = BlendChannel(rowBuffer[column + 2], rowBuffer[column + 5], columnWeight, dither);
+					outputRow[k] = (red << 16) | (green << 8) | blue;
 				}
 			}
 		});
@@ -198,17 +198,17 @@ internal sealed class GlowRenderer
 	/// </summary>
 	private static (int[], int[]) BuildAxisMap(int length, int sourceLength)
 	{
-		int[] array = new int[length];
-		int[] item = new int[length];
+		int[] indexes = new int[length];
+		int[] weights = new int[length];
 		for (int i = 0; i < length; i++)
 		{
-			double num = Math.Clamp(((double)i + 0.5) * (double)sourceLength / (double)length - 0.5, 0.0, sourceLength - 1);
+			double position = Math.Clamp((i + 0.5) * sourceLength / length - 0.5, 0.0, sourceLength - 1);
 			// The index is capped so that index + 1 always exists. This requires sourceLength to
 			// be at least 2.
-			int num2 = Math.Min((int)num, sourceLength - 2);
-			array[i] = num2;
-			item[i] = (int)Math.Round((num - (double)num2) * 256.0);
+			int index = Math.Min((int)position, sourceLength - 2);
+			indexes[i] = index;
+			weights[i] = (int)Math.Round((position - index) * 256.0);
 		}
-		return (array, item);
+		return (indexes, weights);
 	}
 }
