@@ -59,8 +59,8 @@ namespace Input
         // or null when nothing is waiting at all.
         public static string GetUpdateVersion()
         {
-            UpdateInfo u = downloadedUpdate ?? availableUpdate;
-            return u is null ? null : u.TargetFullRelease.Version.ToString();
+            UpdateInfo update = downloadedUpdate ?? availableUpdate;
+            return update is null ? null : update.TargetFullRelease.Version.ToString();
         }
 
         // One background loop. A check starts after a short delay, then every
@@ -191,8 +191,8 @@ namespace Input
         {
             try
             {
-                UpdateInfo u = downloadedUpdate ?? availableUpdate;
-                if (manager is null || u is null)
+                UpdateInfo update = downloadedUpdate ?? availableUpdate;
+                if (manager is null || update is null)
                 {
                     return false;
                 }
@@ -200,13 +200,13 @@ namespace Input
                 // fetched first.
                 if (downloadedUpdate is null)
                 {
-                    await manager.DownloadUpdatesAsync(u, progress);
-                    downloadedUpdate = u;
+                    await manager.DownloadUpdatesAsync(update, progress);
+                    downloadedUpdate = update;
                     availableUpdate = null;
                 }
                 // On success this does not return; the true below is reached only if the process
                 // keeps running.
-                manager.ApplyUpdatesAndRestart(u.TargetFullRelease, new[] { App.Strings.StringTable.StringAt502() });
+                manager.ApplyUpdatesAndRestart(update.TargetFullRelease, new[] { App.Strings.StringTable.StringAt502() });
                 return true;  // process ends with the apply
             }
             catch
