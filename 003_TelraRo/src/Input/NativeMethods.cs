@@ -36,7 +36,7 @@ internal static class NativeMethods
     /// <summary>
     /// Titles longer than 1023 characters are truncated. A failed call gives an empty string.
     /// </summary>
-    internal static string GetWindowTitle(IntPtr p) { var sb = new System.Text.StringBuilder(1024); GetWindowText(p, sb, sb.Capacity); return sb.ToString(); }
+    internal static string GetWindowTitle(IntPtr hwnd) { var sb = new System.Text.StringBuilder(1024); GetWindowText(hwnd, sb, sb.Capacity); return sb.ToString(); }
 
     /// <summary>
     /// Two sequential ints, laid out to match the native POINT that GetCursorPos and
