@@ -85,13 +85,12 @@ internal static partial class WindowActivator
 
 	internal static bool IsRecentlyTracked(nint handle)
 	{
-		return Overlays.ContainsKey(handle) && OverlayShownTimes.TryGetValue(handle, out long shownAt) && Environment.TickCount64 - shownAt < 260L;
+		return Overlays.ContainsKey(handle) && OverlayShownTimes.TryGetValue(handle, out long shownAt) && Environment.TickCount64 - shownAt < RecentTrackWindowMs;
 	}
 
-	/// <summary> Closes the previous glow and attaches a fresh one to <paramref name="handle"/>. </summary>
-	public static string? HighlightWindow(string tableName, nint handle, string missingResult)
+	/// <summary> Closes the previous glow and attaches a fresh one to <paramref name="target"/>. </summary>
+	public static string? HighlightWindow(string tableName, nint target, string missingResult)
 	{
-		nint target = handle;
 		if (target == IntPtr.Zero)
 			return missingResult;
 		if (Overlays.TryGetValue(target, out Window? existing))
@@ -103,7 +102,7 @@ internal static partial class WindowActivator
 		bool activate = IsIconic(target) || NativeMethods.GetForegroundWindow() != target && IsOccluded(target);
 		// The topmost state is read before ForceForegroundWindow, which may briefly make the
 		// window topmost. This lets the timer restore the state the window had.
-		bool keepOverlay = IsTopmost(target);
+		bool wasTopmost = IsTopmost(target);
 		if (activate)
 			ForceForegroundWindow(target);
 		WindowRect bounds = default;
@@ -150,7 +149,7 @@ internal static partial class WindowActivator
 			// out of the topmost band.
 			if (ticks >= 4)
 			{
-				if (!keepOverlay)
+				if (!wasTopmost)
 					ClearTopmost(target);
 				timer.Stop();
 			}
@@ -205,7 +204,7 @@ internal static partial class WindowActivator
 		{
 			// As a fallback, the window is made topmost with no move or size and then removed from
 			// the band again. This leaves it at the top of the normal Z-order.
-			NativeMethods.SetWindowPos(handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001u | 0x0002u | 0x0040u);
+			NativeMethods.SetWindowPos(handle, new IntPtr(-1), 0, 0, 0, 0, SwpNoSize | SwpNoMove | SwpShowWindow);
 			ClearTopmost(handle);
 		}
 	}
@@ -217,7 +216,7 @@ internal static partial class WindowActivator
 		// at once.
 		for (int attempt = 0; attempt < 5 && IsTopmost(handle); attempt++)
 		{
-			NativeMethods.SetWindowPos(handle, new IntPtr(-2), 0, 0, 0, 0, 0x0001u | 0x0002u | 0x0040u);
+			NativeMethods.SetWindowPos(handle, new IntPtr(-2), 0, 0, 0, 0, SwpNoSize | SwpNoMove | SwpShowWindow);
 			if (IsTopmost(handle))
 				System.Threading.Thread.Sleep(10);
 		}
@@ -297,7 +296,7 @@ internal static partial class WindowActivator
 	internal static IDisposable BeginScope()
 	{
 		ScopeDepth++;
-		return new ForegroundScope();
+		return new WindowSetScope();
 	}
 
 	internal static void ClearTitleCache()
@@ -492,7 +491,7 @@ internal static partial class WindowActivator
 			double right = 12.0 + width;
 			double bottom = 12.0 + height;
 			double middle = 12.0 + width / 2.0;
-			double radius = 8.0;
+			double radius = CornerRadius;
 			double arcLength = Math.PI * radius / 2.0;
 			double runOffset = 0.0;
 
@@ -642,7 +641,7 @@ internal static partial class WindowActivator
 	/// <summary> Grows the rectangle by the overlay margin on every side. </summary>
 	private static WindowRect ExpandRect(WindowRect rect)
 	{
-		return new WindowRect { Left = rect.Left - 12, Top = rect.Top - 12, Right = rect.Right + 12, Bottom = rect.Bottom + 12 };
+		return new WindowRect { Left = rect.Left - OverlayMargin, Top = rect.Top - OverlayMargin, Right = rect.Right + OverlayMargin, Bottom = rect.Bottom + OverlayMargin };
 	}
 
 	/// <summary> Collects the tracked windows directly above <paramref name="handle"/> in Z-order and returns the first untracked one in <paramref name="above"/>. </summary>
@@ -714,7 +713,7 @@ internal static partial class WindowActivator
 
 	private sealed record ProcessWindowSet(HashSet<uint> ProcessIds, List<(nint Handle, string Title, uint ProcessId)> Entries);
 
-	private sealed class ForegroundScope : IDisposable
+	private sealed class WindowSetScope : IDisposable
 	{
 		private bool disposed;
 
