@@ -36,7 +36,7 @@ public class CaptureTests
         Assert.Contains("123456789013", Path.GetFileName(files[1]));
         Assert.Contains("Alice", File.ReadAllText(files[0]));
         var table = Assert.Single(capture.Tables);
-        Assert.Equal("Main table", table.a());
+        Assert.Equal("Main table", table.Name);
         Assert.Equal(2, table.Hands);
         Assert.Equal(0, table.Errors);
         Assert.Equal(2m, capture.Profit.GetTotal());

@@ -76,7 +76,7 @@ internal sealed partial class ForegroundWatcher : IDisposable
         bool show = foreground || hovered;
         // An outline the manager dropped (style change, HUD closed) is asked for again.
         if (show && (!_outlineShown || !WindowActivator.IsWindow(_outlineHandle)))
-            _outlineHandle = _outlines.Attach(_tableHandle, _table.a(), this);
+            _outlineHandle = _outlines.Attach(_tableHandle, _table.Name, this);
         else if (!show && _outlineShown)
             DetachOutline();
         _outlineShown = show && _outlineHandle != IntPtr.Zero;

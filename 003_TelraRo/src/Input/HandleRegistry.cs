@@ -22,11 +22,11 @@ internal static class HandleRegistry
                 return (known, null);
             handlesByTable.Remove(key);
 
-            (List<nint> windows, string? error) = WindowActivator.FindWindowHandles(table.a());
+            (List<nint> windows, string? error) = WindowActivator.FindWindowHandles(table.Name);
             HashSet<nint> taken = handlesByTable.Values.Where(WindowActivator.IsWindow).ToHashSet();
             List<nint> free = windows.Where(w => !taken.Contains(w)).ToList();
             // Only same-title tables still without a window compete for the free ones.
-            List<string> waiting = tables.Where(t => t.a() == table.a() && !handlesByTable.ContainsKey(t.Key()))
+            List<string> waiting = tables.Where(t => t.Name == table.Name && !handlesByTable.ContainsKey(t.Key()))
                 .Select(t => t.Key()).Append(key).Distinct().OrderBy(k => k, NumericStringComparer.Instance).ToList();
             int index = waiting.IndexOf(key);
             if (index >= free.Count)

@@ -130,7 +130,7 @@ internal abstract class OverlayBase : IDisposable
         public bool IsOpen => !isDisposed;
 
         /// <summary>The name of the table the overlay rides on.</summary>
-        public string Label => Target.a();
+        public string Label => Target.Name;
 
         protected virtual void OnActivated()
         {

@@ -198,7 +198,7 @@ internal sealed class CaptureEngine : IAsyncDisposable
         (nint handle, _) = HandleRegistry.A(table, Tables);
         if (handle == IntPtr.Zero) return;
         if (settings.TurnAlertToFront) WindowActivator.ForceForegroundWindow(handle);
-        if (WindowActivator.HighlightWindow(table.a(), handle, table.a()) is string failed) Say(LogLevel.Trace, failed);
+        if (WindowActivator.HighlightWindow(table.Name, handle, table.Name) is string failed) Say(LogLevel.Trace, failed);
     }
 
     private void Say(LogLevel level, string text) => log(new LogEntry(DateTime.Now, level, text));
@@ -218,9 +218,9 @@ internal sealed class CaptureEngine : IAsyncDisposable
         {
             Settings settings = engine.settings;
             Func<IEnumerable<EngineTable>> tables = () => engine.Tables;
-            Toggle(ref potOdds, settings.EffectiveOn(StringTable.StringAt129(), table.a()), () => new OddsOverlay(table, settings, tables, ResultKind.Success));
-            Toggle(ref spr, settings.EffectiveOn(StringTable.StringAt130(), table.a()), () => new OddsOverlay(table, settings, tables, ResultKind.Failure));
-            Toggle(ref roll, settings.EffectiveOn(StringTable.StringAt128(), table.a()), () => new RollItemView(table, settings, tables));
+            Toggle(ref potOdds, settings.EffectiveOn(StringTable.StringAt129(), table.Name), () => new OddsOverlay(table, settings, tables, ResultKind.Success));
+            Toggle(ref spr, settings.EffectiveOn(StringTable.StringAt130(), table.Name), () => new OddsOverlay(table, settings, tables, ResultKind.Failure));
+            Toggle(ref roll, settings.EffectiveOn(StringTable.StringAt128(), table.Name), () => new RollItemView(table, settings, tables));
             potOdds?.Show(last);
             spr?.Show(last);
             if (watcher is null && engine.outline() is OutlineManager outlines)

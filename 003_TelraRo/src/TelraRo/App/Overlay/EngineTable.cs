@@ -35,7 +35,4 @@ public sealed class EngineTable
 
     /// <summary>The feed's key of the table; stable while the table stays open.</summary>
     public string Key() => key;
-
-    /// <summary>The name window lookups and per-table settings use.</summary>
-    public string a() => Name;
 }

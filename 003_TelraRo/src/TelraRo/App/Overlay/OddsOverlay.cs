@@ -23,8 +23,8 @@ internal sealed class OddsOverlay : OverlayBase
             // A view of Success picks the pot odds settings; every other view uses the SPR
             // settings.
             return view == ResultKind.Success
-                ? settings.PotOddsFor(Target.a())
-                : settings.SprFor(Target.a());
+                ? settings.PotOddsFor(Target.Name)
+                : settings.SprFor(Target.Name);
         }
     }
 

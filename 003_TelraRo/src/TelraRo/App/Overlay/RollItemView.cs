@@ -19,7 +19,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
     /// This looks the config up again on every read, so position and scale always follow the
     /// current settings object.
     /// </summary>
-    private RngConfig Rng => _settings.RngFor(Target.a());
+    private RngConfig Rng => _settings.RngFor(Target.Name);
 
     protected override double Scale => this.Rng.Scale;
 
