@@ -95,7 +95,7 @@ public sealed class Sparkline : FrameworkElement
 
 	private static Brush Resource(string key) => (Brush) Application.Current.FindResource(key);
 
-	internal static Brush BrushForValue(decimal surplus) => Resource(CurrencyFormat.A(surplus) ? StringTable.StringAt236() : surplus > 0 ? StringTable.StringAt135() : StringTable.StringAt134());
+	internal static Brush BrushForValue(decimal surplus) => Resource(CurrencyFormat.IsZero(surplus) ? StringTable.StringAt236() : surplus > 0 ? StringTable.StringAt135() : StringTable.StringAt134());
 
 	public void Set(decimal[] values, Brush line, Brush baseline)
 	{
@@ -247,9 +247,9 @@ public sealed class Sparkline : FrameworkElement
 		decimal s = _hot == 0 ? n : n - _values[_hot - 1];
 
 		_t1.Text = StringTable.StringAt318() + (_hot + 1);
-		_surplus.Text = CurrencyFormat.a(s);
+		_surplus.Text = CurrencyFormat.Format(s);
 		_surplus.Foreground = BrushForValue(s);
-		_total.Text = CurrencyFormat.a(n);
+		_total.Text = CurrencyFormat.Format(n);
 		_total.Foreground = BrushForValue(n);
 
 		// Placement takes explicit offsets: centred above the marker in the chart's own coordinates, clamped to

@@ -9,14 +9,12 @@ internal static class CurrencyFormat
     public static string Symbol { get; set; } = "";
 
     /// <summary>True when the amount shows as zero, i.e. is neither a win nor a loss.</summary>
-    public static bool A(decimal amount) => Math.Round(amount, 2) == 0;
+    public static bool IsZero(decimal amount) => Math.Round(amount, 2) == 0;
 
     /// <summary>"+$12.50", "-$3.00" or "$0.00".</summary>
     public static string Format(decimal amount)
     {
-        string sign = A(amount) ? "" : amount > 0 ? "+" : "-";
+        string sign = IsZero(amount) ? "" : amount > 0 ? "+" : "-";
         return sign + Symbol + Math.Abs(amount).ToString("#,0.00", CultureInfo.InvariantCulture);
     }
-
-    public static string a(decimal amount) => Format(amount);
 }
