@@ -6,7 +6,5 @@ namespace TelraRo.App.Overlay;
 /// </summary>
 internal static class Divisor
 {
-    private const decimal ChipsPerUnit = 100m;
-
-    public static decimal a() => ChipsPerUnit;
+    public const decimal ChipsPerUnit = 100m;
 }

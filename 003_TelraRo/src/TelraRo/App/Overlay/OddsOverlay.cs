@@ -124,7 +124,7 @@ internal sealed class OddsOverlay : OverlayBase
         {
             // Values of 100 or more use a different format string from smaller ones, and the
             // invariant culture keeps the decimal point the same on every locale.
-            decimal value = amount / Divisor.a();
+            decimal value = amount / Divisor.ChipsPerUnit;
             return value.ToString(
                 value >= 100m ? StringTable.StringAt167() : StringTable.StringAt526(),
                 CultureInfo.InvariantCulture);
