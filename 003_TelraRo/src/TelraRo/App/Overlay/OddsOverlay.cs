@@ -29,9 +29,9 @@ internal sealed class OddsOverlay : OverlayBase
     }
 
     /// <summary>
-    /// Holds the last text and left position; -1 means nothing has been laid out yet.
+    /// Holds the last text and scale in percent; -1 means nothing has been laid out yet.
     /// </summary>
-    private (string Text, int Left) buf =
+    private (string Text, int ScalePercent) buf =
         (StringTable.StringAt1(), -1);
 
     public OddsOverlay(EngineTable table,
@@ -109,9 +109,9 @@ internal sealed class OddsOverlay : OverlayBase
     // same text at the same scale keeps the window as it is.
     private void Lay(string text)
     {
-        var left = (int)Math.Round(scale * 100);
-        if (buf == (text, left)) return;
-        buf = (text, left);
+        var scalePercent = (int)Math.Round(scale * 100);
+        if (buf == (text, scalePercent)) return;
+        buf = (text, scalePercent);
         TitleText.Text = text;
         TitleText.FontSize = 20 * scale;
         OverlayWindow.Width = Math.Round((16 + 12 * Math.Max(2, text.Length) + 2 * nudge) * scale);
