@@ -337,7 +337,7 @@ public partial class SplashWindow : Window
 		}
 		else if (totalSeconds < _length)
 		{
-			ShowAt(totalSeconds, _pacer.A(totalSeconds));
+			ShowAt(totalSeconds, _pacer.FrameAt(totalSeconds));
 			return;
 		}
 		StopPlayback();
@@ -496,7 +496,7 @@ public partial class SplashWindow : Window
 			_count = count;
 		}
 
-		public int A(double seconds)
+		public int FrameAt(double seconds)
 		{
 			return Math.Clamp((int)(seconds * _rate), 0, Math.Max(_count - 1, 0));
 		}
