@@ -248,10 +248,9 @@ public partial class SplashWindow : Window
 		_entered = true;
 		// Copies and clears the queue first, so actions added while it runs are not run twice. One
 		// failing action does not stop the others.
-		Action[] array = _afterEntered.ToArray();
+		Action[] queued = _afterEntered.ToArray();
 		_afterEntered.Clear();
-		Action[] array2 = array;
-		foreach (Action action in array2)
+		foreach (Action action in queued)
 		{
 			try
 			{
@@ -318,13 +317,12 @@ public partial class SplashWindow : Window
 		}
 		else
 		{
-			timeSpan = TimeSpan.FromTicks(Environment.TickCount64 * 10000);
+			timeSpan = TimeSpan.FromTicks(Environment.TickCount64 * TimeSpan.TicksPerMillisecond);
 		}
 		// The first callback sets the time origin, and later callbacks measure elapsed time from
 		// it.
-		TimeSpan valueOrDefault = (_t0 ?? (_t0 = timeSpan)).GetValueOrDefault();
-		TimeSpan timeSpan2 = timeSpan - valueOrDefault;
-		double totalSeconds = timeSpan2.TotalSeconds;
+		_t0 ??= timeSpan;
+		double totalSeconds = (timeSpan - _t0.Value).TotalSeconds;
 		// A negative length means there is no clip. The logo fades in over 0.7 seconds and is held
 		// until 0.85 seconds before moving on.
 		if (_length < 0.0)
@@ -356,7 +354,7 @@ public partial class SplashWindow : Window
 		_glow?.SeekFrame(i);
 		// The logo fades in between 0.85 and 0.15 seconds before the clip ends, matching LogoFrom
 		// and LogoTo.
-		Logo.Opacity = Smooth(_length - 0.85, _length - 0.15, t);
+		Logo.Opacity = Smooth(_length - LogoFrom, _length - LogoTo, t);
 	}
 
 	private void ShowLogoOnly()
