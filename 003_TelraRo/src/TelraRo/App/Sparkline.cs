@@ -20,7 +20,7 @@ using TelraRo.App.Overlay;
 /// </summary>
 public sealed class Sparkline : FrameworkElement
 {
-	private const double line = 2;
+	private const double lineWidth = 2;
 	private const double popupWidth = 128;
 	private const double popupHeight = 66;
 	private const double popupGap = 4;
@@ -31,14 +31,14 @@ public sealed class Sparkline : FrameworkElement
 	private Brush _line = Brushes.Gray;
 	private int _hot = -1;
 	private readonly Popup _pop;
-	private readonly TextBlock _t1, _surplus, _t2;
+	private readonly TextBlock _heading, _surplus, _totalLine;
 	private readonly Run _total = new();
 
 	public Sparkline()
 	{
 		Cursor = Cursors.Arrow;
 
-		_t1 = new()
+		_heading = new()
 		{
 			FontSize = 11,
 			Foreground = Resource(StringTable.StringAt136()),
@@ -51,18 +51,18 @@ public sealed class Sparkline : FrameworkElement
 		};
 		_total.FontFamily = (FontFamily) Application.Current.FindResource(StringTable.StringAt314());
 		_total.Foreground = Resource(StringTable.StringAt236());
-		_t2 = new()
+		_totalLine = new()
 		{
 			FontSize = 11,
 			Foreground = Resource(StringTable.StringAt136()),
 		};
-		_t2.Inlines.Add(new Run(StringTable.StringAt315()));
-		_t2.Inlines.Add(_total);
+		_totalLine.Inlines.Add(new Run(StringTable.StringAt315()));
+		_totalLine.Inlines.Add(_total);
 
 		StackPanel panel = new();
-		panel.Children.Add(_t1);
+		panel.Children.Add(_heading);
 		panel.Children.Add(_surplus);
-		panel.Children.Add(_t2);
+		panel.Children.Add(_totalLine);
 
 		_pop = new()
 		{
@@ -101,15 +101,15 @@ public sealed class Sparkline : FrameworkElement
 	{
 		_values = values;
 		_line = line;
-		_pen = new(line, 2)
+		_pen = new(line, lineWidth)
 		{
 			LineJoin = PenLineJoin.Round,
 			StartLineCap = PenLineCap.Round,
 			EndLineCap = PenLineCap.Round,
 		};
-		Brush topen = baseline.Clone();
-		topen.Opacity = 0.35;
-		_base = new(topen, 1)
+		Brush faded = baseline.Clone();
+		faded.Opacity = 0.35;
+		_base = new(faded, 1)
 		{
 			DashStyle = DashStyles.Dot,
 		};
@@ -135,7 +135,7 @@ public sealed class Sparkline : FrameworkElement
 	/// Inset by the line width on both sides so the round caps are not clipped; e.g. 5 values over
 	/// 102 px give x = 2, 26.5, 51, 75.5, 100.
 	/// </summary>
-	private double X(int i) => _values.Length < 2 ? line : line + i * (ActualWidth - line * 2) / (_values.Length - 1);
+	private double X(int i) => _values.Length < 2 ? lineWidth : lineWidth + i * (ActualWidth - lineWidth * 2) / (_values.Length - 1);
 	private double Y(double v)
 	{
 		// Zero is always inside the range so the baseline is drawn; Y is only called with at least
@@ -150,7 +150,7 @@ public sealed class Sparkline : FrameworkElement
 			span = 1;
 		}
 
-		return line + (max - v) / span * (ActualHeight - line * 2);
+		return lineWidth + (max - v) / span * (ActualHeight - lineWidth * 2);
 	}
 
 	protected override void OnRender(DrawingContext dc)
@@ -197,14 +197,14 @@ public sealed class Sparkline : FrameworkElement
 	protected override void OnMouseMove(MouseEventArgs e)
 	{
 		base.OnMouseMove(e);
-		if (_values.Length < 2 || ActualWidth <= line * 2)
+		if (_values.Length < 2 || ActualWidth <= lineWidth * 2)
 		{
 			return;
 		}
 
 		// Nearest point to the pointer, inverse of X; the width guard above keeps the divisor
 		// positive.
-		int i = (int) Math.Round((e.GetPosition(this).X - line) * (_values.Length - 1) / (ActualWidth - line * 2));
+		int i = (int) Math.Round((e.GetPosition(this).X - lineWidth) * (_values.Length - 1) / (ActualWidth - lineWidth * 2));
 		i = Math.Clamp(i, 0, _values.Length - 1);
 		// Skips the redraw and popup update while the pointer stays on the same point.
 		if (i == _hot)
@@ -246,7 +246,7 @@ public sealed class Sparkline : FrameworkElement
 		// The first value has no previous one, so its step is the value itself.
 		decimal s = _hot == 0 ? n : n - _values[_hot - 1];
 
-		_t1.Text = StringTable.StringAt318() + (_hot + 1);
+		_heading.Text = StringTable.StringAt318() + (_hot + 1);
 		_surplus.Text = CurrencyFormat.Format(s);
 		_surplus.Foreground = BrushForValue(s);
 		_total.Text = CurrencyFormat.Format(n);
