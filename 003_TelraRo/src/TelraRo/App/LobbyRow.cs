@@ -25,6 +25,6 @@ public sealed class LobbyRow : INotifyPropertyChanged
     /// <summary>
     /// Raises PropertyChanged only when the value actually differs.
     /// </summary>
-    private void Set<T>(ref T b, T c, string d)
-    { if (!EqualityComparer<T>.Default.Equals(b, c)) { b = c; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(d)); } }
+    private void Set<T>(ref T field, T value, string name)
+    { if (!EqualityComparer<T>.Default.Equals(field, value)) { field = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)); } }
 }

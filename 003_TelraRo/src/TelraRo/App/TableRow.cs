@@ -55,8 +55,8 @@ public sealed class TableRow : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void Notify(string prop) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(prop));
-    private void Set<T>(ref T b, T c, string d)
-    { if (!EqualityComparer<T>.Default.Equals(b, c)) { b = c;
-                            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(d)); } }
+    private void Set<T>(ref T field, T value, string name)
+    { if (!EqualityComparer<T>.Default.Equals(field, value)) { field = value;
+                            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)); } }
 }
 }

@@ -43,7 +43,7 @@ public partial class WinBackCard : UserControl
         }
     }
 
-    private void OnKeepClick(object b, RoutedEventArgs c)
+    private void OnKeepClick(object sender, RoutedEventArgs e)
     {
         KeepClicked?.Invoke(this, EventArgs.Empty);
     }
@@ -51,7 +51,7 @@ public partial class WinBackCard : UserControl
     /// <summary>
     /// Both the "Not now" button and the corner close button raise NotNowClicked.
     /// </summary>
-    private void OnNotNowClick(object b, RoutedEventArgs c)
+    private void OnNotNowClick(object sender, RoutedEventArgs e)
     {
         NotNowClicked?.Invoke(this, EventArgs.Empty);
     }
