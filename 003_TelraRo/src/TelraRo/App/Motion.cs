@@ -12,14 +12,14 @@ public static class Motion
     /// Freezing makes the shared easing instance read-only, so the static Spring and Settle can be
     /// reused by every animation without being changed by any one of them.
     /// </summary>
-    private static IEasingFunction Memo(EasingFunctionBase d)
+    private static IEasingFunction Frozen(EasingFunctionBase d)
     {
         d.Freeze();
         return d;
     }
 
-    private static readonly IEasingFunction Spring = Memo(new QuinticEase { EasingMode = EasingMode.EaseOut });
-    private static readonly IEasingFunction Settle = Memo(new CubicEase { EasingMode = EasingMode.EaseIn });
+    private static readonly IEasingFunction Spring = Frozen(new QuinticEase { EasingMode = EasingMode.EaseOut });
+    private static readonly IEasingFunction Settle = Frozen(new CubicEase { EasingMode = EasingMode.EaseIn });
 
     /// <summary>
     /// Any call that passes no easing gets the Spring ease-out curve.
@@ -31,7 +31,7 @@ public static class Motion
     /// A frozen or non-translate RenderTransform can't be animated, so it is replaced with a fresh
     /// TranslateTransform. Any other transform already on the element is discarded.
     /// </summary>
-    private static TranslateTransform Ty(UIElement d)
+    private static TranslateTransform TranslateOf(UIElement d)
     {
         if (d.RenderTransform is TranslateTransform t && !t.IsFrozen) return t;
         d.RenderTransform = t = new();
@@ -102,7 +102,7 @@ public static class Motion
             tb.Text = to;
             return;
         }
-        var slide = Ty(tb);
+        var slide = TranslateOf(tb);
         // Phase one fades out and lifts 6 units up in 150 ms. Phase two swaps the text, then fades
         // in and drops from 8 below to 0 in 350 ms.
         var lift = Anim(tb.Opacity, 0, 150, Settle);
@@ -161,7 +161,7 @@ public static class Motion
         fade.Completed += (_, _) => Stop(fe);
         fe.BeginAnimation(UIElement.OpacityProperty, fade);
         // An offset of 0 means fade only, leaving the transform untouched.
-        if (from != 0) Ty(fe).BeginAnimation(TranslateTransform.YProperty, Anim(from, 0, 450));
+        if (from != 0) TranslateOf(fe).BeginAnimation(TranslateTransform.YProperty, Anim(from, 0, 450));
     }
 
     /// <summary>Fade and drift out, then collapse — also closing the sliver
@@ -173,7 +173,7 @@ public static class Motion
         if (!el.IsVisible || el.ActualHeight <= 0) return false;
         // This stops clicks from landing on an element that is on its way out.
         el.IsHitTestVisible = false;
-        var slide = Ty(el);
+        var slide = TranslateOf(el);
         var m = el.Margin;
         // The height animation drives completion. Opacity finishes earlier, at 400 ms, so the
         // element is already invisible before the remaining space closes.
@@ -241,7 +241,7 @@ public static class Motion
                 Stop(d);
             };
             el.BeginAnimation(UIElement.OpacityProperty, fade);
-            Ty(d).BeginAnimation(TranslateTransform.YProperty, Anim(dy, 0, 320));
+            TranslateOf(d).BeginAnimation(TranslateTransform.YProperty, Anim(dy, 0, 320));
         }
         else
         {
@@ -257,7 +257,7 @@ public static class Motion
             el.BeginAnimation(UIElement.OpacityProperty, fade);
             // The exit moves only half of dy, in 200 ms, against 320 ms for the entrance. For
             // example, dy = 8 rises 8 in but settles 4 out.
-            Ty(d).BeginAnimation(TranslateTransform.YProperty, Anim(0, dy / 2, 200, Settle));
+            TranslateOf(d).BeginAnimation(TranslateTransform.YProperty, Anim(0, dy / 2, 200, Settle));
         }
     }
 }
