@@ -417,11 +417,11 @@ public sealed class ElasticOverscroll
         {
             // Time to cover the rest at the current speed, scaled by 2.5; negative when the speed
             // points away and then ignored.
-            double stretchMs = remaining / speed * OverbounceMsPerPx;
-            if (stretchMs >= 0) duration = Math.Min(duration, stretchMs);
+            double catchUpMs = remaining / speed * 2.5;
+            if (catchUpMs >= 0) duration = Math.Min(duration, catchUpMs);
         }
         // Glides under 10ms snap to the target instead of easing.
-        if (duration < MinDeltaBeforeStretch) { Offset = target; mWheelAnimating = false; return; }
+        if (duration < 10) { Offset = target; mWheelAnimating = false; return; }
         // Matches the new ease's start slope to the current speed; it is clamped so a tiny
         // remainder cannot explode it.
         double reference = Math.Clamp(speed * duration / remaining, -1000, 1000);
