@@ -65,7 +65,7 @@ public partial class AccountCard : UserControl
             {
                 // With no known start, the trial is taken as five days before its end, matching
                 // the five-column day bar.
-                DateTimeOffset start = state.TrialStart ?? end.AddDays(-5);
+                DateTimeOffset start = state.TrialStart ?? end.AddDays(-AccountState.TrialDays);
                 int daysLeft = AccountStateMapper.TrialDaysLeft(start, when);
                 // Zero or negative days left also count as the last day, so an overdue trial still
                 // reads "Trial ends today".
