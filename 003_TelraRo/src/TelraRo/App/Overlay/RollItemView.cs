@@ -10,7 +10,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
 {
     private readonly Settings _settings;
 
-    public RollItemView(EngineTable shape, Settings settings, Func<IEnumerable<EngineTable>> all) : base(shape, all, StringTable.StringAt471())
+    public RollItemView(EngineTable table, Settings settings, Func<IEnumerable<EngineTable>> all) : base(table, all, StringTable.StringAt471())
     {
         _settings = settings;
     }
