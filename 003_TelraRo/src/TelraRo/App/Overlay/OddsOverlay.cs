@@ -23,15 +23,15 @@ internal sealed class OddsOverlay : OverlayBase
             // A view of Success picks the pot odds settings; every other view uses the SPR
             // settings.
             return view == ResultKind.Success
-                ? settings.PotOddsFor(Target.a())
-                : settings.SprFor(Target.a());
+                ? settings.PotOddsFor(Target.Name)
+                : settings.SprFor(Target.Name);
         }
     }
 
     /// <summary>
-    /// Holds the last text and left position; -1 means nothing has been laid out yet.
+    /// Holds the last text and scale in percent; -1 means nothing has been laid out yet.
     /// </summary>
-    private (string Text, int Left) buf =
+    private (string Text, int ScalePercent) buf =
         (StringTable.StringAt1(), -1);
 
     public OddsOverlay(EngineTable table,
@@ -109,9 +109,9 @@ internal sealed class OddsOverlay : OverlayBase
     // same text at the same scale keeps the window as it is.
     private void Lay(string text)
     {
-        var left = (int)Math.Round(scale * 100);
-        if (buf == (text, left)) return;
-        buf = (text, left);
+        var scalePercent = (int)Math.Round(scale * 100);
+        if (buf == (text, scalePercent)) return;
+        buf = (text, scalePercent);
         TitleText.Text = text;
         TitleText.FontSize = 20 * scale;
         OverlayWindow.Width = Math.Round((16 + 12 * Math.Max(2, text.Length) + 2 * nudge) * scale);
@@ -124,7 +124,7 @@ internal sealed class OddsOverlay : OverlayBase
         {
             // Values of 100 or more use a different format string from smaller ones, and the
             // invariant culture keeps the decimal point the same on every locale.
-            decimal value = amount / Divisor.a();
+            decimal value = amount / Divisor.ChipsPerUnit;
             return value.ToString(
                 value >= 100m ? StringTable.StringAt167() : StringTable.StringAt526(),
                 CultureInfo.InvariantCulture);

@@ -10,7 +10,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
 {
     private readonly Settings _settings;
 
-    public RollItemView(EngineTable shape, Settings settings, Func<IEnumerable<EngineTable>> all) : base(shape, all, StringTable.StringAt471())
+    public RollItemView(EngineTable table, Settings settings, Func<IEnumerable<EngineTable>> all) : base(table, all, StringTable.StringAt471())
     {
         _settings = settings;
     }
@@ -19,7 +19,7 @@ internal sealed class RollItemView : global::Input.OverlayBase
     /// This looks the config up again on every read, so position and scale always follow the
     /// current settings object.
     /// </summary>
-    private RngConfig Rng => _settings.RngFor(Target.a());
+    private RngConfig Rng => _settings.RngFor(Target.Name);
 
     protected override double Scale => this.Rng.Scale;
 
