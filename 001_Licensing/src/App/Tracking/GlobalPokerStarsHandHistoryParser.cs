@@ -237,7 +237,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 	private string? seatLabel;
 	private string? lineNumber;
 	private string? hash;
-	private Q? summary;
+	private HandRecordSummary? summary;
 	private string? comment;
 
 	public HandRecord(
@@ -251,7 +251,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		string? SeatLabel = null,
 		string? LineNumber = null,
 		string? Hash = null,
-		Q? Summary = null,
+		HandRecordSummary? Summary = null,
 		string? Comment = null) {
 		playedAt = PlayedAt;
 		table = Table;
@@ -328,9 +328,9 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 
 	public void SetHash(string? value) => hash = value;
 
-	public Q? GetSummary() => summary;
+	public HandRecordSummary? GetSummary() => summary;
 
-	public void SetSummary(Q? value) => summary = value;
+	public void SetSummary(HandRecordSummary? value) => summary = value;
 
 	public string? GetComment() => comment;
 
@@ -400,7 +400,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(seatLabel!);
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(lineNumber!);
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(hash!);
-		result = result * factor + EqualityComparer<Q?>.Default.GetHashCode(summary!);
+		result = result * factor + EqualityComparer<HandRecordSummary?>.Default.GetHashCode(summary!);
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(comment!);
 		return result;
 	}
@@ -419,7 +419,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 			&& EqualityComparer<string?>.Default.Equals(seatLabel, other.seatLabel)
 			&& EqualityComparer<string?>.Default.Equals(lineNumber, other.lineNumber)
 			&& EqualityComparer<string?>.Default.Equals(hash, other.hash)
-			&& EqualityComparer<Q?>.Default.Equals(summary, other.summary)
+			&& EqualityComparer<HandRecordSummary?>.Default.Equals(summary, other.summary)
 			&& EqualityComparer<string?>.Default.Equals(comment, other.comment);
 
 	/// <summary>
@@ -438,7 +438,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		out string? SeatLabel,
 		out string? LineNumber,
 		out string? Hash,
-		out Q? Summary,
+		out HandRecordSummary? Summary,
 		out string? Comment) {
 		PlayedAt = GetPlayedAt();
 		Table = this.Table;
