@@ -49,7 +49,7 @@ public class HandRulesTests
             .End([(0, 10013), (1, 9975), (2, 10012)])
             .Run(new HandParser("t"));
 
-        Assert.Equal([(1, 0.63m), (3, 0.62m)], events.OfType<BetSlip>().Select(win => (win.Quantity, win.Amount)));
+        Assert.Equal([(1, 0.63m), (3, 0.62m)], events.OfType<WinEvent>().Select(win => (win.Seat, win.Amount)));
         Assert.Equal(0m, events.OfType<PotTotalEvent>().Single().Rake);
     }
 

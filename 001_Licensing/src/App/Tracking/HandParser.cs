@@ -851,7 +851,7 @@ public sealed class HandParser
         events.AddRange(hand.Events);
         // Payouts are ordered by board, then seat, and the rake event always comes last.
         foreach ((int seat, int board, long amount) in wins.OrderBy(win => win.Board).ThenBy(win => win.Seat))
-            events.Add(new BetSlip(_tableId, Units.From(seat), Units.From(amount), board));
+            events.Add(new WinEvent(_tableId, Units.From(seat), Units.From(amount), board));
         events.Add(new PotTotalEvent(_tableId, Units.From(rake)));
     }
 
@@ -893,8 +893,8 @@ public sealed class HandParser
         // hand is ignored.
         int seat = Units.From(seatElement.GetInt32());
         if (amountElement.GetInt64() > 0 && hand.Seats.Contains(seatElement.GetInt32()) &&
-            !hand.Events.Any(item => item is Bet2 bet && bet.Quantity == seat))
-            hand.Events.Add(new Bet2(_tableId, seat, Units.From(amountElement.GetInt64())));
+            !hand.Events.Any(item => item is CollectedEvent collected && collected.Seat == seat))
+            hand.Events.Add(new CollectedEvent(_tableId, seat, Units.From(amountElement.GetInt64())));
     }
 
     /// <summary>
@@ -1331,7 +1331,7 @@ public sealed class HandParser
                 if (cards != null)
                     hand.HoleCards[seat] = cards;
                 if (cards != null && hand.Shown.Add(seat))
-                    hand.Events.Add(new TableState(_tableId, Units.From(seat), cards));
+                    hand.Events.Add(new CardsShownEvent(_tableId, Units.From(seat), cards));
             }
         }
     }
@@ -1353,7 +1353,7 @@ public sealed class HandParser
         if (cards != null)
             hand.HoleCards[seat] = cards;
         if (cards != null && hand.Shown.Add(seat))
-            hand.Events.Add(new TableState(_tableId, Units.From(seat), cards));
+            hand.Events.Add(new CardsShownEvent(_tableId, Units.From(seat), cards));
     }
 
     private void OnTableInit(JsonElement json, List<EntityBase> events)

@@ -76,20 +76,20 @@ public sealed class HandProcessor
             case DealEvent deal:
                 DealBoard(hand, deal);
                 break;
-            case TableState shown:
+            case CardsShownEvent shown:
                 ShowCards(hand, shown);
                 break;
             case SittingOutEvent muck:
                 MuckCards(hand, muck);
                 break;
-            case BetSlip win:
+            case WinEvent win:
                 CollectWinnings(hand, win);
                 break;
-            case Bet2 summary:
+            case CollectedEvent summary:
                 // The seat lookup runs only to validate the seat number and throws if the seat is
                 // unknown; its result is not used.
-                GetSeat(hand, summary.Quantity);
-                hand.HandResult.Events.Add(new RoundSummary(summary.Quantity, summary.Amount));
+                GetSeat(hand, summary.Seat);
+                hand.HandResult.Events.Add(new RoundSummary(summary.Seat, summary.Amount));
                 break;
             case PotTotalEvent total:
                 // This is the only branch that returns a finished round, and FinishHand also
@@ -631,26 +631,26 @@ public sealed class HandProcessor
         ReturnUncalledBet(hand);
     }
 
-    private static void ShowCards(HandContext hand, TableState shown)
+    private static void ShowCards(HandContext hand, CardsShownEvent shown)
     {
         // Showing or mucking starts the showdown, so any settled uncalled excess is returned
         // first.
         ReturnUncalledIfSettled(hand);
-        var seat = GetSeat(hand, shown.Seats);
+        var seat = GetSeat(hand, shown.Seat);
         if (!seat.IsInHand)
         {
             throw new UpdateException(seat.Seat.Name + StringTable.GetString450());
         }
 
-        if (shown.Players.Count != GameTypeExtensions.HoleCardCount(hand.HandResult.GameType))
+        if (shown.Cards.Count != GameTypeExtensions.HoleCardCount(hand.HandResult.GameType))
         {
             throw new UpdateException(
-                $"{seat.Seat.Name}{StringTable.GetString451()}{shown.Players.Count}{StringTable.GetString422()}{GameTypeExtensions.HoleCardCount(hand.HandResult.GameType)}");
+                $"{seat.Seat.Name}{StringTable.GetString451()}{shown.Cards.Count}{StringTable.GetString422()}{GameTypeExtensions.HoleCardCount(hand.HandResult.GameType)}");
         }
 
-        seat.Seat.HoleCards = shown.Players;
+        seat.Seat.HoleCards = shown.Cards;
         seat.HasShown = true;
-        hand.HandResult.Events.Add(new CardsShown(shown.Seats, shown.Players));
+        hand.HandResult.Events.Add(new CardsShown(shown.Seat, shown.Cards));
     }
 
     private static void MuckCards(HandContext hand, SittingOutEvent muck)
@@ -666,16 +666,16 @@ public sealed class HandProcessor
         hand.HandResult.Events.Add(new CardsMucked(muck.Seat));
     }
 
-    private static void CollectWinnings(HandContext hand, BetSlip win)
+    private static void CollectWinnings(HandContext hand, WinEvent win)
     {
         if (win.Amount <= 0m)
         {
             throw new UpdateException(StringTable.GetString453());
         }
 
-        var seat = GetSeat(hand, win.Quantity);
+        var seat = GetSeat(hand, win.Seat);
         seat.TotalWon += win.Amount;
-        seat.WinningsByPot[win.Discount] = seat.WinningsByPot.GetValueOrDefault(win.Discount) + win.Amount;
+        seat.WinningsByPot[win.Board] = seat.WinningsByPot.GetValueOrDefault(win.Board) + win.Amount;
     }
 
     private GameRound FinishHand(HandContext hand, PotTotalEvent total)

@@ -111,8 +111,8 @@ public sealed class TableCapture : IDisposable
     {
         switch (ev)
         {
-            case Score attached:
-                lock (gate) lobbies[attached.Wins] = $"#{attached.Wins + 1} · {attached.Losses}";
+            case TrackerAttached attached:
+                lock (gate) lobbies[attached.Ordinal] = $"#{attached.Ordinal + 1} · {attached.ProcessId}";
                 return;
             case TrackerRemoved removed:
                 lock (gate)
