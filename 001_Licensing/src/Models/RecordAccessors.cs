@@ -13,7 +13,6 @@ public static class RecordAccessors
     // Blind posts: Slot is the seat, Cost the amount posted, IsActive whether it put the seat all-in,
     // Total the straddle's amount and Dead the part that does not count toward the bet.
     public static int SeatNumber(this BlindRecord post) => post.Slot;
-    public static int GetRoundNumber(this BlindRecord post) => post.Slot;
     public static BlindKind GetKind(this BlindRecord post) => post.Kind;
     public static decimal Amount(this BlindRecord post) => post.Cost;
     public static decimal GetAmount(this BlindRecord post) => post.Cost;
@@ -25,7 +24,6 @@ public static class RecordAccessors
     // Player actions: Repeats is the seat, Amount what left the stack, Fee the street total a raise
     // goes to, Rate what the raise added to the bet, IsEnabled whether the seat is all-in.
     public static int SeatNumber(this ActionRecord action) => action.Repeats;
-    public static int GetRoundNumber(this ActionRecord action) => action.Repeats;
     public static ActionType Action(this ActionRecord action) => action.Kind;
     public static ActionType GetActionType(this ActionRecord action) => action.Kind;
     public static decimal GetAmount(this ActionRecord action) => action.Amount;
@@ -42,12 +40,10 @@ public static class RecordAccessors
 
     // Uncalled bets returned: Count is the seat.
     public static int SeatNumber(this CountAmountRecord payout) => payout.Count;
-    public static int GetRoundNumber(this CountAmountRecord payout) => payout.Count;
     public static decimal GetAmount(this CountAmountRecord payout) => payout.Amount;
 
     // Amounts a seat collected as the client reported them: Quantity is the seat.
     public static int SeatNumber(this AmountRecord summary) => summary.Quantity;
-    public static int GetRoundNumber(this AmountRecord summary) => summary.Quantity;
     public static decimal GetAmount(this AmountRecord summary) => summary.Amount;
 
     // Cards shown: Index is the seat, Items the cards.

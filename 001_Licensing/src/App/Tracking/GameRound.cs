@@ -49,7 +49,6 @@ public sealed class GameRound
     public DateTime StartTime => PlayedAt;
     public string PokerSiteHandId => HandId;
     public int ButtonSeatNumber => ButtonSeat;
-    public List<Payment> Payments => Seats;
 
     public List<RecordBase> Actions() => Events;
     public List<RecordBase> GetRecords() => Events;
@@ -59,7 +58,6 @@ public sealed class GameRound
     public List<Player> BoardFull() => Board;
     public List<Player> GetHoldemVisibleBoard() => Board;
     public int? HeroSeatNumber() => HeroSeat;
-    public int? GetRoundNumber() => HeroSeat;
 
     /// <summary>The board runs that have cards.</summary>
     public List<List<Player>> GetActiveVisibleBoards() => BoardRuns.Where(run => run.Count > 0).ToList();

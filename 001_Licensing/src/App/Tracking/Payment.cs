@@ -24,7 +24,6 @@ public sealed class Payment
 
     public int SeatNumber => Seat;
     public int PlayerIndex => Seat;
-    public int RoundNumber => Seat;
     public string PlayerName => Name;
 
     public Street FoldStreet() => FoldedOn;

@@ -9,22 +9,22 @@ using RoundSummary = Models.AmountRecord;
 
 namespace App.Tracking;
 
-// Net result of one round; null when the round has no number.
+// The hero's net result of one hand; null when the hero's seat is unknown.
 public static class RoundNetCalculator {
   /// <summary>
-  /// Events from other rounds are skipped. streetBet is the running amount on the current street
+  /// Events of other seats are skipped. streetBet is the running amount on the current street
   /// and is folded into committed at each RoundEnd.
   /// </summary>
   public static decimal? ComputeNet(GameRound round) {
-    int? number = round.GetRoundNumber();
-    if (!number.HasValue) return null;
-    int roundNumber = number.Value;
+    int? hero = round.HeroSeatNumber();
+    if (!hero.HasValue) return null;
+    int heroSeat = hero.Value;
 
     decimal committed = 0m, streetBet = 0m, paidOut = 0m;
     foreach (RecordBase item in round.GetEvents()) {
       switch (item) {
         case BlindPost blind:
-          if (blind.GetRoundNumber() != roundNumber) break;
+          if (blind.SeatNumber() != heroSeat) break;
           // Antes go straight to committed and never count toward the street bet.
           if (blind.GetKind() == BlindKind.Ante) {
             committed += blind.GetAmount();
@@ -37,7 +37,7 @@ public static class RoundNetCalculator {
           else streetBet += blind.GetAmount() - blind.GetDeadAmount();
           break;
         case PlayerAction action:
-          if (action.GetRoundNumber() != roundNumber) break;
+          if (action.SeatNumber() != heroSeat) break;
           ActionType type = action.GetActionType();
           if (type is ActionType.Call or ActionType.Bet) streetBet += action.GetAmount();
           else if (type != ActionType.Fold && type != ActionType.Check) streetBet = action.GetTotal();
@@ -47,17 +47,17 @@ public static class RoundNetCalculator {
           streetBet = 0m;
           break;
         case Payout payout:
-          if (payout.GetRoundNumber() == roundNumber) paidOut += payout.GetAmount();
+          if (payout.SeatNumber() == heroSeat) paidOut += payout.GetAmount();
           break;
       }
     }
     // Covers a street that had no closing RoundEnd.
     committed += streetBet - paidOut;
 
-    // The last summary for the round wins. Without one, the matching Payments are summed instead.
-    RoundSummary summary = round.GetEvents().OfType<RoundSummary>().LastOrDefault(s => s.GetRoundNumber() == roundNumber);
+    // The hero's last summary wins. Without one, the winnings of the hero's seat are summed instead.
+    RoundSummary summary = round.GetEvents().OfType<RoundSummary>().LastOrDefault(s => s.SeatNumber() == heroSeat);
     decimal collected = summary == null
-      ? round.Payments.Where(p => p.RoundNumber == roundNumber).Sum(p => p.GetAmount())
+      ? round.Seats.Where(p => p.Seat == heroSeat).Sum(p => p.GetAmount())
       : summary.GetAmount();
     return collected - committed;
   }
