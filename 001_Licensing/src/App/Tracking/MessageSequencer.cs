@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using K = App.Tracking.SequencedMessage;
 
 namespace App.Tracking;
 
@@ -31,7 +30,7 @@ public sealed partial class MessageSequencer
     [GeneratedRegex("^\\w+\\.P_\\w+\\.")]
     private static partial Regex ScopedNameRegex();
 
-    public IReadOnlyList<K> Ingest(string json)
+    public IReadOnlyList<SequencedMessage> Ingest(string json)
     {
       using (JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions()))
       {
@@ -40,22 +39,22 @@ public sealed partial class MessageSequencer
         if (root.TryGetProperty(Localization.StringTable.GetString577(), out timeElement) && timeElement.ValueKind == JsonValueKind.Number)
           this.clock = Math.Max(this.clock, timeElement.GetInt64());
         JsonElement typeElement;
-        string str = root.TryGetProperty(Localization.StringTable.GetString536(), out typeElement) ? typeElement.GetString() : (string) null;
+        string type = root.TryGetProperty(Localization.StringTable.GetString536(), out typeElement) ? typeElement.GetString() : null;
         JsonElement element;
-        if (str == Localization.StringTable.GetString695())
+        if (type == Localization.StringTable.GetString695())
         {
           JsonElement channelElement;
           JsonElement nameElement;
           if (root.TryGetProperty(Localization.StringTable.GetString572(), out element) && element.ValueKind == JsonValueKind.Number && root.TryGetProperty(Localization.StringTable.GetString696(), out channelElement) && root.TryGetProperty(Localization.StringTable.GetString697(), out nameElement))
           {
-            string actionKey = channelElement.GetString();
+            string channel = channelElement.GetString();
             string actionName = nameElement.GetString();
             // Searches newest first, so a confirmation matches the most recent unconfirmed entry
             // with the same channel and key.
             for (int index = this.pending.Count - 1; index >= 0; --index)
             {
               PendingEntry entry = this.pending[index];
-              if (!entry.Ordinal.HasValue && entry.Channel == actionKey && entry.Key == actionName)
+              if (!entry.Ordinal.HasValue && entry.Channel == channel && entry.Key == actionName)
               {
                 entry.Ordinal = new int?(element.GetInt32());
                 // The entry is marked Ready only when this ordinal was already emitted past it as
@@ -69,7 +68,7 @@ public sealed partial class MessageSequencer
             }
           }
         }
-        else if (str == Localization.StringTable.GetString698())
+        else if (type == Localization.StringTable.GetString698())
         {
           if (root.TryGetProperty(Localization.StringTable.GetString572(), out element) && element.ValueKind == JsonValueKind.Number && root.TryGetProperty(Localization.StringTable.GetString571(), out JsonElement payloadElement) && payloadElement.ValueKind == JsonValueKind.Object)
           {
@@ -82,7 +81,7 @@ public sealed partial class MessageSequencer
             });
           }
         }
-        else if (str == Localization.StringTable.GetString699())
+        else if (type == Localization.StringTable.GetString699())
         {
           if (root.TryGetProperty(Localization.StringTable.GetString572(), out element) && element.ValueKind == JsonValueKind.Number)
           {
@@ -112,12 +111,11 @@ public sealed partial class MessageSequencer
           }
         }
         // A release runs after every message, including messages that queue nothing.
-        var result = this.Release();
-        return result;
+        return this.Release();
       }
     }
 
-    public IReadOnlyList<K> AdvanceClock(long time)
+    public IReadOnlyList<SequencedMessage> AdvanceClock(long time)
     {
       this.clock = Math.Max(this.clock, time);
       return this.Release();
@@ -129,19 +127,17 @@ public sealed partial class MessageSequencer
     /// </summary>
     private void Expire(MessageSequencer.PendingEntry entry)
     {
-      int num = this.Sequence;
-      this.Sequence = num + 1;
+      this.Sequence++;
       this.Counts[entry.Key] = this.Counts.GetValueOrDefault<string, int>(entry.Key) + 1;
     }
 
-    private IReadOnlyList<K> Release()
+    private IReadOnlyList<SequencedMessage> Release()
     {
       // With no entries pending, the loop and the range edits are skipped.
       if (this.pending.Count == 0)
-        return Array.Empty<K>();
-      List<K> metrics = null;
-      List<PendingEntry> HOLD = null;
-      List<PendingEntry> HOLD2 = null;
+        return Array.Empty<SequencedMessage>();
+      List<SequencedMessage> released = null;
+      List<PendingEntry> held = null;
       int i = 0;
       for (; i < this.pending.Count; ++i)
       {
@@ -149,7 +145,7 @@ public sealed partial class MessageSequencer
 
         // An entry whose key is in inheritOrdinalKeys takes the ordinal last emitted, but only
         // while nothing earlier is still being held, so it never jumps ahead of a held entry.
-        if (!entry.Ordinal.HasValue && HOLD2 == null && inheritOrdinalKeys.Contains(entry.Key))
+        if (!entry.Ordinal.HasValue && held == null && inheritOrdinalKeys.Contains(entry.Key))
         {
           entry.Ordinal = lastOrdinal;
         }
@@ -158,8 +154,8 @@ public sealed partial class MessageSequencer
         {
           // Age is measured on the message clock, not on wall time. Entries older than maxAge are
           // dropped and counted.
-          long num = this.clock - entry.Timestamp;
-          if (num > this.maxAge)
+          long age = this.clock - entry.Timestamp;
+          if (age > this.maxAge)
           {
             this.Expire(entry);
           }
@@ -168,10 +164,9 @@ public sealed partial class MessageSequencer
             // An entry without an ordinal that is at most holdWindow old stops the scan, so
             // nothing after it is released yet. With the defaults, an entry aged 1000 blocks and
             // one aged 1001 is held.
-            if (num <= this.holdWindow)
+            if (age <= this.holdWindow)
               break;
-            (HOLD2 ?? (HOLD2 = new List<PendingEntry>())).Add(entry);
-            (HOLD ?? (HOLD = new List<PendingEntry>())).Add(entry);
+            (held ?? (held = new List<PendingEntry>())).Add(entry);
           }
         }
         else if (entry.Ready)
@@ -183,13 +178,13 @@ public sealed partial class MessageSequencer
           // Each entry emitted while earlier entries are held is recorded as a dependent of those
           // entries. A later confirmation that carries one of these ordinals marks the held entry
           // Ready instead of emitting it twice.
-          if (HOLD2 != null)
+          if (held != null)
           {
-            foreach (PendingEntry b in HOLD2)
+            foreach (PendingEntry b in held)
               (b.Dependents ?? (b.Dependents = new HashSet<int>())).Add(entry.Ordinal.Value);
           }
           this.lastOrdinal = entry.Ordinal;
-          (metrics ?? (metrics = new List<K>())).Add(new K(entry.Key, entry.Ordinal, entry.Payload));
+          (released ?? (released = new List<SequencedMessage>())).Add(new SequencedMessage(entry.Key, entry.Ordinal, entry.Payload));
         }
       }
       if (i > 0)
@@ -197,10 +192,10 @@ public sealed partial class MessageSequencer
         // Drops the scanned prefix, then puts the entries held past the hold window back at the
         // front, in their original order, so they are scanned again on the next release.
         this.pending.RemoveRange(0, i);
-        if (HOLD != null)
-          this.pending.InsertRange(0, (IEnumerable<PendingEntry>) HOLD);
+        if (held != null)
+          this.pending.InsertRange(0, held);
       }
-      return (IReadOnlyList<K>) metrics ?? (IReadOnlyList<K>) Array.Empty<K>();
+      return (IReadOnlyList<SequencedMessage>) released ?? Array.Empty<SequencedMessage>();
     }
 
     private static readonly HashSet<string> inheritOrdinalKeys = new HashSet<string>() {
