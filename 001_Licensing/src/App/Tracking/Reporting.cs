@@ -15,29 +15,28 @@ internal static class Reporting
         {
           // Values are sorted by their first field and grouped by that field raised to at least 3,
           // so 0, 1, 2 and 3 all fall into group 3. Each entry adds at most one row per group.
-          foreach (IGrouping<int, (int, int)> source in pairs.EnumerateArray().Select<JsonElement, (int, int)>((Func<JsonElement, (int, int)>) (ch =>
+          foreach (IGrouping<int, (int, int)> source in pairs.EnumerateArray().Select(ch =>
          {
-           return new ValueTuple<int, int>(ch.GetProperty(Localization.StringTable.GetString981()).GetInt32(), ch.GetProperty(Localization.StringTable.GetString982()).GetInt32());
-         })).OrderBy<(int, int), int>((Func<(int, int), int>) (c => c.Item1)).GroupBy<(int, int), int>((Func<(int, int), int>) (c => Math.Max(c.Item1, 3))))
+           return (ch.GetProperty(Localization.StringTable.GetString981()).GetInt32(), ch.GetProperty(Localization.StringTable.GetString982()).GetInt32());
+         }).OrderBy(c => c.Item1).GroupBy(c => Math.Max(c.Item1, 3)))
         {
-            int items = source.Key;
-            List<(int, List<int>)> tuppleList;
-            if (!groups.TryGetValue(items, out tuppleList))
-              groups[items] = tuppleList = new List<(int, List<int>)>();
-            tuppleList.Add(new ValueTuple<int, List<int>>(index, source.Select<(int, int), int>((Func<(int, int), int>) (c => c.Item2)).ToList<int>()));
+            List<(int, List<int>)> rows;
+            if (!groups.TryGetValue(source.Key, out rows))
+              groups[source.Key] = rows = new List<(int, List<int>)>();
+            rows.Add((index, source.Select(c => c.Item2).ToList()));
           }
         }
       }
       // One summary is built per group. Each carries the total entry count and rows pairing an
       // entry index with that group's second fields, in ascending first-field order.
-      return groups.Values.Select<List<(int, List<int>)>, JsonElement>((Func<List<(int, List<int>)>, JsonElement>) (list => Reporting.ParseJson(Localization.StringTable.GetString725() + entries.Count.ToString() + Localization.StringTable.GetString985() + string.Join(Localization.StringTable.GetString103(), list.Select<(int, List<int>), string>((Func<(int, List<int>), string>) (r => Localization.StringTable.GetString983() + r.Item1.ToString() + Localization.StringTable.GetString984() + string.Join<int>(Localization.StringTable.GetString103(), (IEnumerable<int>) r.Item2) + Localization.StringTable.GetString728()))) + Localization.StringTable.GetString728()))).ToList<JsonElement>();
+      return groups.Values.Select(list => Reporting.ParseJson(Localization.StringTable.GetString725() + entries.Count.ToString() + Localization.StringTable.GetString985() + string.Join(Localization.StringTable.GetString103(), list.Select(r => Localization.StringTable.GetString983() + r.Item1.ToString() + Localization.StringTable.GetString984() + string.Join(Localization.StringTable.GetString103(), r.Item2) + Localization.StringTable.GetString728())) + Localization.StringTable.GetString728())).ToList();
     }
 
     internal static JsonElement BuildReport(JsonElement root)
     {
       List<JsonElement> source = Reporting.GetEntries(root);
-      Dictionary<int, long> Ss = new Dictionary<int, long>();
-      Dictionary<int, long> SpellId = new Dictionary<int, long>();
+      Dictionary<int, long> totalsBySeat = new Dictionary<int, long>();
+      Dictionary<int, long> falseFlagTotalsBySeat = new Dictionary<int, long>();
       List<string> Logs = new List<string>();
       foreach (JsonElement entry in source)
       {
@@ -58,14 +57,10 @@ internal static class Reporting
                 total += amount;
                 // Parts whose flag is explicitly false go into one table and all others into the
                 // second. A missing flag counts as not false.
-                Dictionary<int, long> dictionary = part.TryGetProperty(Localization.StringTable.GetString714(), out JsonElement b) && b.ValueKind == JsonValueKind.False ? SpellId : Ss;
-                int index = key;
-                long valueOrDefault = dictionary.GetValueOrDefault<int, long>(key);
+                Dictionary<int, long> dictionary = part.TryGetProperty(Localization.StringTable.GetString714(), out JsonElement b) && b.ValueKind == JsonValueKind.False ? falseFlagTotalsBySeat : totalsBySeat;
                 // Each part adds the larger of its peak and amount. A missing peak defaults to
                 // amount, so peak 7 with amount 5 adds 7, while total adds only 5.
-                long larger = Math.Max(peak, amount);
-                long sum = valueOrDefault + larger;
-                dictionary[index] = sum;
+                dictionary[key] = dictionary.GetValueOrDefault(key) + Math.Max(peak, amount);
               }
             }
           }
@@ -75,7 +70,7 @@ internal static class Reporting
         long reported = entry.TryGetProperty(Localization.StringTable.GetString715(), out JsonElement _) ? entry.GetProperty(Localization.StringTable.GetString715()).GetInt64() : total;
         Logs.Add(Localization.StringTable.GetString716() + reported.ToString() + Localization.StringTable.GetString717() + total.ToString() + Localization.StringTable.GetString718());
       }
-      List<string> Spells = new List<string>();
+      List<string> seatEntries = new List<string>();
       JsonElement listElement;
       if (root.TryGetProperty(Localization.StringTable.GetString719(), out listElement) && listElement.ValueKind == JsonValueKind.Array)
       {
@@ -83,10 +78,10 @@ internal static class Reporting
         {
           int key = item.GetProperty(Localization.StringTable.GetString579()).GetInt32();
           // Keys that never appear in any part show 0 in both columns.
-          Spells.Add(Localization.StringTable.GetString720() + key.ToString() + Localization.StringTable.GetString721() + Ss.GetValueOrDefault<int, long>(key).ToString() + Localization.StringTable.GetString722() + SpellId.GetValueOrDefault<int, long>(key).ToString() + Localization.StringTable.GetString723() + item.GetProperty(Localization.StringTable.GetString629()).GetInt64().ToString() + Localization.StringTable.GetString724());
+          seatEntries.Add(Localization.StringTable.GetString720() + key.ToString() + Localization.StringTable.GetString721() + totalsBySeat.GetValueOrDefault(key).ToString() + Localization.StringTable.GetString722() + falseFlagTotalsBySeat.GetValueOrDefault(key).ToString() + Localization.StringTable.GetString723() + item.GetProperty(Localization.StringTable.GetString629()).GetInt64().ToString() + Localization.StringTable.GetString724());
         }
       }
-      return Reporting.ParseJson(Localization.StringTable.GetString725() + source.Count.ToString() + Localization.StringTable.GetString726() + string.Join(Localization.StringTable.GetString103(), Spells) + Localization.StringTable.GetString727() + string.Join(Localization.StringTable.GetString103(), Logs) + Localization.StringTable.GetString728());
+      return Reporting.ParseJson(Localization.StringTable.GetString725() + source.Count.ToString() + Localization.StringTable.GetString726() + string.Join(Localization.StringTable.GetString103(), seatEntries) + Localization.StringTable.GetString727() + string.Join(Localization.StringTable.GetString103(), Logs) + Localization.StringTable.GetString728());
     }
 
     private static List<JsonElement> GetEntries(JsonElement root)
