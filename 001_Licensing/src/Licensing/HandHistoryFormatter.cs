@@ -8,14 +8,14 @@ using TelraRo.Core.Model;
 using Localization;
 using Models;
 using BlindPost = Models.BlindRecord;
-using CachedEquityEntry = Models.SequenceRecord;
-using Contribution = Models.AmountRecord;
+using CachedEquityEntry = Models.ShownCardsRecord;
+using Contribution = Models.CollectedRecord;
 using Hand = App.Tracking.GameRound;
 using PlayerAction = Models.ActionRecord;
 using Seat = App.Tracking.Payment;
-using SeatSitOut = Models.IdRecord;
+using SeatSitOut = Models.MuckedCardsRecord;
 using StreetDeal = Models.StreetRecord;
-using UncalledBet = Models.CountAmountRecord;
+using UncalledBet = Models.UncalledBetRecord;
 
 namespace Licensing;
 
@@ -141,7 +141,7 @@ public static class HandHistoryFormatter
 
                 // With several boards at showdown, these records are skipped here and printed per
                 // board after the loop instead.
-                case CachedEquityEntry or SeatSitOut or OrderLine when hasMultipleRounds && hand.WentToShowdown:
+                case CachedEquityEntry or SeatSitOut or WinRecord when hasMultipleRounds && hand.WentToShowdown:
                     break;
 
                 case CachedEquityEntry sd:
@@ -157,11 +157,11 @@ public static class HandHistoryFormatter
                     output.Append($"{GetSeatName(sitOut.SeatNumber())}{StringTable.GetString167()}");
                     break;
 
-                case OrderLine line:
+                case WinRecord line:
                     // Seats that have a Contribution entry are left out here because
                     // AppendWinnings reports them.
-                    if (!winnings.ContainsKey(line.GetQuantity()))
-                        output.Append($"{GetSeatName(line.GetQuantity())}{StringTable.GetString168()}{FormatCurrency(line.GetPrice())}{StringTable.GetString169()}");
+                    if (!winnings.ContainsKey(line.Seat))
+                        output.Append($"{GetSeatName(line.Seat)}{StringTable.GetString168()}{FormatCurrency(line.Amount)}{StringTable.GetString169()}");
                     break;
             }
         }
@@ -191,11 +191,11 @@ public static class HandHistoryFormatter
                     foreach (var sitOut in hand.Actions().OfType<SeatSitOut>())
                         output.Append($"{GetSeatName(sitOut.SeatNumber())}{StringTable.GetString167()}");
                 }
-                // Order lines are grouped by board through GetDiscount, matching each line to the
+                // Win records are grouped by board through Board, matching each line to the
                 // board index.
-                foreach (var line in hand.Actions().OfType<OrderLine>().Where(o => o.GetDiscount() == index && !winnings.ContainsKey(o.GetQuantity())))
+                foreach (var line in hand.Actions().OfType<WinRecord>().Where(o => o.Board == index && !winnings.ContainsKey(o.Seat)))
                 {
-                    output.Append($"{GetSeatName(line.GetQuantity())}{StringTable.GetString168()}{FormatCurrency(line.GetPrice())}{StringTable.GetString169()}");
+                    output.Append($"{GetSeatName(line.Seat)}{StringTable.GetString168()}{FormatCurrency(line.Amount)}{StringTable.GetString169()}");
                 }
             }
             AppendWinnings();
@@ -305,11 +305,11 @@ public static class HandHistoryFormatter
         {
             if (!hasMultipleRounds || seat.HoleCards == null)
                 return seat.HandDescription;
-            // Uses the lowest board index among this seat's order lines, or board 0 when it has
+            // Uses the lowest board index among this seat's win records, or board 0 when it has
             // none.
-            int board = hand.Actions().OfType<OrderLine>()
-                .Where(o => ReferenceEquals(hand.GetSeat(o.GetQuantity()), seat))
-                .Select(o => o.GetDiscount())
+            int board = hand.Actions().OfType<WinRecord>()
+                .Where(o => ReferenceEquals(hand.GetSeat(o.Seat), seat))
+                .Select(o => o.Board)
                 .DefaultIfEmpty(0)
                 .Min();
             // With fewer than three cards on that board there is no hand to describe.

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 
 namespace Models;
 
-public sealed record ActionRecord(int Repeats, ActionType Kind, decimal Amount, decimal Fee, decimal Rate, bool IsEnabled) : RecordBase;
+public sealed record ActionRecord(int Seat, ActionType Kind, decimal Amount, decimal StreetTotal, decimal RaiseBy, bool WentAllIn) : RecordBase;
 
 /// <summary>
-/// Equality uses the Items list's own Equals rather than comparing elements.
+/// Equality uses the HoleCards list's own Equals rather than comparing elements.
 /// </summary>
-public sealed record SequenceRecord(int Index, IReadOnlyList<Player> Items) : RecordBase;
+public sealed record ShownCardsRecord(int Seat, IReadOnlyList<Player> HoleCards) : RecordBase;
 
-public sealed record IdRecord(int Id) : RecordBase;
+public sealed record MuckedCardsRecord(int Seat) : RecordBase;

@@ -62,12 +62,12 @@ public class HandRulesTests
             new BlindRecord(2, BlindKind.SmallBlind, 0.5m, false),
             new ActionRecord(2, ActionType.Raise, 2.5m, 3m, 2m, false),
             new BlindRecord(3, BlindKind.BigBlind, 1m, false),
-            new CountAmountRecord(2, 2m),
+            new UncalledBetRecord(2, 2m),
         ]);
         Assert.Equal(1m, RoundNetCalculator.ComputeNet(round));
 
         // The amount the client reported the hero collected wins over the seat's winnings.
-        round.Events.Add(new AmountRecord(2, 1.5m));
+        round.Events.Add(new CollectedRecord(2, 1.5m));
         Assert.Equal(0.5m, RoundNetCalculator.ComputeNet(round));
     }
 
@@ -78,13 +78,13 @@ public class HandRulesTests
         var round = new GameRound { GameType = GameType.Omaha5 };
         round.BoardRuns.Add([.. Cards(5, 6, 10, 46, 16)]);
         round.Seats.Add(new Payment { Seat = 1, HoleCards = hole });
-        round.Events.Add(new SequenceRecord(1, hole));
+        round.Events.Add(new ShownCardsRecord(1, hole));
 
         HandSelection.SelectOmahaHands(round);
 
         Player[] kept = Cards(0, 1, 24, 37);
         Assert.Equal(kept, round.GetSeat(1).HoleCards);
-        Assert.Equal(kept, ((SequenceRecord)round.Events[0]).Items);
+        Assert.Equal(kept, ((ShownCardsRecord)round.Events[0]).HoleCards);
         Assert.Equal(GameType.Omaha4, round.GameType);
     }
 

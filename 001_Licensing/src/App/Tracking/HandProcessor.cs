@@ -6,14 +6,14 @@ using BlindKind = TelraRo.Core.Model.BlindKind;
 using SeatOutcome = TelraRo.Core.Model.SeatOutcome;
 using Street = TelraRo.Core.Model.Street;
 using BlindPost = Models.BlindRecord;
-using CardsMucked = Models.IdRecord;
-using CardsShown = Models.SequenceRecord;
+using CardsMucked = Models.MuckedCardsRecord;
+using CardsShown = Models.ShownCardsRecord;
 using HandEvent = Licensing.EntityBase;
-using Payout = Models.CountAmountRecord;
+using Payout = Models.UncalledBetRecord;
 using PlayerAction = Models.ActionRecord;
 using PlayingCard = Licensing.Player;
 using RoundEnd = Models.StreetRecord;
-using RoundSummary = Models.AmountRecord;
+using RoundSummary = Models.CollectedRecord;
 
 namespace App.Tracking;
 
@@ -742,7 +742,7 @@ public sealed class HandProcessor
                          .Where(s => s.WinningsByPot.GetValueOrDefault(pot) > 0m)
                          .OrderBy(s => s.Seat.Seat))
             {
-                round.Events.Add(new OrderLine(seat.Seat.Seat, seat.WinningsByPot[pot], pot));
+                round.Events.Add(new WinRecord(seat.Seat.Seat, seat.WinningsByPot[pot], pot));
             }
         }
 

@@ -2,10 +2,10 @@ using Licensing;
 using Models;
 using TelraRo.Core.Model;
 using BlindPost = Models.BlindRecord;
-using Payout = Models.CountAmountRecord;
+using Payout = Models.UncalledBetRecord;
 using PlayerAction = Models.ActionRecord;
 using RoundEnd = Models.StreetRecord;
-using RoundSummary = Models.AmountRecord;
+using RoundSummary = Models.CollectedRecord;
 
 namespace App.Tracking;
 
