@@ -12,10 +12,10 @@ public static class HandGrouper {
 	/// with a zero stack has no label.
 	/// </summary>
 	public static IReadOnlyList<HandGroup> BuildGroups(IEnumerable<SeatInfo> seats, Func<int, string> labelOf, Func<string, string?> knownHeroOf) {
-		var stakeOrder = seats.OrderBy(s => s.SeatNumber).ToList();
-		var rawSeats = stakeOrder.Select(s => s.GetStack() == 0 ? null : NullIfBlank(labelOf(s.GetStack()))).ToList();
-		var liveSeats = stakeOrder.Select((s, i) => NullIfBlank(s.GetPlayerName()) ?? (rawSeats[i] is string w ? NullIfBlank(knownHeroOf(w)) : null)).ToList();
-		var parent = stakeOrder.Select((s, i) => i).ToArray();
+		var ordered = seats.OrderBy(s => s.SeatNumber).ToList();
+		var labels = ordered.Select(s => s.GetStack() == 0 ? null : NullIfBlank(labelOf(s.GetStack()))).ToList();
+		var names = ordered.Select((s, i) => NullIfBlank(s.GetPlayerName()) ?? (labels[i] is string label ? NullIfBlank(knownHeroOf(label)) : null)).ToList();
+		var parent = ordered.Select((s, i) => i).ToArray();
 
 		// Union-find root lookup with path halving. Each step points a node at its grandparent,
 		// which keeps later lookups short.
@@ -27,21 +27,21 @@ public static class HandGrouper {
 			return u;
 		}
 
-		for (var x = 0; x < stakeOrder.Count; x++)
+		for (var x = 0; x < ordered.Count; x++)
 		{
-			for (var y = x + 1; y < stakeOrder.Count; y++) {
-				if ((liveSeats[x] != null && string.Equals(liveSeats[x], liveSeats[y], StringComparison.OrdinalIgnoreCase))
-					|| (rawSeats[x] != null && string.Equals(rawSeats[x], rawSeats[y], StringComparison.OrdinalIgnoreCase)))
+			for (var y = x + 1; y < ordered.Count; y++) {
+				if ((names[x] != null && string.Equals(names[x], names[y], StringComparison.OrdinalIgnoreCase))
+					|| (labels[x] != null && string.Equals(labels[x], labels[y], StringComparison.OrdinalIgnoreCase)))
 					parent[FindRootIndex(y)] = FindRootIndex(x);
 			}
 		}
 
 		// GroupBy keeps first-appearance order, so a group's label is the first non-null label in
 		// seat-number order. Its key is the root member's seat number.
-		return Enumerable.Range(0, stakeOrder.Count).GroupBy(FindRootIndex).Select(g => new HandGroup(
-			stakeOrder[g.Key].SeatNumber,
-			g.Select(i => stakeOrder[i]).ToList(),
-			g.Select(i => rawSeats[i]).FirstOrDefault(s => s is not null))).OrderBy(g => g.GetKey()).ToList();
+		return Enumerable.Range(0, ordered.Count).GroupBy(FindRootIndex).Select(g => new HandGroup(
+			ordered[g.Key].SeatNumber,
+			g.Select(i => ordered[i]).ToList(),
+			g.Select(i => labels[i]).FirstOrDefault(s => s is not null))).OrderBy(g => g.GetKey()).ToList();
 	}
 
 	/// <summary>
@@ -178,9 +178,9 @@ public static class MoneyFormatter {
 	private static readonly System.Globalization.CultureInfo invariant = System.Globalization.CultureInfo.InvariantCulture;
 
 	/// <summary>
-	/// Despite its name, Format uses this as the currency prefix for every amount, not only zero.
+	/// The currency prefix Format puts before every amount.
 	/// </summary>
-	public static volatile string zeroText = "$";
+	public static volatile string currencySymbol = "$";
 
 	/// <summary>
 	/// Uses the same two-place rounding as FormatSigned. Amounts from -0.005 to 0.005 count as
@@ -188,7 +188,7 @@ public static class MoneyFormatter {
 	/// </summary>
 	public static bool IsZero(decimal amount) => Math.Round(Math.Abs(amount), 2) == decimal.Zero;
 
-	public static string Format(decimal amount) => FormatSigned(amount, zeroText);
+	public static string Format(decimal amount) => FormatSigned(amount, currencySymbol);
 
 	public static string FormatSigned(decimal amount, string symbol) {
 		var num = Math.Abs(amount);
