@@ -373,7 +373,7 @@ public static class HandSelection
                         _highScores[boardIndex, first, second] =
                             HandRanker.ScoreBestHand(GameType.Omaha4, pair, boards[boardIndex]);
                         _lowScores[boardIndex, first, second] =
-                            includeLow ? HandRanker.ScoreHand(pair, boards[boardIndex]) : -1L;
+                            includeLow ? HandRanker.ScoreLowHand(pair, boards[boardIndex]) : -1L;
                     }
                 }
             }

@@ -42,10 +42,10 @@ public static partial class HandRanker
     /// <param name="holeCards"></param>
     /// <param name="boardCards"></param>
     /// <returns></returns>
-    public static (long, string)? EvaluateHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    public static (long, string)? EvaluateLowHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
     {
         Span<int> bestRanks = stackalloc int[5];
-        var score = ScoreHand(holeCards, boardCards, bestRanks);
+        var score = ScoreLowHand(holeCards, boardCards, bestRanks);
         // No qualifying low hand returns null; FormatHandSummary substitutes fallback text.
         if (score < 0) return default;
 
@@ -56,10 +56,10 @@ public static partial class HandRanker
         return (score, string.Join(',', parts));
     }
 
-    internal static long ScoreHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    internal static long ScoreLowHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
     {
         Span<int> bestRanks = stackalloc int[5];
-        return ScoreHand(holeCards, boardCards, bestRanks);
+        return ScoreLowHand(holeCards, boardCards, bestRanks);
     }
 
 
@@ -77,16 +77,16 @@ public static partial class HandRanker
         var describe = EvaluateBestHand(gameType, holeCards, boardCards).Item2;
         if (!multiline) return describe;
 
-        var only5 = EvaluateHand(holeCards, boardCards)?.Item2
+        var low = EvaluateLowHand(holeCards, boardCards)?.Item2
                     ?? StringTable.GetString465();
 
-        return StringTable.GetString463() + describe + StringTable.GetString464() + only5;
+        return StringTable.GetString463() + describe + StringTable.GetString464() + low;
     }
 
     /// <summary>
     /// Core evaluator. Returns Score and writes the 5 ranks used in best hand.
     /// </summary>
-    private static long ScoreHand(
+    private static long ScoreLowHand(
         IReadOnlyList<Player> holeCards,
         IReadOnlyList<Player> boardCards,
         Span<int> bestRanks // out param

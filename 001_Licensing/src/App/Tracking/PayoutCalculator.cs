@@ -136,9 +136,9 @@ namespace App.Tracking {
           }
           shown.Add(player);
           for (int board = 0; board < boardCount; board++) {
-            highScores[(player, board)] = ComputeSharedCost(gameType, cards, hand.Boards[board]);
+            highScores[(player, board)] = HandRanker.ScoreBestHand(gameType, cards, hand.Boards[board]);
             if (hiLo) {
-              long lowScore = HandRanker.ScoreHand(cards, hand.Boards[board]);
+              long lowScore = HandRanker.ScoreLowHand(cards, hand.Boards[board]);
               // A negative score means no qualifying low on this board, so the player is left out
               // of the low split.
               if (lowScore >= 0L) lowScores[(player, board)] = lowScore;
@@ -242,6 +242,5 @@ namespace App.Tracking {
       wins = (netShares.Where(static entry => entry.Value > 0L).Select(static entry => (entry.Key.Item1, entry.Key.Item2, entry.Value))).ToList();
       return true;
     }
-    internal static long ComputeSharedCost(TelraRo.Core.Model.GameType gameType, System.Collections.Generic.IReadOnlyList<Player> holeCards, System.Collections.Generic.IReadOnlyList<Player> board) => HandRanker.ScoreBestHand(gameType, holeCards, board);
   }
 }
