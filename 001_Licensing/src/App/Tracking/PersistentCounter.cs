@@ -120,10 +120,9 @@ public sealed class PersistentCounter : IDisposable
             if (!_dirty) return;
             _dirty = false;
             // The snapshot lets the slow file work below run without holding _lock.
-            CounterState copy = new CounterState();
-            copy.SetHits(_state.GetHits());
-            copy.SetMisses(_state.GetMisses());
-            snapshot = copy;
+            snapshot = new CounterState();
+            snapshot.SetHits(_state.GetHits());
+            snapshot.SetMisses(_state.GetMisses());
         }
         try
         {
