@@ -63,7 +63,7 @@ public static class HandSelection
                 // A player's action that was already narrowed takes priority, so the cached record
                 // ends up with the same four cards. The record is copied and replaced, not changed
                 // in place.
-                var copy = entry with { HoleCards = hand.GetPlayerAction(entry.GetPlayerIndex()).GetHoleCards() ??
+                var copy = entry with { HoleCards = hand.GetSeat(entry.GetPlayerIndex()).GetHoleCards() ??
                     ChooseBestHand(entry.GetHoleCards(), boards, hand.IsHiLo,
                         omaha4PerBoardByPlayer.GetValueOrDefault(entry.GetPlayerIndex())) };
                 hand.GetRecords()[recordIndex] = copy;

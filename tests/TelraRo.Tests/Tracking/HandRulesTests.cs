@@ -57,7 +57,7 @@ public class HandRulesTests
     public void Hero_net_counts_the_raise_total_less_the_uncalled_part_against_what_was_collected()
     {
         var round = new GameRound { HeroSeat = 2 };
-        round.Seats.Add(new Payment { Seat = 2, Winnings = 2m });
+        round.Seats.Add(new HandSeat { Seat = 2, Winnings = 2m });
         round.Events.AddRange([
             new BlindRecord(2, BlindKind.SmallBlind, 0.5m, false),
             new ActionRecord(2, ActionType.Raise, 2.5m, 3m, 2m, false),
@@ -77,7 +77,7 @@ public class HandRulesTests
         Player[] hole = Cards(0, 1, 24, 37, 19); // two of the board's suit, two 13s, an 8
         var round = new GameRound { GameType = GameType.Omaha5 };
         round.BoardRuns.Add([.. Cards(5, 6, 10, 46, 16)]);
-        round.Seats.Add(new Payment { Seat = 1, HoleCards = hole });
+        round.Seats.Add(new HandSeat { Seat = 1, HoleCards = hole });
         round.Events.Add(new ShownCardsRecord(1, hole));
 
         HandSelection.SelectOmahaHands(round);

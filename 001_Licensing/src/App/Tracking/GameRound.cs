@@ -30,7 +30,7 @@ public sealed class GameRound
     public int ButtonSeat { get; set; }
     public int? HeroSeat { get; set; }
     public string? HeroName { get; set; }
-    public List<Payment> Seats { get; set; } = new();
+    public List<HandSeat> Seats { get; set; } = new();
 
     /// <summary>Blinds, actions, board deals, returns, showdown and wins, in play order.</summary>
     public List<RecordBase> Events { get; } = new();
@@ -63,7 +63,5 @@ public sealed class GameRound
     public List<List<Player>> GetActiveVisibleBoards() => BoardRuns.Where(run => run.Count > 0).ToList();
 
     /// <summary>Throws when no seat has that number.</summary>
-    public Payment GetSeat(int seatNumber) => Seats.First(seat => seat.Seat == seatNumber);
-
-    public Payment GetPlayerAction(int seatNumber) => GetSeat(seatNumber);
+    public HandSeat GetSeat(int seatNumber) => Seats.First(seat => seat.Seat == seatNumber);
 }

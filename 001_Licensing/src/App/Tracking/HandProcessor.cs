@@ -120,7 +120,7 @@ public sealed class HandProcessor
         }
 
         var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var seats = new List<Payment>();
+        var seats = new List<HandSeat>();
         foreach (var seat in start.Seats.OrderBy(s => s.Seat))
         {
             // The upper bound is at least 10 even when MaxSeats is smaller or zero. For example,
@@ -139,7 +139,7 @@ public sealed class HandProcessor
                 usedNames.Add(name);
             }
 
-            seats.Add(new Payment { Seat = seat.Seat, Name = name, StartingStack = seat.Stack });
+            seats.Add(new HandSeat { Seat = seat.Seat, Name = name, StartingStack = seat.Stack });
         }
 
         var round = new GameRound
@@ -774,7 +774,7 @@ public sealed class HandProcessor
 
     private sealed class SeatState
     {
-        public required Payment Seat;
+        public required HandSeat Seat;
         public decimal StartingStack;
         public decimal TotalCommitted;
         public decimal RoundContribution;

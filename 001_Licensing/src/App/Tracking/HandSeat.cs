@@ -7,7 +7,7 @@ namespace App.Tracking;
 /// One seat of a finished hand: who sat there, what they held and how the hand ended for them.
 /// The read-only members are the names the formatter, selection and net calculator read it by.
 /// </summary>
-public sealed class Payment
+public sealed class HandSeat
 {
     public int Seat { get; set; }
     public string Name { get; set; } = string.Empty;
