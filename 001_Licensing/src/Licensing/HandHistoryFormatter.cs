@@ -84,7 +84,7 @@ public static class HandHistoryFormatter
                         BlindKind.Ante => GetSeatName(b.SeatNumber()) + StringTable.GetString144() + FormatCurrency(b.Amount()),
                         BlindKind.SmallBlind => GetSeatName(b.SeatNumber()) + StringTable.GetString145() + FormatCurrency(b.Amount()),
                         BlindKind.Dead => GetSeatName(b.SeatNumber()) + StringTable.GetString146() + FormatCurrency(b.Amount()),
-                        BlindKind.Straddle => GetSeatName(b.SeatNumber()) + StringTable.GetString147() + FormatCurrency(b.PutInVoluntarily() > 0 ? b.PutInVoluntarily() : b.Amount()),
+                        BlindKind.Straddle => GetSeatName(b.SeatNumber()) + StringTable.GetString147() + FormatCurrency(b.GetStraddleAmount() > 0 ? b.GetStraddleAmount() : b.Amount()),
                         _                  => GetSeatName(b.SeatNumber()) + StringTable.GetString148() + FormatCurrency(b.Amount())
                     });
                     output.Append(b.IsAllIn() ? StringTable.GetString149() : StringTable.GetString136());
@@ -109,7 +109,7 @@ public static class HandHistoryFormatter
                         default:
                             // Every action that is not fold, check, call or bet is printed as a
                             // raise from one amount to another.
-                            output.Append(StringTable.GetString154() + FormatCurrency(act.RaiseFrom()) + StringTable.GetString155() + FormatCurrency(act.RaiseTo()));
+                            output.Append(StringTable.GetString154() + FormatCurrency(act.RaiseBy) + StringTable.GetString155() + FormatCurrency(act.RaiseTo()));
                             break;
                     }
                     output.Append(act.IsAllIn() ? StringTable.GetString149() : StringTable.GetString136());

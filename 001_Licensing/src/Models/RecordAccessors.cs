@@ -17,7 +17,6 @@ public static class RecordAccessors
     public static decimal Amount(this BlindRecord post) => post.Posted;
     public static decimal GetAmount(this BlindRecord post) => post.Posted;
     public static bool IsAllIn(this BlindRecord post) => post.WentAllIn;
-    public static decimal PutInVoluntarily(this BlindRecord post) => post.StraddleTotal;
     public static decimal GetStraddleAmount(this BlindRecord post) => post.StraddleTotal;
     public static decimal GetDeadAmount(this BlindRecord post) => post.Dead;
 
@@ -27,7 +26,6 @@ public static class RecordAccessors
     public static ActionType Action(this ActionRecord action) => action.Kind;
     public static ActionType GetActionType(this ActionRecord action) => action.Kind;
     public static decimal GetAmount(this ActionRecord action) => action.Amount;
-    public static decimal RaiseFrom(this ActionRecord action) => action.RaiseBy;
     public static decimal RaiseTo(this ActionRecord action) => action.StreetTotal;
     public static decimal GetTotal(this ActionRecord action) => action.StreetTotal;
     public static bool IsAllIn(this ActionRecord action) => action.WentAllIn;
