@@ -1,7 +1,7 @@
 using App.Tracking;
 using TelraRo.Core.Model;
 using Models;
-using CachedEquityEntry = Models.SequenceRecord;
+using CachedEquityEntry = Models.ShownCardsRecord;
 using Hand = App.Tracking.GameRound;
 
 namespace Licensing;
@@ -63,7 +63,7 @@ public static class HandSelection
                 // A player's action that was already narrowed takes priority, so the cached record
                 // ends up with the same four cards. The record is copied and replaced, not changed
                 // in place.
-                var copy = entry with { Items = hand.GetPlayerAction(entry.GetPlayerIndex()).GetHoleCards() ??
+                var copy = entry with { HoleCards = hand.GetSeat(entry.GetPlayerIndex()).GetHoleCards() ??
                     ChooseBestHand(entry.GetHoleCards(), boards, hand.IsHiLo,
                         omaha4PerBoardByPlayer.GetValueOrDefault(entry.GetPlayerIndex())) };
                 hand.GetRecords()[recordIndex] = copy;
@@ -373,7 +373,7 @@ public static class HandSelection
                         _highScores[boardIndex, first, second] =
                             HandRanker.ScoreBestHand(GameType.Omaha4, pair, boards[boardIndex]);
                         _lowScores[boardIndex, first, second] =
-                            includeLow ? HandRanker.ScoreHand(pair, boards[boardIndex]) : -1L;
+                            includeLow ? HandRanker.ScoreLowHand(pair, boards[boardIndex]) : -1L;
                     }
                 }
             }

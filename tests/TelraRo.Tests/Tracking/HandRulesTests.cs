@@ -49,7 +49,7 @@ public class HandRulesTests
             .End([(0, 10013), (1, 9975), (2, 10012)])
             .Run(new HandParser("t"));
 
-        Assert.Equal([(1, 0.63m), (3, 0.62m)], events.OfType<BetSlip>().Select(win => (win.Quantity, win.Amount)));
+        Assert.Equal([(1, 0.63m), (3, 0.62m)], events.OfType<WinEvent>().Select(win => (win.Seat, win.Amount)));
         Assert.Equal(0m, events.OfType<PotTotalEvent>().Single().Rake);
     }
 
@@ -57,17 +57,17 @@ public class HandRulesTests
     public void Hero_net_counts_the_raise_total_less_the_uncalled_part_against_what_was_collected()
     {
         var round = new GameRound { HeroSeat = 2 };
-        round.Seats.Add(new Payment { Seat = 2, Winnings = 2m });
+        round.Seats.Add(new HandSeat { Seat = 2, Winnings = 2m });
         round.Events.AddRange([
             new BlindRecord(2, BlindKind.SmallBlind, 0.5m, false),
             new ActionRecord(2, ActionType.Raise, 2.5m, 3m, 2m, false),
             new BlindRecord(3, BlindKind.BigBlind, 1m, false),
-            new CountAmountRecord(2, 2m),
+            new UncalledBetRecord(2, 2m),
         ]);
         Assert.Equal(1m, RoundNetCalculator.ComputeNet(round));
 
         // The amount the client reported the hero collected wins over the seat's winnings.
-        round.Events.Add(new AmountRecord(2, 1.5m));
+        round.Events.Add(new CollectedRecord(2, 1.5m));
         Assert.Equal(0.5m, RoundNetCalculator.ComputeNet(round));
     }
 
@@ -77,14 +77,14 @@ public class HandRulesTests
         Player[] hole = Cards(0, 1, 24, 37, 19); // two of the board's suit, two 13s, an 8
         var round = new GameRound { GameType = GameType.Omaha5 };
         round.BoardRuns.Add([.. Cards(5, 6, 10, 46, 16)]);
-        round.Seats.Add(new Payment { Seat = 1, HoleCards = hole });
-        round.Events.Add(new SequenceRecord(1, hole));
+        round.Seats.Add(new HandSeat { Seat = 1, HoleCards = hole });
+        round.Events.Add(new ShownCardsRecord(1, hole));
 
         HandSelection.SelectOmahaHands(round);
 
         Player[] kept = Cards(0, 1, 24, 37);
         Assert.Equal(kept, round.GetSeat(1).HoleCards);
-        Assert.Equal(kept, ((SequenceRecord)round.Events[0]).Items);
+        Assert.Equal(kept, ((ShownCardsRecord)round.Events[0]).HoleCards);
         Assert.Equal(GameType.Omaha4, round.GameType);
     }
 

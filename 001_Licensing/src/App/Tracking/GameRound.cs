@@ -30,7 +30,7 @@ public sealed class GameRound
     public int ButtonSeat { get; set; }
     public int? HeroSeat { get; set; }
     public string? HeroName { get; set; }
-    public List<Payment> Seats { get; set; } = new();
+    public List<HandSeat> Seats { get; set; } = new();
 
     /// <summary>Blinds, actions, board deals, returns, showdown and wins, in play order.</summary>
     public List<RecordBase> Events { get; } = new();
@@ -49,7 +49,6 @@ public sealed class GameRound
     public DateTime StartTime => PlayedAt;
     public string PokerSiteHandId => HandId;
     public int ButtonSeatNumber => ButtonSeat;
-    public List<Payment> Payments => Seats;
 
     public List<RecordBase> Actions() => Events;
     public List<RecordBase> GetRecords() => Events;
@@ -59,13 +58,10 @@ public sealed class GameRound
     public List<Player> BoardFull() => Board;
     public List<Player> GetHoldemVisibleBoard() => Board;
     public int? HeroSeatNumber() => HeroSeat;
-    public int? GetRoundNumber() => HeroSeat;
 
     /// <summary>The board runs that have cards.</summary>
     public List<List<Player>> GetActiveVisibleBoards() => BoardRuns.Where(run => run.Count > 0).ToList();
 
     /// <summary>Throws when no seat has that number.</summary>
-    public Payment GetSeat(int seatNumber) => Seats.First(seat => seat.Seat == seatNumber);
-
-    public Payment GetPlayerAction(int seatNumber) => GetSeat(seatNumber);
+    public HandSeat GetSeat(int seatNumber) => Seats.First(seat => seat.Seat == seatNumber);
 }
