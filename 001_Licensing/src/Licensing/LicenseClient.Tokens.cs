@@ -13,8 +13,8 @@ namespace Licensing
         private sealed partial class DelegateCache
         {
             /// <summary>
-            /// Entries whose C() is true sort ahead of those where it is false. Within the same
-            /// group, b() sorts descending and null values go last, because the arguments are
+            /// Entries whose IsCurrent is true sort ahead of those where it is false. Within the same
+            /// group, LastSeen sorts descending and null values go last, because the arguments are
             /// swapped.
             /// </summary>
             internal int Compare(TelraRo.Core.Licensing.ComputerEntry left, TelraRo.Core.Licensing.ComputerEntry right)
