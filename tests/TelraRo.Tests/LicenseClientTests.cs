@@ -101,7 +101,7 @@ public class LicenseClientTests : IDisposable
         Assert.False(await client.ResetPasswordAsync(Email, _server.LastCode(Email)!, "another-pass1"));
         Assert.True(client.HasRefreshToken());
 
-        Assert.True(await client.CheckLicenseAsync());
+        Assert.True(await client.HasPasswordAsync());
         Assert.Equal(StringTable.GetString869(), await client.UpdatePasswordAsync(Password, "third-pass1", "third-pass1"));
         Assert.Equal(StringTable.GetString26(), await client.UpdatePasswordAsync("another-pass1", "third-pass1", "third-pass1"));
 

@@ -13,7 +13,7 @@ namespace Licensing;
 public partial class LicenseClient : IDisposable
 {
     /// <summary>
-    /// Collapses the three-state result of CheckLicenseAsync to a plain bool: an unconfigured
+    /// Collapses the three-state result of HasPasswordAsync to a plain bool: an unconfigured
     /// client, a missing or unparseable token, or no verdict all report false.
     /// </summary>
     public async Task<bool> VerifyLicenseAsync()
@@ -21,7 +21,7 @@ public partial class LicenseClient : IDisposable
         if (!config.IsConfigured())
             return false;
 
-        bool? result = await CheckLicenseAsync().ConfigureAwait(false);
+        bool? result = await HasPasswordAsync().ConfigureAwait(false);
         return result.GetValueOrDefault();
     }
 
@@ -29,7 +29,7 @@ public partial class LicenseClient : IDisposable
     /// Returns null when no verdict can be reached (not configured, no stored token, token not
     /// parsed), so callers can tell "unknown" apart from a server answer of false.
     /// </summary>
-    public async Task<bool?> CheckLicenseAsync()
+    public async Task<bool?> HasPasswordAsync()
     {
         if (!config.IsConfigured())
             return null;
@@ -42,13 +42,13 @@ public partial class LicenseClient : IDisposable
         if (request is null)
             return null;
 
-        return await SyncDeviceAsync(token, request).ConfigureAwait(false);
+        return await AskHasPasswordAsync(token, request).ConfigureAwait(false);
     }
 
-    private async Task<bool> SyncDeviceAsync(string token, ActivationRequest request)
+    private async Task<bool> AskHasPasswordAsync(string token, ActivationRequest request)
     {
         var (statusCode, body) = await PostLicenseRequestAsync(StringTable.GetString483(), token).ConfigureAwait(false);
-        bool? result = ParseActivationResponse(statusCode, body);
+        bool? result = ParseBooleanReply(statusCode, body);
         // When the response gives no verdict, including a transport failure reported as status 0,
         // the request's Remember flag decides the result instead.
         return result ?? request.Remember;

@@ -266,7 +266,7 @@ public partial class LicenseClient
     }
 
     /// <summary>Only a 200 answers; its body is a bare JSON true or false. Anything else gives no verdict.</summary>
-    private static bool? ParseActivationResponse(int status, string body)
+    private static bool? ParseBooleanReply(int status, string body)
     {
         if (status != 200)
         {

@@ -33,9 +33,9 @@ public partial class LicenseClient : IDisposable
         var request = ParseToken(storedToken);
         if (request is null)
             return StringTable.SessionUnreadable();
-        // A true result from SyncDeviceAsync means the password cannot be changed from this
+        // A true result from AskHasPasswordAsync means the password cannot be changed from this
         // device, so the browser flow is never started.
-        if (await SyncDeviceAsync(storedToken, request).ConfigureAwait(false))
+        if (await AskHasPasswordAsync(storedToken, request).ConfigureAwait(false))
             return StringTable.PasswordChangeUnavailable();
 
         // The state value is the PKCE verifier: its challenge goes into the authorize URI and the

@@ -166,7 +166,7 @@ namespace Licensing
                 return StringTable.GetString865();
             }
 
-            if (!await SyncDeviceAsync(token, account).ConfigureAwait(false))
+            if (!await AskHasPasswordAsync(token, account).ConfigureAwait(false))
             {
                 return StringTable.GetString866();
             }

@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 		}
 		else
 		{
-			_hasPassword = await license.CheckLicenseAsync();
+			_hasPassword = await license.HasPasswordAsync();
 		}
 		// A null value means no active licence, which hides the whole section.
 		PasswordSection.Visibility = ((!_hasPassword.HasValue) ? Visibility.Collapsed : Visibility.Visible);
