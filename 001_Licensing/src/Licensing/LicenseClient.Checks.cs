@@ -38,20 +38,20 @@ public partial class LicenseClient : IDisposable
         if (token == null)
             return null;
 
-        ActivationRequest? request = ParseToken(token);
-        if (request is null)
+        TokenClaims? claims = ParseToken(token);
+        if (claims is null)
             return null;
 
-        return await AskHasPasswordAsync(token, request).ConfigureAwait(false);
+        return await AskHasPasswordAsync(token, claims).ConfigureAwait(false);
     }
 
-    private async Task<bool> AskHasPasswordAsync(string token, ActivationRequest request)
+    private async Task<bool> AskHasPasswordAsync(string token, TokenClaims claims)
     {
         var (statusCode, body) = await PostLicenseRequestAsync(StringTable.GetString483(), token).ConfigureAwait(false);
         bool? result = ParseBooleanReply(statusCode, body);
         // When the response gives no verdict, including a transport failure reported as status 0,
-        // the request's Remember flag decides the result instead.
-        return result ?? request.Remember;
+        // the token's PasswordSignIn flag decides the result instead.
+        return result ?? claims.PasswordSignIn;
     }
 
     /// <summary>

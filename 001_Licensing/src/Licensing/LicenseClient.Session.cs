@@ -236,7 +236,7 @@ public partial class LicenseClient
     /// The access token is header.payload.signature; the payload names the account's e-mail, and a token from a
     /// password sign-in carries the password grant's claim. Its signature is the server's to check.
     /// </summary>
-    private static ActivationRequest? ParseToken(string token)
+    private static TokenClaims? ParseToken(string token)
     {
         try
         {
@@ -249,7 +249,7 @@ public partial class LicenseClient
             using JsonDocument payload = JsonDocument.Parse(SignedLicense.DecodeBase64Url(parts[1]));
             JsonElement root = payload.RootElement;
             return root.TryGetProperty(StringTable.GetString262(), out JsonElement email) && email.ValueKind == JsonValueKind.String
-                ? new ActivationRequest(email.GetString()!, root.TryGetProperty(StringTable.GetString867(), out _), token)
+                ? new TokenClaims(email.GetString()!, root.TryGetProperty(StringTable.GetString867(), out _), token)
                 : null;
         }
         catch
@@ -260,8 +260,8 @@ public partial class LicenseClient
 
     private static bool IsSameAccount(string first, string second)
     {
-        ActivationRequest? a = ParseToken(first);
-        ActivationRequest? b = ParseToken(second);
+        TokenClaims? a = ParseToken(first);
+        TokenClaims? b = ParseToken(second);
         return a != null && b != null && string.Equals(a.Email, b.Email, StringComparison.OrdinalIgnoreCase);
     }
 

@@ -30,12 +30,12 @@ public partial class LicenseClient : IDisposable
         var storedToken = await ReadStoredTokenAsync().ConfigureAwait(false);
         if (storedToken == null)
             return GetStatusDetail().Length > 0 ? GetStatusDetail() : StringTable.GetString315();
-        var request = ParseToken(storedToken);
-        if (request is null)
+        var claims = ParseToken(storedToken);
+        if (claims is null)
             return StringTable.SessionUnreadable();
         // A true result from AskHasPasswordAsync means the password cannot be changed from this
         // device, so the browser flow is never started.
-        if (await AskHasPasswordAsync(storedToken, request).ConfigureAwait(false))
+        if (await AskHasPasswordAsync(storedToken, claims).ConfigureAwait(false))
             return StringTable.PasswordChangeUnavailable();
 
         // The state value is the PKCE verifier: its challenge goes into the authorize URI and the

@@ -475,5 +475,5 @@ public partial class LicenseClient : IDisposable
 
     public readonly record struct CredentialPair(string? Email, string? Password);
 
-    private sealed record ActivationRequest(string Email, bool Remember, string Token = "");
+    private sealed record TokenClaims(string Email, bool PasswordSignIn, string Token = "");
 }
