@@ -158,16 +158,16 @@ public class LicenseClientTests : IDisposable
         using var client = Client();
         await client.ActivateLicenseAsync(Email, Password);
 
-        Assert.True(await client.CheckSubscriptionAsync());
+        Assert.True(await client.NeedsConsentAsync());
         Assert.True(await client.AcceptConsentAsync());
-        Assert.False(await client.CheckSubscriptionAsync());
+        Assert.False(await client.NeedsConsentAsync());
 
         var link = await client.SignInAsync(false, StringTable.GetString26());
         Assert.StartsWith("https://" + StringTable.GetString247() + "/", link.Email);
 
         client.ClearAgreement();
         Assert.Equal(LicenseStatus.SignedOut, client.Status);
-        Assert.Null(await client.CheckSubscriptionAsync());
+        Assert.Null(await client.NeedsConsentAsync());
     }
 
     [Fact]

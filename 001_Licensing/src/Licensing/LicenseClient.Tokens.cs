@@ -257,7 +257,7 @@ namespace Licensing
             return null;
         }
 
-        public async Task<bool?> CheckSubscriptionAsync()
+        public async Task<bool?> NeedsConsentAsync()
         {
             var response = await ResolveMessageAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
             // Unlike AcceptConsentAsync, this keeps null so callers can tell "unknown" from "no".

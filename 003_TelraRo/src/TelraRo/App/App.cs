@@ -72,7 +72,7 @@ public partial class App : Application
 
         try
         {
-            var state = await license.CheckSubscriptionAsync().WaitAsync(TimeSpan.FromSeconds(8));
+            var state = await license.NeedsConsentAsync().WaitAsync(TimeSpan.FromSeconds(8));
             return state ?? false;
         }
         catch (Exception ex)

@@ -389,7 +389,7 @@ public partial class SignInWindow : Window
             return true;
         }
 
-        var asked = await _license.CheckSubscriptionAsync();
+        var asked = await _license.NeedsConsentAsync();
         // An answer of false settles consent for the session, while null leaves it open to be
         // asked again; both let the caller carry on.
         if (asked == false) _consentDone = true;
