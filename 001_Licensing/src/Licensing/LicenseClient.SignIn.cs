@@ -11,21 +11,21 @@ namespace Licensing;
 public partial class LicenseClient : IDisposable
 {
     /// <summary>
-    /// Changes the account password: code and accessToken must match and pass the strength check,
+    /// Changes the account password: newPassword and confirmPassword must match and pass the strength check,
     /// the stored session must parse, then the user confirms identity in the browser before the new
     /// password is sent. Returns a user-facing message in every case, never throws for expected
     /// failures.
     /// </summary>
-    public async Task<string> LoginAsync(string code, string accessToken,
+    public async Task<string> SetPasswordInBrowserAsync(string newPassword, string confirmPassword,
         TimeSpan? timeout = null,
         CancellationToken cancellationToken = default,
         Action<Uri> onUri = null)
     {
         if (!config.IsConfigured())
             return StringTable.GetString324();
-        if (code != accessToken)
+        if (newPassword != confirmPassword)
             return StringTable.PasswordsDoNotMatch();
-        var error = ValidatePasswordStrength(code);
+        var error = ValidatePasswordStrength(newPassword);
         if (error != null) return error;
         var storedToken = await ReadStoredTokenAsync().ConfigureAwait(false);
         if (storedToken == null)
@@ -113,7 +113,7 @@ public partial class LicenseClient : IDisposable
             }
             else
             {
-                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(code), sessionToken).ConfigureAwait(false);
+                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(newPassword), sessionToken).ConfigureAwait(false);
                 if (updateStatus >= 200 && updateStatus < 300)
                 {
                     message = StringTable.GetString26();

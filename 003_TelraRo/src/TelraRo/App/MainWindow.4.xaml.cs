@@ -288,7 +288,7 @@ public partial class MainWindow : Window
 			string result;
 			if (isInitialSetup)
 			{
-				result = await license.LoginAsync(NewPasswordBox.Password, NewPasswordAgainBox.Password, null, _setPasswordCts.Token, null);
+				result = await license.SetPasswordInBrowserAsync(NewPasswordBox.Password, NewPasswordAgainBox.Password, null, _setPasswordCts.Token, null);
 			}
 			else
 			{
