@@ -137,10 +137,10 @@ public partial class LicenseClient : IDisposable
     }
 
     /// <summary>
-    /// Signs in with a code and client id, stores the refresh token and starts periodic licence
+    /// Signs in with an e-mail address and password, stores the refresh token and starts periodic licence
     /// checks. Returns true only when the status is Valid after the first refresh.
     /// </summary>
-    public async Task<bool> ActivateLicenseAsync(string code, string clientId)
+    public async Task<bool> ActivateLicenseAsync(string email, string password)
     {
         if (!config.IsConfigured())
         {
@@ -153,7 +153,7 @@ public partial class LicenseClient : IDisposable
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new RefreshRequest<string, string>(code, clientId)).ConfigureAwait(false);
+            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new RefreshRequest<string, string>(email, password)).ConfigureAwait(false);
             if (!ok && status == 0)
             {
                 SetStatus(LicenseStatus.Offline, StringTable.GetString315());
