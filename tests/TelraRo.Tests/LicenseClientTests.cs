@@ -162,8 +162,8 @@ public class LicenseClientTests : IDisposable
         Assert.True(await client.AcceptConsentAsync());
         Assert.False(await client.NeedsConsentAsync());
 
-        var link = await client.SignInAsync(false, StringTable.GetString26());
-        Assert.StartsWith("https://" + StringTable.GetString247() + "/", link.Email);
+        var link = await client.GetPlanLinkAsync(false, StringTable.GetString26());
+        Assert.StartsWith("https://" + StringTable.GetString247() + "/", link.Link);
 
         client.ClearAgreement();
         Assert.Equal(LicenseStatus.SignedOut, client.Status);

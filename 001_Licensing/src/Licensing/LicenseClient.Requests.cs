@@ -17,38 +17,38 @@ namespace Licensing;
 public partial class LicenseClient
 {
     /// <summary>
-    /// Returns either a link or a message, never both; when useCache is set, the link is built
+    /// Returns either a link or a message, never both; when buildLocally is set, the link is built
     /// locally instead of being exchanged with the server.
     /// </summary>
-    public async Task<CredentialPair> SignInAsync(bool useCache, string key)
+    public async Task<PlanLink> GetPlanLinkAsync(bool buildLocally, string baseUrl)
     {
         try
         {
-            if (useCache)
+            if (buildLocally)
             {
                 if (!HasRefreshToken())
                 {
-                    return new CredentialPair(null, StringTable.Iw());
+                    return new PlanLink(null, StringTable.Iw());
                 }
 
-                string url = UrlBuilder.BuildUrl(key, UpdateChannel.Stable);
-                return new CredentialPair(url, url == null ? StringTable.IX() : null);
+                string url = UrlBuilder.BuildUrl(baseUrl, UpdateChannel.Stable);
+                return new PlanLink(url, url == null ? StringTable.IX() : null);
             }
 
             string exchanged = await FetchLinkAsync().ConfigureAwait(false);
             if (exchanged != null)
             {
-                return new CredentialPair(exchanged, null);
+                return new PlanLink(exchanged, null);
             }
 
             // The detail set by the failed exchange is preferred; a blank one falls back to the
             // generic message.
-            return new CredentialPair(null, string.IsNullOrWhiteSpace(GetStatusDetail()) ? StringTable.Ix() : GetStatusDetail());
+            return new PlanLink(null, string.IsNullOrWhiteSpace(GetStatusDetail()) ? StringTable.Ix() : GetStatusDetail());
         }
         catch (Exception ex)
         {
             ActivityLog.AppendLog(string.Concat(StringTable.IY(), ex.GetType().Name, StringTable.GetString110()));
-            return new CredentialPair(null, StringTable.Ix());
+            return new PlanLink(null, StringTable.Ix());
         }
     }
 

@@ -473,7 +473,7 @@ public partial class LicenseClient : IDisposable
 
     private void OnWakeTick(object? state) => CheckLicenseState();
 
-    public readonly record struct CredentialPair(string? Email, string? Password);
+    public readonly record struct PlanLink(string? Link, string? Message);
 
     private sealed record TokenClaims(string Email, bool PasswordSignIn, string Token = "");
 }

@@ -721,7 +721,7 @@ public partial class SignInWindow : Window
     /// </summary>
     private async System.Threading.Tasks.Task OpenPlanAsync()
     {
-        var (link, message) = await _license.SignInAsync(false, null);
+        var (link, message) = await _license.GetPlanLinkAsync(false, null);
         if (_closed) return;
         if (link is null) ShowStatus(message);
         else if (Browser.TryOpen(link)) _planOpened = true;
