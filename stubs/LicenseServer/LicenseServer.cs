@@ -172,7 +172,7 @@ public sealed class LicenseServer : IDisposable
     {
         if (path == StringTable.LoginPath() || path == StringTable.GetString867())
         {
-            var request = JsonSerializer.Deserialize<RefreshRequest<string, string>>(body)!;
+            var request = JsonSerializer.Deserialize<CredentialsBody<string, string>>(body)!;
             if (!_accounts.TryGetValue(request.email, out Account? account) || account.Password != request.password)
                 return (400, Error(StringTable.GetString340()), null);
             return account.Confirmed ? (200, Issue(request.email, true), null) : (400, Error(StringTable.GetString325()), null);
@@ -211,7 +211,7 @@ public sealed class LicenseServer : IDisposable
     {
         if (method == "POST" && path == StringTable.GetString322())
         {
-            var signUp = JsonSerializer.Deserialize<RefreshRequest<string, string>>(body)!;
+            var signUp = JsonSerializer.Deserialize<CredentialsBody<string, string>>(body)!;
             if (_accounts.ContainsKey(signUp.email)) return (400, Error(StringTable.GetString318()), null);
             _accounts[signUp.email] = new Account { Password = signUp.password };
             SendCode(_accounts[signUp.email], StringTable.GetString322());
@@ -235,7 +235,7 @@ public sealed class LicenseServer : IDisposable
         if (email == null) return (401, Error(StringTable.GetString340()), null);
         if (method == "PUT" && (path == StringTable.GetString870() || path == StringTable.PasswordPath()))
         {
-            _accounts[email].Password = JsonSerializer.Deserialize<JsonBody<string>>(body)!.password;
+            _accounts[email].Password = JsonSerializer.Deserialize<PasswordBody<string>>(body)!.password;
             return (200, "{}", null);
         }
 
@@ -279,7 +279,7 @@ public sealed class LicenseServer : IDisposable
 
         if (path == StringTable.iN())
         {
-            string id = JsonSerializer.Deserialize<WrappedValue<string>>(body)!.device_id;
+            string id = JsonSerializer.Deserialize<DeviceIdBody<string>>(body)!.device_id;
             // One computer may be removed in 30 days.
             if (RecentRemovals(account).Any()) return (403, Error(StringTable.@in()), null);
             if (account.Devices.Remove(id)) account.Removals.Add(DateTimeOffset.UtcNow);
@@ -325,7 +325,7 @@ public sealed class LicenseServer : IDisposable
     {
         string? pass = request.Headers[StringTable.GetString392()] ?? request.Headers[StringTable.GetString393()];
         if (string.IsNullOrEmpty(pass) || request.Headers[StringTable.GetString891()] != ApiKey) return (401, null, null);
-        string name = JsonSerializer.Deserialize<ValueEnvelope<string>>(body)!.file;
+        string name = JsonSerializer.Deserialize<FileNameBody<string>>(body)!.file;
         return _files.ContainsKey(name)
             ? (200, JsonSerializer.Serialize(new Dictionary<string, string> { [StringTable.GetString106()] = StringTable.GetString952() + "/" + Uri.EscapeDataString(name) }), null)
             : (404, null, null);

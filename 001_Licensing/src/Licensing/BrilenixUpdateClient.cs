@@ -73,7 +73,7 @@ public sealed class UpdateClient
             // Trailing slashes are trimmed from the base so the appended path never yields a
             // doubled slash.
             using var request = new HttpRequestMessage(HttpMethod.Post, _cfg.GetSiteBaseUrl().TrimEnd('/') + StringTable.GetString951());
-            request.Content = RequestContent.Create(JsonSerializer.Serialize(new ValueEnvelope<string>(fileName)), StringTable.GetString890());
+            request.Content = RequestContent.Create(JsonSerializer.Serialize(new FileNameBody<string>(fileName)), StringTable.GetString890());
             // Exactly one credential header is sent: the password header when a password exists,
             // otherwise the payload key header.
             request.Headers.Add(auth.Value.Name, auth.Value.Value);

@@ -55,7 +55,7 @@ namespace Licensing
                 // token could not be read is shown instead of a generic message.
                 return ((GetStatusDetail().Length > 0) ? GetStatusDetail() : Localization.StringTable.GetString315());
             }
-            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), text, new WrappedValue<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
+            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), text, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
             int item = tuple.Item1;
             string item2 = tuple.Item2;
             if (item >= 200 && item < 300)
@@ -103,7 +103,7 @@ namespace Licensing
             {
                 return;
             }
-            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), value, new WrappedValue<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
+            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), value, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
             int item = tuple.Item1;
             string item2 = tuple.Item2;
             if (item == 403 && item2.Contains(Localization.StringTable.@in(), StringComparison.Ordinal))

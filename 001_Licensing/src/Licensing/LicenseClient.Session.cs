@@ -167,7 +167,7 @@ public partial class LicenseClient
             return SignUpOutcome.Failed;
         }
 
-        (int status, string body) = await SendRequestAsync(HttpMethod.Post, StringTable.GetString322(), new RefreshRequest<string, string>(email, password)).ConfigureAwait(false);
+        (int status, string body) = await SendRequestAsync(HttpMethod.Post, StringTable.GetString322(), new CredentialsBody<string, string>(email, password)).ConfigureAwait(false);
         if (status >= 200 && status < 300)
         {
             if (TryParseTokenPair(body, out _, out string refreshToken))
@@ -215,7 +215,7 @@ public partial class LicenseClient
 
         if (newPassword != null)
         {
-            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(newPassword), sessionToken).ConfigureAwait(false);
+            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new PasswordBody<string>(newPassword), sessionToken).ConfigureAwait(false);
             if (updateStatus < 200 || updateStatus >= 300)
             {
                 SetStatusMessage(DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange));

@@ -113,7 +113,7 @@ public partial class LicenseClient : IDisposable
             }
             else
             {
-                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(newPassword), sessionToken).ConfigureAwait(false);
+                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new PasswordBody<string>(newPassword), sessionToken).ConfigureAwait(false);
                 if (updateStatus >= 200 && updateStatus < 300)
                 {
                     message = StringTable.GetString26();
@@ -153,7 +153,7 @@ public partial class LicenseClient : IDisposable
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new RefreshRequest<string, string>(email, password)).ConfigureAwait(false);
+            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new CredentialsBody<string, string>(email, password)).ConfigureAwait(false);
             if (!ok && status == 0)
             {
                 SetStatus(LicenseStatus.Offline, StringTable.GetString315());

@@ -173,7 +173,7 @@ namespace Licensing
 
             // Signing in again with the current password proves the user knows it. The access
             // token used for the update comes from this sign-in, not from the stored token.
-            var (success, statusCode, body) = await CheckLicenseAsync(StringTable.GetString867(), new RefreshRequest<string, string>(account.Email, currentPassword)).ConfigureAwait(false);
+            var (success, statusCode, body) = await CheckLicenseAsync(StringTable.GetString867(), new CredentialsBody<string, string>(account.Email, currentPassword)).ConfigureAwait(false);
             // Status 0 means no HTTP response was received.
             if (statusCode == 0)
             {
@@ -203,7 +203,7 @@ namespace Licensing
                 return StringTable.GetString314();
             }
 
-            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.GetString870(), new JsonBody<string>(newPassword), accessToken).ConfigureAwait(false);
+            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.GetString870(), new PasswordBody<string>(newPassword), accessToken).ConfigureAwait(false);
             // This request is sent whether or not the update succeeded. Its result is ignored and
             // does not affect the returned message.
             await SendRequestAsync(HttpMethod.Post, StringTable.GetString871(), new EmptyBody(), accessToken).ConfigureAwait(false);

@@ -4,7 +4,7 @@ using System.Text;
 namespace Licensing;
 
 // The JSON bodies of the licence and update requests. Their property names are the field names the server reads.
-public sealed record RefreshRequest<TEmail, TPassword>(TEmail email, TPassword password);
+public sealed record CredentialsBody<TEmail, TPassword>(TEmail email, TPassword password);
 
 public sealed record CodeExchangeRequest<TCode, TVerifier>(TCode auth_code, TVerifier code_verifier);
 
@@ -16,15 +16,15 @@ public sealed record FormBody<TType, TEmail>(TType type, TEmail email);
 
 public sealed record EmailBody<T>(T email);
 
-public sealed record JsonBody<T>(T password);
+public sealed record PasswordBody<T>(T password);
 
 public sealed record FieldBody<T>(T name);
 
 public sealed record FieldPairBody<TName, TValue>(TName name, TValue value);
 
-public sealed record WrappedValue<T>(T device_id);
+public sealed record DeviceIdBody<T>(T device_id);
 
-public sealed record ValueEnvelope<T>(T file);
+public sealed record FileNameBody<T>(T file);
 
 public sealed record EmptyBody;
 
