@@ -14,22 +14,21 @@ namespace Licensing
     {
         private async Task<int?> GetRemainingDeviceChangesAsync(string token)
         {
-            DateTimeOffset value = clock();
             // The query covers the last 30 days counted back from the injected clock. It is
             // converted to UTC so the formatted cutoff does not depend on the local offset.
-            string body = value.AddDays(-30.0).UtcDateTime.ToString(Localization.StringTable.il(), CultureInfo.InvariantCulture);
-            (int, string) response = await SendDeviceRequestAsync(Localization.StringTable.iM() + body, token).ConfigureAwait(continueOnCapturedContext: false);
-            if (response.Item1 < 200 || response.Item1 >= 300)
+            string cutoff = clock().AddDays(-30.0).UtcDateTime.ToString(Localization.StringTable.il(), CultureInfo.InvariantCulture);
+            (int status, string body) = await SendDeviceRequestAsync(Localization.StringTable.iM() + cutoff, token).ConfigureAwait(continueOnCapturedContext: false);
+            if (status < 200 || status >= 300)
             {
                 return null;
             }
             try
             {
-                using JsonDocument jsonDocument = JsonDocument.Parse(response.Item2);
+                using JsonDocument jsonDocument = JsonDocument.Parse(body);
                 // A non-array root counts as unreadable and yields null. Otherwise the result is 1
                 // minus the entry count, floored at 0, so 0 entries gives 1 and 1 or more entries
                 // gives 0.
-                return (jsonDocument.RootElement.ValueKind != JsonValueKind.Array) ? ((int?)null) : new int?(Math.Max(0, 1 - jsonDocument.RootElement.GetArrayLength()));
+                return jsonDocument.RootElement.ValueKind != JsonValueKind.Array ? null : Math.Max(0, 1 - jsonDocument.RootElement.GetArrayLength());
             }
             catch
             {
@@ -48,37 +47,35 @@ namespace Licensing
             {
                 return Localization.StringTable.im();
             }
-            string text = await ReadStoredTokenAsync().ConfigureAwait(continueOnCapturedContext: false);
-            if (text == null)
+            string token = await ReadStoredTokenAsync().ConfigureAwait(continueOnCapturedContext: false);
+            if (token == null)
             {
                 // The current status detail is preferred when there is one, so the reason the
                 // token could not be read is shown instead of a generic message.
                 return ((GetStatusDetail().Length > 0) ? GetStatusDetail() : Localization.StringTable.GetString315());
             }
-            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), text, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
-            int item = tuple.Item1;
-            string item2 = tuple.Item2;
-            if (item >= 200 && item < 300)
+            (int status, string body) = await PostRequestAsync(Localization.StringTable.iN(), token, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
+            if (status >= 200 && status < 300)
             {
                 return Localization.StringTable.GetString26();
             }
             // A 403 is mapped to this message only when the body contains the marker text. Any
             // other 403 falls through to the generic failure message.
-            if (item == 403 && item2.Contains(Localization.StringTable.@in(), StringComparison.Ordinal))
+            if (status == 403 && body.Contains(Localization.StringTable.@in(), StringComparison.Ordinal))
             {
                 return Localization.StringTable.iO();
             }
-            if (item == 429)
+            if (status == 429)
             {
                 return Localization.StringTable.IS();
             }
             // Status 0 comes only from the catch-all in SendRequestAsync, so this message is the
             // no-connection case, not a server reply.
-            if (item == 0)
+            if (status == 0)
             {
                 return Localization.StringTable.GetString315();
             }
-            if (item == 401)
+            if (status == 401)
             {
                 return Localization.StringTable.Iq();
             }
@@ -90,28 +87,26 @@ namespace Licensing
             // The gate is held only while the token is read. It is released before the network
             // call so other work under the gate is not blocked for the whole request.
             await gate.WaitAsync().ConfigureAwait(continueOnCapturedContext: false);
-            string value;
+            string token;
             try
             {
-                value = await ReadStoredTokenAsync2().ConfigureAwait(continueOnCapturedContext: false);
+                token = await ReadStoredTokenAsync2().ConfigureAwait(continueOnCapturedContext: false);
             }
             finally
             {
                 gate.Release();
             }
-            if (value == null)
+            if (token == null)
             {
                 return;
             }
-            (int, string) tuple = await PostRequestAsync(Localization.StringTable.iN(), value, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
-            int item = tuple.Item1;
-            string item2 = tuple.Item2;
-            if (item == 403 && item2.Contains(Localization.StringTable.@in(), StringComparison.Ordinal))
+            (int status, string body) = await PostRequestAsync(Localization.StringTable.iN(), token, new DeviceIdBody<string>(id)).ConfigureAwait(continueOnCapturedContext: false);
+            if (status == 403 && body.Contains(Localization.StringTable.@in(), StringComparison.Ordinal))
             {
                 SetStatus(TelraRo.Core.Licensing.LicenseStatus.Denied, Localization.StringTable.iO());
                 return;
             }
-            if (item == 429)
+            if (status == 429)
             {
                 SetStatus(TelraRo.Core.Licensing.LicenseStatus.Denied, Localization.StringTable.IS());
                 return;
@@ -139,10 +134,8 @@ namespace Licensing
             {
                 return false;
             }
-            (int, string) tuple = await SendRequestAsync(HttpMethod.Post, Localization.StringTable.iP(), new FormBody<string, string>(Localization.StringTable.GetString322(), email)).ConfigureAwait(continueOnCapturedContext: false);
-            int item = tuple.Item1;
-            string item2 = tuple.Item2;
-            if (item >= 200 && item < 300)
+            (int status, string body) = await SendRequestAsync(HttpMethod.Post, Localization.StringTable.iP(), new FormBody<string, string>(Localization.StringTable.GetString322(), email)).ConfigureAwait(continueOnCapturedContext: false);
+            if (status >= 200 && status < 300)
             {
                 // A successful send records the address in the throttle, so a repeat request for
                 // the same kind and address is held back by IsThrottled.
@@ -150,13 +143,13 @@ namespace Licensing
                 SetStatusMessage(Localization.StringTable.ip());
                 return true;
             }
-            if (item == 429)
+            if (status == 429)
             {
                 // A 429 also records the address, so the server's rate limit is not hit again
                 // right away. Other failures leave it unrecorded, so the user can retry.
                 Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Confirm, email);
             }
-            SetStatusMessage(DescribeFailure(item, item2, FailureContext.Email));
+            SetStatusMessage(DescribeFailure(status, body, FailureContext.Email));
             return false;
         }
 
@@ -164,10 +157,9 @@ namespace Licensing
         {
             try
             {
-                (bool, int, string) tuple = await CheckLicenseAsync(Localization.StringTable.GetString357(), new VerifyBody<string>(token)).ConfigureAwait(continueOnCapturedContext: false);
-                var (flag, item, item2) = tuple;
+                var (ok, _, body) = await CheckLicenseAsync(Localization.StringTable.GetString357(), new VerifyBody<string>(token)).ConfigureAwait(continueOnCapturedContext: false);
                 // Only the first token of the pair is used, as the bearer for the follow-up call.
-                if (!flag || !TryParseTokenPair(item2, out string text, out string _))
+                if (!ok || !TryParseTokenPair(body, out string accessToken, out string _))
                 {
                     return;
                 }
@@ -175,7 +167,7 @@ namespace Licensing
                 {
                     // Failure of this follow-up call is ignored. The outer catch also swallows
                     // every error, so this method never reports or throws.
-                    await SendRequestAsync(HttpMethod.Post, Localization.StringTable.It(), new EmptyBody(), text).ConfigureAwait(continueOnCapturedContext: false);
+                    await SendRequestAsync(HttpMethod.Post, Localization.StringTable.It(), new EmptyBody(), accessToken).ConfigureAwait(continueOnCapturedContext: false);
                 }
                 catch
                 {
@@ -202,20 +194,18 @@ namespace Licensing
             {
                 return false;
             }
-            (int, string) tuple = await SendRequestAsync(HttpMethod.Post, Localization.StringTable.iR(), new EmailBody<string>(email)).ConfigureAwait(continueOnCapturedContext: false);
-            int item = tuple.Item1;
-            string item2 = tuple.Item2;
-            if (item >= 200 && item < 300)
+            (int status, string body) = await SendRequestAsync(HttpMethod.Post, Localization.StringTable.iR(), new EmailBody<string>(email)).ConfigureAwait(continueOnCapturedContext: false);
+            if (status >= 200 && status < 300)
             {
                 Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Reset, email);
                 SetStatusMessage(Localization.StringTable.ir());
                 return true;
             }
-            if (item == 429)
+            if (status == 429)
             {
                 Throttle.RecordAttempt(TelraRo.Core.Licensing.EmailKind.Reset, email);
             }
-            SetStatusMessage(DescribeFailure(item, item2, FailureContext.Email));
+            SetStatusMessage(DescribeFailure(status, body, FailureContext.Email));
             return false;
         }
 
@@ -238,8 +228,8 @@ namespace Licensing
                     }
                     using HttpResponseMessage response = await http.SendAsync(request).ConfigureAwait(continueOnCapturedContext: false);
                     int status = (int)response.StatusCode;
-                    string item = await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false);
-                    return (status, item);
+                    string content = await response.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false);
+                    return (status, content);
                 }
                 finally
                 {
