@@ -254,22 +254,22 @@ public static class InstallChecks
         return entries;
     }
 
-    public static CheckItem CheckInstallation(EngineLocation t)
+    public static CheckItem CheckInstallation(EngineLocation tracker)
     {
-        if (t == null)
+        if (tracker == null)
         {
             return new CheckItem(Localization.StringTable.GetString72(), CheckState.Missing,
                 Localization.StringTable.GetString73(), null);
         }
         // An installed tracker that is not running is only a warning, not missing.
-        if (!t.IsRunning)
+        if (!tracker.IsRunning)
         {
             return new CheckItem(Localization.StringTable.GetString72(),
                 CheckState.Warn,
-                t.DisplayName + Localization.StringTable.GetString74(), t.InstallPath);
+                tracker.DisplayName + Localization.StringTable.GetString74(), tracker.InstallPath);
         }
         return new CheckItem(Localization.StringTable.GetString72(), CheckState.Ok,
-            t.DisplayName + Localization.StringTable.GetString75(), t.InstallPath);
+            tracker.DisplayName + Localization.StringTable.GetString75(), tracker.InstallPath);
     }
 
     public static string DescribeInstallation(EngineLocation location)
