@@ -79,11 +79,11 @@ public sealed class Settings
 
     /// <summary>This table's Pot Odds panel configuration, created on first use.</summary>
     public HudConfig PotOddsFor(string tableName) =>
-        Mine(PotOddsTables, tableName, PotOddsDefaults);
+        PanelFor(PotOddsTables, tableName, PotOddsDefaults);
 
     /// <summary>This table's SPR panel configuration, created on first use.</summary>
     public HudConfig SprFor(string tableName) =>
-        Mine(SprTables, tableName, SprDefaults);
+        PanelFor(SprTables, tableName, SprDefaults);
 
     public RngConfig RngDefaults { get; set; } = new();
 
@@ -101,8 +101,8 @@ public sealed class Settings
     /// This table's entry in a panel map, created on first use and given the supplied defaults.
     /// The key is lower-cased, like the other builders.
     /// </summary>
-    private static HudConfig Mine(System.Collections.Generic.Dictionary<string, HudConfig> map,
-                                  string tableName, HudConfig defaults)
+    private static HudConfig PanelFor(System.Collections.Generic.Dictionary<string, HudConfig> map,
+                                      string tableName, HudConfig defaults)
     {
         // Same key rule as RngFor and SavedOn; a different rule here would split one table across
         // two entries.
@@ -228,7 +228,7 @@ public sealed class Settings
     /// This table's keybind button panel configuration, created on first use.
     /// </summary>
     public HudConfig KeybindButtonFor(string tableName) =>
-        Mine(KeybindButtonTables, tableName, new HudConfig() { X = 0, Y = 0.5 });
+        PanelFor(KeybindButtonTables, tableName, new HudConfig() { X = 0, Y = 0.5 });
 
     public static string FilePath =>
         System.IO.Path.Combine(System.Environment.GetFolderPath(
