@@ -65,14 +65,14 @@ public static class HandHistoryFormatter
         bool hasMultipleRounds = hand.Boards().Count > 1;
         // Streets dealt on a second or later board; only these get a board-name prefix, so a
         // single-board hand prints plain street names.
-        HashSet<Street> contributedStreets = hand.Actions().OfType<StreetDeal>().Where(d => d.BoardIndex() > 0).Select(d => d.Street()).ToHashSet();
+        HashSet<Street> laterBoardStreets = hand.Actions().OfType<StreetDeal>().Where(d => d.BoardIndex() > 0).Select(d => d.Street()).ToHashSet();
 
         bool headerWritten = false; bool summaryWritten = false;
         foreach (RecordBase record in hand.Actions())
         {
             // The hole-cards section is written once, just before the first non-blind record, so
             // all blind posts stay above it.
-            if (!(record is BlindPost)) WriteBoard();
+            if (!(record is BlindPost)) WriteHoleCards();
 
             switch (record)
             {
@@ -119,15 +119,15 @@ public static class HandHistoryFormatter
                     switch (dc.Street())
                     {
                         case Street.Flop:
-                            output.Append($"{StringTable.GetString156()}{DecorateAllIn(dc, StringTable.GetString157())}{StringTable.GetString158()}{string.Join(' ', dc.Cards())}{StringTable.GetString159()}");
+                            output.Append($"{StringTable.GetString156()}{WithBoardName(dc, StringTable.GetString157())}{StringTable.GetString158()}{string.Join(' ', dc.Cards())}{StringTable.GetString159()}");
                             break;
                         case Street.Turn:
                             // Turn assumes at least four cards and the river case at least five;
                             // fewer throws on the index.
-                            output.Append($"{StringTable.GetString156()}{DecorateAllIn(dc, StringTable.GetString160())}{StringTable.GetString158()}{string.Join(' ', dc.Cards().Take(3))}{StringTable.GetString161()}{dc.Cards()[3]}{StringTable.GetString159()}");
+                            output.Append($"{StringTable.GetString156()}{WithBoardName(dc, StringTable.GetString160())}{StringTable.GetString158()}{string.Join(' ', dc.Cards().Take(3))}{StringTable.GetString161()}{dc.Cards()[3]}{StringTable.GetString159()}");
                             break;
                         default:
-                            output.Append($"{StringTable.GetString156()}{DecorateAllIn(dc, StringTable.GetString162())}{StringTable.GetString158()}{string.Join(' ', dc.Cards().Take(4))}{StringTable.GetString161()}{dc.Cards()[4]}{StringTable.GetString159()}");
+                            output.Append($"{StringTable.GetString156()}{WithBoardName(dc, StringTable.GetString162())}{StringTable.GetString158()}{string.Join(' ', dc.Cards().Take(4))}{StringTable.GetString161()}{dc.Cards()[4]}{StringTable.GetString159()}");
                             break;
                     }
                     break;
@@ -167,7 +167,7 @@ public static class HandHistoryFormatter
         }
 
         // Ensures the hole-cards section appears even when the hand holds only blind posts.
-        WriteBoard();
+        WriteHoleCards();
         if (!hasMultipleRounds || !hand.WentToShowdown)
             AppendWinnings();
 
@@ -272,14 +272,14 @@ public static class HandHistoryFormatter
             }
         }
 
-        string DecorateAllIn(StreetDeal deal, string name)
+        string WithBoardName(StreetDeal deal, string name)
         {
-            if (!contributedStreets.Contains(deal.Street()))
+            if (!laterBoardStreets.Contains(deal.Street()))
                 return name;
             return BoardName(deal.BoardIndex()) + StringTable.GetString24() + name;
         }
 
-        void WriteBoard()
+        void WriteHoleCards()
         {
             if (headerWritten) return;
             headerWritten = true;
