@@ -100,13 +100,13 @@ public sealed class UpdateClient
             // A token is accepted only with the expected prefix, compared case-insensitively;
             // anything else is treated like a failed request.
             return token is not null && token.StartsWith(StringTable.GetString952(), StringComparison.OrdinalIgnoreCase)
-                ? ((HttpStatusCode?)HttpStatusCode.OK, token)
-                : ((HttpStatusCode?)null, (string?)null);
+                ? (HttpStatusCode.OK, token)
+                : (null, null);
         }
         catch
         {
             // Network/parse failure: the server is unreachable (no status, unlike 404).
-            return ((HttpStatusCode?)null, (string?)null);
+            return (null, null);
         }
     }
 
