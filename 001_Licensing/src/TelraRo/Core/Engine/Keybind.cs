@@ -28,9 +28,9 @@ public sealed class Keybind
     /// <summary>Display label for a mouse pseudo-code, or null when <paramref name="vk"/> is ordinary.</summary>
     public static string? MouseButtonName(int vk) => vk switch
     {
-        MouseMiddle => $"Middle",
-        MouseBack => $"Side1",
-        MouseForward => $"Side2",
+        MouseMiddle => "Middle",
+        MouseBack => "Side1",
+        MouseForward => "Side2",
         _ => null,
     };
 
