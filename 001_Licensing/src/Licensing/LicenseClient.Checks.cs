@@ -47,7 +47,7 @@ public partial class LicenseClient : IDisposable
 
     private async Task<bool> AskHasPasswordAsync(string token, TokenClaims claims)
     {
-        var (statusCode, body) = await PostLicenseRequestAsync(StringTable.GetString483(), token).ConfigureAwait(false);
+        var (statusCode, body) = await PostFixedBodyAsync(StringTable.GetString483(), token).ConfigureAwait(false);
         bool? result = ParseBooleanReply(statusCode, body);
         // When the response gives no verdict, including a transport failure reported as status 0,
         // the token's PasswordSignIn flag decides the result instead.
@@ -108,7 +108,7 @@ public partial class LicenseClient : IDisposable
     /// Sends a fixed body rather than a serialized payload, so only the token and API key vary
     /// between calls.
     /// </summary>
-    private async Task<(int, string)> PostLicenseRequestAsync(string path, string token)
+    private async Task<(int, string)> PostFixedBodyAsync(string path, string token)
     {
         try
         {
