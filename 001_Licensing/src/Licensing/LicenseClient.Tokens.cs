@@ -68,7 +68,7 @@ namespace Licensing
 
         public async Task<bool> AcceptConsentAsync()
         {
-            var response = await ResolveMessageAsync(new FieldPairBody<string, string>(StringTable.GetString860(), StringTable.GetString861())).ConfigureAwait(false);
+            var response = await PostConsentAsync(new FieldPairBody<string, string>(StringTable.GetString860(), StringTable.GetString861())).ConfigureAwait(false);
             // A null response from an unconfigured client, a rejection or an exception all read as
             // false, so "unknown" counts as not licensed here.
             return ReadBooleanField(response, StringTable.GetString88()).GetValueOrDefault();
@@ -215,7 +215,7 @@ namespace Licensing
             return DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange);
         }
 
-        private async Task<string> ResolveMessageAsync(object context)
+        private async Task<string> PostConsentAsync(object body)
         {
             if (!config.IsConfigured())
             {
@@ -228,14 +228,14 @@ namespace Licensing
                 // is stored.
                 for (var attempt = 0; attempt < 2 && HasRefreshToken(); attempt++)
                 {
-                    var token = await BuildRequestBodyAsync().ConfigureAwait(false);
+                    var token = await RefreshAccessTokenAsync().ConfigureAwait(false);
                     if (token == null)
                     {
                         // A failed refresh uses up one of the two attempts.
                         continue;
                     }
 
-                    var (statusCode, text) = await PostRequestAsync(StringTable.GetString872(), token, context).ConfigureAwait(false);
+                    var (statusCode, text) = await PostRequestAsync(StringTable.GetString872(), token, body).ConfigureAwait(false);
                     if (statusCode == 200)
                     {
                         return text;
@@ -259,12 +259,12 @@ namespace Licensing
 
         public async Task<bool?> NeedsConsentAsync()
         {
-            var response = await ResolveMessageAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
+            var response = await PostConsentAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
             // Unlike AcceptConsentAsync, this keeps null so callers can tell "unknown" from "no".
             return ReadBooleanField(response, StringTable.GetString875());
         }
 
-        private async Task<string> BuildRequestBodyAsync()
+        private async Task<string> RefreshAccessTokenAsync()
         {
             await gate.WaitAsync().ConfigureAwait(false);
             try
