@@ -16,7 +16,7 @@ public partial class LicenseClient : IDisposable
     /// Collapses the three-state result of HasPasswordAsync to a plain bool: an unconfigured
     /// client, a missing or unparseable token, or no verdict all report false.
     /// </summary>
-    public async Task<bool> VerifyLicenseAsync()
+    public async Task<bool> HasPasswordOrFalseAsync()
     {
         if (!config.IsConfigured())
             return false;
