@@ -55,22 +55,22 @@ public sealed class RngConfig : IScaled {
     private RngConfig defaults;
     private bool? on;
 
-    // Copies Min, Max, RollOn, Seconds and Scale from o. When o is this instance's Defaults, those
+    // Copies Min, Max, RollOn, Seconds and Scale from source. When source is this instance's Defaults, those
     // own values are cleared instead, so they fall back to the default again.
-    public void CopyLookFrom(RngConfig o) {
+    public void CopyLookFrom(RngConfig source) {
         // This is a reference comparison. An equal but separate instance takes the copy branch.
-        if (o == Defaults) {
+        if (source == Defaults) {
             min = max = seconds = null;
             rollOn = null;
             scale = null;
         } else {
-            // The getters on o resolve o's own fallbacks, so values o only inherits become this
+            // The getters on source resolve its own fallbacks, so values source only inherits become this
             // instance's own values.
-            Min = o.Min;
-            Max = o.Max;
-            RollOn = o.RollOn;
-            Seconds = o.Seconds;
-            Scale = o.Scale;
+            Min = source.Min;
+            Max = source.Max;
+            RollOn = source.RollOn;
+            Seconds = source.Seconds;
+            Scale = source.Scale;
         }
     }
 
