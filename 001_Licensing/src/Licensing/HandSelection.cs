@@ -43,17 +43,17 @@ public static class HandSelection
         var omaha4PerBoardByPlayer = BuildOmahaFourPerBoard(omahaFourBestByPlayer, nonEmptyBoards,
             hand.IsHiLo);
 
-        foreach (var action in hand.Seats)
+        foreach (var seat in hand.Seats)
         {
-            var row = action.GetHoleCards();
-            // Hands of four cards or fewer, and actions with no hole cards, are left as they are.
+            var row = seat.GetHoleCards();
+            // Hands of four cards or fewer, and seats with no hole cards, are left as they are.
             if (row is not { Count: > 4 })
             {
                 continue;
             }
 
-            action.SetHoleCards(ChooseBestHand(row, boards, hand.IsHiLo,
-                omaha4PerBoardByPlayer.GetValueOrDefault(action.PlayerIndex)));
+            seat.SetHoleCards(ChooseBestHand(row, boards, hand.IsHiLo,
+                omaha4PerBoardByPlayer.GetValueOrDefault(seat.PlayerIndex)));
         }
 
         for (var recordIndex = 0; recordIndex < hand.GetRecords().Count; recordIndex++)
@@ -70,7 +70,7 @@ public static class HandSelection
             }
         }
 
-        // Set only after every action and record has four or fewer cards, and only for Omaha
+        // Set only after every seat and record has four or fewer cards, and only for Omaha
         // hands.
         hand.GameType = GameType.Omaha4;
     }
