@@ -101,7 +101,7 @@ public class LicenseClientTests : IDisposable
         Assert.False(await client.ResetPasswordAsync(Email, _server.LastCode(Email)!, "another-pass1"));
         Assert.True(client.HasRefreshToken());
 
-        Assert.True(await client.CheckLicenseAsync());
+        Assert.True(await client.HasPasswordAsync());
         Assert.Equal(StringTable.GetString869(), await client.UpdatePasswordAsync(Password, "third-pass1", "third-pass1"));
         Assert.Equal(StringTable.GetString26(), await client.UpdatePasswordAsync("another-pass1", "third-pass1", "third-pass1"));
 
@@ -158,16 +158,16 @@ public class LicenseClientTests : IDisposable
         using var client = Client();
         await client.ActivateLicenseAsync(Email, Password);
 
-        Assert.True(await client.CheckSubscriptionAsync());
+        Assert.True(await client.NeedsConsentAsync());
         Assert.True(await client.AcceptConsentAsync());
-        Assert.False(await client.CheckSubscriptionAsync());
+        Assert.False(await client.NeedsConsentAsync());
 
-        var link = await client.SignInAsync(false, StringTable.GetString26());
-        Assert.StartsWith("https://" + StringTable.GetString247() + "/", link.Email);
+        var link = await client.GetPlanLinkAsync(false, StringTable.GetString26());
+        Assert.StartsWith("https://" + StringTable.GetString247() + "/", link.Link);
 
         client.ClearAgreement();
         Assert.Equal(LicenseStatus.SignedOut, client.Status);
-        Assert.Null(await client.CheckSubscriptionAsync());
+        Assert.Null(await client.NeedsConsentAsync());
     }
 
     [Fact]

@@ -73,7 +73,7 @@ public sealed class UpdateClient
             // Trailing slashes are trimmed from the base so the appended path never yields a
             // doubled slash.
             using var request = new HttpRequestMessage(HttpMethod.Post, _cfg.GetSiteBaseUrl().TrimEnd('/') + StringTable.GetString951());
-            request.Content = RequestContent.Create(JsonSerializer.Serialize(new ValueEnvelope<string>(fileName)), StringTable.GetString890());
+            request.Content = RequestContent.Create(JsonSerializer.Serialize(new FileNameBody<string>(fileName)), StringTable.GetString890());
             // Exactly one credential header is sent: the password header when a password exists,
             // otherwise the payload key header.
             request.Headers.Add(auth.Value.Name, auth.Value.Value);
@@ -100,13 +100,13 @@ public sealed class UpdateClient
             // A token is accepted only with the expected prefix, compared case-insensitively;
             // anything else is treated like a failed request.
             return token is not null && token.StartsWith(StringTable.GetString952(), StringComparison.OrdinalIgnoreCase)
-                ? ((HttpStatusCode?)HttpStatusCode.OK, token)
-                : ((HttpStatusCode?)null, (string?)null);
+                ? (HttpStatusCode.OK, token)
+                : (null, null);
         }
         catch
         {
             // Network/parse failure: the server is unreachable (no status, unlike 404).
-            return ((HttpStatusCode?)null, (string?)null);
+            return (null, null);
         }
     }
 

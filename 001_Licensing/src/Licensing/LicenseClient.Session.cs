@@ -167,7 +167,7 @@ public partial class LicenseClient
             return SignUpOutcome.Failed;
         }
 
-        (int status, string body) = await SendRequestAsync(HttpMethod.Post, StringTable.GetString322(), new RefreshRequest<string, string>(email, password)).ConfigureAwait(false);
+        (int status, string body) = await SendRequestAsync(HttpMethod.Post, StringTable.GetString322(), new CredentialsBody<string, string>(email, password)).ConfigureAwait(false);
         if (status >= 200 && status < 300)
         {
             if (TryParseTokenPair(body, out _, out string refreshToken))
@@ -215,7 +215,7 @@ public partial class LicenseClient
 
         if (newPassword != null)
         {
-            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(newPassword), sessionToken).ConfigureAwait(false);
+            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new PasswordBody<string>(newPassword), sessionToken).ConfigureAwait(false);
             if (updateStatus < 200 || updateStatus >= 300)
             {
                 SetStatusMessage(DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange));
@@ -236,7 +236,7 @@ public partial class LicenseClient
     /// The access token is header.payload.signature; the payload names the account's e-mail, and a token from a
     /// password sign-in carries the password grant's claim. Its signature is the server's to check.
     /// </summary>
-    private static ActivationRequest? ParseToken(string token)
+    private static TokenClaims? ParseToken(string token)
     {
         try
         {
@@ -249,7 +249,7 @@ public partial class LicenseClient
             using JsonDocument payload = JsonDocument.Parse(SignedLicense.DecodeBase64Url(parts[1]));
             JsonElement root = payload.RootElement;
             return root.TryGetProperty(StringTable.GetString262(), out JsonElement email) && email.ValueKind == JsonValueKind.String
-                ? new ActivationRequest(email.GetString()!, root.TryGetProperty(StringTable.GetString867(), out _), token)
+                ? new TokenClaims(email.GetString()!, root.TryGetProperty(StringTable.GetString867(), out _), token)
                 : null;
         }
         catch
@@ -260,13 +260,13 @@ public partial class LicenseClient
 
     private static bool IsSameAccount(string first, string second)
     {
-        ActivationRequest? a = ParseToken(first);
-        ActivationRequest? b = ParseToken(second);
+        TokenClaims? a = ParseToken(first);
+        TokenClaims? b = ParseToken(second);
         return a != null && b != null && string.Equals(a.Email, b.Email, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Only a 200 answers; its body is a bare JSON true or false. Anything else gives no verdict.</summary>
-    private static bool? ParseActivationResponse(int status, string body)
+    private static bool? ParseBooleanReply(int status, string body)
     {
         if (status != 200)
         {

@@ -389,7 +389,7 @@ public partial class SignInWindow : Window
             return true;
         }
 
-        var asked = await _license.CheckSubscriptionAsync();
+        var asked = await _license.NeedsConsentAsync();
         // An answer of false settles consent for the session, while null leaves it open to be
         // asked again; both let the caller carry on.
         if (asked == false) _consentDone = true;
@@ -721,7 +721,7 @@ public partial class SignInWindow : Window
     /// </summary>
     private async System.Threading.Tasks.Task OpenPlanAsync()
     {
-        var (link, message) = await _license.SignInAsync(false, null);
+        var (link, message) = await _license.GetPlanLinkAsync(false, null);
         if (_closed) return;
         if (link is null) ShowStatus(message);
         else if (Browser.TryOpen(link)) _planOpened = true;

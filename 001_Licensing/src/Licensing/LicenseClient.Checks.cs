@@ -13,15 +13,15 @@ namespace Licensing;
 public partial class LicenseClient : IDisposable
 {
     /// <summary>
-    /// Collapses the three-state result of CheckLicenseAsync to a plain bool: an unconfigured
+    /// Collapses the three-state result of HasPasswordAsync to a plain bool: an unconfigured
     /// client, a missing or unparseable token, or no verdict all report false.
     /// </summary>
-    public async Task<bool> VerifyLicenseAsync()
+    public async Task<bool> HasPasswordOrFalseAsync()
     {
         if (!config.IsConfigured())
             return false;
 
-        bool? result = await CheckLicenseAsync().ConfigureAwait(false);
+        bool? result = await HasPasswordAsync().ConfigureAwait(false);
         return result.GetValueOrDefault();
     }
 
@@ -29,7 +29,7 @@ public partial class LicenseClient : IDisposable
     /// Returns null when no verdict can be reached (not configured, no stored token, token not
     /// parsed), so callers can tell "unknown" apart from a server answer of false.
     /// </summary>
-    public async Task<bool?> CheckLicenseAsync()
+    public async Task<bool?> HasPasswordAsync()
     {
         if (!config.IsConfigured())
             return null;
@@ -38,20 +38,20 @@ public partial class LicenseClient : IDisposable
         if (token == null)
             return null;
 
-        ActivationRequest? request = ParseToken(token);
-        if (request is null)
+        TokenClaims? claims = ParseToken(token);
+        if (claims is null)
             return null;
 
-        return await SyncDeviceAsync(token, request).ConfigureAwait(false);
+        return await AskHasPasswordAsync(token, claims).ConfigureAwait(false);
     }
 
-    private async Task<bool> SyncDeviceAsync(string token, ActivationRequest request)
+    private async Task<bool> AskHasPasswordAsync(string token, TokenClaims claims)
     {
-        var (statusCode, body) = await PostLicenseRequestAsync(StringTable.GetString483(), token).ConfigureAwait(false);
-        bool? result = ParseActivationResponse(statusCode, body);
+        var (statusCode, body) = await PostFixedBodyAsync(StringTable.GetString483(), token).ConfigureAwait(false);
+        bool? result = ParseBooleanReply(statusCode, body);
         // When the response gives no verdict, including a transport failure reported as status 0,
-        // the request's Remember flag decides the result instead.
-        return result ?? request.Remember;
+        // the token's PasswordSignIn flag decides the result instead.
+        return result ?? claims.PasswordSignIn;
     }
 
     /// <summary>
@@ -108,7 +108,7 @@ public partial class LicenseClient : IDisposable
     /// Sends a fixed body rather than a serialized payload, so only the token and API key vary
     /// between calls.
     /// </summary>
-    private async Task<(int, string)> PostLicenseRequestAsync(string path, string token)
+    private async Task<(int, string)> PostFixedBodyAsync(string path, string token)
     {
         try
         {

@@ -13,8 +13,8 @@ namespace Licensing
         private sealed partial class DelegateCache
         {
             /// <summary>
-            /// Entries whose C() is true sort ahead of those where it is false. Within the same
-            /// group, b() sorts descending and null values go last, because the arguments are
+            /// Entries whose IsCurrent is true sort ahead of those where it is false. Within the same
+            /// group, LastSeen sorts descending and null values go last, because the arguments are
             /// swapped.
             /// </summary>
             internal int Compare(TelraRo.Core.Licensing.ComputerEntry left, TelraRo.Core.Licensing.ComputerEntry right)
@@ -68,7 +68,7 @@ namespace Licensing
 
         public async Task<bool> AcceptConsentAsync()
         {
-            var response = await ResolveMessageAsync(new FieldPairBody<string, string>(StringTable.GetString860(), StringTable.GetString861())).ConfigureAwait(false);
+            var response = await PostConsentAsync(new FieldPairBody<string, string>(StringTable.GetString860(), StringTable.GetString861())).ConfigureAwait(false);
             // A null response from an unconfigured client, a rejection or an exception all read as
             // false, so "unknown" counts as not licensed here.
             return ReadBooleanField(response, StringTable.GetString88()).GetValueOrDefault();
@@ -166,14 +166,14 @@ namespace Licensing
                 return StringTable.GetString865();
             }
 
-            if (!await SyncDeviceAsync(token, account).ConfigureAwait(false))
+            if (!await AskHasPasswordAsync(token, account).ConfigureAwait(false))
             {
                 return StringTable.GetString866();
             }
 
             // Signing in again with the current password proves the user knows it. The access
             // token used for the update comes from this sign-in, not from the stored token.
-            var (success, statusCode, body) = await CheckLicenseAsync(StringTable.GetString867(), new RefreshRequest<string, string>(account.Email, currentPassword)).ConfigureAwait(false);
+            var (success, statusCode, body) = await CheckLicenseAsync(StringTable.GetString867(), new CredentialsBody<string, string>(account.Email, currentPassword)).ConfigureAwait(false);
             // Status 0 means no HTTP response was received.
             if (statusCode == 0)
             {
@@ -203,7 +203,7 @@ namespace Licensing
                 return StringTable.GetString314();
             }
 
-            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.GetString870(), new JsonBody<string>(newPassword), accessToken).ConfigureAwait(false);
+            var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.GetString870(), new PasswordBody<string>(newPassword), accessToken).ConfigureAwait(false);
             // This request is sent whether or not the update succeeded. Its result is ignored and
             // does not affect the returned message.
             await SendRequestAsync(HttpMethod.Post, StringTable.GetString871(), new EmptyBody(), accessToken).ConfigureAwait(false);
@@ -215,7 +215,7 @@ namespace Licensing
             return DescribeFailure(updateStatus, updateBody, FailureContext.PasswordChange);
         }
 
-        private async Task<string> ResolveMessageAsync(object context)
+        private async Task<string> PostConsentAsync(object body)
         {
             if (!config.IsConfigured())
             {
@@ -228,14 +228,14 @@ namespace Licensing
                 // is stored.
                 for (var attempt = 0; attempt < 2 && HasRefreshToken(); attempt++)
                 {
-                    var token = await BuildRequestBodyAsync().ConfigureAwait(false);
+                    var token = await RefreshAccessTokenAsync().ConfigureAwait(false);
                     if (token == null)
                     {
                         // A failed refresh uses up one of the two attempts.
                         continue;
                     }
 
-                    var (statusCode, text) = await PostRequestAsync(StringTable.GetString872(), token, context).ConfigureAwait(false);
+                    var (statusCode, text) = await PostRequestAsync(StringTable.GetString872(), token, body).ConfigureAwait(false);
                     if (statusCode == 200)
                     {
                         return text;
@@ -257,14 +257,14 @@ namespace Licensing
             return null;
         }
 
-        public async Task<bool?> CheckSubscriptionAsync()
+        public async Task<bool?> NeedsConsentAsync()
         {
-            var response = await ResolveMessageAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
+            var response = await PostConsentAsync(new FieldBody<string>(StringTable.GetString874())).ConfigureAwait(false);
             // Unlike AcceptConsentAsync, this keeps null so callers can tell "unknown" from "no".
             return ReadBooleanField(response, StringTable.GetString875());
         }
 
-        private async Task<string> BuildRequestBodyAsync()
+        private async Task<string> RefreshAccessTokenAsync()
         {
             await gate.WaitAsync().ConfigureAwait(false);
             try

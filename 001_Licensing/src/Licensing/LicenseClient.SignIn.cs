@@ -11,31 +11,31 @@ namespace Licensing;
 public partial class LicenseClient : IDisposable
 {
     /// <summary>
-    /// Changes the account password: code and accessToken must match and pass the strength check,
+    /// Changes the account password: newPassword and confirmPassword must match and pass the strength check,
     /// the stored session must parse, then the user confirms identity in the browser before the new
     /// password is sent. Returns a user-facing message in every case, never throws for expected
     /// failures.
     /// </summary>
-    public async Task<string> LoginAsync(string code, string accessToken,
+    public async Task<string> SetPasswordInBrowserAsync(string newPassword, string confirmPassword,
         TimeSpan? timeout = null,
         CancellationToken cancellationToken = default,
         Action<Uri> onUri = null)
     {
         if (!config.IsConfigured())
             return StringTable.GetString324();
-        if (code != accessToken)
+        if (newPassword != confirmPassword)
             return StringTable.PasswordsDoNotMatch();
-        var error = ValidatePasswordStrength(code);
+        var error = ValidatePasswordStrength(newPassword);
         if (error != null) return error;
         var storedToken = await ReadStoredTokenAsync().ConfigureAwait(false);
         if (storedToken == null)
             return GetStatusDetail().Length > 0 ? GetStatusDetail() : StringTable.GetString315();
-        var request = ParseToken(storedToken);
-        if (request is null)
+        var claims = ParseToken(storedToken);
+        if (claims is null)
             return StringTable.SessionUnreadable();
-        // A true result from SyncDeviceAsync means the password cannot be changed from this
+        // A true result from AskHasPasswordAsync means the password cannot be changed from this
         // device, so the browser flow is never started.
-        if (await SyncDeviceAsync(storedToken, request).ConfigureAwait(false))
+        if (await AskHasPasswordAsync(storedToken, claims).ConfigureAwait(false))
             return StringTable.PasswordChangeUnavailable();
 
         // The state value is the PKCE verifier: its challenge goes into the authorize URI and the
@@ -113,7 +113,7 @@ public partial class LicenseClient : IDisposable
             }
             else
             {
-                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new JsonBody<string>(code), sessionToken).ConfigureAwait(false);
+                var (updateStatus, updateBody) = await SendRequestAsync(HttpMethod.Put, StringTable.PasswordPath(), new PasswordBody<string>(newPassword), sessionToken).ConfigureAwait(false);
                 if (updateStatus >= 200 && updateStatus < 300)
                 {
                     message = StringTable.GetString26();
@@ -137,10 +137,10 @@ public partial class LicenseClient : IDisposable
     }
 
     /// <summary>
-    /// Signs in with a code and client id, stores the refresh token and starts periodic licence
+    /// Signs in with an e-mail address and password, stores the refresh token and starts periodic licence
     /// checks. Returns true only when the status is Valid after the first refresh.
     /// </summary>
-    public async Task<bool> ActivateLicenseAsync(string code, string clientId)
+    public async Task<bool> ActivateLicenseAsync(string email, string password)
     {
         if (!config.IsConfigured())
         {
@@ -153,7 +153,7 @@ public partial class LicenseClient : IDisposable
         await gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new RefreshRequest<string, string>(code, clientId)).ConfigureAwait(false);
+            var (ok, status, body) = await CheckLicenseAsync(StringTable.LoginPath(), new CredentialsBody<string, string>(email, password)).ConfigureAwait(false);
             if (!ok && status == 0)
             {
                 SetStatus(LicenseStatus.Offline, StringTable.GetString315());
