@@ -25,12 +25,12 @@ public static class HandSelection
         // three cards.
         if (boards.Count <= 0)
         {
-            boards = new List<List<Player>> { hand.GetHoldemVisibleBoard() };
+            boards = new List<List<Card>> { hand.GetHoldemVisibleBoard() };
         }
 
         var nonEmptyBoards = boards.Where(static board => board.Count >= 3).ToList();
 
-        var omahaFourBestByPlayer = new Dictionary<int, IReadOnlyList<Player>>();
+        var omahaFourBestByPlayer = new Dictionary<int, IReadOnlyList<Card>>();
 
         foreach (var record in hand.GetRecords())
         {
@@ -75,8 +75,8 @@ public static class HandSelection
         hand.GameType = GameType.Omaha4;
     }
 
-    public static List<Player> ChooseBestHand(IReadOnlyList<Player> cards,
-        IReadOnlyList<List<Player>> boards, bool includeLow = false,
+    public static List<Card> ChooseBestHand(IReadOnlyList<Card> cards,
+        IReadOnlyList<List<Card>> boards, bool includeLow = false,
         IReadOnlyDictionary<(int BoardIndex, bool IsLow), long>? won = null)
     {
         var nonEmptyBoards = boards.Where(static board => board.Count >= 3).ToList();
@@ -160,7 +160,7 @@ public static class HandSelection
     }
 
     private static Dictionary<(int BoardIndex, bool IsLow), long> EvaluateOmahaFourBestAction(
-        IReadOnlyList<Player> cards, List<List<Player>> boards, bool includeLow)
+        IReadOnlyList<Card> cards, List<List<Card>> boards, bool includeLow)
     {
         var allIndexes = new int[cards.Count];
         for (var i = 0; i < allIndexes.Length; i++)
@@ -172,8 +172,8 @@ public static class HandSelection
     }
 
     private static Dictionary<int, IReadOnlyDictionary<(int BoardIndex, bool IsLow), long>> BuildOmahaFourPerBoard(
-        Dictionary<int, IReadOnlyList<Player>> omahaFourBestByPlayer,
-        List<List<Player>> boards, bool includeLow)
+        Dictionary<int, IReadOnlyList<Card>> omahaFourBestByPlayer,
+        List<List<Card>> boards, bool includeLow)
     {
         var result = new Dictionary<int, IReadOnlyDictionary<(int BoardIndex, bool IsLow), long>>();
         // An empty result makes every won lookup null, so selection falls back to matching
@@ -213,7 +213,7 @@ public static class HandSelection
         return result;
     }
 
-    private static List<Player> SelectPreflopHand(IReadOnlyList<Player> cards)
+    private static List<Card> SelectPreflopHand(IReadOnlyList<Card> cards)
     {
         var bestHandScore = double.NegativeInfinity;
         int[] bestUsedIndexes = [0, 1, 2, 3];
@@ -231,7 +231,7 @@ public static class HandSelection
         return [.. bestUsedIndexes.OrderBy(static index => index).Select(index => cards[index])];
     }
 
-    private static double ScoreStartingHand(List<Player> cards)
+    private static double ScoreStartingHand(List<Card> cards)
     {
         // Base score is the average rank. For example, A,K,Q,J gives (14+13+12+11)/4 = 12.5.
         var score = cards.Sum(static card => card.GetRank()) / 4d;
@@ -351,7 +351,7 @@ public static class HandSelection
         private readonly long[,,] _highScores;
         private readonly long[,,] _lowScores;
 
-        public EquityMatrix(IReadOnlyList<Player> cards, List<List<Player>> boards, bool includeLow)
+        public EquityMatrix(IReadOnlyList<Card> cards, List<List<Card>> boards, bool includeLow)
         {
             var cardCount = cards.Count;
             _boardCount = boards.Count;
@@ -361,7 +361,7 @@ public static class HandSelection
             _highScores = new long[_boardCount, cardCount, cardCount];
             _lowScores = new long[_boardCount, cardCount, cardCount];
 
-            var pair = new Player[2];
+            var pair = new Card[2];
             for (var boardIndex = 0; boardIndex < _boardCount; boardIndex++)
             {
                 for (var first = 0; first < cardCount; first++)

@@ -24,6 +24,6 @@ public sealed record CollectedRecord(int Seat, decimal Amount) : RecordBase;
 /// </summary>
 public sealed record StreetRecord(
     Street DealtStreet,
-    IReadOnlyList<Player> DealtCards,
-    IReadOnlyList<Player> BoardCards,
+    IReadOnlyList<Card> DealtCards,
+    IReadOnlyList<Card> BoardCards,
     int RunIndex = 0) : RecordBase;

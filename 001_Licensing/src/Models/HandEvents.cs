@@ -22,7 +22,7 @@ public sealed record SnapshotEvent(string Id, HandSnapshot? Snapshot) : EntityBa
 public sealed record TurnEvent(string Id, bool IsHeroTurn) : EntityBase(Id);
 
 /// <summary>The hero's seat and hole cards; no cards when only the seat is known.</summary>
-public sealed record SeatCardsEvent(string Id, int Seat, IReadOnlyList<Player> Cards) : EntityBase(Id);
+public sealed record SeatCardsEvent(string Id, int Seat, IReadOnlyList<Card> Cards) : EntityBase(Id);
 
 /// <summary>
 /// Opens a finished hand for HandProcessor: the hand's other events follow it. LocalTime is the
@@ -60,7 +60,7 @@ public sealed record BlindPostedEvent(string Id, int Seat, BlindKind Kind, decim
 /// Board cards dealt on board (run) Board, counted from 0; a new extra board starts with the first
 /// SharedCount cards of board 0.
 /// </summary>
-public sealed record DealEvent(string Id, IReadOnlyList<Player> Cards, int Board, int SharedCount) : EntityBase(Id)
+public sealed record DealEvent(string Id, IReadOnlyList<Card> Cards, int Board, int SharedCount) : EntityBase(Id)
 {
     public int RunIndex => Board;
 }

@@ -10,6 +10,6 @@ public sealed record ActionRecord(int Seat, ActionType Kind, decimal Amount, dec
 /// <summary>
 /// Equality uses the HoleCards list's own Equals rather than comparing elements.
 /// </summary>
-public sealed record ShownCardsRecord(int Seat, IReadOnlyList<Player> HoleCards) : RecordBase;
+public sealed record ShownCardsRecord(int Seat, IReadOnlyList<Card> HoleCards) : RecordBase;
 
 public sealed record MuckedCardsRecord(int Seat) : RecordBase;

@@ -33,7 +33,7 @@ public static class RecordAccessors
     // Board deals: BoardCards is the whole board so far and RunIndex the board (run) index.
     public static TelraRo.Core.Model.Street Street(this StreetRecord deal) => deal.DealtStreet;
     public static int BoardIndex(this StreetRecord deal) => deal.RunIndex;
-    public static IReadOnlyList<Player> Cards(this StreetRecord deal) => deal.BoardCards;
+    public static IReadOnlyList<Card> Cards(this StreetRecord deal) => deal.BoardCards;
 
     // Uncalled bets returned.
     public static int SeatNumber(this UncalledBetRecord payout) => payout.Seat;
@@ -46,8 +46,8 @@ public static class RecordAccessors
     // Cards shown.
     public static int SeatNumber(this ShownCardsRecord shown) => shown.Seat;
     public static int GetPlayerIndex(this ShownCardsRecord shown) => shown.Seat;
-    public static IReadOnlyList<Player> Cards(this ShownCardsRecord shown) => shown.HoleCards;
-    public static IReadOnlyList<Player> GetHoleCards(this ShownCardsRecord shown) => shown.HoleCards;
+    public static IReadOnlyList<Card> Cards(this ShownCardsRecord shown) => shown.HoleCards;
+    public static IReadOnlyList<Card> GetHoleCards(this ShownCardsRecord shown) => shown.HoleCards;
 
     // Cards mucked.
     public static int SeatNumber(this MuckedCardsRecord mucked) => mucked.Seat;

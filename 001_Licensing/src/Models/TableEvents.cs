@@ -4,7 +4,7 @@ namespace Models
     /// Cards is compared by list reference, so two events holding equal cards in separate lists
     /// are not equal.
     /// </summary>
-    public sealed record CardsShownEvent(string Id, int Seat, System.Collections.Generic.IReadOnlyList<Licensing.Player> Cards) : Licensing.EntityBase(Id);
+    public sealed record CardsShownEvent(string Id, int Seat, System.Collections.Generic.IReadOnlyList<Licensing.Card> Cards) : Licensing.EntityBase(Id);
 
     public sealed record CollectedEvent(string Id, int Seat, decimal Amount) : Licensing.EntityBase(Id);
 

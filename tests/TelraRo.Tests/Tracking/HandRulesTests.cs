@@ -14,7 +14,7 @@ public class HandRulesTests
     public void Hands_rank_by_category_then_kickers_and_omaha_uses_two_hole_cards()
     {
         // Board: 7, 8 and 12 of one suit, two 9s.
-        Player[] board = Cards(5, 6, 10, 33, 46);
+        Card[] board = Cards(5, 6, 10, 33, 46);
         long Score(params int[] hole) => HandRanker.EvaluateBestHand(GameType.Holdem, Cards(hole), board).Item1;
         long[] ascending =
         [
@@ -31,7 +31,7 @@ public class HandRulesTests
         Assert.Equal(ascending.Length, ascending.Distinct().Count());
 
         // Four cards of a suit on the board and one in the hand: a flush in hold'em, not in Omaha.
-        Player[] suited = Cards(5, 6, 10, 1, 46);
+        Card[] suited = Cards(5, 6, 10, 1, 46);
         (_, string holdem) = HandRanker.EvaluateBestHand(GameType.Holdem, Cards(0, 24), suited);
         (_, string omaha) = HandRanker.EvaluateBestHand(GameType.Omaha4, Cards(0, 24, 37, 50), suited);
         Assert.StartsWith(GetString471(), holdem);
@@ -74,7 +74,7 @@ public class HandRulesTests
     [Fact]
     public void Five_card_omaha_is_narrowed_to_the_four_cards_that_keep_the_best_hand()
     {
-        Player[] hole = Cards(0, 1, 24, 37, 19); // two of the board's suit, two 13s, an 8
+        Card[] hole = Cards(0, 1, 24, 37, 19); // two of the board's suit, two 13s, an 8
         var round = new GameRound { GameType = GameType.Omaha5 };
         round.BoardRuns.Add([.. Cards(5, 6, 10, 46, 16)]);
         round.Seats.Add(new HandSeat { Seat = 1, HoleCards = hole });
@@ -82,7 +82,7 @@ public class HandRulesTests
 
         HandSelection.SelectOmahaHands(round);
 
-        Player[] kept = Cards(0, 1, 24, 37);
+        Card[] kept = Cards(0, 1, 24, 37);
         Assert.Equal(kept, round.GetSeat(1).HoleCards);
         Assert.Equal(kept, ((ShownCardsRecord)round.Events[0]).HoleCards);
         Assert.Equal(GameType.Omaha4, round.GameType);

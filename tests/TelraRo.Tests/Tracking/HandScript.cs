@@ -89,5 +89,5 @@ sealed class HandScript
 
     internal static string Json(params object[] pairs) => JsonSerializer.Serialize(D(pairs));
 
-    internal static Player[] Cards(params int[] ids) => ids.Select(id => HandParser.ToCard(id)!.Value).ToArray();
+    internal static Card[] Cards(params int[] ids) => ids.Select(id => HandParser.ToCard(id)!.Value).ToArray();
 }

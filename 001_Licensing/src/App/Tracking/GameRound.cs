@@ -36,10 +36,10 @@ public sealed class GameRound
     public List<RecordBase> Events { get; } = new();
 
     /// <summary>The main board.</summary>
-    public List<Player> Board { get; } = new();
+    public List<Card> Board { get; } = new();
 
     /// <summary>Every run of the board, the main board first.</summary>
-    public List<List<Player>> BoardRuns { get; } = new();
+    public List<List<Card>> BoardRuns { get; } = new();
 
     public decimal TotalPot { get; set; }
     public decimal Rake { get; set; }
@@ -54,13 +54,13 @@ public sealed class GameRound
     public List<RecordBase> GetRecords() => Events;
     public List<RecordBase> GetEvents() => Events;
     public bool UsedRunItTwice() => IsHiLo;
-    public List<List<Player>> Boards() => BoardRuns;
-    public List<Player> BoardFull() => Board;
-    public List<Player> GetHoldemVisibleBoard() => Board;
+    public List<List<Card>> Boards() => BoardRuns;
+    public List<Card> BoardFull() => Board;
+    public List<Card> GetHoldemVisibleBoard() => Board;
     public int? HeroSeatNumber() => HeroSeat;
 
     /// <summary>The board runs that have cards.</summary>
-    public List<List<Player>> GetActiveVisibleBoards() => BoardRuns.Where(run => run.Count > 0).ToList();
+    public List<List<Card>> GetActiveVisibleBoards() => BoardRuns.Where(run => run.Count > 0).ToList();
 
     /// <summary>Throws when no seat has that number.</summary>
     public HandSeat GetSeat(int seatNumber) => Seats.First(seat => seat.Seat == seatNumber);

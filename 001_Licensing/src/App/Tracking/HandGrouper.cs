@@ -231,7 +231,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 	private readonly string table;
 	private readonly string game;
 	private readonly string stakes;
-	private readonly IReadOnlyList<Player> heroCards;
+	private readonly IReadOnlyList<Card> heroCards;
 	private decimal? ante;
 	private decimal amountWon;
 	private string? seatLabel;
@@ -245,7 +245,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		string Table,
 		string Game,
 		string Stakes,
-		IReadOnlyList<Player> HeroCards,
+		IReadOnlyList<Card> HeroCards,
 		decimal? Ante,
 		decimal AmountWon,
 		string? SeatLabel = null,
@@ -303,7 +303,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		init => stakes = value;
 	}
 
-	public IReadOnlyList<Player> HeroCards {
+	public IReadOnlyList<Card> HeroCards {
 		get => heroCards;
 		init => heroCards = value;
 	}
@@ -394,7 +394,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(game!);
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(stakes!);
 		// Hero cards are hashed and compared by list reference, not by content.
-		result = result * factor + EqualityComparer<IReadOnlyList<Player>?>.Default.GetHashCode(heroCards!);
+		result = result * factor + EqualityComparer<IReadOnlyList<Card>?>.Default.GetHashCode(heroCards!);
 		result = result * factor + EqualityComparer<decimal?>.Default.GetHashCode(ante!);
 		result = result * factor + EqualityComparer<decimal>.Default.GetHashCode(amountWon);
 		result = result * factor + EqualityComparer<string?>.Default.GetHashCode(seatLabel!);
@@ -413,7 +413,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 			&& EqualityComparer<string?>.Default.Equals(table, other.table)
 			&& EqualityComparer<string?>.Default.Equals(game, other.game)
 			&& EqualityComparer<string?>.Default.Equals(stakes, other.stakes)
-			&& EqualityComparer<IReadOnlyList<Player>?>.Default.Equals(heroCards, other.heroCards)
+			&& EqualityComparer<IReadOnlyList<Card>?>.Default.Equals(heroCards, other.heroCards)
 			&& EqualityComparer<decimal?>.Default.Equals(ante, other.ante)
 			&& EqualityComparer<decimal>.Default.Equals(amountWon, other.amountWon)
 			&& EqualityComparer<string?>.Default.Equals(seatLabel, other.seatLabel)
@@ -432,7 +432,7 @@ public sealed class HandRecord : IEquatable<HandRecord> {
 		out string Table,
 		out string Game,
 		out string Stakes,
-		out IReadOnlyList<Player> HeroCards,
+		out IReadOnlyList<Card> HeroCards,
 		out decimal? Ante,
 		out decimal AmountWon,
 		out string? SeatLabel,

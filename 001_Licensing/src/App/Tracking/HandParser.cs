@@ -44,7 +44,7 @@ public sealed class HandParser
     private HandSnapshot? _lastSnapshot;
     private bool _turnPending;
     private bool _lastTurnState;
-    private List<Player>? _pendingHoleCards;
+    private List<Card>? _pendingHoleCards;
     private bool _heroSeatConfirmed;
     private long _pendingSummaryKey;
     private HashSet<int>? _pendingSummarySeats;
@@ -241,11 +241,11 @@ public sealed class HandParser
     /// Card ids run 0..51. Rank comes from id % 13 and suit from id / 13; for example, id 27 gives
     /// rank index 1 and suit index 2. Out-of-range ids give null.
     /// </summary>
-    public static Player? ToCard(int id)
+    public static Card? ToCard(int id)
     {
         if (id < 0 || id >= 52)
             return null;
-        return new Player(StringTable.GetString592()[id % 13], StringTable.GetString206()[id / 13]);
+        return new Card(StringTable.GetString592()[id % 13], StringTable.GetString206()[id / 13]);
     }
 
     /// <summary>
@@ -467,7 +467,7 @@ public sealed class HandParser
             _lastHeroSeat = seat;
             // Hole cards that arrived before the seat was known are attached to the newly chosen
             // seat, unless that seat already holds cards.
-            List<Player>? cards = _pendingHoleCards != null && !hand.HoleCards.ContainsKey(seat)
+            List<Card>? cards = _pendingHoleCards != null && !hand.HoleCards.ContainsKey(seat)
                 ? _pendingHoleCards
                 : null;
             if (cards != null)
@@ -475,7 +475,7 @@ public sealed class HandParser
             if (cards != null)
                 AnnounceHoleCards(hand, seat, cards);
             else if (changed)
-                hand.Events.Add(new SeatCardsEvent(_tableId, Units.From(seat), Array.Empty<Player>()));
+                hand.Events.Add(new SeatCardsEvent(_tableId, Units.From(seat), Array.Empty<Card>()));
         }
         else if (!heroHasCards && !_heroSeatConfirmed)
         {
@@ -510,12 +510,12 @@ public sealed class HandParser
             return;
         // Cards are stored only when the count matches the game's hole card count. Otherwise the
         // earlier pending cards stay.
-        List<Player>? cards = ParseCards(cardsElement, GameTypeExtensions.HoleCardCount(_gameType));
+        List<Card>? cards = ParseCards(cardsElement, GameTypeExtensions.HoleCardCount(_gameType));
         if (cards != null)
             _pendingHoleCards = cards;
     }
 
-    private void AnnounceHoleCards(HandState hand, int seat, List<Player> cards)
+    private void AnnounceHoleCards(HandState hand, int seat, List<Card> cards)
     {
         hand.HoleCards[seat] = cards;
         // The card map is always updated, but each seat is announced at most once per hand.
@@ -537,7 +537,7 @@ public sealed class HandParser
 
         bool noFallback = json.TryGetProperty(StringTable.GetString584(), out JsonElement noFallbackElement) &&
                           noFallbackElement.ValueKind == JsonValueKind.True;
-        var entries = new List<(int Seat, List<Player> Cards, bool Flag)>();
+        var entries = new List<(int Seat, List<Card> Cards, bool Flag)>();
         foreach (JsonElement item in list.EnumerateArray())
         {
             if (!item.TryGetProperty(StringTable.GetString579(), out JsonElement seatElement) ||
@@ -546,7 +546,7 @@ public sealed class HandParser
             // The flag counts as true when it is absent; only a literal false clears it.
             bool flag = !item.TryGetProperty(StringTable.GetString585(), out JsonElement flagElement) ||
                         flagElement.ValueKind != JsonValueKind.False;
-            List<Player>? cards = ParseCards(cardsElement, GameTypeExtensions.HoleCardCount(_gameType));
+            List<Card>? cards = ParseCards(cardsElement, GameTypeExtensions.HoleCardCount(_gameType));
             // Lists with a repeated card are discarded.
             if (cards != null && cards.Distinct().Count() == cards.Count)
                 entries.Add((seatElement.GetInt32(), cards, flag));
@@ -563,7 +563,7 @@ public sealed class HandParser
         if (index < 0)
             return;
 
-        (int seat, List<Player> heroCards, _) = entries[index];
+        (int seat, List<Card> heroCards, _) = entries[index];
         // The seat must have been dealt into the hand and not yet announced.
         if (!hand.Seats.Contains(seat) || hand.AnnouncedSeats.Contains(seat))
             return;
@@ -575,7 +575,7 @@ public sealed class HandParser
         AnnounceHoleCards(hand, seat, heroCards);
     }
 
-    private bool IsHeroEntry((int Seat, List<Player> Cards, bool Flag) entry)
+    private bool IsHeroEntry((int Seat, List<Card> Cards, bool Flag) entry)
     {
         return entry.Seat == _heroSeat && (entry.Flag || _heroSeatConfirmed);
     }
@@ -651,16 +651,16 @@ public sealed class HandParser
         return supported;
     }
 
-    private static List<Player>? ParseCards(JsonElement json, int count)
+    private static List<Card>? ParseCards(JsonElement json, int count)
     {
         // An invalid card id or a wrong count rejects the whole list.
         if (json.ValueKind != JsonValueKind.Array)
             return null;
 
-        var cards = new List<Player>();
+        var cards = new List<Card>();
         foreach (JsonElement item in json.EnumerateArray())
         {
-            Player? card = ToCard(item.GetInt32());
+            Card? card = ToCard(item.GetInt32());
             if (!card.HasValue)
                 return null;
             cards.Add(card.Value);
@@ -828,7 +828,7 @@ public sealed class HandParser
         // Hero cards known but never announced are inserted at the front, so they precede every
         // other hand event.
         if (_heroSeat >= 0 && _heroSeatConfirmed && hand.Seats.Contains(_heroSeat) &&
-            hand.HoleCards.TryGetValue(_heroSeat, out List<Player>? heroCards) &&
+            hand.HoleCards.TryGetValue(_heroSeat, out List<Card>? heroCards) &&
             !hand.AnnouncedSeats.Contains(_heroSeat))
         {
             hand.AnnouncedSeats.Add(_heroSeat);
@@ -1081,14 +1081,14 @@ public sealed class HandParser
             }
         }
 
-        var dealt = new List<(int Seat, List<Player> Cards)>();
+        var dealt = new List<(int Seat, List<Card> Cards)>();
         foreach (JsonElement entry in json.GetProperty(StringTable.GetString660()).EnumerateArray())
         {
             int seat = entry.GetProperty(StringTable.GetString579()).GetInt32();
             // Seats join the hand only on the first deal.
             if (!started)
                 hand.Seats.Add(seat);
-            List<Player>? cards = ParseCards(
+            List<Card>? cards = ParseCards(
                 entry.GetProperty(StringTable.GetString580()).GetProperty(StringTable.GetString581()),
                 GameTypeExtensions.HoleCardCount(_gameType));
             if (cards != null)
@@ -1105,7 +1105,7 @@ public sealed class HandParser
                 return;
             _heroSeat = dealt[0].Seat;
             _heroSeatConfirmed = true;
-            foreach ((int seat, List<Player> cards) in dealt)
+            foreach ((int seat, List<Card> cards) in dealt)
                 AnnounceHoleCards(hand, seat, cards);
             return;
         }
@@ -1117,7 +1117,7 @@ public sealed class HandParser
             _lastHeroSeat = _heroSeat;
         HandRecorder.Record(hand, _tableId);
         hand.CurrentBet = hand.InitialBet;
-        foreach ((int seat, List<Player> cards) in dealt)
+        foreach ((int seat, List<Card> cards) in dealt)
             AnnounceHoleCards(hand, seat, cards);
 
         // No cards were dealt to anyone. The previous hero seat is reused if it is still in the
@@ -1125,7 +1125,7 @@ public sealed class HandParser
         if (_heroSeat < 0 && _lastHeroSeat >= 0 && hand.Seats.Contains(_lastHeroSeat))
         {
             _heroSeat = _lastHeroSeat;
-            hand.Events.Add(new SeatCardsEvent(_tableId, Units.From(_heroSeat), Array.Empty<Player>()));
+            hand.Events.Add(new SeatCardsEvent(_tableId, Units.From(_heroSeat), Array.Empty<Card>()));
         }
     }
 
@@ -1135,13 +1135,13 @@ public sealed class HandParser
         if (hand == null || !hand.Started)
             return;
 
-        var deals = new List<(int Board, List<Player> Cards)>();
+        var deals = new List<(int Board, List<Card> Cards)>();
         foreach (JsonElement group in json.GetProperty(StringTable.GetString661()).EnumerateArray())
         {
-            var cards = new List<Player>();
+            var cards = new List<Card>();
             foreach (JsonElement cardElement in group.GetProperty(StringTable.GetString662()).EnumerateArray())
             {
-                Player? card = ToCard(cardElement.GetInt32());
+                Card? card = ToCard(cardElement.GetInt32());
                 if (!card.HasValue)
                 {
                     // One invalid card breaks the hand and discards the whole message.
@@ -1157,7 +1157,7 @@ public sealed class HandParser
         // of those cards. Example: with a flop out and a second board dealt on the turn, board 1
         // starts with the 3 flop cards.
         int shared = hand.Boards[0].Count;
-        foreach ((int board, List<Player> cards) in deals.OrderBy(deal => deal.Board))
+        foreach ((int board, List<Card> cards) in deals.OrderBy(deal => deal.Board))
         {
             if (board == 0)
             {
@@ -1322,7 +1322,7 @@ public sealed class HandParser
                 continue;
             }
 
-            List<Player>? cards = ParseCards(
+            List<Card>? cards = ParseCards(
                 entry.GetProperty(StringTable.GetString671()).GetProperty(StringTable.GetString581()),
                 GameTypeExtensions.HoleCardCount(_gameType));
             // Cards are taken when the show flag is set, or when the seat is an unfolded opponent.
@@ -1347,7 +1347,7 @@ public sealed class HandParser
         if (hand.Folded.Contains(seat))
             return;
 
-        List<Player>? cards = ParseCards(
+        List<Card>? cards = ParseCards(
             json.GetProperty(StringTable.GetString671()).GetProperty(StringTable.GetString581()),
             GameTypeExtensions.HoleCardCount(_gameType));
         if (cards != null)

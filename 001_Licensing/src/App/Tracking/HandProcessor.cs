@@ -11,7 +11,7 @@ using CardsShown = Models.ShownCardsRecord;
 using HandEvent = Licensing.EntityBase;
 using Payout = Models.UncalledBetRecord;
 using PlayerAction = Models.ActionRecord;
-using PlayingCard = Licensing.Player;
+using PlayingCard = Licensing.Card;
 using RoundEnd = Models.StreetRecord;
 using RoundSummary = Models.CollectedRecord;
 

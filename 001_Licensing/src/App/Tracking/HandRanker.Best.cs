@@ -10,7 +10,7 @@ public static partial class HandRanker
     /// cards and three board cards; other games any five of all the cards. Fills best5, when given,
     /// with the cards chosen. Returns -1 when no five cards can be made.
     /// </summary>
-    private static long EvaluateBestCards(GameType gameType, IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards, Player[]? best5)
+    private static long EvaluateBestCards(GameType gameType, IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards, Card[]? best5)
     {
         var hands = gameType is GameType.Omaha or GameType.Omaha4 or GameType.Omaha5 or GameType.Omaha6
             ? from hole in Choose(holeCards, 2) from board in Choose(boardCards, 3) select hole.Concat(board).ToArray()
@@ -29,7 +29,7 @@ public static partial class HandRanker
     }
 
     /// <summary>Every k-card subset, in index order, each as a fresh array.</summary>
-    private static IEnumerable<Player[]> Choose(IReadOnlyList<Player> cards, int k, int from = 0)
+    private static IEnumerable<Card[]> Choose(IReadOnlyList<Card> cards, int k, int from = 0)
     {
         if (k == 0)
         {

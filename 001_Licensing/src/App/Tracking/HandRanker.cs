@@ -20,9 +20,9 @@ public static partial class HandRanker
     /// <param name="holeCards">Cards belonging to a given player.</param>
     /// <param name="boardCards">Cards revealed so far on the table.</param>
     /// <returns>value indicating the hand's relative strength and a human-readable description.</returns>
-    public static (long, string) EvaluateBestHand(GameType gameType, IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    public static (long, string) EvaluateBestHand(GameType gameType, IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards)
     {
-        var set = new Player[5];
+        var set = new Card[5];
         var score = EvaluateBestCards(gameType, holeCards, boardCards, set);
 
         // A negative score means no five-card set was chosen, and set is left unfilled, so
@@ -32,7 +32,7 @@ public static partial class HandRanker
         return (-1, StringTable.GetString461());
     }
 
-    internal static long ScoreBestHand(GameType gameType, IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards) =>
+    internal static long ScoreBestHand(GameType gameType, IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards) =>
         EvaluateBestCards(gameType, holeCards, boardCards, null);
 
 
@@ -42,7 +42,7 @@ public static partial class HandRanker
     /// <param name="holeCards"></param>
     /// <param name="boardCards"></param>
     /// <returns></returns>
-    public static (long, string)? EvaluateLowHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    public static (long, string)? EvaluateLowHand(IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards)
     {
         Span<int> bestRanks = stackalloc int[5];
         var score = ScoreLowHand(holeCards, boardCards, bestRanks);
@@ -56,7 +56,7 @@ public static partial class HandRanker
         return (score, string.Join(',', parts));
     }
 
-    internal static long ScoreLowHand(IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    internal static long ScoreLowHand(IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards)
     {
         Span<int> bestRanks = stackalloc int[5];
         return ScoreLowHand(holeCards, boardCards, bestRanks);
@@ -72,7 +72,7 @@ public static partial class HandRanker
     /// <param name="holeCards"></param>
     /// <param name="boardCards"></param>
     /// <returns></returns>
-    public static string FormatHandSummary(GameType gameType, bool multiline, IReadOnlyList<Player> holeCards, IReadOnlyList<Player> boardCards)
+    public static string FormatHandSummary(GameType gameType, bool multiline, IReadOnlyList<Card> holeCards, IReadOnlyList<Card> boardCards)
     {
         var describe = EvaluateBestHand(gameType, holeCards, boardCards).Item2;
         if (!multiline) return describe;
@@ -87,8 +87,8 @@ public static partial class HandRanker
     /// Core evaluator. Returns Score and writes the 5 ranks used in best hand.
     /// </summary>
     private static long ScoreLowHand(
-        IReadOnlyList<Player> holeCards,
-        IReadOnlyList<Player> boardCards,
+        IReadOnlyList<Card> holeCards,
+        IReadOnlyList<Card> boardCards,
         Span<int> bestRanks // out param
     )
     {
@@ -162,9 +162,9 @@ public static partial class HandRanker
     /// <summary>
     /// An ace (14) counts as 1 here, so it can only help a low hand.
     /// </summary>
-    private static int ToRank(Player card) => card.GetRank() == 14 ? 1 : card.GetRank();
+    private static int ToRank(Card card) => card.GetRank() == 14 ? 1 : card.GetRank();
 
-    private static (long, string) Describe(Player[] best)
+    private static (long, string) Describe(Card[] best)
     {
         var groups = best
             .GroupBy(c => c.GetRank())

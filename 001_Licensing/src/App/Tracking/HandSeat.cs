@@ -16,7 +16,7 @@ public sealed class HandSeat
     public bool IsSmallBlind { get; set; }
     public bool IsBigBlind { get; set; }
     public bool HasInvested { get; set; }
-    public IReadOnlyList<Player>? HoleCards { get; set; }
+    public IReadOnlyList<Card>? HoleCards { get; set; }
     public SeatOutcome Outcome { get; set; }
     public Street FoldedOn { get; set; }
     public string? HandDescription { get; set; }
@@ -29,6 +29,6 @@ public sealed class HandSeat
     public Street FoldStreet() => FoldedOn;
     public bool PutMoneyInPot() => HasInvested;
     public decimal GetAmount() => Winnings;
-    public IReadOnlyList<Player>? GetHoleCards() => HoleCards;
-    public void SetHoleCards(IReadOnlyList<Player>? cards) => HoleCards = cards;
+    public IReadOnlyList<Card>? GetHoleCards() => HoleCards;
+    public void SetHoleCards(IReadOnlyList<Card>? cards) => HoleCards = cards;
 }

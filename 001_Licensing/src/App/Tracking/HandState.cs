@@ -33,13 +33,13 @@ internal sealed class HandState
     public Dictionary<int, long> Committed { get; } = new();
     public Dictionary<int, long> TopUps { get; } = new();
     public Dictionary<int, long> TopUpsAtStart { get; } = new();
-    public Dictionary<int, List<Player>> HoleCards { get; } = new();
+    public Dictionary<int, List<Card>> HoleCards { get; } = new();
 
     /// <summary>The hand's events, held back until the hand ends.</summary>
     public List<EntityBase> Events { get; } = new();
 
     /// <summary>Board 0 is the main board and is there from the start.</summary>
-    public List<List<Player>> Boards { get; } = new() { new List<Player>() };
+    public List<List<Card>> Boards { get; } = new() { new List<Card>() };
 
     /// <summary>-1 until the button is known.</summary>
     public int Button { get; set; } = -1;

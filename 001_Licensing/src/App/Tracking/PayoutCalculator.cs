@@ -127,7 +127,7 @@ namespace App.Tracking {
         foreach (int player in contenders) {
           // Any other unshown contender makes the payout unresolvable, so the method returns false
           // with a reason.
-          if (!hand.HoleCards.TryGetValue(player, out System.Collections.Generic.List<Player> cards)) {
+          if (!hand.HoleCards.TryGetValue(player, out System.Collections.Generic.List<Card> cards)) {
             // On multi-board hands, a player with no shown cards is skipped when the client
             // reports a zero entry total. This applies only when the ClientNetList form is passed.
             if (boardCount > 1 && clientNets is ClientNetList nets && nets.ValuesByIndex.TryGetValue(player, out long playerNet) && playerNet == 0L) continue;
