@@ -8,12 +8,9 @@ using TelraRo.Core.Model;
 using Localization;
 using Models;
 using BlindPost = Models.BlindRecord;
-using CachedEquityEntry = Models.ShownCardsRecord;
-using Contribution = Models.CollectedRecord;
 using Hand = App.Tracking.GameRound;
 using PlayerAction = Models.ActionRecord;
 using Seat = App.Tracking.HandSeat;
-using SeatSitOut = Models.MuckedCardsRecord;
 using StreetDeal = Models.StreetRecord;
 using UncalledBet = Models.UncalledBetRecord;
 
@@ -36,10 +33,10 @@ public static class HandHistoryFormatter
     public static string FormatHand(Hand hand, bool includeWinnings = false)
     {
         var output = new StringBuilder(1024);
-        // Keeps only the last Contribution per seat, so a seat with several contributions reports
+        // Keeps only the last CollectedRecord per seat, so a seat that collected several times reports
         // just its final amount.
         var winnings = includeWinnings
-            ? hand.Actions().OfType<Contribution>()
+            ? hand.Actions().OfType<CollectedRecord>()
                .GroupBy(c => c.SeatNumber())
                .ToDictionary(g => g.Key, g => g.Last().Amount)
             : new Dictionary<int, decimal>();
@@ -132,7 +129,7 @@ public static class HandHistoryFormatter
                     }
                     break;
 
-                case Contribution:
+                case CollectedRecord:
                     break;
 
                 case UncalledBet uncalled:
@@ -141,10 +138,10 @@ public static class HandHistoryFormatter
 
                 // With several boards at showdown, these records are skipped here and printed per
                 // board after the loop instead.
-                case CachedEquityEntry or SeatSitOut or WinRecord when hasMultipleRounds && hand.WentToShowdown:
+                case ShownCardsRecord or MuckedCardsRecord or WinRecord when hasMultipleRounds && hand.WentToShowdown:
                     break;
 
-                case CachedEquityEntry sd:
+                case ShownCardsRecord sd:
                 {
                     WriteSummaryHeader();
                     string? handDescription = hand.GetSeat(sd.SeatNumber()).HandDescription;
@@ -152,13 +149,13 @@ public static class HandHistoryFormatter
                     break;
                 }
 
-                case SeatSitOut sitOut:
+                case MuckedCardsRecord mucked:
                     WriteSummaryHeader();
-                    output.Append($"{GetSeatName(sitOut.SeatNumber())}{StringTable.GetString167()}");
+                    output.Append($"{GetSeatName(mucked.SeatNumber())}{StringTable.GetString167()}");
                     break;
 
                 case WinRecord line:
-                    // Seats that have a Contribution entry are left out here because
+                    // Seats that have a CollectedRecord entry are left out here because
                     // AppendWinnings reports them.
                     if (!winnings.ContainsKey(line.Seat))
                         output.Append($"{GetSeatName(line.Seat)}{StringTable.GetString168()}{FormatCurrency(line.Amount)}{StringTable.GetString169()}");
@@ -176,7 +173,7 @@ public static class HandHistoryFormatter
             for (int index = 0; index < hand.Boards().Count; index++)
             {
                 output.Append($"{StringTable.GetString156()}{BoardName(index)}{StringTable.GetString170()}");
-                foreach (var sd in hand.Actions().OfType<CachedEquityEntry>())
+                foreach (var sd in hand.Actions().OfType<ShownCardsRecord>())
                 {
                     // Hand strength is described only once the board has at least three cards;
                     // shorter boards print no description.
@@ -185,11 +182,11 @@ public static class HandHistoryFormatter
                         : null;
                     output.Append($"{GetSeatName(sd.SeatNumber())}{StringTable.GetString165()}{string.Join(' ', sd.Cards())}{StringTable.GetString166()}{(boardHand != null ? StringTable.GetString142() + boardHand + StringTable.GetString110() : StringTable.GetString26())}{StringTable.GetString136()}");
                 }
-                // Sit-out lines are printed once, under the first board, not repeated per board.
+                // Mucked lines are printed once, under the first board, not repeated per board.
                 if (index == 0)
                 {
-                    foreach (var sitOut in hand.Actions().OfType<SeatSitOut>())
-                        output.Append($"{GetSeatName(sitOut.SeatNumber())}{StringTable.GetString167()}");
+                    foreach (var mucked in hand.Actions().OfType<MuckedCardsRecord>())
+                        output.Append($"{GetSeatName(mucked.SeatNumber())}{StringTable.GetString167()}");
                 }
                 // Win records are grouped by board through Board, matching each line to the
                 // board index.

@@ -1,7 +1,6 @@
 using App.Tracking;
 using TelraRo.Core.Model;
 using Models;
-using CachedEquityEntry = Models.ShownCardsRecord;
 using Hand = App.Tracking.GameRound;
 
 namespace Licensing;
@@ -34,7 +33,7 @@ public static class HandSelection
 
         foreach (var record in hand.GetRecords())
         {
-            if (record is CachedEquityEntry entry)
+            if (record is ShownCardsRecord entry)
             {
                 omahaFourBestByPlayer[entry.GetPlayerIndex()] = entry.GetHoleCards();
             }
@@ -58,7 +57,7 @@ public static class HandSelection
 
         for (var recordIndex = 0; recordIndex < hand.GetRecords().Count; recordIndex++)
         {
-            if (hand.GetRecords()[recordIndex] is CachedEquityEntry entry && entry.GetHoleCards() is { Count: > 4 })
+            if (hand.GetRecords()[recordIndex] is ShownCardsRecord entry && entry.GetHoleCards() is { Count: > 4 })
             {
                 // A player's action that was already narrowed takes priority, so the cached record
                 // ends up with the same four cards. The record is copied and replaced, not changed
